@@ -200,15 +200,15 @@ namespace LanroRex
 
         // Places a piece by a normalized position (0..1 of the art area), a size as a fraction of the
         // art's height (the piece keeps its own aspect ratio), a rotation and an opacity.
-        // stretchX and stretchY then stretch the width and height.
+        // stretchX and stretchY (also stretch and squash) then stretch the width and height; opacity scales alpha.
         protected void Place(Image piece, Vector2 position, float size, float angle = 0, float alpha = 1f,
-            float stretchX = 1f, float stretchY = 1f)
+            float stretchX = 1f, float stretchY = 1f, float opacity = 1f, float squash = 1f, float stretch = 1f)
         {
             var sprite = piece.sprite;
             // Example: a 200x100 sprite with size 0.5 in a 320-pixel-high area gets a box of
             // 320x160 pixels.
             var aspect = sprite != null ? sprite.rect.width / sprite.rect.height : 1f;
-            PlaceBox(piece, position, new Vector2(size * aspect * stretchX, size * stretchY), angle, alpha);
+            PlaceBox(piece, position, new Vector2(size * aspect * stretchX * stretch, size * stretchY * squash), angle, alpha * opacity);
         }
 
         // Like Place, but the size is a width:height box in height-fractions instead of keeping the

@@ -14,14 +14,14 @@ namespace LanroRex
         private static readonly AccessTools.FieldRef<CardBarHandler, CardBar[]> Bars =
             AccessTools.FieldRefAccess<CardBarHandler, CardBar[]>("cardBars");
 
-        public static void Show(int playerId, CardInfo card, float seconds = 3f, float delay = 0f)
+        public static void Show(int playerId, CardInfo card, float duration = 3f, float delay = 0f)
         {
             if (card == null || CardBarHandler.instance == null)
             {
                 return;
             }
 
-            LanroRex.Instance.StartCoroutine(Run(playerId, card, seconds, delay));
+            LanroRex.Instance.StartCoroutine(Run(playerId, card, duration, delay));
         }
 
         private static IEnumerator Run(int playerId, CardInfo card, float seconds, float delay)

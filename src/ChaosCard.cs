@@ -65,13 +65,13 @@ namespace LanroRex
                 bgColor = new Color(0.22f, 0.15f, 0.03f),
             });
 
-        protected static CardInfoStat Stat(string stat, string amount, bool positive)
+        protected static CardInfoStat Stat(string stat, string amount, bool positive = true, bool? good = null, bool? local = null)
         {
             return new CardInfoStat
             {
                 stat = stat,
                 amount = amount,
-                positive = positive,
+                positive = good ?? local ?? positive,
                 simepleAmount = CardInfoStat.SimpleAmount.notAssigned,
             };
         }

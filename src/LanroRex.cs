@@ -243,6 +243,7 @@ namespace LanroRex
             CustomCard.BuildCard<PogoStick>(card => PogoStick.Card = card);
             CustomCard.BuildCard<LongBarrel>(card => LongBarrel.Card = card);
             CustomCard.BuildCard<Boomerang>(card => Boomerang.Card = card);
+            CustomCard.BuildCard<Puppeteer>(card => Puppeteer.Card = card);
             // These cards, like ClusterBang, are registered but hidden from the normal pool, so
             // players only get them through other cards' effects.
             CustomCard.BuildCard<Zoomies>(card => { Zoomies.Card = card; ModdingUtils.Utils.Cards.instance.AddHiddenCard(card); });
@@ -443,6 +444,10 @@ namespace LanroRex
             // DeadOrAlive's point-end handler also runs at game end, after its start and end hooks
             // above.
             GameModeManager.AddHook(GameModeHooks.HookGameEnd, DeadOrAlive.OnPointEnd);
+            GameModeManager.AddHook(GameModeHooks.HookGameStart, Puppeteer.OnGameStart);
+            GameModeManager.AddHook(GameModeHooks.HookPickStart, Puppeteer.OnPickStart);
+            GameModeManager.AddHook(GameModeHooks.HookBattleStart, Puppeteer.OnBattleStart);
+            GameModeManager.AddHook(GameModeHooks.HookPointEnd, Puppeteer.OnPointEnd);
         }
     }
 }

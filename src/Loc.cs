@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using BepInEx.Configuration;
+using static LanroRex.LanroRex;
 
 namespace LanroRex;
 

@@ -23,7 +23,7 @@ public static class Minions
 
     /// <param name="ready">Runs once the minion has been held on its spawn spot.</param>
     public static void Spawn(Player owner, int teamId, float maxHealth,
-        Func<Vector3> where, Action<Player> ready)
+        Func<Vector3> where, Action<Player> ready = null)
     {
         // When the face is null, every face id and offset below falls back to 0 or zero.
         var face = OwnFace(owner);
@@ -62,7 +62,7 @@ public static class Minions
                 var minion = FindPlayer.GetPlayerWithActorAndPlayerIDs(actorId, minionId);
                 if (minion == null)
                 {
-                    Log.LogWarning($"Minion {minionId} not found after spawning");
+                    LanroRex.Log.LogWarning($"Minion {minionId} not found after spawning");
                     return;
                 }
                 // The view ID is sent instead of the Player, so each client finds the minion

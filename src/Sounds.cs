@@ -3,6 +3,7 @@ using System.Collections;
 using System.IO;
 using UnityEngine;
 using UnityEngine.Networking;
+using static LanroRex.LanroRex;
 
 namespace LanroRex;
 
@@ -116,7 +117,7 @@ internal static class Sounds
 
     /// <summary>Same as Play, but looping and with no destroy timer: the caller cuts it off
     /// with <c>Stop()</c> and owns the lifetime.</summary>
-    public static AudioSource PlayLoop(AudioClip clip, Vector2 position, float pitch, float volume = 1f)
+    public static AudioSource PlayLoop(AudioClip clip, Vector2 position, float pitch = 1f, float volume = 1f)
     {
         if (clip == null)
         {

@@ -96,7 +96,7 @@ namespace LanroRex
             });
         }
 
-        public static SpriteRenderer Create(string name, Sprite sprite, Vector3 position, float diameter, Color color, int order = 10)
+        public static SpriteRenderer Create(string name, Sprite sprite, Vector3 position, float diameter = 1f, Color? color = null, int order = 10, int? sortingOrder = null, int? z = null)
         {
             var go = new GameObject(name);
             go.transform.position = position;
@@ -104,8 +104,8 @@ namespace LanroRex
             go.transform.localScale = Vector3.one * diameter; // the sprite is 1 unit wide
             var renderer = go.AddComponent<SpriteRenderer>();
             renderer.sprite = sprite;
-            renderer.color = color;
-            renderer.sortingOrder = order;
+            renderer.color = color ?? Color.white;
+            renderer.sortingOrder = z ?? sortingOrder ?? order;
             return renderer;
         }
     }

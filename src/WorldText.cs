@@ -5,7 +5,7 @@ namespace LanroRex
     // A text floating in the game world (not in a UI).
     public static class WorldText
     {
-        public static TextMesh Create(string name, string text, Vector3 position, Color color, float characterSize, int order, TextAnchor anchor = TextAnchor.MiddleCenter)
+        public static TextMesh Create(string name, string text, Vector3 position, Color color, float characterSize, int order = 101, TextAnchor anchor = TextAnchor.MiddleCenter)
         {
             var mesh = new GameObject(name).AddComponent<TextMesh>();
             mesh.transform.position = position;

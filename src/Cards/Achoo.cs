@@ -1,5 +1,5 @@
 using System;
-using LanroRex.Cards.Art;
+using LanroRex.Art;
 using UnityEngine;
 using UnboundLib;
 

@@ -183,7 +183,7 @@ namespace LanroRex.Cards
         /// True as soon as any solid, non-moving collider lies between the two points. Self,
         /// triggers, background, players, bullets and dynamic bodies never block.
         /// </summary>
-        internal static bool BehindWall(Vector2 from, Vector2 to, Collider2D self)
+        internal static bool BehindWall(Vector2 from, Vector2 to, Collider2D self = null)
         {
             var background = LayerMask.NameToLayer("BackgroundObject");
             foreach (var hit in Physics2D.LinecastAll(from, to))

@@ -1,4 +1,5 @@
 using UnboundLib;
+using UnboundLib.Networking;
 using UnityEngine;
 
 namespace LanroRex.Cards

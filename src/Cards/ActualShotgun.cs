@@ -1,6 +1,7 @@
 using System.Linq;
 using HarmonyLib;
 using LanroRex.Art;
+using UnboundLib;
 using UnityEngine;
 
 namespace LanroRex.Cards

@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using InControl;
 using UnboundLib;
+using UnboundLib.Networking;
 using UnboundLib.GameModes;
 using UnityEngine;
 

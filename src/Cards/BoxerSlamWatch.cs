@@ -1,6 +1,7 @@
 using Photon.Pun;
 using UnityEngine;
 using UnboundLib;
+using UnboundLib.Networking;
 
 namespace LanroRex.Cards
 {

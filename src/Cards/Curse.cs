@@ -106,3 +106,6 @@ public abstract class Curse : ChaosCard
             LanroRex.Instance.StartCoroutine(Curses.CastPending(player, true));
     }
 }
+
+/// <summary>Who a curse lands on (see <see cref="Curse.Target"/>).</summary>
+public enum CurseTarget { Random, Highest, Everyone }

@@ -389,7 +389,7 @@ namespace LanroRex.Cards
             }
 
             // Without a BulletSeed there is no shared value to roll on, so no trip is attempted.
-            var seed = __instance.GetComponent<LanroRex.Effects.BulletSeed>();
+            var seed = __instance.GetComponent<Effects.BulletSeed>();
             PhotonView view = PhotonNetwork.GetPhotonView(viewID);
             Player target = view != null ? view.GetComponent<Player>() : null;
 

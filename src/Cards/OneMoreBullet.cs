@@ -4,14 +4,6 @@ using UnityEngine;
 
 namespace LanroRex.Cards;
 
-internal class OneMoreBullet : MonoBehaviour
-{
-    /// <summary>
-    /// Only ever set to true, and the same way on every peer; nothing here clears it.
-    /// </summary>
-    public bool HitEnemy;
-}
-
 // ProjectileHit.RPCA_DoHit runs on every peer with the same viewID, so every peer marks
 // the bullet once it has hit an enemy.
 [HarmonyPatch(typeof(ProjectileHit), nameof(ProjectileHit.RPCA_DoHit))]

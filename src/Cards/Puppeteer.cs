@@ -3,6 +3,7 @@ using System.Collections;
 using System.Linq;
 using CardCategories = CardChoiceSpawnUniqueCardPatch.CustomCategories.CustomCardCategories;
 using UnboundLib;
+using UnboundLib.Networking;
 using UnboundLib.GameModes;
 using HarmonyLib;
 using ModdingUtils.AIMinion;

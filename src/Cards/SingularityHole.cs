@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
+using static LanroRex.LanroRex;
 
 namespace LanroRex.Cards
 {

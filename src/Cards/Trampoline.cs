@@ -157,8 +157,8 @@ namespace LanroRex.Cards
         internal static void Create(Player owner, string key, Vector2 at)
         {
             // Iterates a copy because Remove edits All. Each owner keeps at most one pad.
-            foreach (TrampolinePad pad in new List<TrampolinePad>(All.Values))
-                if (pad != null && pad._owner == owner) pad.Remove();
+            foreach (TrampolinePad old in new List<TrampolinePad>(All.Values))
+                if (old != null && old._owner == owner) old.Remove();
 
             var go = new GameObject("Trampoline");
             go.transform.position = at;

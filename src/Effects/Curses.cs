@@ -12,7 +12,6 @@ using UnboundLib.Networking;
 using UnboundLib.Utils;
 using UnityEngine;
 using Object = UnityEngine.Object;
-using Player = global::Player;
 
 namespace LanroRex.Effects
 {

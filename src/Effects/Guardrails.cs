@@ -6,6 +6,7 @@ using UnityEngine;
 using UnboundLib;
 using UnboundLib.Networking;
 using UnboundLib.GameModes;
+using static LanroRex.LanroRex;
 
 namespace LanroRex.Effects;
 

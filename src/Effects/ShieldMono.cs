@@ -2,7 +2,7 @@ using System.Collections;
 using System.Linq;
 using HarmonyLib;
 using LanroRex.Cards;
-using LanroRex.Cards.Art;
+using LanroRex.Art;
 using UnboundLib;
 using UnboundLib.GameModes;
 using UnityEngine;

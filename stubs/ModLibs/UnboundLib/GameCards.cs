@@ -1,0 +1,41 @@
+// Stand-in for UnboundLib: its links into the game (OnAddCard after the game applies a card, the game's card pool).
+using System.Linq;
+using HarmonyLib;
+using UnboundLib.Cards;
+using UnboundLib.Utils;
+
+namespace UnboundLib
+{
+    /// <summary>
+    /// Installed once: a card the game applies (ApplyCardStats) gets its OnAddCard called, unless it is only
+    /// being re-applied; and the game's card pool (CardChoice.cards) holds the enabled, not hidden cards.
+    /// </summary>
+    internal static class GameCards
+    {
+        private static bool _installed;
+
+        /// <summary>True while remaining cards are re-applied after a removal (no OnAddCard then).</summary>
+        internal static bool Reassigning;
+
+        internal static void Install()
+        {
+            if (_installed) return;
+            _installed = true;
+            ApplyCardStats.OnApplied += (stats, player) =>
+            {
+                if (!Reassigning) CustomCard.CallOnAdd(stats.GetComponent<CardInfo>(), player);
+            };
+            new Harmony("com.willis.rounds.unbound").Patch(AccessTools.Method(typeof(CardChoice), nameof(CardChoice.Awake)),
+                postfix: new HarmonyMethod(typeof(GameCards), nameof(SyncPool)));
+        }
+
+        /// <summary>Puts every enabled, not hidden registered card in the game's pool.</summary>
+        internal static void SyncPool()
+        {
+            if (CardChoice.instance == null) return;
+            CardChoice.instance.cards = CardManager.cards.Values
+                .Where(c => c.enabled && c.cardInfo != null && !ModdingUtils.Utils.Cards.instance.IsHidden(c.cardInfo))
+                .Select(c => c.cardInfo).ToArray();
+        }
+    }
+}
