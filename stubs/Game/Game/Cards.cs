@@ -22,11 +22,12 @@ public class CardInfo : MonoBehaviour
     public GameObject cardArt;
     public CardInfo sourceCard;
 
-    /// <summary>A shown card draws its text.</summary>
+    /// <summary>A shown card draws its text and puts its art on its face.</summary>
     public void Start()
     {
         var displayer = GetComponentInChildren<CardInfoDisplayer>() ?? CardInfoDisplayer.Create(transform);
         displayer.DrawCard(cardStats, cardName, cardDestription, null, false);
+        if (cardArt != null) Instantiate(cardArt, displayer.transform).SetActive(true);
     }
 }
 
@@ -158,14 +159,19 @@ public class ApplyCardStats : MonoBehaviour
 public enum PickerType { Team, Player }
 
 /// <summary>
-/// The pick phase: a hand of cards spawns, the picker chooses one (by <see cref="Chooser"/>, at random
-/// by default) and it is applied to the picker(s) through <see cref="ApplyCardStats.OFFLINE_Pick"/>.
+/// The pick phase: a hand of cards is dealt (<see cref="SpawnUniqueCard"/> per slot), the picker chooses one
+/// (<see cref="DoPlayerSelect"/>: by <see cref="Chooser"/>, at random by default) and it is applied to the
+/// picker(s) through <see cref="ApplyCardStats.OFFLINE_Pick"/>.
 /// </summary>
 public class CardChoice : MonoBehaviour
 {
     public static CardChoice instance;
-    /// <summary>Chooses the index of the picked card among the spawned ones; null picks at random.</summary>
+    /// <summary>Chooses the index of the picked card in the hand; null picks at random; a negative index waits a frame.</summary>
     public static Func<CardChoice, List<GameObject>, int> Chooser;
+    /// <summary>Whether the picker may be dealt the card (the mod libraries' checks); null allows every card.</summary>
+    public static Func<Player, CardInfo, bool> IsAllowed;
+    /// <summary>How often a rarity is dealt (the mod libraries' rarities); null: Common 1, Uncommon 0.4, Rare 0.1.</summary>
+    public static Func<CardInfo.Rarity, float> RarityWeight;
     public int pickrID = -1, handSize = 5;
     public CardInfo[] cards = new CardInfo[0];
     public bool IsPicking;
@@ -189,7 +195,7 @@ public class CardChoice : MonoBehaviour
         }
     }
 
-    /// <summary>Runs picksToSet picks for the picker (a team or a player id).</summary>
+    /// <summary>Runs picksToSet picks for the picker (a team or a player id): each deals a hand, waits for the choice and applies it.</summary>
     public IEnumerator DoPick(int picksToSet, int picketIDToSet, PickerType pType = PickerType.Team)
     {
         pickrID = picketIDToSet;
@@ -197,32 +203,32 @@ public class CardChoice : MonoBehaviour
         IsPicking = true;
         for (int i = 0; i < picksToSet; i++)
         {
-            var select = DoPlayerSelect();
-            if (select != null) yield return select;
+            picked = null;
+            spawnedCards.Clear();
+            foreach (var slot in children)
+            {
+                var card = SpawnUniqueCard(slot.position, slot.rotation);
+                if (card != null) spawnedCards.Add(card);
+            }
+            while (picked == null && spawnedCards.Count > 0)
+            {
+                yield return null;
+                var select = DoPlayerSelect();
+                if (select != null) yield return select;
+            }
+            if (picked != null) Pick(picked, true);
         }
         IsPicking = false;
         pickrID = -1;
     }
 
-    /// <summary>One pick: spawns the hand, waits for the choice, applies it and clears the hand.</summary>
+    /// <summary>The picker's choice in the dealt hand (once per frame until a card is picked).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator DoPlayerSelect()
     {
-        picked = null;
-        spawnedCards.Clear();
-        foreach (var slot in children)
-        {
-            var card = SpawnUniqueCard(slot.position, slot.rotation);
-            if (card != null) spawnedCards.Add(card);
-        }
-        yield return null;
-        while (picked == null && spawnedCards.Count > 0)
-        {
-            int index = Chooser != null ? Chooser(this, spawnedCards) : UnityEngine.Random.Range(0, spawnedCards.Count);
-            if (index >= 0 && index < spawnedCards.Count) picked = spawnedCards[index];
-            else yield return null;
-        }
-        if (picked != null) Pick(picked, true);
+        int index = Chooser != null ? Chooser(this, spawnedCards) : UnityEngine.Random.Range(0, spawnedCards.Count);
+        if (index >= 0 && index < spawnedCards.Count && spawnedCards[index] != null) picked = spawnedCards[index];
+        yield break;
     }
 
     /// <summary>Applies the card to the picker(s) and clears the hand.</summary>
@@ -238,23 +244,47 @@ public class CardChoice : MonoBehaviour
         spawnedCards.Clear();
     }
 
-    /// <summary>Spawns a card of the pool that is not in the hand yet.</summary>
+    /// <summary>The player picking (the team's first player for a team pick), or null.</summary>
+    public Player Picker()
+    {
+        if (pickrID < 0 || PlayerManager.instance == null) return null;
+        return pickerType == PickerType.Player ? PlayerManager.instance.GetPlayerWithID(pickrID) : PlayerManager.instance.GetPlayersInTeam(pickrID).FirstOrDefault();
+    }
+
+    /// <summary>
+    /// Deals a card of the pool that the picker is allowed (<see cref="IsAllowed"/>) and that is not in the hand yet
+    /// (a card already in the hand when no other is left), drawn by rarity weight; null when no card is allowed.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public GameObject SpawnUniqueCard(Vector3 pos, Quaternion rot)
     {
-        var inHand = spawnedCards.Where(c => c != null).Select(c => c.GetComponent<CardInfo>()?.sourceCard).ToList();
-        var pool = cards.Where(c => c != null && !inHand.Contains(c)).ToList();
-        if (pool.Count == 0) pool = cards.Where(c => c != null).ToList();
+        var picker = Picker();
+        var inHand = spawnedCards.Where(c => c != null).Select(c => c.name.Replace("(Clone)", "")).ToList();
+        var allowed = cards.Where(c => c != null && (picker == null || IsAllowed == null || IsAllowed(picker, c))).ToList();
+        var pool = allowed.Where(c => !inHand.Contains(c.gameObject.name)).ToList();
+        if (pool.Count == 0) pool = allowed;
         if (pool.Count == 0) return null;
-        return Spawn(pool[UnityEngine.Random.Range(0, pool.Count)].gameObject, pos, rot);
+        var weights = pool.Select(c => RarityWeight != null ? RarityWeight(c.rarity) : c.rarity == CardInfo.Rarity.Common ? 1f : c.rarity == CardInfo.Rarity.Uncommon ? 0.4f : 0.1f).ToList();
+        float roll = UnityEngine.Random.Range(0f, weights.Sum());
+        int pick = 0;
+        while (pick < pool.Count - 1 && roll > weights[pick]) roll -= weights[pick++];
+        return Spawn(pool[pick].gameObject, pos, rot);
     }
 
-    /// <summary>Spawns a card object (through Photon when registered) that remembers its template.</summary>
+    /// <summary>Spawns a card object (through Photon when registered) that remembers its template; a shown card has a view and a shootable face.</summary>
     public GameObject Spawn(GameObject objToSpawn, Vector3 pos, Quaternion rot)
     {
         GameObject card;
         if (PhotonNetwork.PrefabPool.ResourceCache.ContainsKey(objToSpawn.name)) card = PhotonNetwork.Instantiate(objToSpawn.name, pos, rot);
         else { card = Instantiate(objToSpawn, pos, rot); card.name = objToSpawn.name; card.SetActive(true); }
+        if (card.GetComponent<PhotonView>() == null) card.AddComponent<PhotonView>();
+        if (card.GetComponentInChildren<DamagableEvent>() == null)
+        {
+            var face = new GameObject("Damagable");
+            face.transform.SetParent(card.transform, false);
+            face.AddComponent<DamagableEvent>();
+            face.AddComponent<BoxCollider2D>().size = new Vector2(4f, 6f);
+        }
         var info = card.GetComponent<CardInfo>();
         if (info != null) info.sourceCard = objToSpawn.GetComponent<CardInfo>();
         return card;
@@ -365,12 +395,27 @@ public class CardBar : MonoBehaviour
 {
     public List<CardInfo> cards = new List<CardInfo>();
     public CardInfo hovered;
+    private GameObject _shown;
 
     public void AddCard(CardInfo card) => cards.Add(card);
 
     public void ClearBar() => cards.Clear();
 
-    public void OnHover(CardInfo card, Vector3 hoverPos) => hovered = card;
+    /// <summary>Shows a copy of the card over the bar (drawn as a shown card).</summary>
+    public void OnHover(CardInfo card, Vector3 hoverPos)
+    {
+        StopHover();
+        hovered = card;
+        if (card == null) return;
+        _shown = Instantiate(card.gameObject, transform);
+        _shown.GetComponent<CardInfo>().sourceCard = card;
+        _shown.SetActive(true);
+    }
 
-    public void StopHover() => hovered = null;
+    public void StopHover()
+    {
+        hovered = null;
+        if (_shown != null) Destroy(_shown);
+        _shown = null;
+    }
 }

@@ -44,12 +44,29 @@ public class Optionshandler : MonoBehaviour
     public static float vol_Master = 1f, vol_Sfx = 1f;
 }
 
-/// <summary>The sandbox (test map) game mode; present and active while the sandbox runs.</summary>
+/// <summary>The sandbox (test map) game mode; present and active while the sandbox runs. A dead player is revived at its spawn after a while.</summary>
 public class GM_Test : MonoBehaviour
 {
     public static GM_Test instance;
+    public float reviveDelay = 2f;
+    private readonly System.Collections.Generic.Dictionary<Player, float> _deadFor = new System.Collections.Generic.Dictionary<Player, float>();
 
     public void Awake() => instance = this;
+
+    public void Update()
+    {
+        if (PlayerManager.instance == null) return;
+        foreach (var player in PlayerManager.instance.players.Where(p => p != null).ToList())
+        {
+            if (!player.data.dead) { _deadFor.Remove(player); continue; }
+            _deadFor[player] = _deadFor.TryGetValue(player, out float t) ? t + TimeHandler.deltaTime : 0f;
+            if (_deadFor[player] < reviveDelay) continue;
+            _deadFor.Remove(player);
+            player.data.healthHandler.Revive(true);
+            player.transform.position = GameSetup.SpawnOf(player);
+            player.data.playerVel.velocity = Vector2.zero;
+        }
+    }
 }
 
 /// <summary>Whether a battle is going on.</summary>

@@ -14,7 +14,7 @@ using UnityEngine;
 namespace ModdingUtils.AIMinion
 {
     /// <summary>
-    /// Spawns minions: real players on a team, with a face, stats, cards and (unless Passive) a bot brain.
+    /// Spawns minions: real players on a team, with a face, stats, cards and (unless Passive) the game's bot brain.
     /// A minion spawned while no game mode runs is active at once; one spawned during a game waits, switched
     /// off, until the next battle starts (unless taken off its spawner's minion list before that).
     /// </summary>
@@ -64,7 +64,7 @@ namespace ModdingUtils.AIMinion
             var applied = new List<(object, System.Reflection.FieldInfo, double)>();
             Gun gun = minion.data.weaponHandler.gun;
             StatDeltas.Apply(gunStatModifier, gun, applied);
-            StatDeltas.Apply(gunAmmoStatModifier, gun.GetComponentInChildren<GunAmmo>(), applied);
+            StatDeltas.Apply(gunAmmoStatModifier, gun.GetComponentInChildren<GunAmmo>(true), applied);
             StatDeltas.Apply(characterStatModifiersModifier, minion.data.stats, applied);
             StatDeltas.Apply(blockModifier, minion.data.block, applied);
             StatDeltas.Apply(gravityModifier, minion.GetComponent<Gravity>(), applied);
@@ -72,7 +72,10 @@ namespace ModdingUtils.AIMinion
             {
                 if (ignoreCards == null || !ignoreCards.Any(t => card.GetComponent(t) != null)) Cards.instance.AddCardToPlayer(minion, card, false, "", 0f, 0f, true);
             }
-            if (AI != AI.Passive) minion.gameObject.AddComponent<PlayerAIMinion>().aggressive = aggression != AIAggression.Passive;
+            minion.data.playerActions.Device = new InControl.InputDevice { Name = "Bot" };
+            minion.gameObject.AddComponent<PlayerAPI>();
+            if (AI != AI.Passive) minion.gameObject.AddComponent<PlayerAIBot>();
+            if (GM_ArmsRace.instance != null) minion.data.isPlaying = GM_ArmsRace.instance.battleOngoing;
             bool activeNow = GameModeManager.CurrentHandler == null || (GM_Test.instance != null && GM_Test.instance.gameObject.activeInHierarchy);
             NetworkingManager.RPC(typeof(AIMinionHandler), nameof(RPCA_SetupAI), minion.data.view.ViewID, minionPlayerID, activeNow, isAIMinion);
             int actor = minion.data.view.OwnerActorNr;
@@ -118,37 +121,11 @@ namespace ModdingUtils.AIMinion
                 foreach (Player minion in spawner.data.GetAdditionalData().minions.Where(m => m != null && !m.gameObject.activeSelf))
                 {
                     minion.gameObject.SetActive(true);
+                    minion.data.isPlaying = true;
                     if (!PlayerManager.instance.players.Contains(minion)) PlayerManager.instance.players.Add(minion);
                 }
             }
             yield break;
-        }
-    }
-
-    /// <summary>A minion's brain: goes for the nearest living enemy, aims and (when aggressive) shoots at it, jumps up to it, blocks now and then.</summary>
-    public class PlayerAIMinion : MonoBehaviour
-    {
-        public bool aggressive = true;
-        private Player _player;
-
-        public void Start() => _player = GetComponent<Player>();
-
-        public void Update()
-        {
-            if (_player == null || _player.data.dead || PlayerManager.instance == null) return;
-            GeneralInput input = _player.data.input;
-            Player target = PlayerManager.instance.players
-                .Where(p => p != null && p.teamID != _player.teamID && !p.data.dead && p.gameObject.activeInHierarchy)
-                .OrderBy(p => (p.transform.position - transform.position).sqrMagnitude).FirstOrDefault();
-            input.shootIsPressed = false;
-            input.direction = Vector3.zero;
-            if (target == null) return;
-            Vector3 to = target.transform.position - transform.position;
-            input.aimDirection = to.normalized;
-            input.direction = Mathf.Abs(to.x) > 3f ? new Vector3(Mathf.Sign(to.x), 0f, 0f) : Vector3.zero;
-            input.shootIsPressed = aggressive && to.magnitude < 25f;
-            input.jumpIsPressed = to.y > 2f;
-            if (UnityEngine.Random.value < 0.01f) input.shieldWasPressed = true;
         }
     }
 }

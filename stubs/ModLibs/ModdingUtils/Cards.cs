@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ModdingUtils.Extensions;
+using ModdingUtils.MonoBehaviours;
 using RarityLib.Utils;
 using UnboundLib;
 using UnboundLib.Cards;
@@ -79,7 +80,8 @@ namespace ModdingUtils.Utils
         /// <summary>
         /// Each removed card's OnRemoveCard runs while it is still held (last one first); then the cards leave,
         /// the player's stats are reset and the remaining cards' stats applied again (their OnAddCard is not
-        /// called again: their effects are still there).
+        /// called again: their effects are still there). Reversible effects on the player are taken off before
+        /// the reset and put back after, so each still reverts exactly what it added.
         /// </summary>
         private void Remove(Player player, List<int> indices, bool editCardBar)
         {
@@ -90,11 +92,14 @@ namespace ModdingUtils.Utils
                 cards.RemoveAt(i);
             }
             List<CardInfo> kept = cards.ToList();
+            var effects = player.GetComponentsInChildren<ReversibleEffect>(true).Where(e => e.Applied).ToList();
+            effects.ForEach(e => e.ClearModifiers());
             float health = player.data.maxHealth > 0f ? player.data.health / player.data.maxHealth : 1f;
             cards.Clear();
             player.data.stats.ResetStats();
             if (editCardBar && CardBarHandler.instance != null) CardBarHandler.instance.ClearCardBar(player.playerID);
             foreach (CardInfo card in kept) AddCardToPlayer(player, card, true, "", 0f, 0f, editCardBar);
+            effects.ForEach(e => { if (e != null) e.ApplyModifiers(); });
             if (!player.data.dead) player.data.health = health * player.data.maxHealth;
         }
 

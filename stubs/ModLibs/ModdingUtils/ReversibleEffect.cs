@@ -35,6 +35,9 @@ namespace ModdingUtils.MonoBehaviours
         private readonly List<(object, FieldInfo, double)> _applied = new List<(object, FieldInfo, double)>();
         private bool _isApplied;
 
+        /// <summary>True while the modifiers are on the player.</summary>
+        internal bool Applied => _isApplied;
+
         public void Awake() => OnAwake();
 
         public void Start()
@@ -42,7 +45,7 @@ namespace ModdingUtils.MonoBehaviours
             if (player == null) player = GetComponentInParent<Player>();
             data = player.data;
             gun = data.weaponHandler != null ? data.weaponHandler.gun : null;
-            gunAmmo = gun != null ? gun.GetComponentInChildren<GunAmmo>() : null;
+            gunAmmo = gun != null ? gun.GetComponentInChildren<GunAmmo>(true) : null;
             block = data.block;
             health = data.healthHandler;
             gravity = player.GetComponent<Gravity>();

@@ -86,7 +86,7 @@ namespace UnboundLib.Cards
             CustomCard custom = card != null ? card.GetComponent<CustomCard>() : null;
             if (custom == null || player == null) return;
             Gun gun = player.data.weaponHandler.gun;
-            custom.OnAddCard(player, gun, gun.GetComponentInChildren<GunAmmo>(), player.data, player.data.healthHandler,
+            custom.OnAddCard(player, gun, gun.GetComponentInChildren<GunAmmo>(true), player.data, player.data.healthHandler,
                 player.GetComponent<Gravity>(), player.data.block, player.data.stats);
         }
 
@@ -96,7 +96,7 @@ namespace UnboundLib.Cards
             CustomCard custom = card != null ? card.GetComponent<CustomCard>() : null;
             if (custom == null || player == null) return;
             Gun gun = player.data.weaponHandler.gun;
-            custom.OnRemoveCard(player, gun, gun.GetComponentInChildren<GunAmmo>(), player.data, player.data.healthHandler,
+            custom.OnRemoveCard(player, gun, gun.GetComponentInChildren<GunAmmo>(true), player.data, player.data.healthHandler,
                 player.GetComponent<Gravity>(), player.data.block, player.data.stats);
         }
     }

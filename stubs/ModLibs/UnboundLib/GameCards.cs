@@ -1,4 +1,4 @@
-// Stand-in for UnboundLib: its links into the game (OnAddCard after the game applies a card, the game's card pool).
+// Stand-in for UnboundLib: its links into the game (the mode's hooks, OnAddCard after the game applies a card, the card pool).
 using System.Linq;
 using HarmonyLib;
 using UnboundLib.Cards;
@@ -8,7 +8,8 @@ namespace UnboundLib
 {
     /// <summary>
     /// Installed once: a card the game applies (ApplyCardStats) gets its OnAddCard called, unless it is only
-    /// being re-applied; and the game's card pool (CardChoice.cards) holds the enabled, not hidden cards.
+    /// being re-applied; the game's card pool (CardChoice.cards) holds the enabled, not hidden cards; the deal
+    /// honours ModdingUtils' checks and RarityLib's rarities; the versus mode runs the game-mode hooks.
     /// </summary>
     internal static class GameCards
     {
@@ -21,12 +22,15 @@ namespace UnboundLib
         {
             if (_installed) return;
             _installed = true;
+            GM_ArmsRace.HookRunner = GameModes.GameModeManager.TriggerHook;
             ApplyCardStats.OnApplied += (stats, player) =>
             {
                 if (!Reassigning) CustomCard.CallOnAdd(stats.GetComponent<CardInfo>(), player);
             };
             new Harmony("com.willis.rounds.unbound").Patch(AccessTools.Method(typeof(CardChoice), nameof(CardChoice.Awake)),
                 postfix: new HarmonyMethod(typeof(GameCards), nameof(SyncPool)));
+            CardChoice.IsAllowed = (player, card) => ModdingUtils.Utils.Cards.instance.PlayerIsAllowedCard(player, card);
+            CardChoice.RarityWeight = rarity => RarityLib.Utils.RarityUtils.GetRarityData(rarity)?.relativeRarity ?? 1f;
         }
 
         /// <summary>Puts every enabled, not hidden registered card in the game's pool.</summary>

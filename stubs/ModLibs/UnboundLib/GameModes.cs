@@ -30,8 +30,18 @@ namespace UnboundLib.GameModes
             new Dictionary<string, List<Func<IGameModeHandler, IEnumerator>>>(StringComparer.OrdinalIgnoreCase);
         private static readonly ManualLogSource Log = new ManualLogSource("Unbound");
 
-        /// <summary>The running game mode's handler, or null while no game mode is running.</summary>
-        public static IGameModeHandler CurrentHandler { get; set; }
+        private static GameModeHandler _handler;
+
+        /// <summary>The handler of the versus mode in the scene (GM_ArmsRace), or null when there is none (sandbox).</summary>
+        public static IGameModeHandler CurrentHandler
+        {
+            get
+            {
+                if (GM_ArmsRace.instance == null) return null;
+                if (_handler == null || _handler.GameMode != GM_ArmsRace.instance) _handler = new GameModeHandler(GM_ArmsRace.instance);
+                return _handler;
+            }
+        }
 
         public static void AddHook(string key, Func<IGameModeHandler, IEnumerator> action)
         {
@@ -78,6 +88,30 @@ namespace UnboundLib.GameModes
         void SetTeamScore(int teamID, TeamScore score);
 
         int[] GetPointWinners();
+    }
+
+    /// <summary>The versus mode's handler: its team scores, last point's winners and settings (a copy; set them on the mode).</summary>
+    public class GameModeHandler : IGameModeHandler
+    {
+        public readonly GM_ArmsRace GameMode;
+
+        public GameModeHandler(GM_ArmsRace gameMode) => GameMode = gameMode;
+
+        public GameSettings Settings => new GameSettings
+        {
+            ["pointsToWinRound"] = GameMode.pointsToWinRound,
+            ["roundsToWinGame"] = GameMode.roundsToWinGame,
+        };
+
+        public TeamScore GetTeamScore(int teamID)
+        {
+            var (points, rounds) = GameMode.GetScore(teamID);
+            return new TeamScore(points, rounds);
+        }
+
+        public void SetTeamScore(int teamID, TeamScore score) => GameMode.SetScore(teamID, score.points, score.rounds);
+
+        public int[] GetPointWinners() => GameMode.pointWinners.ToArray();
     }
 
     /// <summary>A game mode's settings by name ("pointsToWinRound", "roundsToWinGame").</summary>

@@ -1,0 +1,51 @@
+using System.Linq;
+using LanroRex.Cards;
+using LanroRex.Effects;
+using UnityEngine;
+using Xunit;
+
+namespace LanroRex.Tests
+{
+    /// <summary>The host-game stand-in reached the way the game reaches the plug-in: picks, shots, hits and blocks.</summary>
+    public class GameTests
+    {
+        [Fact]
+        public void APickedStatsCardShowsItsStatsOnThePlayer()
+        {
+            var players = Host.Fresh();
+            GunAmmo ammo = players[0].data.weaponHandler.gun.GetComponentInChildren<GunAmmo>();
+            int before = ammo.maxAmmo;
+            float reload = ammo.ReloadTime();
+            Host.Give(players[0], "Big Mag");
+            Assert.Equal(before + 4, ammo.maxAmmo);
+            Assert.Equal(reload * 1.35f, ammo.ReloadTime(), 3);
+            Assert.Contains(players[0].data.currentCards, c => c.cardName == "Big Mag");
+        }
+
+        [Fact]
+        public void ABulletFliesWithItsSeedAndTakesTheOtherPlayersHealth()
+        {
+            var players = Host.Fresh(sandbox: true);
+            bool seeded = false;
+            for (int i = 0; i < 300 && players[1].data.health >= players[1].data.maxHealth; i++)
+            {
+                EngineLoop.Step();
+                seeded |= Object.FindObjectsOfType<ProjectileHit>().Any(b => b.GetComponent<BulletSeed>() != null);
+            }
+            Assert.True(seeded, "no bullet got the plug-in's BulletSeed");
+            Assert.True(players[1].data.health < players[1].data.maxHealth);
+            Assert.Equal(0, EngineLoop.ErrorCount);
+        }
+
+        [Fact]
+        public void ABlockCallsTheBlockDelegates()
+        {
+            var players = Host.Fresh();
+            Host.Give(players[0], "Gravity Dome");
+            EngineLoop.Step();
+            players[0].data.input.shieldWasPressed = true;
+            EngineLoop.Run(0.2f);
+            Assert.NotEmpty(Object.FindObjectsOfType<GravityDomeField>());
+        }
+    }
+}

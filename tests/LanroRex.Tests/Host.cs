@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+using System.IO;
+using LanroRex.Example;
+using UnityEngine;
+using Xunit;
+
+// The engine, Harmony and the plug-in are process-wide: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LanroRex.Tests
+{
+    /// <summary>The plug-in loaded once per process as the example loads it; each test plays in a fresh scene.</summary>
+    internal static class Host
+    {
+        /// <summary>A fresh scene (versus or sandbox) with the plug-in loaded and the given number of bot players.</summary>
+        public static List<Player> Fresh(int bots = 2, bool sandbox = false)
+        {
+            Program.Load();
+            GameSetup.Scene(sandbox);
+            Random.InitState(7);
+            var players = new List<Player>();
+            for (int i = 0; i < bots; i++) players.Add(GameSetup.AddBot(i));
+            return players;
+        }
+
+        /// <summary>Gives a card by title through the game's pick path.</summary>
+        public static void Give(Player player, string title) => GameSetup.Give(player, GameSetup.FindCard(title));
+
+        /// <summary>Runs the example's entry and returns its exit code and output.</summary>
+        public static (int code, string output) Example(params string[] args)
+        {
+            var output = new StringWriter();
+            int code = Program.Run(args, output);
+            return (code, output.ToString());
+        }
+    }
+}

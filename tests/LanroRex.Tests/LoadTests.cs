@@ -1,0 +1,29 @@
+using System.Linq;
+using HarmonyLib;
+using LanroRex.Cards;
+using UnboundLib.Utils;
+using UnityEngine;
+using Xunit;
+
+namespace LanroRex.Tests
+{
+    public class LoadTests
+    {
+        [Fact]
+        public void AwakePatchesTheGameAndStartBuildsEveryCard()
+        {
+            Host.Fresh();
+            Assert.NotNull(LanroRex.Instance);
+            // Every [HarmonyPatch] class of the plug-in is applied under its id.
+            var patched = Harmony.GetAllPatchedMethods().Where(m => Harmony.GetPatchInfo(m).Owners.Contains(LanroRex.ModId)).ToList();
+            Assert.True(patched.Count >= 60, $"{patched.Count} methods patched");
+            Assert.Contains(patched, m => m.DeclaringType == typeof(Gun) && m.Name == nameof(Gun.BulletInit));
+            // 160 cards and Puppeteer, each with its Card field set; the hidden ones stay out of the pool.
+            var ours = CardManager.cards.Values.Where(c => c.cardInfo != null && c.cardInfo.GetComponent<ChaosCard>() != null).ToList();
+            Assert.Equal(161, ours.Count);
+            Assert.NotNull(Puppeteer.Card);
+            Assert.Equal(11, ours.Count(c => !c.enabled));
+            Assert.False(ModdingUtils.Utils.Cards.instance.PlayerIsAllowedCard(null, Kingpin.Card));
+        }
+    }
+}
