@@ -173,7 +173,7 @@ public class Gun : MonoBehaviour
         }
         if (move != null)
         {
-            move.localForce = Vector3.forward * BaseSpeed * projectileSpeed;
+            move.localForce *= projectileSpeed;
             move.gravity *= gravity;
             move.simulationSpeed *= projectielSimulatonSpeed;
             move.speedMOnBounce = speedMOnBounce;
