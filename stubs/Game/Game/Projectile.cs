@@ -62,10 +62,14 @@ public class ProjectileHit : MonoBehaviour
         move = GetComponent<MoveTransform>();
     }
 
+    /// <summary>A bigger bullet hits harder: damage grows with its size, force with the size squared.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
     {
         if (view == null) view = GetComponent<PhotonView>();
+        float size = transform.localScale.x;
+        damage *= size;
+        force *= size * size;
     }
 
     /// <summary>
