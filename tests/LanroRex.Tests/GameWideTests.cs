@@ -239,5 +239,27 @@ namespace LanroRex.Tests
             EngineLoop.Run(0.1f);
             Assert.Equal(0, EngineLoop.ErrorCount);
         }
+
+        [Fact]
+        public void ASidearmBulletKeepsItsOwnersCardEffectsQuiet()
+        {
+            var players = Host.Fresh();
+            Player shooter = players[0], victim = players[1];
+            Host.Give(shooter, "Sidearm");
+            Host.Give(shooter, "Deep Wounds");
+            Host.Give(victim, "Meat Bag");
+            EngineLoop.Step();
+            shooter.transform.position = victim.transform.position + Vector3.left * 4f;
+            shooter.data.aimDirection = Vector3.right;
+            Gun pistol = shooter.GetComponentInChildren<SidearmGun>().GetComponent<Gun>();
+            float health = victim.data.health;
+            pistol.Attack(1f, true);
+            EngineLoop.Run(0.3f);
+            Assert.True(victim.data.health < health, "the pistol missed");
+            Assert.Null(victim.GetComponent<BleedEffect>());
+            shooter.data.weaponHandler.gun.Attack(1f, true);
+            EngineLoop.Run(0.3f);
+            Assert.NotNull(victim.GetComponent<BleedEffect>());
+        }
     }
 }

@@ -14,6 +14,7 @@ namespace LanroRex.Tests
         {
             Host.Fresh();
             Assert.NotNull(LanroRex.Instance);
+            Assert.Equal(new[] { "Teltelin" }, UnboundLib.Unbound.Credits["LanroRex"].credits);
             // Every [HarmonyPatch] class of the plug-in is applied under its id.
             var patched = Harmony.GetAllPatchedMethods().Where(m => Harmony.GetPatchInfo(m).Owners.Contains(LanroRex.ModId)).ToList();
             Assert.True(patched.Count >= 60, $"{patched.Count} methods patched");
