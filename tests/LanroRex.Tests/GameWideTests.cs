@@ -75,6 +75,10 @@ namespace LanroRex.Tests
             EngineLoop.Step();
             ShieldMono shield = p.GetComponent<ShieldMono>();
             Assert.Equal(1.5f * p.data.maxHealth, shield.Amount, 1);
+            HealthBar bar = p.GetComponentInChildren<HealthBar>();
+            EngineLoop.Step();
+            Assert.Equal(100f / 250f, bar.hp.fillAmount, 3); // the bar shrinks to fit health and shield
+            Assert.Contains(bar.transform.GetComponentsInChildren<Image>(), i => i.gameObject.name == "Shield bar fill" && i.enabled && i.fillAmount > 0.99f);
             float health = p.data.health;
             p.data.healthHandler.CallTakeDamage(Vector2.down * 100f, p.transform.position);
             Assert.Equal(health, p.data.health);
@@ -127,6 +131,12 @@ namespace LanroRex.Tests
             Assert.Equal(100f / max, ticks[0].rectTransform.anchorMin.x, 3);
             Assert.Equal(0.5f, ticks[0].rectTransform.anchorMin.y);
             Assert.Equal(Vector3.one, bar.transform.localScale);
+            Host.Give(players[0], "Meat Bag");
+            Host.Give(players[0], "Meat Bag");
+            EngineLoop.Step();
+            ticks = Ticks(); // above 5000 HP only every 1000, full height
+            Assert.Equal(Mathf.CeilToInt(players[0].data.maxHealth / 1000f) - 1, ticks.Count);
+            Assert.All(ticks, t => Assert.Equal(0f, t.rectTransform.anchorMin.y));
             HealthTicks.Enabled = false;
             HealthTicks.BarScale = 2f;
             try
