@@ -84,5 +84,335 @@ namespace LanroRex.Tests
             Assert.Contains(players[0].data.currentCards, c => c.cardName == title);
             Assert.Equal(0, EngineLoop.ErrorCount);
         }
-    }
+    
+        /// <summary>A versus game where player 0 picks the card and player 1 the other one; returns once the first fight is on.</summary>
+        private static List<Player> Fight(string card, string other = "Big Mag")
+        {
+            var players = Host.Fresh();
+            GameSetup.Wanted[0] = new Queue<string>(new[] { card });
+            GameSetup.Wanted[1] = new Queue<string>(new[] { other });
+            GameSetup.StartGame();
+            for (int i = 0; i < 500 && !GM_ArmsRace.instance.battleOngoing; i++) EngineLoop.Step();
+            Assert.True(GM_ArmsRace.instance.battleOngoing);
+            return players;
+        }
+
+        /// <summary>Ends the fight (player 1 dies) and returns once the next one is on.</summary>
+        private static void NextFight(List<Player> players)
+        {
+            players[1].data.healthHandler.CallTakeDamage(Vector2.up * 100000f, players[1].transform.position);
+            for (int i = 0; i < 100 && GM_ArmsRace.instance.battleOngoing; i++) EngineLoop.Step();
+            for (int i = 0; i < 500 && !GM_ArmsRace.instance.battleOngoing; i++) EngineLoop.Step();
+            Assert.True(GM_ArmsRace.instance.battleOngoing);
+        }
+
+        /// <summary>Takes the bot's hands off the player: it stands, holds no button and aims at the given direction.</summary>
+        private static void Still(Player player, float aimX = 1f)
+        {
+            player.GetComponent<PlayerAIBot>().enabled = false;
+            var input = player.data.input;
+            input.direction = Vector3.zero;
+            input.shootIsPressed = input.jumpIsPressed = input.shieldWasPressed = false;
+            input.aimDirection = new Vector3(aimX, 0f, 0f);
+        }
+
+        [Fact]
+        public void BandagesHealAfterTwoStillSecondsAndMovingStopsIt()
+        {
+            var players = Fight("Bandages");
+            players.ForEach(p => Still(p));
+            var data = players[0].data;
+            EngineLoop.Run(0.3f);
+            data.health = data.maxHealth * 0.3f;
+            EngineLoop.Run(1.5f);
+            Assert.Equal(data.maxHealth * 0.3f, data.health, 2);
+            EngineLoop.Run(1.5f);
+            Assert.InRange(data.health, data.maxHealth * 0.35f, data.maxHealth * 0.45f);
+            data.input.direction = Vector3.right;
+            EngineLoop.Run(0.3f);
+            float moved = data.health;
+            EngineLoop.Run(0.5f);
+            Assert.Equal(moved, data.health, 2);
+        }
+
+        [Fact]
+        public void SecondWindRegeneratesAndDoublesOnceUnderHalfHealth()
+        {
+            var players = Fight("Second Wind");
+            players.ForEach(p => Still(p));
+            var data = players[0].data;
+            EngineLoop.Step();
+            Assert.Equal(data.maxHealth * 0.03f, data.healthHandler.regeneration, 2);
+            data.health = data.maxHealth * 0.4f;
+            EngineLoop.Run(0.1f);
+            Assert.Equal(data.maxHealth * 0.06f, data.healthHandler.regeneration, 2);
+            EngineLoop.Run(6f);
+            Assert.Equal(data.maxHealth * 0.03f, data.healthHandler.regeneration, 2);
+            data.health = data.maxHealth * 0.2f;
+            EngineLoop.Run(0.1f);
+            Assert.Equal(data.maxHealth * 0.03f, data.healthHandler.regeneration, 2);
+        }
+
+        [Fact]
+        public void TrollRegenerationRegeneratesAndHalvesLifestealPerCopy()
+        {
+            var players = Host.Fresh();
+            Host.Give(players[0], "Leech");
+            Host.Give(players[0], "Troll Regeneration");
+            EngineLoop.Run(0.1f);
+            Assert.Equal(players[0].data.maxHealth * 0.04f, players[0].data.healthHandler.regeneration, 2);
+            Assert.Equal(0.25f, players[0].data.stats.lifeSteal, 3);
+            Host.Give(players[0], "Troll Regeneration");
+            EngineLoop.Run(0.1f);
+            Assert.Equal(players[0].data.maxHealth * 0.08f, players[0].data.healthHandler.regeneration, 2);
+            Assert.Equal(0.125f, players[0].data.stats.lifeSteal, 3);
+        }
+
+        [Fact]
+        public void ShapeMattersGivesFifteenPercentAboveNinetyPercentHealth()
+        {
+            var players = Host.Fresh();
+            Host.Give(players[0], "Shape Matters");
+            EngineLoop.Run(0.1f);
+            var gun = players[0].data.weaponHandler.gun;
+            Assert.Equal(1.15f, gun.damage, 3);
+            players[0].data.health = players[0].data.maxHealth * 0.85f;
+            EngineLoop.Run(0.1f);
+            Assert.Equal(1f, gun.damage, 3);
+            players[0].data.health = players[0].data.maxHealth;
+            EngineLoop.Run(0.1f);
+            Assert.Equal(1.15f, gun.damage, 3);
+        }
+
+        [Fact]
+        public void BigBonedTurnsExtraSizeIntoHealthAndSpeedOnceEachFight()
+        {
+            var players = Fight("Big Boned");
+            var data = players[0].data;
+            EngineLoop.Step();
+            Assert.Equal(1.4f, data.stats.sizeMultiplier, 3);
+            Assert.Equal(180f, data.maxHealth, 1);
+            Assert.Equal(1.8f, data.stats.movementSpeed, 3);
+            NextFight(players);
+            EngineLoop.Step();
+            Assert.Equal(180f, data.maxHealth, 1);
+            Assert.Equal(1.8f, data.stats.movementSpeed, 3);
+            Assert.Single(players[0].GetComponents<BigBonedBonus>());
+        }
+
+        [Fact]
+        public void ExoskeletonStartsTheFightWithAShieldThatTakesHitsFirstAndRefills()
+        {
+            var players = Fight("Exoskeleton");
+            players.ForEach(p => Still(p));
+            EngineLoop.Step();
+            var shield = players[0].GetComponent<ShieldMono>();
+            var data = players[0].data;
+            Assert.Equal(data.maxHealth * 1.5f, shield.Amount, 1);
+            data.healthHandler.CallTakeDamage(Vector2.up * 60f, players[0].transform.position, null, players[1]);
+            Assert.Equal(data.maxHealth, data.health, 2);
+            Assert.Equal(data.maxHealth * 1.5f - 60f, shield.Amount, 1);
+            EngineLoop.Run(3.5f);
+            Assert.Equal(data.maxHealth * 1.5f - 60f, shield.Amount, 1);
+            EngineLoop.Run(3f);
+            Assert.Equal(data.maxHealth * 1.5f, shield.Amount, 1);
+        }
+
+        [Fact]
+        public void SunBurnsEnemiesInItsRadiusOnly()
+        {
+            var players = Fight("Sun");
+            players.ForEach(p => Still(p));
+            var sun = players[0];
+            float radius = Sun.Radius * sun.transform.localScale.x / Sun.BaseScale;
+            players[1].transform.position = sun.transform.position + Vector3.right * (radius - 1f);
+            float hp = players[1].data.health;
+            EngineLoop.Run(1.01f);
+            Assert.Equal(hp - 4 * 0.025f * sun.data.maxHealth, players[1].data.health, 1);
+            players[1].transform.position = sun.transform.position + Vector3.right * (radius + 1f);
+            hp = players[1].data.health;
+            EngineLoop.Run(1f);
+            Assert.Equal(hp, players[1].data.health, 2);
+        }
+    
+        /// <summary>The player fires one shot (one frame on the trigger), then the bullet gets the given time to fly.</summary>
+        private static void Shoot(Player player, float fly = 0.3f)
+        {
+            player.data.input.shootIsPressed = true;
+            EngineLoop.Step();
+            player.data.input.shootIsPressed = false;
+            EngineLoop.Run(fly);
+        }
+
+        [Fact]
+        public void BubbleShieldStopsTwoBulletsPerCopyAndEachPopHeals()
+        {
+            var players = Fight("Bubble Shield");
+            players.ForEach(p => Still(p, -1f));
+            var data = players[0].data;
+            players[1].transform.position = players[0].transform.position + Vector3.right * 6f;
+            EngineLoop.Run(0.5f);
+            // A caught bullet heals 20 % of max HP; at 80 u/s it still lands on the stand-ins (see the report).
+            int Bubbles() => UnityEngine.Object.FindObjectsOfType<SpriteRenderer>().Count(r => r.name == "Bubble Shield bubble" && r.enabled);
+            Assert.Equal(2, Bubbles());
+            float hit = players[1].data.weaponHandler.gun.damage * Gun.BaseDamage;
+            for (int shot = 0; shot < 30 && Bubbles() == 2; shot++)
+            {
+                data.health = data.maxHealth * 0.5f;
+                players[1].transform.position = players[0].transform.position + Vector3.right * 6f;
+                int before = Bubbles();
+                Shoot(players[1], 0.37f);
+                if (Bubbles() < before) Assert.Contains(new[] { 0.7f, 0.7f - hit / data.maxHealth }, f => Math.Abs(f * data.maxHealth - data.health) < 0.1f);
+            }
+            Assert.Equal(1, Bubbles());
+            NextFight(players);
+            EngineLoop.Step();
+            Assert.Equal(2, Bubbles());
+        }
+
+        [Fact]
+        public void HotBarrelHeatsWhileFireIsHeldAndReloadingCoolsIt()
+        {
+            var players = Fight("Hot Barrel");
+            players.ForEach(p => Still(p));
+            var stats = players[0].data.stats;
+            var gun = players[0].data.weaponHandler.gun;
+            players[0].data.input.shootIsPressed = true;
+            EngineLoop.Run(0.5f);
+            Assert.True(stats.attackSpeedMultiplier > 1.08f, $"multiplier {stats.attackSpeedMultiplier} ammo {Ammo(players[0]).currentAmmo}");
+            for (int i = 0; i < 300 && !gun.isReloading; i++) EngineLoop.Step();
+            EngineLoop.Step();
+            Assert.Equal(0f, players[0].GetComponent<HotBarrelMono>().Heat);
+            Assert.Equal(1f, stats.attackSpeedMultiplier, 3);
+        }
+
+        [Fact]
+        public void JetpackFliesWhileJumpIsHeldInTheAir()
+        {
+            float Peak(string card)
+            {
+                var players = Fight(card);
+                players.ForEach(p => Still(p));
+                EngineLoop.Run(0.5f);
+                float start = players[0].transform.position.y, top = start;
+                players[0].data.input.jumpIsPressed = true;
+                for (int i = 0; i < 75; i++)
+                {
+                    EngineLoop.Step();
+                    top = Mathf.Max(top, players[0].transform.position.y);
+                }
+                return top - start;
+            }
+            float jump = Peak("Big Mag"), fly = Peak("Jetpack");
+            Assert.True(fly > jump * 1.4f, $"jetpack {fly}, plain jump {jump}");
+        }
+
+        [Fact]
+        public void UziIsASmallFastGunThatLiftsTheRevolverCap()
+        {
+            var players = Host.Fresh();
+            Host.Give(players[0], "Revolver");
+            EngineLoop.Step();
+            Assert.Equal(6, Ammo(players[0]).maxAmmo);
+            Host.Give(players[0], "Uzi");
+            EngineLoop.Step();
+            Assert.NotNull(players[0].GetComponent<UziLook>());
+            Assert.Equal(3 + 3 + 15, Ammo(players[0]).maxAmmo);
+            Assert.Equal(0.3f * 1.5f * 0.25f, players[0].data.weaponHandler.gun.attackSpeed, 3);
+        }
+
+        /// <summary>Player 1 stands still (no block) at that distance right of player 0, who aims at it.</summary>
+        private static List<Player> Facing(string card, float distance)
+        {
+            var players = Fight(card);
+            players.ForEach(p => Still(p, p == players[0] ? 1f : -1f));
+            players[1].transform.position = players[0].transform.position + Vector3.right * distance;
+            EngineLoop.Run(0.5f);
+            return players;
+        }
+
+        [Fact]
+        public void BoomerangIsThrownEveryFewSecondsWithoutInputAndHurts()
+        {
+            var players = Facing("Boomerang!", 8f);
+            EngineLoop.Run(3f);
+            Assert.Equal(players[1].data.maxHealth, players[1].data.health);
+            EngineLoop.Run(2.5f);
+            Assert.True(players[1].data.health < players[1].data.maxHealth, "the boomerang did not hit");
+            Assert.Equal(3, Ammo(players[0]).currentAmmo);
+            players[0].data.silenceHandler.RPCA_AddSilence(10f);
+            float hp = players[1].data.health = players[1].data.maxHealth;
+            EngineLoop.Run(8f);
+            Assert.Equal(hp, players[1].data.health);
+        }
+
+        [Fact]
+        public void KamehamehaRaisesAllStatsAndAHeldTriggerFiresABeamWhileRooted()
+        {
+            var players = Facing("Kamehameha", 12f);
+            EngineLoop.Run(0.1f);
+            Assert.Equal(1.88f, players[0].data.weaponHandler.gun.damage, 2);
+            Vector3 at = players[0].transform.position;
+            players[0].data.input.shootIsPressed = true;
+            players[0].data.input.direction = Vector3.right;
+            bool beam = false, hurt = false;
+            for (int i = 0; i < 120 && !hurt; i++)
+            {
+                players[0].data.input.shootIsPressed = i < 80;
+                EngineLoop.Step();
+                beam |= UnityEngine.Object.FindObjectsOfType<KamehamehaBeam>().Length > 0;
+                hurt |= players[1].data.dead || players[1].data.health < players[1].data.maxHealth;
+                if (i == 15) at = players[0].transform.position;
+                if (i > 15) Assert.True(Math.Abs(players[0].transform.position.x - at.x) < 0.05f, $"moved from {at} to {players[0].transform.position}");
+            }
+            Assert.True(beam, "no beam");
+            Assert.True(hurt, "the beam did not hurt");
+            Assert.Equal(0, UnityEngine.Object.FindObjectsOfType<ProjectileHit>().Count(b => b.ownPlayer == players[0]));
+        }
+
+        [Fact]
+        public void MotherEarthThrowsABoulderOnReleaseAndWaitsFiveSecondsBetweenThrows()
+        {
+            var players = Facing("Mother Earth", 10f);
+            bool Throw(float aimY)
+            {
+                players[0].data.input.aimDirection = new Vector3(1f, aimY, 0f).normalized;
+                float hp = players[1].data.health;
+                players[0].data.input.shootIsPressed = true;
+                EngineLoop.Run(1.4f);
+                players[0].data.input.shootIsPressed = false;
+                for (int i = 0; i < 100; i++)
+                {
+                    EngineLoop.Step();
+                    if (players[1].data.dead || players[1].data.health < hp) return true;
+                }
+                return false;
+            }
+            Assert.False(Throw(20f));
+            Assert.False(Throw(0f));
+            EngineLoop.Run(1f);
+            Assert.True(Throw(0f), "the boulder did not hurt");
+        }
+
+        [Fact]
+        public void ActualShotgunPelletsDrillThroughAThinWallButNotAThickOne()
+        {
+            float Through(float thickness)
+            {
+                var players = Facing("Actual Shotgun", 10f);
+                var wall = new GameObject("Wall");
+                wall.transform.position = players[0].transform.position + Vector3.right * 5f;
+                wall.AddComponent<BoxCollider2D>().size = new Vector2(thickness, 6f);
+                EngineLoop.Run(0.2f);
+                players[0].data.input.shootIsPressed = true;
+                EngineLoop.Step();
+                players[0].data.input.shootIsPressed = false;
+                Assert.Equal(6, UnityEngine.Object.FindObjectsOfType<ProjectileHit>().Count(b => b.ownPlayer == players[0]));
+                EngineLoop.Run(0.5f);
+                return players[1].data.maxHealth - players[1].data.health;
+            }
+            Assert.True(Through(1f) > 0f, "no pellet went through 1 u of wall");
+            Assert.Equal(0f, Through(5f));
+        }
+}
 }

@@ -25,14 +25,15 @@ public class WeaponHandler : MonoBehaviour
             gun.shootPosition.position = transform.position + aim * (0.6f * transform.localScale.x + 0.3f);
             gun.shootPosition.rotation = Quaternion.LookRotation(aim, Vector3.forward);
         }
-        if (data.input != null && (data.input.shootWasPressed || data.input.shootIsPressed && !gun.dontAllowAutoFire) && !data.dead && data.isPlaying) Attack();
+        if (data.input != null && !data.dead && data.isPlaying) Attack();
     }
 
-    /// <summary>One pull of the trigger: the gun fires unless the player is stunned or silenced.</summary>
+    /// <summary>The trigger, every frame: the gun fires on a press (or while held, unless auto fire is off) unless the player is stunned or silenced.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Attack()
     {
         if (gun == null || data.isStunned || data.isSilenced || data.dead) return;
+        if (!data.input.shootWasPressed && !(data.input.shootIsPressed && !gun.dontAllowAutoFire)) return;
         gun.Attack(0f);
     }
 }
