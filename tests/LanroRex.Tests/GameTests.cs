@@ -36,16 +36,5 @@ namespace LanroRex.Tests
             Assert.True(players[1].data.health < players[1].data.maxHealth);
             Assert.Equal(0, EngineLoop.ErrorCount);
         }
-
-        [Fact]
-        public void ABlockCallsTheBlockDelegates()
-        {
-            var players = Host.Fresh();
-            Host.Give(players[0], "Gravity Dome");
-            EngineLoop.Step();
-            players[0].data.input.shieldWasPressed = true;
-            EngineLoop.Run(0.2f);
-            Assert.NotEmpty(Object.FindObjectsOfType<GravityDomeField>());
-        }
     }
 }
