@@ -135,7 +135,7 @@ public class Gun : MonoBehaviour
         }
     }
 
-    /// <summary>One round: the shot sound, numberOfProjectiles bullets set up by <see cref="BulletInit"/>, and one round of ammo.</summary>
+    /// <summary>One round: the shot sound, numberOfProjectiles bullets, one round of ammo, then each bullet set up by <see cref="BulletInit"/>.</summary>
     public void Fire(float damageM, bool useAmmo)
     {
         int count = Mathf.Max(1, numberOfProjectiles);
@@ -144,14 +144,11 @@ public class Gun : MonoBehaviour
         Vector3 from = shootPosition != null ? shootPosition.position : transform.position;
         Vector3 forward = shootPosition != null ? shootPosition.forward : transform.forward;
         if (player != null && player.data != null) forward = player.data.aimDirection;
-        GameObject last = null;
-        for (int i = 0; i < count; i++)
-        {
-            var bullet = PhotonNetwork.Instantiate(prefab.name, from, Quaternion.LookRotation(forward, Vector3.forward));
-            BulletInit(bullet, count, damageM, UnityEngine.Random.Range(0f, 1f), useAmmo);
-            last = bullet;
-        }
-        if (useAmmo && (gunAmmo != null || (gunAmmo = GetComponentInChildren<GunAmmo>()) != null)) gunAmmo.Shoot(last);
+        var bullets = new List<GameObject>();
+        for (int i = 0; i < count; i++) bullets.Add(PhotonNetwork.Instantiate(prefab.name, from, Quaternion.LookRotation(forward, Vector3.forward)));
+        // The round is taken from the magazine before the bullets are set up (their init arrives by RPC).
+        if (useAmmo && (gunAmmo != null || (gunAmmo = GetComponentInChildren<GunAmmo>()) != null)) gunAmmo.Shoot(bullets[count - 1]);
+        foreach (var bullet in bullets) BulletInit(bullet, count, damageM, UnityEngine.Random.Range(0f, 1f), useAmmo);
     }
 
     /// <summary>Sets a fired bullet up from the gun: owner, damage, force, speed, gravity, spread, bounces, spawned objects, colour.</summary>

@@ -66,6 +66,10 @@ public class ProjectileHit : MonoBehaviour
     public void Start()
     {
         if (view == null) view = GetComponent<PhotonView>();
+        // A bigger bullet hits harder: damage grows with its size, force with its size squared.
+        float s = transform.localScale.x;
+        damage *= s;
+        force *= s * s;
     }
 
     /// <summary>
