@@ -42,7 +42,7 @@ public class ProjectileHit : MonoBehaviour
             _bullet.layer = LayerMask.NameToLayer("Projectile");
             _bullet.AddComponent<PhotonView>();
             _bullet.AddComponent<ProjectileInit>();
-            _bullet.AddComponent<MoveTransform>().localForce = Vector3.forward * Gun.BaseSpeed;
+            _bullet.AddComponent<MoveTransform>();
             _bullet.AddComponent<ProjectileHit>();
             var trail = _bullet.AddComponent<RayCastTrail>();
             trail.mask = SolidMask;
@@ -62,14 +62,14 @@ public class ProjectileHit : MonoBehaviour
         move = GetComponent<MoveTransform>();
     }
 
-    /// <summary>A bigger bullet hits harder: damage grows with its size, force with the size squared.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
     {
         if (view == null) view = GetComponent<PhotonView>();
-        float size = transform.localScale.x;
-        damage *= size;
-        force *= size * size;
+        // A bigger bullet hits harder: damage grows with its size, force with its size squared.
+        float s = transform.localScale.x;
+        damage *= s;
+        force *= s * s;
     }
 
     /// <summary>
