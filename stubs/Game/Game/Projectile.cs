@@ -62,10 +62,14 @@ public class ProjectileHit : MonoBehaviour
         move = GetComponent<MoveTransform>();
     }
 
+    /// <summary>A bullet grown beyond scale 1 hits harder: damage by the scale, force by its square.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
     {
         if (view == null) view = GetComponent<PhotonView>();
+        float scale = transform.localScale.x;
+        damage *= scale;
+        force *= scale * scale;
     }
 
     /// <summary>
