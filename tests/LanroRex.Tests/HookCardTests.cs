@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Logging;
+using LanroRex.Cards;
 using UnboundLib;
 using UnityEngine;
 using Xunit;
@@ -119,6 +120,158 @@ namespace LanroRex.Tests
         }
 
         // ---- curses ----
+
+        /// <summary>Player 1 holds the cards that make it the target; player 0 takes the curse at the first pick; then into the fight.</summary>
+        private static List<Player> Cursed(string curse, params string[] victimCards)
+        {
+            var players = Versus();
+            foreach (string card in victimCards) Host.Give(players[1], card);
+            Picks(players[0], curse);
+            FirstFight(0.5f);
+            return players;
+        }
+
+        [Fact]
+        public void CurseOfChainsTakesTheFastestBackToBaseMovementJumpsAndBlocksAndHoldsThroughLaterPicks()
+        {
+            var players = Cursed("Curse of Chains", "Featherweight", "Parkour!");
+            CharacterData d = players[1].data;
+            Assert.Equal(1, Count(players[1], "Curse of Chains"));
+            Host.Give(players[1], "Quick as the Wind");
+            Assert.Equal((1f, 1, 0, 1f), (d.stats.movementSpeed, d.jumps, d.block.additionalBlocks, d.block.cdMultiplier));
+        }
+
+        [Fact]
+        public void CurseOfFamineTakesRegenAndLifestealFromTheBestHealer()
+        {
+            var players = Cursed("Curse of Famine", "Leech");
+            Assert.Equal(1, Count(players[1], "Curse of Famine"));
+            Assert.Equal((0f, 0f), (players[1].data.healthHandler.regeneration, players[1].data.stats.lifeSteal));
+        }
+
+        [Fact]
+        public void CurseOfRustPutsEveryonesFireRateAndBulletSpeedBack()
+        {
+            var players = Cursed("Curse of Rust", "Overclock", "Supersonic Bullets");
+            Assert.All(players, p => Assert.Equal((1, 0.3f, 1f, 1f), (Count(p, "Curse of Rust"), p.data.weaponHandler.gun.attackSpeed,
+                p.data.weaponHandler.gun.attackSpeedMultiplier, p.data.weaponHandler.gun.projectileSpeed)));
+        }
+
+        [Fact]
+        public void CurseOfStoneStopsTheMostBouncingBullets()
+        {
+            var players = Cursed("Curse of Stone", "Rubber Gun");
+            Assert.Equal(1, Count(players[1], "Curse of Stone"));
+            Assert.Equal(0, players[1].data.weaponHandler.gun.reflects);
+        }
+
+        [Fact]
+        public void CurseOfWeaknessHalvesTheHighestDpsPlayersDamage()
+        {
+            var players = Versus();
+            Host.Give(players[1], "Glass Cannon");
+            Gun gun = players[1].data.weaponHandler.gun;
+            float before = gun.damage * gun.bulletDamageMultiplier;
+            Picks(players[0], "Curse of Weakness");
+            FirstFight(0.5f);
+            Assert.Equal(1, Count(players[1], "Curse of Weakness"));
+            Assert.Equal(before / 2f, gun.damage * gun.bulletDamageMultiplier, 3);
+        }
+
+        [Fact]
+        public void CurseOfAgonyDrainsTheBiggestMaxHealthDuringTheFightAndGivesItBackAtPointEnd()
+        {
+            var players = Versus(pointSeconds: 3f);
+            Host.Give(players[1], "Heavyweight");
+            float full = players[1].data.maxHealth;
+            Picks(players[0], "Curse of Agony");
+            bool ended = false;
+            Action onEnd = () => ended = true;
+            GameSetup.PointEnded += onEnd;
+            try
+            {
+                GameSetup.StartGame();
+                Assert.True(StepUntil(() => _log.Any(l => l.Contains("Curse of Agony: player 1 -6.4 max HP, now 153.6"))));
+                Assert.Equal(full - 6.4f, players[1].data.maxHealth, 2);
+                Assert.True(StepUntil(() => ended));
+            }
+            finally { GameSetup.PointEnded -= onEnd; }
+            Assert.Equal(full, players[1].data.maxHealth, 2);
+        }
+
+        [Fact]
+        public void CurseOfSilenceMutesTheBlockEffectsOfWhoeverHasMostAndFizzlesWhenNobodyHasAny()
+        {
+            var players = Cursed("Curse of Silence", "Gravity Dome");
+            Assert.Equal(1, Count(players[1], "Curse of Silence"));
+            players[1].data.input.shieldWasPressed = true;
+            EngineLoop.Run(0.3f);
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType<GravityDomeField>());
+
+            players = Cursed("Curse of Silence");
+            Assert.All(players, p => Assert.Equal(0, Count(p, "Curse of Silence")));
+            Assert.Contains("Curse of Silence: nobody to curse", string.Join("\n", Popups));
+        }
+
+        [Fact]
+        public void CurseOfFleshTakesEveryonesRevivesForGoodAndStopsReviveCards()
+        {
+            var players = Cursed("Curse of Flesh", "It rains, it pours!");
+            Assert.All(players, p => Assert.Equal((1, 0, 0), (Count(p, "Curse of Flesh"), p.data.stats.respawns, p.data.stats.remainingRespawns)));
+            Assert.False(ModdingUtils.Utils.Cards.instance.PlayerIsAllowedCard(players[1], GameSetup.FindCard("It rains, it pours!")));
+            Assert.Contains(Popups, p => p.Contains("Curse of Flesh") && p.Contains("for good"));
+        }
+
+        [Fact]
+        public void CurseOfHubrisSealsLegendariesUntilItEnds()
+        {
+            var players = Versus();
+            Host.Give(players[1], "Achoo!");
+            Picks(players[0], "Curse of Hubris");
+            int rounds = 0;
+            Action ended = () => rounds++;
+            GameSetup.RoundEnded += ended;
+            try
+            {
+                FirstFight();
+                Assert.Equal(0, Count(players[1], "Achoo!"));
+                Assert.Contains("Player 2: Achoo! sealed by Curse of Hubris", string.Join("\n", Popups));
+                Assert.True(StepUntil(() => rounds == 3, 120f));
+            }
+            finally { GameSetup.RoundEnded -= ended; }
+            Assert.Equal(1, Count(players[1], "Achoo!"));
+            Assert.Contains(_log, l => l.Contains("Curse of Hubris: player 1 gets back Achoo!"));
+        }
+
+        [Fact]
+        public void CurseOfOblivionEmptiesEveryCardBar()
+        {
+            var players = Cursed("Curse of Oblivion", "Big Mag", "Featherweight");
+            Assert.All(players, p => Assert.Empty(p.data.currentCards));
+            Assert.Equal(3, players[1].data.weaponHandler.gun.GetComponentInChildren<GunAmmo>().maxAmmo);
+        }
+
+        [Fact]
+        public void InTheSandboxACurseFliesToItsTargetsAtOnce()
+        {
+            var players = Host.Fresh(sandbox: true);
+            Host.Give(players[0], "Curse of Rust");
+            EngineLoop.Run(1f);
+            Assert.All(players, p => Assert.Equal(1, Count(p, "Curse of Rust")));
+            Assert.Contains(Popups, p => p.Contains("Curse of Rust"));
+        }
+
+        [Fact]
+        public void LightBlessedPurgesHeldCursesIsSkippedByNewOnesAndHalvesHarmfulStats()
+        {
+            var players = Cursed("Curse of Rust", "Light Blessed");
+            Assert.Contains(_log, l => l.Contains("cast Curse of Rust on players 0") && !l.Contains("0, 1"));
+            Assert.Equal(0, Count(players[1], "Curse of Rust"));
+            Host.Give(players[0], "Light Blessed");
+            Assert.Equal(0, Count(players[0], "Curse of Rust"));
+            Host.Give(players[1], "Hustler");
+            Assert.Equal(0.94f, players[1].data.weaponHandler.gun.damage, 3);
+        }
 
         [Fact]
         public void ACurseIsCastAtPickEndAnnouncedAtRoundStartAndCountedDownAtEachRoundEnd()
