@@ -91,8 +91,7 @@ namespace LanroRex.Cards
 
         private static void RemoveBonus(Player player)
         {
-            var old = player.GetComponent<TrashToTreasureBonus>();
-            if (old != null) { old.Revert(); Destroy(old); }
+            foreach (var old in player.GetComponents<TrashToTreasureBonus>()) { old.Revert(); Destroy(old); }
         }
 
         private static void Apply(Player player)

@@ -295,5 +295,20 @@ namespace LanroRex.Tests
             Assert.Equal(2, _log.Count(l => l.Contains("Curse of Rust expired")));
             Assert.All(players, p => Assert.Equal(0, Count(p, "Curse of Rust")));
         }
+    
+        // ---- round, battle and point hooks ----
+
+        [Fact]
+        public void TrashToTreasureGivesFourPercentPerCommonHeldWithoutStacking()
+        {
+            var players = Versus();
+            Host.Give(players[0], "Trash to Treasure");
+            Host.Give(players[0], "Leech");
+            EngineLoop.Run(0.1f);
+            Gun gun = players[0].data.weaponHandler.gun;
+            Assert.Equal(1.1f * 1.08f, gun.damage, 3);
+            FirstFight(1f);
+            Assert.Equal(1.1f * 1.12f, gun.damage, 3);
+        }
     }
 }
