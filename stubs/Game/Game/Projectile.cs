@@ -42,7 +42,7 @@ public class ProjectileHit : MonoBehaviour
             _bullet.layer = LayerMask.NameToLayer("Projectile");
             _bullet.AddComponent<PhotonView>();
             _bullet.AddComponent<ProjectileInit>();
-            _bullet.AddComponent<MoveTransform>();
+            _bullet.AddComponent<MoveTransform>().localForce = Vector3.forward * Gun.BaseSpeed;
             _bullet.AddComponent<ProjectileHit>();
             var trail = _bullet.AddComponent<RayCastTrail>();
             trail.mask = SolidMask;
