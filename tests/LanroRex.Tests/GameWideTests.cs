@@ -191,22 +191,23 @@ namespace LanroRex.Tests
         }
 
         [Fact]
-        public void DamageInsideABulletHitGoesThroughTheVestAndThenThorns()
+        public void DamageInsideABulletHitGoesThroughDavidTheVestAndThenThorns()
         {
             var players = Host.Fresh();
             Player shooter = players[0], victim = players[1];
             Host.Give(victim, "Bulletproof Vest");
             Host.Give(victim, "Thorns");
+            Host.Give(shooter, "David");
             NewPoint();
             shooter.transform.position = victim.transform.position + Vector3.left * 4f;
             EngineLoop.Step();
             float victimHealth = victim.data.health, shooterHealth = shooter.data.health;
             shooter.data.aimDirection = Vector3.right;
             shooter.data.weaponHandler.gun.Attack(1f, true);
+            float dealt = Object.FindObjectsOfType<ProjectileHit>().Single().damage + 0.15f * victim.data.maxHealth;
             var log = Listen();
             try { EngineLoop.Run(0.3f); }
             finally { ManualLogSource.LineWritten -= log.Add; }
-            float dealt = Gun.BaseDamage * shooter.data.weaponHandler.gun.damage;
             Assert.Equal(dealt * 0.5f, victimHealth - victim.data.health, 1);
             Assert.Equal(dealt * 0.5f * 0.3f, shooterHealth - shooter.data.health, 1);
             Assert.Contains(log, l => l.Contains("Thorns: player 1 sends"));
