@@ -76,7 +76,8 @@ namespace LanroRex.Tests
             // The user edits the file: a language outside the list, a negative floor and limit, others changed.
             string text = File.ReadAllText(cfg).Replace("Language = EN", "Language = DE").Replace("MinBlockCooldown = 1.2", "MinBlockCooldown = -0.5")
                 .Replace("ChainCCImmunity = true", "ChainCCImmunity = false").Replace("MaxBulletsPerShot = 30", "MaxBulletsPerShot = 5")
-                .Replace("MaxRevives = 3", "MaxRevives = -2").Replace("MaxReloadTime = 10", "MaxReloadTime = 7.5");
+                .Replace("MaxRevives = 3", "MaxRevives = -2").Replace("MaxReloadTime = 10", "MaxReloadTime = 7.5")
+                .Replace("SandboxTestKeys = false", "SandboxTestKeys = true");
             File.WriteAllText(cfg, text);
             string second = RunExample(dir, "--card", "Ninja", "--card", "Ninja", "--points", "1", "--seed", "1");
             Assert.Contains("Block cooldown floor: 0.00 s", second);
@@ -85,6 +86,7 @@ namespace LanroRex.Tests
             Assert.Contains("5 bullets/shot", second);
             Assert.Contains("0 revives per point", second);
             Assert.Contains("reload 0.80-7.5s", second);
+            Assert.DoesNotContain("note: the tester keys", RunExample(dir, "--sandbox", "--seconds", "1", "--key", "F9@0.5"));
             var read = Read(cfg);
             Assert.Equal("EN", read["General/Language"].value);
             Assert.Equal("-0.5", read["Gameplay/MinBlockCooldown"].value);
