@@ -65,31 +65,35 @@ namespace LanroRex.Tests
         {
             string dir = Directory.CreateTempSubdirectory("lanrorex-cfg").FullName;
             string cfg = Path.Combine(dir, "BepInEx", "config", "com.teltelin.rounds.chaos.cfg");
-            string first = RunExample(dir, "--card", "Ninja", "--card", "Ninja", "--points", "1", "--seed", "1");
-            var written = Read(cfg);
-            Assert.Equal(Defaults.OrderBy(d => d.Key), written.Select(w => KeyValuePair.Create(w.Key, w.Value.value)).OrderBy(d => d.Key));
-            Assert.All(written.Values, w => Assert.True(w.described));
-            Assert.Contains("# Acceptable values: EN, FR", File.ReadAllText(cfg));
-            Assert.Contains("Block cooldown floor: 1.20 s", first);
-            Assert.Contains("block: cooldown 1.2 s", first);
+            try
+            {
+                string first = RunExample(dir, "--card", "Ninja", "--card", "Ninja", "--points", "1", "--seed", "1");
+                var written = Read(cfg);
+                Assert.Equal(Defaults.OrderBy(d => d.Key), written.Select(w => KeyValuePair.Create(w.Key, w.Value.value)).OrderBy(d => d.Key));
+                Assert.All(written.Values, w => Assert.True(w.described));
+                Assert.Contains("# Acceptable values: EN, FR", File.ReadAllText(cfg));
+                Assert.Contains("Block cooldown floor: 1.20 s", first);
+                Assert.Contains("block: cooldown 1.2 s", first);
 
-            // The user edits the file: a language outside the list, a negative floor and limit, others changed.
-            string text = File.ReadAllText(cfg).Replace("Language = EN", "Language = DE").Replace("MinBlockCooldown = 1.2", "MinBlockCooldown = -0.5")
-                .Replace("ChainCCImmunity = true", "ChainCCImmunity = false").Replace("MaxBulletsPerShot = 30", "MaxBulletsPerShot = 5")
-                .Replace("MaxRevives = 3", "MaxRevives = -2").Replace("MaxReloadTime = 10", "MaxReloadTime = 7.5")
-                .Replace("SandboxTestKeys = false", "SandboxTestKeys = true");
-            File.WriteAllText(cfg, text);
-            string second = RunExample(dir, "--card", "Ninja", "--card", "Ninja", "--points", "1", "--seed", "1");
-            Assert.Contains("Block cooldown floor: 0.00 s", second);
-            Assert.Contains("block: cooldown 0.64 s", second);
-            Assert.Contains("Chain CC immunity: off", second);
-            Assert.Contains("5 bullets/shot", second);
-            Assert.Contains("0 revives per point", second);
-            Assert.Contains("reload 0.80-7.5s", second);
-            Assert.DoesNotContain("note: the tester keys", RunExample(dir, "--sandbox", "--seconds", "1", "--key", "F9@0.5"));
-            var read = Read(cfg);
-            Assert.Equal("EN", read["General/Language"].value);
-            Assert.Equal("-0.5", read["Gameplay/MinBlockCooldown"].value);
+                // The user edits the file: a language outside the list, a negative floor and limit, others changed.
+                string text = File.ReadAllText(cfg).Replace("Language = EN", "Language = DE").Replace("MinBlockCooldown = 1.2", "MinBlockCooldown = -0.5")
+                    .Replace("ChainCCImmunity = true", "ChainCCImmunity = false").Replace("MaxBulletsPerShot = 30", "MaxBulletsPerShot = 5")
+                    .Replace("MaxRevives = 3", "MaxRevives = -2").Replace("MaxReloadTime = 10", "MaxReloadTime = 7.5")
+                    .Replace("SandboxTestKeys = false", "SandboxTestKeys = true");
+                File.WriteAllText(cfg, text);
+                string second = RunExample(dir, "--card", "Ninja", "--card", "Ninja", "--points", "1", "--seed", "1");
+                Assert.Contains("Block cooldown floor: 0.00 s", second);
+                Assert.Contains("block: cooldown 0.64 s", second);
+                Assert.Contains("Chain CC immunity: off", second);
+                Assert.Contains("5 bullets/shot", second);
+                Assert.Contains("0 revives per point", second);
+                Assert.Contains("reload 0.80-7.5s", second);
+                Assert.DoesNotContain("note: the tester keys", RunExample(dir, "--sandbox", "--seconds", "1", "--key", "F9@0.5"));
+                var read = Read(cfg);
+                Assert.Equal("EN", read["General/Language"].value);
+                Assert.Equal("-0.5", read["Gameplay/MinBlockCooldown"].value);
+            }
+            finally { Directory.Delete(dir, true); }
         }
 
         [Fact]
