@@ -17,6 +17,8 @@ namespace LanroRex.Tests
         {
             Program.Load();
             GameSetup.Scene(sandbox);
+            // A fresh game: the chain-CC tracks (kept by player id) start empty, as at a game start.
+            Effects.ChainCC.OnGameStart(null).MoveNext();
             Random.InitState(7);
             var players = new List<Player>();
             for (int i = 0; i < bots; i++) players.Add(GameSetup.AddBot(i));
