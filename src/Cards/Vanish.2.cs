@@ -379,6 +379,7 @@ internal static class VanishDamagePatch
     {
         // The disguise breaks whenever WasDealtDamage runs for this player.
         VanishMono.OnDamaged(__instance.GetComponent<Player>());
+        PuppeteerMono.OnDamaged(__instance.GetComponent<Player>());
     }
 }
 

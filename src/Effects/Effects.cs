@@ -231,6 +231,10 @@ namespace LanroRex.Effects
                 BulletLook.Scale(bullet, 1.5f);
             }
 
+            // Puppeteer: a shot lifts the veil, and a clone's rounds deal nothing.
+            PuppeteerMono.OnShot(owner);
+            if (PuppeteerClones.IsClone(owner)) PuppeteerClones.MakeHarmless(bullet, hit);
+
             // Ammo: both only on shots that use ammo, on the owner's client.
             if (useAmmo && owner.data.view.IsMine)
             {

@@ -414,5 +414,88 @@ namespace LanroRex.Tests
             Assert.True(Through(1f) > 0f, "no pellet went through 1 u of wall");
             Assert.Equal(0f, Through(5f));
         }
+
+        private static List<Player> Clones(Player owner) =>
+            PlayerManager.instance.players.Where(p => p.teamID == owner.teamID && p != owner && !p.data.dead).ToList();
+
+        [Fact]
+        public void PuppeteerVanishesEachFightThenThreeHarmlessClonesFightForSixSeconds()
+        {
+            var players = Fight("Puppeteer");
+            players.ForEach(p => Still(p));
+            var look = players[0].GetComponentsInChildren<Renderer>(true).ToList();
+            int ghostFrames = 0;
+            for (int i = 0; i < 90; i++)
+            {
+                EngineLoop.Step();
+                if (look.Any(r => !r.enabled)) ghostFrames++;
+            }
+            Assert.InRange(ghostFrames, 30, 60);
+            Assert.Empty(Clones(players[0]));
+            EngineLoop.Run(0.5f);
+            Assert.True(look.All(r => r.enabled));
+            var clones = Clones(players[0]);
+            Assert.Equal(3, clones.Count);
+            Assert.All(clones, c => Assert.Equal(players[0].data.maxHealth * 0.5f, c.data.maxHealth, 1));
+            Assert.All(clones, c => Assert.Equal(players[0].data.weaponHandler.gun.damage, c.data.weaponHandler.gun.damage, 3));
+            EngineLoop.Run(5.4f);
+            Assert.Equal(3, Clones(players[0]).Count);
+            EngineLoop.Run(0.6f);
+            Assert.Empty(Clones(players[0]));
+            Assert.Equal(players[1].data.maxHealth, players[1].data.health);
+            Assert.False(players[0].data.dead);
+            NextFight(players);
+            EngineLoop.Run(2.5f);
+            Assert.Equal(3, Clones(players[0]).Count);
+        }
+
+        [Fact]
+        public void ShootingOrBeingHitLiftsThePuppeteerVeil()
+        {
+            foreach (bool shoot in new[] { true, false })
+            {
+                var players = Fight("Puppeteer");
+                players.ForEach(p => Still(p));
+                var look = players[0].GetComponentsInChildren<Renderer>(true).ToList();
+                int Ghosted() { int n = 0; for (int i = 0; i < 10; i++) { EngineLoop.Step(); if (look.Any(r => !r.enabled)) n++; } return n; }
+                Assert.True(Ghosted() > 0);
+                if (shoot) Shoot(players[0], 0.02f);
+                else players[0].data.healthHandler.CallTakeDamage(Vector2.up * 5f, players[0].transform.position, null, players[1]);
+                Assert.Equal(0, Ghosted());
+                EngineLoop.Run(2.5f);
+            }
+        }
+
+        [Fact]
+        public void ADyingPuppeteerCloneSilencesAndSlowsEnemiesWithinSixUnits()
+        {
+            var players = Host.Fresh(3);
+            foreach (var (id, card) in new[] { (0, "Puppeteer"), (1, "Big Mag"), (2, "Big Mag") }) GameSetup.Wanted[id] = new Queue<string>(new[] { card });
+            GameSetup.StartGame();
+            for (int i = 0; i < 500 && !GM_ArmsRace.instance.battleOngoing; i++) EngineLoop.Step();
+            players.ForEach(p => Still(p));
+            EngineLoop.Run(7.9f);
+            var clone = Clones(players[0]).First();
+            players[1].transform.position = clone.transform.position + Vector3.right * 2f;
+            players[2].transform.position = clone.transform.position + Vector3.right * 9f;
+            EngineLoop.Run(0.6f);
+            Assert.Empty(Clones(players[0]));
+            Assert.True(players[1].data.isSilenced);
+            Assert.Equal(0.8f, players[1].data.stats.movementSpeed, 3);
+            Assert.False(players[2].data.isSilenced);
+            Assert.Equal(1f, players[2].data.stats.movementSpeed, 3);
+            EngineLoop.Run(2.5f);
+            Assert.False(players[1].data.isSilenced);
+            Assert.Equal(1f, players[1].data.stats.movementSpeed, 3);
+        }
+
+        [Fact]
+        public void NobodyElseIsDealtPuppeteerWhileSomeoneHoldsIt()
+        {
+            var players = Host.Fresh();
+            Assert.True(ModdingUtils.Utils.Cards.instance.PlayerIsAllowedCard(players[1], Puppeteer.Card));
+            Host.Give(players[0], "Puppeteer");
+            Assert.False(ModdingUtils.Utils.Cards.instance.PlayerIsAllowedCard(players[1], Puppeteer.Card));
+        }
 }
 }
