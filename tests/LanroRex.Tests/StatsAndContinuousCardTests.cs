@@ -408,6 +408,7 @@ namespace LanroRex.Tests
                 EngineLoop.Step();
                 players[0].data.input.shootIsPressed = false;
                 Assert.Equal(6, UnityEngine.Object.FindObjectsOfType<ProjectileHit>().Count(b => b.ownPlayer == players[0]));
+                Assert.NotNull(players[0].GetComponent<ShotgunLook>());
                 EngineLoop.Run(0.5f);
                 return players[1].data.maxHealth - players[1].data.health;
             }
