@@ -245,7 +245,7 @@ namespace LanroRex.Tests
         }
 
         [Fact]
-        public void BubbleShieldStopsTwoBulletsPerCopyAndEachPopHeals()
+        public void BubbleShieldBubblesPopOnEnemyBulletsHealAndRefillEachFight()
         {
             var players = Fight("Bubble Shield");
             players.ForEach(p => Still(p, -1f));
