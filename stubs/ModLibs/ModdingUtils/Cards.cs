@@ -1,5 +1,6 @@
 // Stand-in for ModdingUtils.Utils: giving, taking and validating cards (Cards) and finding players (FindPlayer).
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using ModdingUtils.Extensions;
@@ -78,10 +79,11 @@ namespace ModdingUtils.Utils
         }
 
         /// <summary>
-        /// Each removed card's OnRemoveCard runs while it is still held (last one first); then the cards leave,
-        /// the player's stats are reset and the remaining cards' stats applied again (their OnAddCard is not
-        /// called again: their effects are still there). Reversible effects on the player are taken off before
-        /// the reset and put back after, so each still reverts exactly what it added.
+        /// Each removed card's OnRemoveCard runs while it is still held (last one first) and the card leaves.
+        /// Two frames later, once what those calls destroyed is gone (undoing its own part), the player's stats
+        /// are reset and the remaining cards' stats applied again (their OnAddCard is not called again: their
+        /// effects are still there). Reversible effects on the player are taken off before the reset and put
+        /// back after, so each still reverts exactly what it added.
         /// </summary>
         private void Remove(Player player, List<int> indices, bool editCardBar)
         {
@@ -91,6 +93,15 @@ namespace ModdingUtils.Utils
                 CustomCard.CallOnRemove(cards[i], player);
                 cards.RemoveAt(i);
             }
+            PlayerManager.Instance.StartCoroutine(Reassign(player, editCardBar));
+        }
+
+        private IEnumerator Reassign(Player player, bool editCardBar)
+        {
+            yield return null;
+            yield return null;
+            if (player == null) yield break;
+            List<CardInfo> cards = player.data.currentCards;
             List<CardInfo> kept = cards.ToList();
             var effects = player.GetComponentsInChildren<ReversibleEffect>(true).Where(e => e.Applied).ToList();
             effects.ForEach(e => e.ClearModifiers());
