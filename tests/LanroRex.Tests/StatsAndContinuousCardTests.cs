@@ -201,6 +201,19 @@ namespace LanroRex.Tests
         }
 
         [Fact]
+        public void BigBonedRecountsWithoutCompoundingAfterALaterHealthCard()
+        {
+            var players = Fight("Big Boned");
+            EngineLoop.Step();
+            Host.Give(players[0], "Heavyweight");
+            NextFight(players);
+            EngineLoop.Step();
+            float bonus = 1f + (1.4f * 1.15f - 1f) * BigBoned.BonusPerSize;
+            Assert.Equal(160f * bonus, players[0].data.maxHealth, 1);
+            Assert.Equal(0.9f * bonus, players[0].data.stats.movementSpeed, 3);
+        }
+
+        [Fact]
         public void ExoskeletonStartsTheFightWithAShieldThatTakesHitsFirstAndRefills()
         {
             var players = Fight("Exoskeleton");

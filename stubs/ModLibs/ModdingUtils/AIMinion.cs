@@ -61,7 +61,7 @@ namespace ModdingUtils.AIMinion
                 };
             }
             if (setHP.HasValue) minion.data.maxHealth = minion.data.health = setHP.Value;
-            var applied = new List<(object, System.Reflection.FieldInfo, double)>();
+            var applied = new List<(object, System.Reflection.FieldInfo, double, double)>();
             Gun gun = minion.data.weaponHandler.gun;
             StatDeltas.Apply(gunStatModifier, gun, applied);
             StatDeltas.Apply(gunAmmoStatModifier, gun.GetComponentInChildren<GunAmmo>(true), applied);

@@ -54,7 +54,7 @@ namespace ModdingUtils.Extensions
         public float regen_mult = 1f;
     }
 
-    /// <summary>Applies a modifier to its target as stored deltas (stat*mult + add - stat), and takes them back.</summary>
+    /// <summary>Applies a modifier to its target (stat*mult + add) and takes it back ((stat - add) / mult), as recorded.</summary>
     internal static class StatDeltas
     {
         private static readonly Dictionary<string, string> Renamed = new Dictionary<string, string>
@@ -63,8 +63,8 @@ namespace ModdingUtils.Extensions
             ["regen"] = "regeneration",
         };
 
-        /// <summary>Adds the modifier's deltas to the target and records them. Fields the target lacks are skipped.</summary>
-        internal static void Apply(object modifier, object target, List<(object, FieldInfo, double)> applied)
+        /// <summary>Applies the modifier to the target and records each change. Fields the target lacks are skipped.</summary>
+        internal static void Apply(object modifier, object target, List<(object, FieldInfo, double, double)> applied)
         {
             if (modifier == null || target == null) return;
             var changes = new Dictionary<string, (double mult, double add)>();
@@ -85,17 +85,18 @@ namespace ModdingUtils.Extensions
                 double now = stat * change.Value.mult + change.Value.add;
                 if (field.FieldType == typeof(int)) now = Math.Round(now);
                 field.SetValue(target, Convert.ChangeType(now, field.FieldType));
-                applied.Add((target, field, now - stat));
+                applied.Add((target, field, change.Value.mult, change.Value.add));
             }
         }
 
-        /// <summary>Subtracts recorded deltas from targets that still exist.</summary>
-        internal static void Revert(List<(object target, FieldInfo field, double delta)> applied)
+        /// <summary>Takes each recorded change back from targets that still exist: the adder subtracted, the multiplier divided out.</summary>
+        internal static void Revert(List<(object target, FieldInfo field, double mult, double add)> applied)
         {
-            foreach (var (target, field, delta) in applied)
+            foreach (var (target, field, mult, add) in applied)
             {
                 if (target is UnityEngine.Object o && o == null) continue;
-                double now = Convert.ToDouble(field.GetValue(target)) - delta;
+                double now = Convert.ToDouble(field.GetValue(target)) - add;
+                if (mult != 0d) now /= mult;
                 field.SetValue(target, Convert.ChangeType(field.FieldType == typeof(int) ? Math.Round(now) : now, field.FieldType));
             }
         }

@@ -32,7 +32,7 @@ namespace ModdingUtils.MonoBehaviours
 
         public int livesToEffect = 1;
 
-        private readonly List<(object, FieldInfo, double)> _applied = new List<(object, FieldInfo, double)>();
+        private readonly List<(object, FieldInfo, double, double)> _applied = new List<(object, FieldInfo, double, double)>();
         private bool _isApplied;
 
         /// <summary>True while the modifiers are on the player.</summary>
