@@ -94,7 +94,7 @@ public class HealthHandler : MonoBehaviour
         else RPCA_Die(deathDirection);
     }
 
-    /// <summary>Dies: marked dead and hidden; the players still alive are counted.</summary>
+    /// <summary>Dies: marked dead, its body out of play (the player object stays active); the players still alive are counted.</summary>
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPCA_Die(Vector2 deathDirection)
@@ -102,7 +102,7 @@ public class HealthHandler : MonoBehaviour
         if (data.dead) return;
         data.dead = true;
         data.health = 0f;
-        gameObject.SetActive(false);
+        SetBody(false);
         var manager = PlayerManager.instance;
         if (manager != null) manager.PlayerDiedAction?.Invoke(data.player, manager.AlivePlayers());
     }
@@ -140,7 +140,13 @@ public class HealthHandler : MonoBehaviour
         if (data.playerVel != null) data.playerVel.velocity = Vector2.zero;
         data.lastSourceOfDamage = null;
         gameObject.SetActive(true);
+        SetBody(true);
         reviveAction?.Invoke();
+    }
+
+    private void SetBody(bool on)
+    {
+        foreach (var body in GetComponents<Collider2D>()) body.enabled = on;
     }
 
     /// <summary>Knockback, offline straight to <see cref="TakeForce"/>.</summary>
