@@ -443,5 +443,31 @@ namespace LanroRex.Tests
             });
             File.Delete(path);
         }
+
+        [Fact]
+        public void WithoutMapSyncFixTheWaitForTheHostShowsNothingAndChaosEnginesExtraPickGoesAhead()
+        {
+            var players = Host.Fresh();
+            Host.Give(players[0], "Chaos Engine");
+            Unbound.ShownPopups.Clear();
+            int errors = EngineLoop.ErrorCount;
+            var log = Logged(() =>
+            {
+                GameSetup.StartGame();
+                for (int i = 0; i < 500 && !Unbound.ShownPopups.Any(m => m.Contains("gets an extra pick!")); i++) EngineLoop.Step();
+            });
+            Assert.Contains(Unbound.ShownPopups, m => m.Contains("Chaos Engine: ") && m.Contains("gets an extra pick!"));
+            Assert.DoesNotContain(log, l => l.Contains("for the host"));
+            Assert.Equal(errors, EngineLoop.ErrorCount);
+        }
+
+        [Fact]
+        public void TheStatRevealPatchSkipsItselfWhenThatModIsAbsent()
+        {
+            Host.Fresh();
+            Assert.Null(HarmonyLib.AccessTools.TypeByName("RoundsMod.StatCalculator"));
+            Assert.DoesNotContain(HarmonyLib.Harmony.GetAllPatchedMethods(), m => m.Name == "ApplyRealStats");
+            Assert.Contains(HarmonyLib.Harmony.GetAllPatchedMethods(), m => m.DeclaringType == typeof(CardInfoDisplayer));
+        }
     }
 }
