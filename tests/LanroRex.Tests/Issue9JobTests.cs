@@ -149,6 +149,29 @@ namespace LanroRex.Tests
             Assert.Contains(UnityEngine.Object.FindObjectsOfType<AudioSource>(), s => s.clip == Sounds.Sneeze && s.isPlaying && s.spatialBlend == 0f);
         }
 
+        [Theory]
+        [InlineData("Actual Shotgun", "Shotgun")]
+        [InlineData("Revolver", "Revolver")]
+        [InlineData("Big Mag", null)]
+        public void AShotgunOrRevolverShotPlaysItsClipInsteadOfTheGamesShotSound(string card, string clip)
+        {
+            var players = Host.Fresh(sandbox: true);
+            EngineLoop.Run(0.5f);
+            Host.Give(players[0], card);
+            var gun = players[0].data.weaponHandler.gun;
+            int gameShots = gun.soundGun.shotsPlayed;
+            var heard = new HashSet<string>();
+            for (int i = 0; i < 150; i++)
+            {
+                EngineLoop.Step();
+                foreach (var s in UnityEngine.Object.FindObjectsOfType<AudioSource>()) heard.Add(s.clip.name);
+            }
+            Assert.True(gun.sinceAttack < 3f, "player 0 did not shoot");
+            Assert.Equal(clip == null, gun.soundGun.shotsPlayed > gameShots);
+            Assert.Equal(clip != null, heard.Contains("Shotgun") || heard.Contains("Revolver"));
+            if (clip != null) Assert.Contains(clip, heard);
+        }
+
         [Fact]
         public void EveryCardsArtBuildsItsPiecesWhenShownAndAnimatesInUnscaledTime()
         {
