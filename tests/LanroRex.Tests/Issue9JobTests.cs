@@ -48,7 +48,7 @@ namespace LanroRex.Tests
         }
 
         [Fact]
-        public void WithLanguageFrEveryCardIsDrawnInFrenchAndAnyOtherValueMeansEnglish()
+        public void WithLanguageFrEveryCardIsDrawnInFrenchAndWithEnInEnglish()
         {
             Host.Fresh();
             var pack = Pack();
@@ -66,7 +66,7 @@ namespace LanroRex.Tests
                 Assert.Contains("PV", achoo.rows);
                 Assert.Contains("Recharge blocage", achoo.rows);
 
-                // Any other value is English: cards drawn now show the game's own text.
+                // Back to EN: cards drawn now show the game's own text.
                 Language("EN");
                 shown = pack.Select((c, i) => Show(c, i * 10f)).ToList();
                 EngineLoop.Step();
@@ -120,7 +120,7 @@ namespace LanroRex.Tests
                 GUI.ClickNext = " FR";
                 EngineLoop.Step();
                 Assert.True(Loc.French);
-                Assert.Contains("Language = FR", System.IO.File.ReadAllText(LanroRex.Instance.Config.ConfigFilePath));
+                Assert.Contains("Language = FR", File.ReadAllText(LanroRex.Instance.Config.ConfigFilePath));
                 Assert.All(hand.Zip(english), p => Assert.NotEqual(p.Second, Face(p.First).effect));
                 GUI.ClickNext = " FR";
                 EngineLoop.Step();
@@ -352,6 +352,8 @@ namespace LanroRex.Tests
                 Assert.Equal((100000f, me.teamID + 1, true), (dummy.data.maxHealth, dummy.teamID, dummy.data.GetAdditionalData().isAIMinion));
                 Assert.True(Vector3.Distance(spot, dummy.transform.position) < 0.1f);
                 Assert.Null(dummy.GetComponent<PlayerAIBot>());
+                // Sized as a 100-HP body, like the player.
+                Assert.Equal(me.transform.localScale.x, dummy.transform.localScale.x, 3);
                 Assert.DoesNotContain(dummy.data, PlayerAssigner.instance.players);
 
                 Press(KeyCode.LeftShift, KeyCode.F10);
