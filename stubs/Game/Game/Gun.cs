@@ -25,14 +25,15 @@ public class WeaponHandler : MonoBehaviour
             gun.shootPosition.position = transform.position + aim * (0.6f * transform.localScale.x + 0.3f);
             gun.shootPosition.rotation = Quaternion.LookRotation(aim, Vector3.forward);
         }
-        if (data.input != null && (data.input.shootWasPressed || data.input.shootIsPressed && !gun.dontAllowAutoFire) && !data.dead && data.isPlaying) Attack();
+        if (data.input != null && !data.dead && data.isPlaying) Attack();
     }
 
-    /// <summary>One pull of the trigger: the gun fires unless the player is stunned or silenced.</summary>
+    /// <summary>The trigger, every frame: the gun fires on a press (or while held, unless auto fire is off) unless the player is stunned or silenced.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Attack()
     {
         if (gun == null || data.isStunned || data.isSilenced || data.dead) return;
+        if (!data.input.shootWasPressed && !(data.input.shootIsPressed && !gun.dontAllowAutoFire)) return;
         gun.Attack(0f);
     }
 }
@@ -135,7 +136,7 @@ public class Gun : MonoBehaviour
         }
     }
 
-    /// <summary>One round: the shot sound, numberOfProjectiles bullets set up by <see cref="BulletInit"/>, and one round of ammo.</summary>
+    /// <summary>One round: the shot sound, numberOfProjectiles bullets, one round of ammo, then each bullet set up by <see cref="BulletInit"/>.</summary>
     public void Fire(float damageM, bool useAmmo)
     {
         int count = Mathf.Max(1, numberOfProjectiles);
@@ -144,14 +145,11 @@ public class Gun : MonoBehaviour
         Vector3 from = shootPosition != null ? shootPosition.position : transform.position;
         Vector3 forward = shootPosition != null ? shootPosition.forward : transform.forward;
         if (player != null && player.data != null) forward = player.data.aimDirection;
-        GameObject last = null;
-        for (int i = 0; i < count; i++)
-        {
-            var bullet = PhotonNetwork.Instantiate(prefab.name, from, Quaternion.LookRotation(forward, Vector3.forward));
-            BulletInit(bullet, count, damageM, UnityEngine.Random.Range(0f, 1f), useAmmo);
-            last = bullet;
-        }
-        if (useAmmo && (gunAmmo != null || (gunAmmo = GetComponentInChildren<GunAmmo>()) != null)) gunAmmo.Shoot(last);
+        var bullets = new List<GameObject>();
+        for (int i = 0; i < count; i++) bullets.Add(PhotonNetwork.Instantiate(prefab.name, from, Quaternion.LookRotation(forward, Vector3.forward)));
+        // The round is taken from the magazine before the bullets are set up (their init arrives by RPC).
+        if (useAmmo && (gunAmmo != null || (gunAmmo = GetComponentInChildren<GunAmmo>()) != null)) gunAmmo.Shoot(bullets[count - 1]);
+        foreach (var bullet in bullets) BulletInit(bullet, count, damageM, UnityEngine.Random.Range(0f, 1f), useAmmo);
     }
 
     /// <summary>Sets a fired bullet up from the gun: owner, damage, force, speed, gravity, spread, bounces, spawned objects, colour.</summary>
@@ -173,7 +171,7 @@ public class Gun : MonoBehaviour
         }
         if (move != null)
         {
-            move.localForce = Vector3.forward * BaseSpeed * projectileSpeed;
+            move.localForce *= projectileSpeed;
             move.gravity *= gravity;
             move.simulationSpeed *= projectielSimulatonSpeed;
             move.speedMOnBounce = speedMOnBounce;
