@@ -51,6 +51,11 @@ namespace LanroRex.Tests
             player.data.input.shootIsPressed = false;
         }
 
+        private static void Until(System.Func<bool> done)
+        {
+            for (int i = 0; i < 5000 && !done(); i++) EngineLoop.Step();
+        }
+
         private static bool Logged(string text) => Log.Any(l => l.Contains(text));
 
         private static int Named(string part) => Object.FindObjectsOfType<Transform>().Count(t => t.gameObject.name.Contains(part));
@@ -109,7 +114,11 @@ namespace LanroRex.Tests
             Assert.Null(p[2].GetComponent<ChickenEffect>());
             Block(p[1], 0.5f);
             Assert.Equal(0, p[1].data.block.blocksDone);
-            EngineLoop.Run(3f);
+            Shoot(p[1]);
+            Assert.Empty(Object.FindObjectsOfType<ProjectileHit>());
+            p[1].data.healthHandler.CallTakeDamage(Vector2.right * 10f, p[1].transform.position, null, p[0]);
+            Assert.Equal(80f, p[1].data.health, 1);
+            EngineLoop.Run(2.5f);
             Assert.Null(p[1].GetComponent<ChickenEffect>());
         }
 
@@ -121,6 +130,7 @@ namespace LanroRex.Tests
             Block(p[0], 1f);
             Assert.True(p[0].data.isSilenced && p[1].data.isSilenced);
             Assert.True(Logged("Flashbang: player 1 blinded for 3s"));
+            Assert.False(Logged("for 2s"));
         }
 
         [Fact]
@@ -209,6 +219,18 @@ namespace LanroRex.Tests
             Assert.Equal(14f, Vector3.Distance(from, p[0].transform.position), 0);
         }
 
+        [Theory]
+        [InlineData(1, 1)]
+        [InlineData(2, 2)]
+        public void MagicTrickCooldownOfSixSecondsHalvesPerCopy(int copies, int teleports)
+        {
+            var p = Duel(Enumerable.Repeat("Magic Trick", copies).ToArray(), 20f);
+            p[0].data.input.aimDirection = Vector3.up;
+            Block(p[0], 3.5f);
+            Block(p[0], 0.5f);
+            Assert.Equal(teleports, Log.Count(l => l.Contains("Magic Trick: player 0 teleports")));
+        }
+
         [Fact]
         public void MagicTrickStopsAtAWall()
         {
@@ -219,24 +241,34 @@ namespace LanroRex.Tests
             Assert.InRange(p[0].transform.position.x, -GameSetup.HalfWidth + 1f, -GameSetup.HalfWidth + 2f);
         }
 
-        [Fact]
-        public void NukeArmedByThreeKillsKillsEveryoneAfterTheSiren()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void NukeArmedByThreeKillsWinsAVersusGameUnlessTheNukerIsKilled(bool nukerKilled)
         {
-            var p = Duel("Nuke");
-            Block(p[0], 4f);
-            Assert.False(Logged("started the siren"));
+            var p = Host.Fresh();
+            p.ForEach(q => q.GetComponent<PlayerAIBot>().enabled = false);
+            GameSetup.Wanted[0] = new Queue<string>(new[] { "Nuke" });
+            GameSetup.Wanted[1] = new Queue<string>(new[] { "Big Mag", "Big Mag" });
+            GameSetup.StartGame();
+            Log.Clear();
             for (int kill = 0; kill < 3; kill++)
             {
+                Until(() => GM_ArmsRace.instance.battleOngoing);
+                if (kill == 2) Block(p[0], 4f);
                 p[1].data.healthHandler.CallTakeDamage(Vector2.right * 500f, p[1].transform.position, null, p[0]);
-                EngineLoop.Run(2.5f);
+                Until(() => !GM_ArmsRace.instance.battleOngoing);
             }
-            Assert.True(Logged("Nuke: player 0 has 3/3 kills"));
-            Block(p[0], 4.5f);
+            Assert.False(Logged("started the siren"));
+            Until(() => GM_ArmsRace.instance.battleOngoing);
+            Block(p[0], 1f);
             Assert.True(Logged("Nuke: player 0 started the siren"));
-            Assert.False(p[1].data.dead);
-            EngineLoop.Run(2f);
-            Assert.True(Logged("Nuke: player 0 launched the nuke"));
-            Assert.True(p[1].data.dead && p[0].data.dead);
+            if (nukerKilled) p[0].data.healthHandler.CallTakeDamage(Vector2.right * 500f, p[0].transform.position, null, p[1]);
+            EngineLoop.Run(6f);
+            Assert.Equal(nukerKilled, Logged("Nuke: player 0's siren was stopped"));
+            Assert.Equal(!nukerKilled, Logged("Nuke: player 0 launched the nuke"));
+            Assert.Equal(!nukerKilled, GameSetup.GameOver);
+            Assert.Equal(nukerKilled ? 1 : 3, GM_ArmsRace.instance.GetScore(p[0].teamID).rounds);
         }
 
         [Theory]
@@ -249,6 +281,16 @@ namespace LanroRex.Tests
             Block(p[0], 0.5f);
             Assert.Equal(!blocks, Logged("Punching Glove: player 1 punched"));
             Assert.Equal(!blocks, p[1].transform.position.x > p[0].transform.position.x + 6f);
+        }
+
+        [Theory]
+        [InlineData(1, false)]
+        [InlineData(2, true)]
+        public void PunchingGloveReachesSixUnitsAndTwoMorePerCopy(int copies, bool punched)
+        {
+            var p = Duel(Enumerable.Repeat("Punching Glove", copies).ToArray(), 7.5f);
+            Block(p[0], 1f);
+            Assert.Equal(punched, Logged("Punching Glove: player 1 punched"));
         }
 
         [Fact]
@@ -300,6 +342,18 @@ namespace LanroRex.Tests
         }
 
         [Fact]
+        public void VanishIsRevealedByAHit()
+        {
+            var p = Duel("Vanish", 6f);
+            float speed = p[0].data.stats.movementSpeed;
+            Block(p[0], 0.5f);
+            Shoot(p[1]);
+            EngineLoop.Run(0.3f);
+            Assert.True(p[0].data.health < 100f);
+            Assert.Equal(speed, p[0].data.stats.movementSpeed, 3);
+        }
+
+        [Fact]
         public void ZoomiesFromItsComboDoublesSpeedOnBlockForThreeSeconds()
         {
             var p = Duel(new[] { "Sugar Rush", "Spring Boots", "Momentum" }, 15f);
@@ -321,6 +375,7 @@ namespace LanroRex.Tests
             Assert.False(p[1].data.dead);
             EngineLoop.Run(1.5f);
             Assert.True(p[1].data.dead);
+            Assert.Empty(Object.FindObjectsOfType<GravityDomeField>());
         }
 
         [Fact]
@@ -383,6 +438,23 @@ namespace LanroRex.Tests
             if (blocks) Block(p[0], 0.5f);
             else EngineLoop.Run(0.5f);
             Assert.Equal(blocks, p[0].GetComponent<UnholyPactMono>().Boosted);
+        }
+
+        [Fact]
+        public void UnholyPactChargeLastsUntilTheNextReload()
+        {
+            var p = Duel("Unholy Pact", 6f);
+            Shoot(p[1]);
+            Block(p[0], 0.5f);
+            var pact = p[0].GetComponent<UnholyPactMono>();
+            Assert.True(pact.Boosted);
+            for (int shot = 0; shot < 20 && !p[0].data.weaponHandler.gun.isReloading; shot++)
+            {
+                Shoot(p[0]);
+                EngineLoop.Run(0.5f);
+            }
+            EngineLoop.Run(3f);
+            Assert.False(pact.Boosted);
         }
     }
 }

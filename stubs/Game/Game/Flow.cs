@@ -107,6 +107,7 @@ public class GM_ArmsRace : MonoBehaviour
             player.transform.position = GameSetup.SpawnOf(player);
             player.data.playerVel.velocity = Vector2.zero;
         }
+        yield return null; // the revived players stand a frame before the fight
         yield return Hook("PointStart");
         yield return Hook("BattleStart");
         SetBattle(true);
