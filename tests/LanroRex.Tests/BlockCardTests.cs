@@ -73,6 +73,15 @@ namespace LanroRex.Tests
             Assert.Equal(errors, EngineLoop.ErrorCount);
         }
 
+        [Fact]
+        public void AchooVictimSlammedIntoAWallIsStunnedAndHurtAgain()
+        {
+            var p = Duel("Achoo!", -10f);
+            Block(p[0], 0.5f);
+            Assert.True(p[1].data.isStunned);
+            Assert.Equal(0f, p[1].data.health, 0);
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
@@ -198,15 +207,17 @@ namespace LanroRex.Tests
         }
 
         [Fact]
-        public void GravityDomeSlowsBulletsInsideIt()
+        public void GravityDomeSlowsBulletsInsideItForSixSeconds()
         {
             var p = Duel("Gravity Dome", 10f);
-            Block(p[0], 0.3f);
+            Block(p[0], 5.8f);
             Shoot(p[1]);
-            EngineLoop.Run(0.3f);
+            EngineLoop.Run(0.1f);
             var bullet = Object.FindObjectsOfType<MoveTransform>().Single();
             Assert.Equal(0.01f, bullet.multiplier, 4);
             Assert.Equal(p[0].data.maxHealth, p[0].data.health);
+            EngineLoop.Run(0.5f);
+            Assert.True(p[0].data.health < p[0].data.maxHealth);
         }
 
         [Fact]
@@ -401,31 +412,36 @@ namespace LanroRex.Tests
         }
 
         [Fact]
-        public void ReflexesDodgesTheFirstBulletThenCoolsDown()
+        public void ReflexesDodgesEveryBulletWhileEachDodgeRestartsTheWindowThenCoolsDown()
         {
             var p = Duel("Déjà Vu", 6f);
-            Shoot(p[1]);
-            EngineLoop.Run(0.3f);
+            for (int shot = 0; shot < 3; shot++)
+            {
+                Shoot(p[1]);
+                EngineLoop.Run(0.4f);
+            }
             Assert.Equal(p[0].data.maxHealth, p[0].data.health);
-            EngineLoop.Run(1f);
+            EngineLoop.Run(2.5f);
             Shoot(p[1]);
             EngineLoop.Run(0.3f);
             Assert.True(p[0].data.health < p[0].data.maxHealth);
         }
 
-        [Fact]
-        public void ShieldOMaticBlocksTheNextBulletByItselfThenCoolsDown()
+        [Theory]
+        [InlineData(1, false)]
+        [InlineData(2, true)]
+        public void ShieldOMaticBlocksTheNextBulletByItselfEveryTwelveSecondsHalvedPerCopy(int copies, bool blocksAgain)
         {
-            var p = Duel("Shield-o-matic", 6f);
+            var p = Duel(Enumerable.Repeat("Shield-o-matic", copies).ToArray(), 6f);
             Shoot(p[1]);
             EngineLoop.Run(0.3f);
             Assert.Equal(1, p[0].data.block.blocksDone);
             Assert.Equal(100f, p[0].data.health);
-            EngineLoop.Run(1f);
+            EngineLoop.Run(6.5f);
             Shoot(p[1]);
             EngineLoop.Run(0.3f);
-            Assert.Equal(1, p[0].data.block.blocksDone);
-            Assert.True(p[0].data.health < 100f);
+            Assert.Equal(blocksAgain ? 2 : 1, p[0].data.block.blocksDone);
+            Assert.Equal(blocksAgain, p[0].data.health == 100f);
         }
 
         [Theory]
