@@ -104,14 +104,17 @@ namespace LanroRex.Tests
             Assert.Single(Log, l => l.Contains("is a pacman"));
         }
 
-        [Fact]
-        public void BatSwarmDrainsAnEnemyAndHealsTheOwner()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void BatSwarmDrainsAnEnemyAndHealsTheOwnerUnlessTheEnemyBlocks(bool enemyBlocks)
         {
             var p = Duel("Bat Swarm");
             p[0].data.health = 100f;
+            if (enemyBlocks) p[1].data.input.shieldWasPressed = true;
             Block(p[0], 1f);
-            Assert.True(p[1].data.health < 100f);
-            Assert.True(p[0].data.health > 100f);
+            Assert.Equal(enemyBlocks, p[1].data.health == 100f);
+            Assert.Equal(enemyBlocks, p[0].data.health == 100f);
         }
 
         [Fact]
