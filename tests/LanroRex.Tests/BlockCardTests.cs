@@ -319,7 +319,7 @@ namespace LanroRex.Tests
         }
 
         [Fact]
-        public void TrampolineBouncesAPlayerLandingOnIt()
+        public void TrampolineBouncesAPlayerLandingOnItAndANewPadReplacesTheOld()
         {
             var p = Duel("Trampoline", 15f);
             Block(p[0], 0.5f);
@@ -329,6 +329,10 @@ namespace LanroRex.Tests
             float top = -100f;
             for (int i = 0; i < 100; i++, EngineLoop.Step()) top = Mathf.Max(top, p[1].transform.position.y);
             Assert.True(top > p[0].transform.position.y + 6f, $"p1 rose to {top}");
+            EngineLoop.Run(3f);
+            Block(p[0], 0.5f);
+            var pad = Assert.Single(Object.FindObjectsOfType<TrampolinePad>());
+            Assert.Equal(p[0].transform.position.x, pad.transform.position.x, 0);
         }
 
         [Fact]
@@ -412,6 +416,22 @@ namespace LanroRex.Tests
             Shoot(p[1]);
             Block(p[0], 0.5f);
             Assert.Equal(Gun.BaseDamage, ShieldMono.Of(p[0]).Amount, 1);
+        }
+
+        [Fact]
+        public void ImprovedShieldIsCappedAtMaxHealthAndTakesTheNextHit()
+        {
+            var p = Duel("Improved Shield", 6f);
+            for (int i = 0; i < 3; i++)
+            {
+                Shoot(p[1]);
+                Block(p[0], 3.5f);
+            }
+            Assert.Equal(p[0].data.maxHealth, ShieldMono.Of(p[0]).Amount, 1);
+            Shoot(p[1]);
+            EngineLoop.Run(0.3f);
+            Assert.Equal(p[0].data.maxHealth, p[0].data.health);
+            Assert.Equal(p[0].data.maxHealth - Gun.BaseDamage, ShieldMono.Of(p[0]).Amount, 1);
         }
 
         [Fact]
