@@ -29,18 +29,21 @@ namespace LanroRex.Tests
             EngineLoop.Step();
         }
 
+        internal static void Near(float expected, float actual, float within = 0.05f) => Assert.InRange(actual, expected - within, expected + within);
+
         internal static void Place(Player player, float x, float y = -GameSetup.HalfHeight + 2f)
         {
             player.transform.position = new Vector3(x, y, 0f);
             player.data.playerVel.velocity = Vector2.zero;
         }
 
-        /// <summary>One pull of the trigger aimed at the target; the game runs until the bullet is gone and then on for some seconds; the health the target lost.</summary>
-        internal static float Shoot(Player from, Player at, float seconds = 0.3f)
+        /// <summary>One pull of the trigger (full magazine) aimed at the target; the game runs until the bullet is gone and then on for some seconds; the health the target lost.</summary>
+        internal static float Shoot(Player from, Player at, float seconds = 0.3f, Vector3? aim = null)
         {
             float before = at.data.health;
             from.data.weaponHandler.gun.sinceAttack = 10f;
-            from.data.input.aimDirection = (at.transform.position + Vector3.up * 0.4f - from.transform.position).normalized;
+            Ammo(from).ReloadAmmo(false);
+            from.data.input.aimDirection = aim ?? (at.transform.position + Vector3.up * 0.4f - from.transform.position).normalized;
             from.data.input.shootIsPressed = true;
             EngineLoop.Step();
             from.data.input.shootIsPressed = false;
@@ -49,7 +52,7 @@ namespace LanroRex.Tests
             return before - at.data.health;
         }
 
-        private static GunAmmo Ammo(Player p) => p.data.weaponHandler.gun.GetComponentInChildren<GunAmmo>();
+        internal static GunAmmo Ammo(Player p) => p.data.weaponHandler.gun.GetComponentInChildren<GunAmmo>();
 
         private static void Give(Player p, string title, int copies = 1)
         {
@@ -65,9 +68,9 @@ namespace LanroRex.Tests
             Give(p[0], "Giant Slayer");
             Give(p[1], "Bully");
             // Bully at 150 HP against 100: +50/10 % = x1.05; Giant Slayer 50 HP under: +50/5 % = x1.1.
-            Assert.Equal(plain * 1.05f, Shoot(p[1], p[0]), 1);
-            Assert.Equal(plain * 1.1f, Shoot(p[0], p[1]), 1);
-            Assert.Equal(plain * 1.1f, Shoot(p[0], p[1]), 1);
+            Near(plain * 1.05f, Shoot(p[1], p[0]));
+            Near(plain * 1.1f, Shoot(p[0], p[1]));
+            Near(plain * 1.1f, Shoot(p[0], p[1]));
             Assert.Equal(0, EngineLoop.ErrorCount);
         }
 
@@ -161,10 +164,10 @@ namespace LanroRex.Tests
                 return Shoot(p[0], p[1], 0f);
             }
             float first = Throw();
-            Assert.Equal(first * 1.3f, Throw(), 1);
-            Assert.Equal(first * 1.69f, Throw(), 1);
+            Near(first * 1.3f, Throw());
+            Near(first * 1.69f, Throw());
             EngineLoop.Run(8.5f);
-            Assert.Equal(first, Throw(), 1);
+            Near(first, Throw());
         }
 
         [Fact]
@@ -221,7 +224,7 @@ namespace LanroRex.Tests
             Give(p[0], "Chain Lightning");
             float lost = Shoot(p[0], p[1], 0.5f);
             Assert.True(lost > 0f);
-            Assert.Equal(lost, p[2].data.maxHealth - p[2].data.health, 1);
+            Near(lost, p[2].data.maxHealth - p[2].data.health);
             Place(p[2], 20f);
             p[2].data.health = p[2].data.maxHealth;
             Shoot(p[0], p[1], 0.5f);
@@ -294,9 +297,9 @@ namespace LanroRex.Tests
             p[1].data.maxHealth = p[1].data.health = 1000f;
             Give(p[0], "Marked Target");
             float first = Shoot(p[0], p[1]);
-            Assert.Equal(first * 1.25f, Shoot(p[0], p[1]), 1);
+            Near(first * 1.25f, Shoot(p[0], p[1]));
             EngineLoop.Run(4.5f);
-            Assert.Equal(first, Shoot(p[0], p[1]), 1);
+            Near(first, Shoot(p[0], p[1]));
         }
 
         [Fact]

@@ -253,8 +253,9 @@ public class RayHitReflect : MonoBehaviour
         }
         var projectile = GetComponent<ProjectileHit>();
         if (projectile != null) projectile.damage *= projectile.dmgMOnBounce;
-        transform.position = hit.point + hit.normal * 0.05f;
-        GetComponent<RayCastTrail>()?.MoveRay();
+        var trail = GetComponent<RayCastTrail>();
+        transform.position = hit.point + hit.normal * (0.05f + (trail != null ? trail.size + trail.extraSize : 0f));
+        trail?.MoveRay();
         return true;
     }
 }
