@@ -316,5 +316,24 @@ namespace LanroRex.Tests
             EngineLoop.Run(0.5f);
             Assert.False(p[1].data.isSilenced);
         }
+    
+        [Theory]
+        [InlineData("Cheap Shot")]
+        [InlineData("Stopping Power")]
+        [InlineData("Shrink Ray")]
+        [InlineData("Hit and Run")]
+        [InlineData("Marked Target")]
+        public void ABlockedBulletTriggersNoHitEffect(string card)
+        {
+            var p = Duel();
+            Give(p[0], card);
+            p[1].data.input.shieldWasPressed = true;
+            Assert.Equal(0f, Shoot(p[0], p[1], 0.1f));
+            Assert.False(p[1].data.isSilenced);
+            Assert.Equal(1f, p[1].data.stats.movementSpeed);
+            Assert.Null(p[0].GetComponent<HitAndRunBoost>());
+            Assert.Null(p[1].GetComponent<ShrinkEffect>());
+            Assert.Null(p[1].GetComponent<MarkMono>());
+        }
     }
 }
