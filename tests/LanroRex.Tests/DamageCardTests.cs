@@ -229,6 +229,8 @@ namespace LanroRex.Tests
             Place(p[0], grave.transform.position.x, grave.transform.position.y);
             EngineLoop.Run(1f);
             Assert.True(p[0].data.health > 10f + 0.15f * p[0].data.maxHealth);
+            EngineLoop.Run(8f); // full, then the excess becomes a shield of at most half the max HP
+            Near(0.5f * p[0].data.maxHealth, Effects.ShieldMono.Of(p[0]).Amount, 1f);
         }
 
         [Fact]

@@ -242,6 +242,9 @@ namespace LanroRex.Tests
             float after = p[1].data.health;
             EngineLoop.Run(1f);
             Assert.True(p[1].data.health < after);
+            Hook("PointStart");
+            EngineLoop.Step();
+            Assert.Empty(Object.FindObjectsOfType<DecayCloud>());
         }
 
         [Fact]
@@ -253,7 +256,12 @@ namespace LanroRex.Tests
             float hit = Shoot(p[0], p[1], 0f);
             float after = p[1].data.health;
             EngineLoop.Run(4.5f);
-            Assert.Equal(0.4f * hit, after - p[1].data.health, 0);
+            Near(0.4f * hit, after - p[1].data.health, 1f);
+            // Wounds stack: two hits bleed twice as much.
+            hit = Shoot(p[0], p[1], 0f) + Shoot(p[0], p[1], 0f);
+            after = p[1].data.health;
+            EngineLoop.Run(4.5f);
+            Near(0.4f * hit, after - p[1].data.health, 1f);
         }
 
         [Fact]
@@ -288,6 +296,7 @@ namespace LanroRex.Tests
             Place(p[1], mine.transform.position.x);
             EngineLoop.Run(0.3f);
             Assert.True(p[1].data.health < before);
+            Assert.Null(Object.FindObjectOfType<Landmine>());
         }
 
         [Fact]
