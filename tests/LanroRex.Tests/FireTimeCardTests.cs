@@ -28,13 +28,13 @@ namespace LanroRex.Tests
             EngineLoop.Step();
         }
 
-        /// <summary>One pull of the trigger toward the target; the bullets it fired.</summary>
-        private static List<ProjectileHit> Fire(Player shooter, Player target)
+        /// <summary>One pull of the trigger toward the target (or a point); the bullets it fired.</summary>
+        private static List<ProjectileHit> Fire(Player shooter, Player target, Vector3? at = null)
         {
             Gun gun = shooter.data.weaponHandler.gun;
             for (int i = 0; i < 500 && (gun.isReloading || gun.sinceAttack < gun.usedCooldown); i++) EngineLoop.Step();
             var before = new HashSet<ProjectileHit>(Object.FindObjectsOfType<ProjectileHit>());
-            shooter.data.input.aimDirection = (target.transform.position - shooter.transform.position).normalized;
+            shooter.data.input.aimDirection = ((at ?? target.transform.position) - shooter.transform.position).normalized;
             shooter.data.input.shootIsPressed = true;
             EngineLoop.Step();
             shooter.data.input.shootIsPressed = false;
@@ -42,10 +42,10 @@ namespace LanroRex.Tests
         }
 
         /// <summary>Health the target lost from one shot (a big health pool, so it lives).</summary>
-        private static float Damage(Player shooter, Player target)
+        private static float Damage(Player shooter, Player target, Vector3? at = null)
         {
             target.data.maxHealth = target.data.health = 100000f;
-            List<ProjectileHit> shot = Fire(shooter, target);
+            List<ProjectileHit> shot = Fire(shooter, target, at);
             Assert.NotEmpty(shot);
             for (int i = 0; i < 50 && shot.Any(b => b != null); i++) EngineLoop.Step();
             return 100000f - target.data.health;
@@ -269,6 +269,211 @@ namespace LanroRex.Tests
             for (int i = 0; i < pulls; i++) Fire(players[0], players[1]);
             EngineLoop.Run(0.3f);
             Assert.InRange(gun.soundGun.shotsPlayed - pulls, 2, 12);
+        }
+
+        [Fact]
+        public void GamblersMagReloadsARandomAmountThatMayPassTheMax()
+        {
+            var players = Duel("Gambler's Mag");
+            GunAmmo ammo = players[0].data.weaponHandler.gun.GetComponentInChildren<GunAmmo>();
+            var log = Log();
+            var loads = new List<int>();
+            for (int i = 0; i < 4; i++)
+            {
+                Drain(players[0], players[1]);
+                loads.Add(ammo.currentAmmo);
+            }
+            Assert.All(loads, n => Assert.InRange(n, 1, 9));
+            Assert.True(loads.Distinct().Count() > 1 && loads.Any(n => n != 3), string.Join(",", loads));
+            Assert.Contains($"Gambler's Mag: player 0 reloads {loads[0]} (max 3)", log.ToString());
+        }
+
+        /// <summary>Seconds the next reload takes, from the shot that empties the magazine.</summary>
+        private static float ReloadSeconds(Player shooter, Player target)
+        {
+            Gun gun = shooter.data.weaponHandler.gun;
+            for (int i = 0; i < 20 && !gun.isReloading; i++) Fire(shooter, target);
+            int steps = 0;
+            for (; steps < 500 && gun.isReloading; steps++) EngineLoop.Step();
+            return steps * 0.02f;
+        }
+
+        [Fact]
+        public void TacticalReloadSpeedsUpTheFirstThreeReloadsOfTheFight()
+        {
+            var players = Duel("Tactical Reload");
+            var times = Enumerable.Range(0, 4).Select(_ => ReloadSeconds(players[0], players[1])).ToList();
+            Assert.All(times.Take(3), t => Assert.Equal(0.8f, t, 0.05f));
+            Assert.Equal(2f, times[3], 0.05f);
+        }
+
+        [Fact]
+        public void PremeditationTurnsReloadTimeIntoDamageForTheNextMagazine()
+        {
+            var players = Duel("Premeditation");
+            float plain = Plain(players[0]);
+            var log = Log();
+            Drain(players[0], players[1]);
+            Assert.Contains("Premeditation: player 0 reloaded for 3.00s -> +90 % damage", log.ToString());
+            Assert.Equal(plain * 1.9f, Damage(players[0], players[1]), 1);
+        }
+
+        [Fact]
+        public void OneMoreBoostsHitsInAStreakAndAMissCostsTenPercent()
+        {
+            var players = Duel("One More...");
+            float plain = Plain(players[0]);
+            Assert.Equal(plain * 2f, Damage(players[0], players[1]), 1);
+            Assert.Equal(plain * 2f, Damage(players[0], players[1]), 1);
+            Assert.Equal(0f, Damage(players[0], players[1], new Vector3(-4f, 10f, 0f)));
+            EngineLoop.Run(0.5f);
+            Assert.Equal(plain * 0.9f, Damage(players[0], players[1]), 1);
+        }
+
+        [Theory]
+        [InlineData(4f, 1.6f)]
+        [InlineData(20f, 1f)]
+        public void PointBlankBoostsOnlyCloseHits(float apart, float factor)
+        {
+            var players = Duel("Point Blank");
+            Hover(players, apart);
+            Assert.Equal(Plain(players[0]) * factor, Damage(players[0], players[1]), 1);
+        }
+
+        [Fact]
+        public void RazorSharpCutsANearMissOnce()
+        {
+            var players = Duel("Razor Sharp");
+            Assert.Equal(Plain(players[0]) * 0.4f, Damage(players[0], players[1], players[1].transform.position + Vector3.up * 1.1f), 1);
+            Assert.Equal(0f, Damage(players[0], players[1], players[1].transform.position + Vector3.up * 2.5f));
+        }
+
+        [Fact]
+        public void WraparoundBringsABulletBackFromTheOtherSide()
+        {
+            var players = Duel("Wraparound");
+            Gun gun = players[0].data.weaponHandler.gun;
+            gun.ignoreWalls = true;
+            gun.gravity = 0f;
+            Assert.Equal(Plain(players[0]), Damage(players[0], players[1], players[0].transform.position + Vector3.left), 1);
+        }
+
+        [Fact]
+        public void RainBulletsStopOverAnEnemyAndRainDown()
+        {
+            var players = Duel("Rain Bullets");
+            Hover(players, 7f);
+            players[0].transform.position += Vector3.up * 4f;
+            EngineLoop.Step();
+            Assert.Equal(Plain(players[0]), Damage(players[0], players[1], players[0].transform.position + Vector3.right), 1);
+        }
+
+        [Fact]
+        public void ShrapnelSplitsEachBulletIntoThreeWeakerFragments()
+        {
+            var players = Duel("Shrapnel");
+            Hover(players, 24f);
+            float damage = Fire(players[0], players[1]).Single().damage;
+            List<ProjectileHit> mine = null;
+            for (int i = 0; i < 15; i++)
+            {
+                EngineLoop.Step();
+                mine = Object.FindObjectsOfType<ProjectileHit>().Where(b => b.ownPlayer == players[0]).ToList();
+                if (mine.Count > 1) break;
+            }
+            EngineLoop.Step();
+            Assert.Equal(3, mine.Count);
+            Assert.All(mine, b => Assert.Equal(damage * 0.6f, b.damage, 1));
+        }
+
+        [Fact]
+        public void SidearmFiresAPlainHalfDamagePistolWhileReloading()
+        {
+            var players = Duel("Sidearm");
+            Gun gun = players[0].data.weaponHandler.gun;
+            players[1].data.maxHealth = players[1].data.health = 100000f;
+            for (int i = 0; i < 20 && !gun.isReloading; i++) Fire(players[0], players[1]);
+            EngineLoop.Run(0.3f);
+            players[1].data.health = 100000f;
+            players[0].data.input.shootIsPressed = true;
+            EngineLoop.Run(1f);
+            players[0].data.input.shootIsPressed = false;
+            EngineLoop.Run(0.3f);
+            Assert.True(gun.isReloading);
+            Assert.Equal(Plain(players[0]) * 0.5f * 3f, 100000f - players[1].data.health, 1);
+        }
+
+        [Fact]
+        public void BoxerComesFromItsComboAndThrowsGlovesWithoutUsingAmmo()
+        {
+            var players = Duel("Punchy Bullets", "Punching Glove", "Heavyweight");
+            EngineLoop.Run(1.5f);
+            Hover(players, 4f);
+            Assert.Equal(new[] { "Boxer" }, players[0].data.currentCards.Select(c => c.cardName));
+            GunAmmo ammo = players[0].data.weaponHandler.gun.GetComponentInChildren<GunAmmo>();
+            int loaded = ammo.currentAmmo;
+            Assert.NotNull(Fire(players[0], players[1]).Single().GetComponent<BoxerGlove>());
+            Assert.True(Damage(players[0], players[1]) > 0f);
+            Assert.Equal(loaded, ammo.currentAmmo);
+        }
+
+        [Theory]
+        [InlineData(3f, true)]
+        [InlineData(12f, false)]
+        public void NinjaSlashesWithinReachWithoutAmmo(float apart, bool cuts)
+        {
+            var players = Duel("Ninja");
+            Hover(players, apart);
+            GunAmmo ammo = players[0].data.weaponHandler.gun.GetComponentInChildren<GunAmmo>();
+            int loaded = ammo.currentAmmo;
+            players[1].data.maxHealth = players[1].data.health = 100000f;
+            players[0].data.input.aimDirection = Vector3.right;
+            players[0].data.input.shootIsPressed = true;
+            EngineLoop.Step();
+            players[0].data.input.shootIsPressed = false;
+            EngineLoop.Run(0.5f);
+            Assert.Equal(cuts, players[1].data.health < 100000f);
+            Assert.Equal(loaded, ammo.currentAmmo);
+        }
+
+        [Fact]
+        public void FlamethrowerBurnsWhatTheHeldFlameReaches()
+        {
+            var players = Duel("Flamethrower");
+            players[1].data.maxHealth = players[1].data.health = 100000f;
+            players[0].data.input.aimDirection = Vector3.right;
+            players[0].data.input.shootIsPressed = true;
+            EngineLoop.Run(1f);
+            players[0].data.input.shootIsPressed = false;
+            float after = players[1].data.health;
+            Assert.True(after < 100000f);
+            Assert.NotNull(players[1].GetComponent<BurnEffect>());
+            EngineLoop.Run(1f);
+            Assert.True(players[1].data.health < after);
+        }
+
+        [Fact]
+        public void PrecisionShooterBanksIdleTimeIntoABiggerShot()
+        {
+            var players = Host.Fresh();
+            foreach (Player p in players) p.GetComponent<PlayerAIBot>().enabled = false;
+            GameSetup.Wanted[0] = new Queue<string>(new[] { "Precision Shooter" });
+            GameSetup.Wanted[1] = new Queue<string>(new[] { "Big Mag" });
+            GameSetup.StartGame();
+            for (int i = 0; i < 1000 && !GM_ArmsRace.instance.battleOngoing; i++) EngineLoop.Step();
+            Hover(players, 8f);
+            var log = Log();
+            EngineLoop.Run(5f - 0.02f);
+            float plain = Plain(players[0]);
+            players[1].data.maxHealth = players[1].data.health = 100000f;
+            ProjectileHit bullet = Fire(players[0], players[1]).Single();
+            Assert.Equal(1.25f, bullet.transform.localScale.x, 2);
+            Assert.Equal(plain * 2f, bullet.damage, 0);
+            Assert.Contains("Precision Shooter: player 0 fires after 5.0s", log.ToString());
+            EngineLoop.Run(0.5f);
+            Assert.Equal(plain * 2f, Damage(players[0], players[1]), 0);
+            EngineLoop.Run(1.5f);
+            Assert.InRange(Damage(players[0], players[1]) / plain, 1.1f, 1.4f);
         }
     }
 }
