@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using LanroRex.Cards;
+using LanroRex.Effects;
 using UnityEngine;
 using Xunit;
 
@@ -214,14 +215,16 @@ namespace LanroRex.Tests
             Assert.True(Damage(players[0], players[1]) > plain * 1.5f);
         }
 
-        [Fact]
-        public void SilverBulletDoublesTheLastRoundOfTheMagazine()
+        [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        public void SilverBulletBoostsTheLastRoundOfTheMagazineByEachCopy(int copies)
         {
-            var players = Duel("Silver Bullet");
+            var players = Duel(Enumerable.Repeat("Silver Bullet", copies).ToArray());
             float plain = Plain(players[0]);
             Assert.Equal(plain, Damage(players[0], players[1]), 1);
             Assert.Equal(plain, Damage(players[0], players[1]), 1);
-            Assert.Equal(plain * 2f, Damage(players[0], players[1]), 1);
+            Assert.Equal(plain * (1 + copies), Damage(players[0], players[1]), 1);
         }
 
         [Fact]
@@ -474,6 +477,38 @@ namespace LanroRex.Tests
             Assert.Equal(plain * 2f, Damage(players[0], players[1]), 0);
             EngineLoop.Run(1.5f);
             Assert.InRange(Damage(players[0], players[1]) / plain, 1.1f, 1.4f);
+        }
+
+        [Theory]
+        [InlineData("Rock", 3, typeof(RockBullet))]
+        [InlineData("Block this!", 4, typeof(BoulderBullet))]
+        [InlineData("Keg Launcher", 4, typeof(KegBullet))]
+        public void EveryNthBulletCountsOnWhileACopyRemains(string card, int nth, System.Type marker)
+        {
+            var players = Duel(card, card);
+            ModdingUtils.Utils.Cards.instance.RemoveCardsFromPlayer(players[0], new[] { 0 });
+            Hover(players, 8f);
+            var marked = Enumerable.Range(1, nth * 2).Where(_ => Fire(players[0], players[1]).Single().GetComponent(marker) != null).ToList();
+            Assert.Equal(2, marked.Count);
+            ModdingUtils.Utils.Cards.instance.RemoveCardsFromPlayer(players[0], new[] { 0 });
+            Hover(players, 8f);
+            Assert.DoesNotContain(Enumerable.Range(0, nth), _ => Fire(players[0], players[1]).Single().GetComponent(marker) != null);
+        }
+
+        [Fact]
+        public void FireTimeRollsComeOutTheSameOnEveryPeer()
+        {
+            var players = Duel("Disco Rounds", "Russian Roulette", "Russian Roulette");
+            for (int i = 0; i < 8; i++)
+            {
+                ProjectileHit bullet = Fire(players[0], players[1]).Single();
+                GameObject copy = Photon.Pun.PhotonNetwork.Instantiate(ProjectileHit.BulletName, bullet.transform.position, bullet.transform.rotation);
+                copy.GetComponent<ProjectileInit>().RPCA_Init(players[0].playerID, 1, 1f, bullet.GetComponent<BulletSeed>().Seed);
+                Assert.Equal(bullet.move.localForce, copy.GetComponent<MoveTransform>().localForce);
+                Assert.Equal(bullet.GetComponent<SpawnedAttack>().color, copy.GetComponent<SpawnedAttack>().color);
+                Assert.Equal(bullet.transform.localScale, copy.transform.localScale);
+                Object.Destroy(copy);
+            }
         }
     }
 }
