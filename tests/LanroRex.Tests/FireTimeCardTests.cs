@@ -66,7 +66,7 @@ namespace LanroRex.Tests
         private static void Drain(Player shooter, Player target)
         {
             Gun gun = shooter.data.weaponHandler.gun;
-            for (int i = 0; i < 20 && !gun.isReloading; i++) Fire(shooter, target);
+            for (int i = 0; i < 40 && !gun.isReloading; i++) Fire(shooter, target);
             for (int i = 0; i < 500 && gun.isReloading; i++) EngineLoop.Step();
             EngineLoop.Run(0.5f);
         }
@@ -250,14 +250,16 @@ namespace LanroRex.Tests
             Assert.False(players[0].data.weaponHandler.gun.isReloading);
         }
 
-        [Fact]
-        public void RevolverCapsTheMagazineAtSix()
+        [Theory]
+        [InlineData("Big Mag", 6)]
+        [InlineData("Uzi", 21)]
+        public void RevolverCapsTheMagazineAtSixUnlessAnotherGunLookLiftsIt(string other, int rounds)
         {
-            var players = Duel("Revolver", "Big Mag");
+            var players = Duel("Revolver", other);
             GunAmmo ammo = players[0].data.weaponHandler.gun.GetComponentInChildren<GunAmmo>();
             Drain(players[0], players[1]);
-            Assert.Equal(6, ammo.currentAmmo);
-            for (int i = 0; i < 5; i++) Fire(players[0], players[1]);
+            Assert.Equal(rounds, ammo.currentAmmo);
+            for (int i = 0; i < rounds - 1; i++) Fire(players[0], players[1]);
             Assert.False(players[0].data.weaponHandler.gun.isReloading);
             Fire(players[0], players[1]);
             Assert.True(players[0].data.weaponHandler.gun.isReloading);
@@ -406,18 +408,42 @@ namespace LanroRex.Tests
             Assert.Equal(Plain(players[0]) * 0.5f * 3f, 100000f - players[1].data.health, 1);
         }
 
-        [Fact]
-        public void BoxerComesFromItsComboAndThrowsGlovesWithoutUsingAmmo()
+        /// <summary>Player 0 merges Punchy Bullets, Punching Glove and Heavyweight into Boxer; the pair hovers that far apart.</summary>
+        private static List<Player> BoxerDuel(float apart)
         {
             var players = Duel("Punchy Bullets", "Punching Glove", "Heavyweight");
             EngineLoop.Run(1.5f);
-            Hover(players, 4f);
+            Hover(players, apart);
             Assert.Equal(new[] { "Boxer" }, players[0].data.currentCards.Select(c => c.cardName));
+            return players;
+        }
+
+        [Fact]
+        public void BoxerComesFromItsComboAndThrowsGlovesWithoutUsingAmmo()
+        {
+            var players = BoxerDuel(4f);
             GunAmmo ammo = players[0].data.weaponHandler.gun.GetComponentInChildren<GunAmmo>();
             int loaded = ammo.currentAmmo;
             Assert.NotNull(Fire(players[0], players[1]).Single().GetComponent<BoxerGlove>());
             Assert.True(Damage(players[0], players[1]) > 0f);
             Assert.Equal(loaded, ammo.currentAmmo);
+        }
+
+        [Fact]
+        public void BoxerStunsAnEnemyKnockedIntoAWall()
+        {
+            var players = BoxerDuel(4f);
+            Damage(players[0], players[1]);
+            EngineLoop.Run(0.6f);
+            Assert.False(players[1].data.isStunned);
+            players[0].transform.position = new Vector3(24f, -9f, 0f);
+            players[1].transform.position = new Vector3(28f, -9f, 0f);
+            Damage(players[0], players[1]);
+            for (int i = 0; i < 30 && !players[1].data.isStunned; i++) EngineLoop.Step();
+            Assert.True(players[1].data.isStunned);
+            Assert.Contains(Object.FindObjectsOfType<TextMesh>(), t => t.text == "BAM!");
+            EngineLoop.Run(1.6f);
+            Assert.False(players[1].data.isStunned);
         }
 
         [Theory]
@@ -509,6 +535,18 @@ namespace LanroRex.Tests
                 Assert.Equal(bullet.transform.localScale, copy.transform.localScale);
                 Object.Destroy(copy);
             }
+        }
+
+        [Fact]
+        public void NinjaDashSlashesThroughAnEnemyOnBlock()
+        {
+            var players = Duel("Ninja");
+            players[1].data.maxHealth = players[1].data.health = 100000f;
+            players[0].data.input.aimDirection = Vector3.right;
+            players[0].data.input.shieldWasPressed = true;
+            EngineLoop.Run(0.3f);
+            Assert.True(players[0].transform.position.x > 4.5f, players[0].transform.position.ToString());
+            Assert.Equal(Plain(players[0]), 100000f - players[1].data.health, 1);
         }
     }
 }
