@@ -548,5 +548,47 @@ namespace LanroRex.Tests
             Assert.True(players[0].transform.position.x > 4.5f, players[0].transform.position.ToString());
             Assert.Equal(Plain(players[0]), 100000f - players[1].data.health, 1);
         }
+
+        [Fact]
+        public void KegExplosionHurtsItsShooterToo()
+        {
+            var players = Duel("Keg Launcher");
+            Hover(players, 3f);
+            for (int i = 0; i < 3; i++) Damage(players[0], players[1]);
+            players[0].data.maxHealth = players[0].data.health = 100000f;
+            Damage(players[0], players[1]);
+            EngineLoop.Run(0.3f);
+            Assert.True(players[0].data.health < 100000f);
+        }
+
+        [Fact]
+        public void FlamethrowerBurnsThroughABlock()
+        {
+            var players = Duel("Flamethrower");
+            players[1].data.maxHealth = players[1].data.health = 100000f;
+            players[1].data.input.shieldWasPressed = true;
+            players[0].data.input.aimDirection = Vector3.right;
+            players[0].data.input.shootIsPressed = true;
+            EngineLoop.Run(0.24f);
+            Assert.True(players[1].data.block.IsBlocking());
+            Assert.True(players[1].data.health < 100000f);
+        }
+
+        [Fact]
+        public void SidearmHitsLeaveTheOwnersCardEffectsOut()
+        {
+            var players = Duel("Sidearm", "Point Blank");
+            Hover(players, 4f);
+            Gun gun = players[0].data.weaponHandler.gun;
+            Assert.Equal(Plain(players[0]) * 1.6f, Damage(players[0], players[1]), 1);
+            for (int i = 0; i < 20 && !gun.isReloading; i++) Fire(players[0], players[1]);
+            EngineLoop.Run(0.3f);
+            players[1].data.health = 100000f;
+            players[0].data.input.shootIsPressed = true;
+            EngineLoop.Step();
+            players[0].data.input.shootIsPressed = false;
+            EngineLoop.Run(0.3f);
+            Assert.Equal(Plain(players[0]) * 0.5f, 100000f - players[1].data.health, 1);
+        }
     }
 }
