@@ -29,6 +29,28 @@ namespace LanroRex.Tests
             EngineLoop.Step();
         }
 
+        /// <summary>A versus game, bots off, where player 0 picks the card (player 1 Big Mag); the pair hovers once the battle is on.</summary>
+        private static List<Player> Versus(string card)
+        {
+            var players = Host.Fresh();
+            foreach (Player p in players) p.GetComponent<PlayerAIBot>().enabled = false;
+            GameSetup.Wanted[0] = new Queue<string>(new[] { card });
+            GameSetup.Wanted[1] = new Queue<string>(new[] { "Big Mag" });
+            GameSetup.StartGame();
+            for (int i = 0; i < 1000 && !GM_ArmsRace.instance.battleOngoing; i++) EngineLoop.Step();
+            Hover(players, 8f);
+            return players;
+        }
+
+        /// <summary>Player 1 dies; the next point's battle starts and the pair hovers again.</summary>
+        private static void NextPoint(List<Player> players)
+        {
+            players[1].data.healthHandler.CallTakeDamage(Vector2.right * 1e6f, players[1].transform.position, null, players[0]);
+            for (int i = 0; i < 1000 && GM_ArmsRace.instance.battleOngoing; i++) EngineLoop.Step();
+            for (int i = 0; i < 1000 && !GM_ArmsRace.instance.battleOngoing; i++) EngineLoop.Step();
+            Hover(players, 8f);
+        }
+
         /// <summary>One pull of the trigger toward the target (or a point); the bullets it fired.</summary>
         private static List<ProjectileHit> Fire(Player shooter, Player target, Vector3? at = null)
         {
@@ -484,13 +506,7 @@ namespace LanroRex.Tests
         [Fact]
         public void PrecisionShooterBanksIdleTimeIntoABiggerShot()
         {
-            var players = Host.Fresh();
-            foreach (Player p in players) p.GetComponent<PlayerAIBot>().enabled = false;
-            GameSetup.Wanted[0] = new Queue<string>(new[] { "Precision Shooter" });
-            GameSetup.Wanted[1] = new Queue<string>(new[] { "Big Mag" });
-            GameSetup.StartGame();
-            for (int i = 0; i < 1000 && !GM_ArmsRace.instance.battleOngoing; i++) EngineLoop.Step();
-            Hover(players, 8f);
+            var players = Versus("Precision Shooter");
             var log = Log();
             EngineLoop.Run(5f - 0.02f);
             float plain = Plain(players[0]);
@@ -589,6 +605,28 @@ namespace LanroRex.Tests
             players[0].data.input.shootIsPressed = false;
             EngineLoop.Run(0.3f);
             Assert.Equal(Plain(players[0]) * 0.5f, 100000f - players[1].data.health, 1);
+        }
+
+        [Fact]
+        public void TacticalReloadRefillsItsFastReloadsEachPoint()
+        {
+            var players = Versus("Tactical Reload");
+            for (int i = 0; i < 3; i++) ReloadSeconds(players[0], players[1]);
+            Assert.Equal(2f, ReloadSeconds(players[0], players[1]), 0.05f);
+            NextPoint(players);
+            Assert.Equal(0.8f, ReloadSeconds(players[0], players[1]), 0.05f);
+        }
+
+        [Fact]
+        public void OneMoreStartsEachPointBoostedAgainAfterAMiss()
+        {
+            var players = Versus("One More...");
+            float plain = Plain(players[0]);
+            Assert.Equal(0f, Damage(players[0], players[1], new Vector3(-4f, 10f, 0f)));
+            EngineLoop.Run(0.5f);
+            Assert.Equal(plain * 0.9f, Damage(players[0], players[1]), 1);
+            NextPoint(players);
+            Assert.Equal(plain * 2f, Damage(players[0], players[1]), 1);
         }
     }
 }
