@@ -74,15 +74,18 @@ namespace LanroRex.Tests
             return 100000f - target.data.health;
         }
 
-        private static readonly System.Text.StringBuilder Lines = new System.Text.StringBuilder();
+        /// <summary>The plug-in's log lines, collected from the first use on.</summary>
+        private static readonly System.Text.StringBuilder Lines = Listen();
+
+        private static System.Text.StringBuilder Listen()
+        {
+            var lines = new System.Text.StringBuilder();
+            BepInEx.Logging.ManualLogSource.LineWritten += line => lines.AppendLine(line);
+            return lines;
+        }
 
         /// <summary>The plug-in's log from now on.</summary>
-        private static System.Text.StringBuilder Log()
-        {
-            if (Lines.Length == 0) BepInEx.Logging.ManualLogSource.LineWritten += line => Lines.AppendLine(line);
-            Lines.Clear().AppendLine();
-            return Lines;
-        }
+        private static System.Text.StringBuilder Log() => Lines.Clear();
 
         /// <summary>Fires until the magazine loaded before the picks is empty, then waits out the reload.</summary>
         private static void Drain(Player shooter, Player target)
@@ -121,7 +124,7 @@ namespace LanroRex.Tests
         {
             var players = Duel("Momentum");
             Assert.Equal(Plain(players[0]), Damage(players[0], players[1]), 1);
-            players[0].transform.position = new Vector3(-8f, -13f, 0f);
+            players[0].transform.position = new Vector3(-8f, -9f, 0f);
             players[0].data.input.direction = Vector3.right;
             EngineLoop.Run(0.3f);
             Assert.Equal(Plain(players[0]) * 1.2f, Damage(players[0], players[1]), 1);
@@ -368,7 +371,7 @@ namespace LanroRex.Tests
         }
 
         [Fact]
-        public void RazorSharpCutsANearMissOnce()
+        public void RazorSharpCutsOnlyANearMiss()
         {
             var players = Duel("Razor Sharp");
             Assert.Equal(Plain(players[0]) * 0.4f, Damage(players[0], players[1], players[1].transform.position + Vector3.up * 1.1f), 1);
