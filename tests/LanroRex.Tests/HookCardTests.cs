@@ -310,5 +310,170 @@ namespace LanroRex.Tests
             FirstFight(1f);
             Assert.Equal(1.1f * 1.12f, gun.damage, 3);
         }
+    
+        /// <summary>Bots stand still and hold fire (for timed effects that a kill would cut short).</summary>
+        private static void Idle(List<Player> players) => players.ForEach(p => p.GetComponent<PlayerAIBot>().enabled = false);
+
+        /// <summary>Steps until the given number of points (or rounds) has ended.</summary>
+        private static void UntilEnded(int points = 0, int rounds = 0)
+        {
+            int p = 0, r = 0;
+            Action pe = () => p++, re = () => r++;
+            GameSetup.PointEnded += pe;
+            GameSetup.RoundEnded += re;
+            try { Assert.True(StepUntil(() => p >= points && r >= rounds, 200f)); }
+            finally { GameSetup.PointEnded -= pe; GameSetup.RoundEnded -= re; }
+        }
+
+        [Fact]
+        public void CoinFlipCopiesStackOnOneFlipEachRoundAndAreRevertedAtRoundEnd()
+        {
+            var players = Versus(pointSeconds: 5f);
+            Idle(players);
+            Host.Give(players[0], "Coin Flip");
+            Host.Give(players[0], "Coin Flip");
+            Gun gun = players[0].data.weaponHandler.gun;
+            FirstFight(1f);
+            string flip = _log.Single(l => l.Contains("Coin Flip: player 0 got"));
+            if (flip.Contains("heads")) Assert.Equal(4f, gun.damage, 3);
+            else Assert.Equal((1f, 0.3f * 2.25f), (gun.damage, gun.attackSpeed));
+            Assert.Contains("(2 copies)", flip);
+            bool reverted = false;
+            Action check = () => reverted = gun.damage == 1f && Mathf.Approximately(gun.attackSpeed, 0.3f);
+            GameSetup.RoundEnded += check;
+            try { UntilEnded(rounds: 1); }
+            finally { GameSetup.RoundEnded -= check; }
+            Assert.True(reverted);
+        }
+
+        [Fact]
+        public void RollTheDiceGivesTheRolledFacesStatsForTheRound()
+        {
+            var players = Versus(points: 9, pointSeconds: 5f);
+            Host.Give(players[0], "Roll the Dice");
+            FirstFight(1f);
+            CharacterData d = players[0].data;
+            Gun gun = d.weaponHandler.gun;
+            var faces = new Dictionary<int, Func<bool>>
+            {
+                [1] = () => Mathf.Approximately(d.maxHealth, 40f),
+                [2] = () => d.block.additionalBlocks == 4,
+                [3] = () => Mathf.Approximately(gun.damage, 8.5f) && gun.GetComponentInChildren<GunAmmo>().maxAmmo == 1,
+                [4] = () => Mathf.Approximately(d.maxHealth, 200f) && Mathf.Approximately(d.stats.lifeSteal, 1.5f),
+                [5] = () => gun.reflects == 10,
+                [6] = () => Mathf.Approximately(gun.attackSpeed, 0.3f / 11f),
+            };
+            string roll = _log.Single(l => l.Contains("Roll the Dice: player 0 rolled a"));
+            Assert.True(faces[roll.Last() - '0'](), roll);
+        }
+
+        [Fact]
+        public void StrengthInNumbersGivesFifteenPercentPerOpponent()
+        {
+            var players = Versus(bots: 3, points: 9, pointSeconds: 5f);
+            Host.Give(players[0], "Strength in Numbers");
+            FirstFight(1f);
+            Assert.Equal(1.3f, players[0].data.weaponHandler.gun.damage, 3);
+            Assert.Equal(1f, players[1].data.weaponHandler.gun.damage, 3);
+        }
+
+        [Fact]
+        public void SugarRushSpeedsUpTheFirstTenSecondsOfEachFight()
+        {
+            var players = Versus(pointSeconds: 30f);
+            Idle(players);
+            Host.Give(players[0], "Sugar Rush");
+            FirstFight(1f);
+            Assert.Equal(1.25f, players[0].data.stats.movementSpeed, 3);
+            EngineLoop.Run(10f);
+            Assert.Equal(1f, players[0].data.stats.movementSpeed, 3);
+        }
+
+        [Fact]
+        public void UnderdogWakesAfterThreeLostPointsInARowAndSleepsAfterAWin()
+        {
+            var players = Versus(points: 9);
+            Idle(players);
+            Host.Give(players[0], "Underdog");
+            Host.Give(players[1], "Heavyweight");
+            Gun gun = players[0].data.weaponHandler.gun;
+            GameSetup.StartGame();
+            UntilEnded(points: 3);
+            Assert.Equal(1f, gun.damage);
+            Assert.True(StepUntil(() => gun.damage > 1f, 2f));
+            Assert.Equal((2f, 2f, 1), (gun.damage, players[0].data.stats.movementSpeed, players[0].data.block.additionalBlocks));
+            Assert.Contains(_log, l => l.Contains("Underdog: player 0 lost 3 points in a row, active"));
+            players[1].data.health = 1f;
+            UntilEnded(points: 1);
+            EngineLoop.Run(1f);
+            Assert.Equal(1f, gun.damage);
+        }
+
+        [Fact]
+        public void HeartOfDarknessDarkensTheLocalNonHolderForFiveSeconds()
+        {
+            var players = Versus(pointSeconds: 30f);
+            Idle(players);
+            players[1].data.view.IsMine = false;
+            Host.Give(players[1], "Heart of Darkness");
+            FirstFight(1f);
+            Assert.Contains(_log, l => l.Contains("Heart of Darkness: player 0's screen goes dark for 5s"));
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<Darkness>());
+            EngineLoop.Run(5f);
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType<Darkness>());
+        }
+
+        [Fact]
+        public void AHotPotatoLandsOnSomeoneAtPointStartAndExplodesForFortyPercentWithoutKilling()
+        {
+            var players = Versus(pointSeconds: 30f);
+            Idle(players);
+            Host.Give(players[0], "Hot Potato");
+            FirstFight();
+            string spawn = _log.Single(l => l.Contains("Hot Potato: bomb ") && l.Contains(" for player"));
+            Player holder = players[spawn.Last() - '0'];
+            holder.data.health = 30f;
+            Assert.True(StepUntil(() => _log.Any(l => l.Contains(" exploded on player " + holder.playerID)), 10f));
+            Assert.False(holder.data.dead);
+            Assert.True(holder.data.health > 0f && holder.data.health < 30f);
+        }
+
+        [Fact]
+        public void ItRainsItPoursBurnsEveryoneButTheHolderAndChangesWeatherEachFight()
+        {
+            var players = Versus(points: 9, pointSeconds: 5f);
+            Idle(players);
+            Host.Give(players[0], "It rains, it pours!");
+            // The stand-in arena has a roof, which is cover from the rain; the game's maps are open at the top.
+            UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectsOfType<BoxCollider2D>().Single(c => c.transform.position.y == GameSetup.HalfHeight).gameObject);
+            FirstFight();
+            players.ForEach(p => p.transform.position = new Vector3(p.playerID == 0 ? -22f : 22f, -GameSetup.HalfHeight + 2f, 0f));
+            EngineLoop.Run(4f);
+            Assert.Contains(_log, l => l.Contains("It rains, it pours: player 0 brings acid rain"));
+            Assert.Equal(players[0].data.maxHealth, players[0].data.health);
+            Assert.True(players[1].data.health < players[1].data.maxHealth);
+            UntilEnded(points: 1);
+            Assert.True(StepUntil(() => _log.Any(l => l.Contains("It rains, it pours: player 0 brings lava"))));
+        }
+
+        [Fact]
+        public void DeadOrAliveMarksTheLeadersWhoThenTakeMoreDamage()
+        {
+            var players = Versus(points: 9, pointSeconds: 0.5f);
+            Idle(players);
+            Host.Give(players[0], "Dead or Alive");
+            Host.Give(players[1], "Heavyweight");
+            FirstFight();
+            Assert.DoesNotContain(_log, l => l.Contains("is wanted"));
+            UntilEnded(points: 1);
+            Assert.True(StepUntil(() => GM_ArmsRace.instance.battleOngoing));
+            Assert.Contains(_log, l => l.Contains("Dead or Alive: player 1 is wanted (+25% damage taken, 1 copies)"));
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<TextMesh>(), t => t.text == "WANTED");
+            float before = players[1].data.health, other = players[0].data.health;
+            players[1].data.healthHandler.DoDamage(Vector2.up * 10f, Vector2.zero, Color.red);
+            players[0].data.healthHandler.DoDamage(Vector2.up * 10f, Vector2.zero, Color.red);
+            Assert.Equal(12.5f, before - players[1].data.health, 2);
+            Assert.Equal(10f, other - players[0].data.health, 2);
+        }
     }
 }
