@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Logging;
 using LanroRex.Cards;
+using LanroRex.Effects;
 using UnboundLib;
 using UnityEngine;
 using Xunit;
@@ -474,6 +475,179 @@ namespace LanroRex.Tests
             players[0].data.healthHandler.DoDamage(Vector2.up * 10f, Vector2.zero, Color.red);
             Assert.Equal(12.5f, before - players[1].data.health, 2);
             Assert.Equal(10f, other - players[0].data.health, 2);
+        }
+    
+        [Fact]
+        public void FireUpGrowsWithEachKillAndHalvesWhenItsHolderLosesAPoint()
+        {
+            var players = Versus(points: 9, pointSeconds: 30f);
+            Host.Give(players[0], "Fire Up!");
+            Host.Give(players[1], "Glass Cannon");
+            Gun gun = players[0].data.weaponHandler.gun;
+            GameSetup.StartGame();
+            Assert.True(StepUntil(() => _log.Any(l => l.Contains("Fire Up!: player 0 got a kill, 2 stacks")), 120f), string.Join("\n", _log));
+            Assert.True(StepUntil(() => GM_ArmsRace.instance.battleOngoing));
+            Assert.Equal(1.24f, gun.damage, 3);
+            players[0].data.healthHandler.DoDamage(Vector2.up * 1000f, Vector2.zero, Color.red, null, players[1]);
+            Assert.True(StepUntil(() => _log.Any(l => l.Contains("Fire Up!: player 0 lost the point, 2 -> 1 stacks"))));
+        }
+
+        // ---- pick phase and card pool ----
+
+        private static CardInfo.Rarity Rarity(string name) => RarityLib.Utils.RarityUtils.GetRarity(name);
+
+        private static CardInfo Held(Player p, string title) => p.data.currentCards.First(c => c.cardName == title);
+
+        /// <summary>The card title named in the plug-in's last log line holding the text, between it and the end (or the given tail).</summary>
+        private string Named(string text, string tail = "")
+        {
+            string line = _log.Last(l => l.Contains(":LanroRex] ") && l.Contains(text));
+            string rest = line.Substring(line.IndexOf(text) + text.Length);
+            return tail == "" ? rest : rest.Substring(0, rest.IndexOf(tail));
+        }
+
+        [Fact]
+        public void MysteryBoxOpensIntoTwoNonCurseCardsPerCopyOnce()
+        {
+            var players = Versus(points: 9);
+            Host.Give(players[0], "Mystery Box");
+            Host.Give(players[0], "Mystery Box");
+            FirstFight();
+            Assert.Equal(4, _log.Count(l => l.Contains("Mystery Box: player 0 gets")));
+            Assert.True(players[0].data.currentCards.Count == 7 || _log.Any(l => l.Contains("Combos: player 0 merges")));
+            Assert.DoesNotContain(players[0].data.currentCards, c => Curses.Of(c) != null);
+        }
+
+        [Fact]
+        public void CopycatStealsACardFromAnOpponentForGood()
+        {
+            var players = Versus(points: 9);
+            Host.Give(players[0], "Copycat");
+            Host.Give(players[1], "Leech");
+            FirstFight();
+            string card = Named("Copycat: player 0 steals ", " from player 1");
+            Assert.Equal(1, Count(players[0], card));
+            Assert.Equal(card == "Big Mag" ? 1 : 0, Count(players[1], card));
+            Assert.Equal(1, Count(players[1], card == "Big Mag" ? "Leech" : "Big Mag"));
+        }
+
+        [Fact]
+        public void BetterCallSaulTurnsACommonIntoARare()
+        {
+            var players = Versus(points: 9);
+            Host.Give(players[0], "Better Call Saul");
+            Host.Give(players[0], "Featherweight");
+            FirstFight();
+            string deal = _log.Single(l => l.Contains("Better Call Saul: player 0's deal"));
+            string old = Named("'s deal", " becomes ").Split(": ").Last(), reward = Named(" becomes ");
+            Player target = deal.Contains("goes to player 1") ? players[1] : players[0];
+            Assert.Equal(CardInfo.Rarity.Rare, Held(target, reward).rarity);
+            Assert.Equal(target == players[0] ? 1 : 0, target.data.currentCards.Count(c => c.rarity == CardInfo.Rarity.Common));
+            Assert.Contains($": {old} becomes {reward}!", string.Join("\n", Popups));
+        }
+
+        [Fact]
+        public void RichPeopleProblemsTurnsIntoThreeEpics()
+        {
+            var players = Versus(points: 9);
+            Host.Give(players[0], "Rich People Problems");
+            FirstFight();
+            Assert.Equal(0, Count(players[0], "Rich People Problems"));
+            string[] epics = Named("Rich People Problems: player 0 gets ").Split(", ");
+            Assert.Equal(3, epics.Length);
+            Assert.All(epics, e => Assert.Equal(Rarity("Epic"), Held(players[0], e).rarity));
+            Assert.Contains($"Player 1 gets {string.Join(", ", epics)}!", string.Join("\n", Popups));
+        }
+
+        [Fact]
+        public void MainCharacterSyndromeBecomesALegendaryForOnePoint()
+        {
+            var players = Versus(points: 9);
+            Idle(players);
+            Host.Give(players[0], "Main Character Syndrome");
+            FirstFight();
+            string legendary = Named("Main Character Syndrome: player 0 gets ", " for a point");
+            Assert.Equal(Rarity("Legendary"), Held(players[0], legendary).rarity);
+            Assert.Equal(0, Count(players[0], "Main Character Syndrome"));
+            Assert.Contains($"Player 1 is the main character: {legendary}!", string.Join("\n", Popups));
+            UntilEnded(points: 1);
+            Assert.Equal(new[] { "Big Mag" }, Titles(players[0]));
+        }
+
+        [Fact]
+        public void HustlerLendsAnEpicForOnePointAndKeepsItsMalus()
+        {
+            var players = Versus(points: 9);
+            Idle(players);
+            Host.Give(players[0], "Hustler");
+            FirstFight();
+            string epic = Named("Hustler: player 0 gets ", " for a point");
+            Assert.Equal(Rarity("Epic"), Held(players[0], epic).rarity);
+            Assert.Contains($"Player 1 hustled an Epic: {epic}!", string.Join("\n", Popups));
+            UntilEnded(points: 1);
+            Assert.Equal(new[] { "Hustler", "Big Mag" }, Titles(players[0]));
+            Assert.Equal(0.88f, players[0].data.weaponHandler.gun.damage, 3);
+        }
+
+        [Fact]
+        public void KingpinLendsADifferentEpicEachFight()
+        {
+            var players = Versus(points: 9);
+            Idle(players);
+            Host.Give(players[0], "Kingpin");
+            FirstFight();
+            string first = Named("Kingpin: player 0 gets ", " for a point");
+            Assert.Equal(Rarity("Epic"), Held(players[0], first).rarity);
+            Assert.Contains($"Kingpin Player 1's cut this fight: {first}", string.Join("\n", Popups));
+            UntilEnded(points: 1);
+            Assert.True(StepUntil(() => GM_ArmsRace.instance.battleOngoing));
+            string second = Named("Kingpin: player 0 gets ", " for a point");
+            Assert.Equal(new[] { "Kingpin", "Big Mag", second }, Titles(players[0]));
+        }
+
+        [Fact]
+        public void ChaosEngineGivesAnExtraPickOfRareOrBetterNonCurseCards()
+        {
+            var players = Versus(points: 9);
+            Host.Give(players[0], "Chaos Engine");
+            GameSetup.Wanted[0] = new Queue<string>(new[] { "Big Mag" });
+            FirstFight();
+            Assert.Contains("Chaos Engine: Player 1 gets an extra pick!", string.Join("\n", Popups));
+            CardInfo extra = players[0].data.currentCards.Last();
+            Assert.Equal(3, players[0].data.currentCards.Count);
+            Assert.True(extra.rarity != CardInfo.Rarity.Common && extra.rarity != CardInfo.Rarity.Uncommon && Curses.Of(extra) == null, extra.cardName);
+        }
+
+        [Fact]
+        public void ChooseYourFateDealsOneHandOfLegendariesPerCopy()
+        {
+            var players = Versus(points: 9);
+            Host.Give(players[0], "Choose your fate");
+            GameSetup.Wanted.Remove(0);
+            FirstFight();
+            Assert.Contains(_log, l => l.Contains("Choose your fate: player 0 gets a hand of Legendaries (1/1 used)"));
+            Assert.Equal(Rarity("Legendary"), players[0].data.currentCards.Last().rarity);
+        }
+
+        [Fact]
+        public void TwistOfFateTwistsOfferedCardsToAnotherRarity()
+        {
+            var players = Versus(points: 9);
+            for (int i = 0; i < 7; i++) Host.Give(players[0], "Twist of Fate");
+            GameSetup.Wanted.Remove(0);
+            FirstFight();
+            Assert.Contains(_log, l => l.Contains("Twist of Fate: player 0's ") && l.Contains(" twists "));
+        }
+
+        [Fact]
+        public void TaxCollectorGainsSixPercentForEachRareAnOpponentPicks()
+        {
+            var players = Versus(points: 9, pointSeconds: 5f);
+            Host.Give(players[0], "Tax Collector");
+            Picks(players[1], "Light Blessed");
+            FirstFight(1f);
+            Assert.Contains(_log, l => l.Contains("Tax Collector: player 1 picked Light Blessed, player 0 now has 1 taxes"));
+            Assert.Equal(1.06f, players[0].data.weaponHandler.gun.damage, 3);
         }
     }
 }
