@@ -14,11 +14,15 @@ namespace LanroRex.Tests
     public class HookCardTests : IDisposable
     {
         private readonly List<string> _log = new List<string>();
-        private readonly int _popups = Unbound.ShownPopups.Count;
+        private readonly int _popups = Unbound.ShownPopups.Count, _errors = EngineLoop.ErrorCount;
 
         public HookCardTests() => ManualLogSource.LineWritten += _log.Add;
 
-        public void Dispose() => ManualLogSource.LineWritten -= _log.Add;
+        public void Dispose()
+        {
+            ManualLogSource.LineWritten -= _log.Add;
+            Assert.Equal(_errors, EngineLoop.ErrorCount);
+        }
 
         private List<string> Popups => Unbound.ShownPopups.Skip(_popups).ToList();
 
@@ -372,6 +376,7 @@ namespace LanroRex.Tests
         public void StrengthInNumbersGivesFifteenPercentPerOpponent()
         {
             var players = Versus(bots: 3, points: 9, pointSeconds: 5f);
+            Idle(players);
             Host.Give(players[0], "Strength in Numbers");
             FirstFight(1f);
             Assert.Equal(1.3f, players[0].data.weaponHandler.gun.damage, 3);
@@ -648,6 +653,27 @@ namespace LanroRex.Tests
             FirstFight(1f);
             Assert.Contains(_log, l => l.Contains("Tax Collector: player 1 picked Light Blessed, player 0 now has 1 taxes"));
             Assert.Equal(1.06f, players[0].data.weaponHandler.gun.damage, 3);
+        }
+    
+        [Theory]
+        [InlineData("Mystery Box", "Mystery Box: player 0 gets")]
+        [InlineData("Copycat", "Copycat: player 0 steals Leech from player 1")]
+        [InlineData("Hustler", "Hustler: player 0 gets")]
+        [InlineData("Kingpin", "Kingpin: player 0 gets")]
+        [InlineData("Main Character Syndrome", "Main Character Syndrome: player 0 gets")]
+        [InlineData("Rich People Problems", "Rich People Problems: player 0 gets")]
+        [InlineData("Coin Flip", "Coin Flip: player 0 got")]
+        [InlineData("Roll the Dice", "Roll the Dice: player 0 rolled a")]
+        [InlineData("Strength in Numbers", "Strength in Numbers: player 0, 1 opponents")]
+        [InlineData("It rains, it pours!", "It rains, it pours: player 0 brings acid rain")]
+        [InlineData("Hot Potato", "Hot Potato: bomb")]
+        public void InTheSandboxHookCardsActWhenAdded(string card, string logged)
+        {
+            var players = Host.Fresh(sandbox: true);
+            Host.Give(players[1], "Leech");
+            Host.Give(players[0], card);
+            EngineLoop.Run(2f);
+            Assert.Contains(_log, l => l.Contains(logged));
         }
     }
 }
