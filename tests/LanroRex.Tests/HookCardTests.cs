@@ -637,11 +637,11 @@ namespace LanroRex.Tests
         [Fact]
         public void TwistOfFateTwistsOfferedCardsToAnotherRarity()
         {
-            var players = Versus(points: 9);
+            var players = Versus();
             for (int i = 0; i < 7; i++) Host.Give(players[0], "Twist of Fate");
             GameSetup.Wanted.Remove(0);
-            FirstFight();
-            Assert.Contains(_log, l => l.Contains("Twist of Fate: player 0's ") && l.Contains(" twists "));
+            GameSetup.StartGame();
+            Assert.True(StepUntil(() => _log.Any(l => l.Contains("Twist of Fate: player 0's ") && l.Contains(" twists ")), 60f));
         }
 
         [Fact]
