@@ -249,9 +249,9 @@ namespace LanroRex.Tests
         }
 
         [Fact]
-        public void CurseOfOblivionEmptiesEveryCardBar()
+        public void CurseOfOblivionEmptiesEveryCardBarEvenALightBlessedOne()
         {
-            var players = Cursed("Curse of Oblivion", "Big Mag", "Featherweight");
+            var players = Cursed("Curse of Oblivion", "Light Blessed", "Featherweight");
             Assert.All(players, p => Assert.Empty(p.data.currentCards));
             Assert.Equal(3, players[1].data.weaponHandler.gun.GetComponentInChildren<GunAmmo>().maxAmmo);
         }
