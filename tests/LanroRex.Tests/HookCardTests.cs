@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Logging;
 using LanroRex.Cards;
+using LanroRex.Effects;
 using UnboundLib;
 using UnityEngine;
 using Xunit;
@@ -13,11 +14,15 @@ namespace LanroRex.Tests
     public class HookCardTests : IDisposable
     {
         private readonly List<string> _log = new List<string>();
-        private readonly int _popups = Unbound.ShownPopups.Count;
+        private readonly int _popups = Unbound.ShownPopups.Count, _errors = EngineLoop.ErrorCount;
 
         public HookCardTests() => ManualLogSource.LineWritten += _log.Add;
 
-        public void Dispose() => ManualLogSource.LineWritten -= _log.Add;
+        public void Dispose()
+        {
+            ManualLogSource.LineWritten -= _log.Add;
+            Assert.Equal(_errors, EngineLoop.ErrorCount);
+        }
 
         private List<string> Popups => Unbound.ShownPopups.Skip(_popups).ToList();
 
@@ -244,9 +249,9 @@ namespace LanroRex.Tests
         }
 
         [Fact]
-        public void CurseOfOblivionEmptiesEveryCardBar()
+        public void CurseOfOblivionEmptiesEveryCardBarEvenALightBlessedOne()
         {
-            var players = Cursed("Curse of Oblivion", "Big Mag", "Featherweight");
+            var players = Cursed("Curse of Oblivion", "Light Blessed", "Featherweight");
             Assert.All(players, p => Assert.Empty(p.data.currentCards));
             Assert.Equal(3, players[1].data.weaponHandler.gun.GetComponentInChildren<GunAmmo>().maxAmmo);
         }
@@ -309,6 +314,366 @@ namespace LanroRex.Tests
             Assert.Equal(1.1f * 1.08f, gun.damage, 3);
             FirstFight(1f);
             Assert.Equal(1.1f * 1.12f, gun.damage, 3);
+        }
+    
+        /// <summary>Bots stand still and hold fire (for timed effects that a kill would cut short).</summary>
+        private static void Idle(List<Player> players) => players.ForEach(p => p.GetComponent<PlayerAIBot>().enabled = false);
+
+        /// <summary>Steps until the given number of points (or rounds) has ended.</summary>
+        private static void UntilEnded(int points = 0, int rounds = 0)
+        {
+            int p = 0, r = 0;
+            Action pe = () => p++, re = () => r++;
+            GameSetup.PointEnded += pe;
+            GameSetup.RoundEnded += re;
+            try { Assert.True(StepUntil(() => p >= points && r >= rounds, 200f)); }
+            finally { GameSetup.PointEnded -= pe; GameSetup.RoundEnded -= re; }
+        }
+
+        [Fact]
+        public void CoinFlipCopiesStackOnOneFlipEachRoundAndAreRevertedAtRoundEnd()
+        {
+            var players = Versus(pointSeconds: 5f);
+            Idle(players);
+            Host.Give(players[0], "Coin Flip");
+            Host.Give(players[0], "Coin Flip");
+            Gun gun = players[0].data.weaponHandler.gun;
+            FirstFight(1f);
+            string flip = _log.Single(l => l.Contains("Coin Flip: player 0 got"));
+            if (flip.Contains("heads")) Assert.Equal(4f, gun.damage, 3);
+            else Assert.Equal((1f, 0.3f * 2.25f), (gun.damage, gun.attackSpeed));
+            Assert.Contains("(2 copies)", flip);
+            bool reverted = false;
+            Action check = () => reverted = gun.damage == 1f && Mathf.Approximately(gun.attackSpeed, 0.3f);
+            GameSetup.RoundEnded += check;
+            try { UntilEnded(rounds: 1); }
+            finally { GameSetup.RoundEnded -= check; }
+            Assert.True(reverted);
+        }
+
+        [Fact]
+        public void RollTheDiceGivesTheRolledFacesStatsForTheRound()
+        {
+            var players = Versus(points: 9, pointSeconds: 5f);
+            Host.Give(players[0], "Roll the Dice");
+            FirstFight(1f);
+            CharacterData d = players[0].data;
+            Gun gun = d.weaponHandler.gun;
+            var faces = new Dictionary<int, Func<bool>>
+            {
+                [1] = () => Mathf.Approximately(d.maxHealth, 40f),
+                [2] = () => d.block.additionalBlocks == 4,
+                [3] = () => Mathf.Approximately(gun.damage, 8.5f) && gun.GetComponentInChildren<GunAmmo>().maxAmmo == 1,
+                [4] = () => Mathf.Approximately(d.maxHealth, 200f) && Mathf.Approximately(d.stats.lifeSteal, 1.5f),
+                [5] = () => gun.reflects == 10,
+                [6] = () => Mathf.Approximately(gun.attackSpeed, 0.3f / 11f),
+            };
+            string roll = _log.Single(l => l.Contains("Roll the Dice: player 0 rolled a"));
+            Assert.True(faces[roll.Last() - '0'](), roll);
+        }
+
+        [Fact]
+        public void StrengthInNumbersGivesFifteenPercentPerOpponent()
+        {
+            var players = Versus(bots: 3, points: 9, pointSeconds: 5f);
+            Idle(players);
+            Host.Give(players[0], "Strength in Numbers");
+            FirstFight(1f);
+            Assert.Equal(1.3f, players[0].data.weaponHandler.gun.damage, 3);
+            Assert.Equal(1f, players[1].data.weaponHandler.gun.damage, 3);
+        }
+
+        [Fact]
+        public void SugarRushSpeedsUpTheFirstTenSecondsOfEachFight()
+        {
+            var players = Versus(pointSeconds: 30f);
+            Idle(players);
+            Host.Give(players[0], "Sugar Rush");
+            FirstFight(1f);
+            Assert.Equal(1.25f, players[0].data.stats.movementSpeed, 3);
+            EngineLoop.Run(10f);
+            Assert.Equal(1f, players[0].data.stats.movementSpeed, 3);
+        }
+
+        [Fact]
+        public void UnderdogWakesAfterThreeLostPointsInARowAndSleepsAfterAWin()
+        {
+            var players = Versus(points: 9);
+            Idle(players);
+            Host.Give(players[0], "Underdog");
+            Host.Give(players[1], "Heavyweight");
+            Gun gun = players[0].data.weaponHandler.gun;
+            GameSetup.StartGame();
+            UntilEnded(points: 3);
+            Assert.Equal(1f, gun.damage);
+            Assert.True(StepUntil(() => gun.damage > 1f, 2f));
+            Assert.Equal((2f, 2f, 1), (gun.damage, players[0].data.stats.movementSpeed, players[0].data.block.additionalBlocks));
+            Assert.Contains(_log, l => l.Contains("Underdog: player 0 lost 3 points in a row, active"));
+            players[1].data.health = 1f;
+            UntilEnded(points: 1);
+            EngineLoop.Run(1f);
+            Assert.Equal(1f, gun.damage);
+        }
+
+        [Fact]
+        public void HeartOfDarknessDarkensTheLocalNonHolderForFiveSeconds()
+        {
+            var players = Versus(pointSeconds: 30f);
+            Idle(players);
+            players[1].data.view.IsMine = false;
+            Host.Give(players[1], "Heart of Darkness");
+            FirstFight(1f);
+            Assert.Contains(_log, l => l.Contains("Heart of Darkness: player 0's screen goes dark for 5s"));
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<Darkness>());
+            EngineLoop.Run(5f);
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType<Darkness>());
+        }
+
+        [Fact]
+        public void AHotPotatoLandsOnSomeoneAtPointStartAndExplodesForFortyPercentWithoutKilling()
+        {
+            var players = Versus(pointSeconds: 30f);
+            Idle(players);
+            Host.Give(players[0], "Hot Potato");
+            FirstFight();
+            string spawn = _log.Single(l => l.Contains("Hot Potato: bomb ") && l.Contains(" for player"));
+            Player holder = players[spawn.Last() - '0'];
+            holder.data.health = 30f;
+            Assert.True(StepUntil(() => _log.Any(l => l.Contains(" exploded on player " + holder.playerID)), 10f));
+            Assert.False(holder.data.dead);
+            Assert.True(holder.data.health > 0f && holder.data.health < 30f);
+        }
+
+        [Fact]
+        public void ItRainsItPoursBurnsEveryoneButTheHolderAndChangesWeatherEachFight()
+        {
+            var players = Versus(points: 9, pointSeconds: 5f);
+            Idle(players);
+            Host.Give(players[0], "It rains, it pours!");
+            // The stand-in arena has a roof, which is cover from the rain; the game's maps are open at the top.
+            UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectsOfType<BoxCollider2D>().Single(c => c.transform.position.y == GameSetup.HalfHeight).gameObject);
+            FirstFight();
+            players.ForEach(p => p.transform.position = new Vector3(p.playerID == 0 ? -22f : 22f, -GameSetup.HalfHeight + 2f, 0f));
+            EngineLoop.Run(4f);
+            Assert.Contains(_log, l => l.Contains("It rains, it pours: player 0 brings acid rain"));
+            Assert.Equal(players[0].data.maxHealth, players[0].data.health);
+            Assert.True(players[1].data.health < players[1].data.maxHealth);
+            UntilEnded(points: 1);
+            Assert.True(StepUntil(() => _log.Any(l => l.Contains("It rains, it pours: player 0 brings lava"))));
+        }
+
+        [Fact]
+        public void DeadOrAliveMarksTheLeadersWhoThenTakeMoreDamage()
+        {
+            var players = Versus(points: 9, pointSeconds: 0.5f);
+            Idle(players);
+            Host.Give(players[0], "Dead or Alive");
+            Host.Give(players[1], "Heavyweight");
+            FirstFight();
+            Assert.DoesNotContain(_log, l => l.Contains("is wanted"));
+            UntilEnded(points: 1);
+            Assert.True(StepUntil(() => GM_ArmsRace.instance.battleOngoing));
+            Assert.Contains(_log, l => l.Contains("Dead or Alive: player 1 is wanted (+25% damage taken, 1 copies)"));
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<TextMesh>(), t => t.text == "WANTED");
+            float before = players[1].data.health, other = players[0].data.health;
+            players[1].data.healthHandler.DoDamage(Vector2.up * 10f, Vector2.zero, Color.red);
+            players[0].data.healthHandler.DoDamage(Vector2.up * 10f, Vector2.zero, Color.red);
+            Assert.Equal(12.5f, before - players[1].data.health, 2);
+            Assert.Equal(10f, other - players[0].data.health, 2);
+        }
+    
+        [Fact]
+        public void FireUpGrowsWithEachKillAndHalvesWhenItsHolderLosesAPoint()
+        {
+            var players = Versus(points: 9, pointSeconds: 30f);
+            Host.Give(players[0], "Fire Up!");
+            Host.Give(players[1], "Glass Cannon");
+            Gun gun = players[0].data.weaponHandler.gun;
+            GameSetup.StartGame();
+            Assert.True(StepUntil(() => _log.Any(l => l.Contains("Fire Up!: player 0 got a kill, 2 stacks")), 120f), string.Join("\n", _log));
+            Assert.True(StepUntil(() => GM_ArmsRace.instance.battleOngoing));
+            Assert.Equal(1.24f, gun.damage, 3);
+            players[0].data.healthHandler.DoDamage(Vector2.up * 1000f, Vector2.zero, Color.red, null, players[1]);
+            Assert.True(StepUntil(() => _log.Any(l => l.Contains("Fire Up!: player 0 lost the point, 2 -> 1 stacks"))));
+        }
+
+        // ---- pick phase and card pool ----
+
+        private static CardInfo.Rarity Rarity(string name) => RarityLib.Utils.RarityUtils.GetRarity(name);
+
+        private static CardInfo Held(Player p, string title) => p.data.currentCards.First(c => c.cardName == title);
+
+        /// <summary>The card title named in the plug-in's last log line holding the text, between it and the end (or the given tail).</summary>
+        private string Named(string text, string tail = "")
+        {
+            string line = _log.Last(l => l.Contains(":LanroRex] ") && l.Contains(text));
+            string rest = line.Substring(line.IndexOf(text) + text.Length);
+            return tail == "" ? rest : rest.Substring(0, rest.IndexOf(tail));
+        }
+
+        [Fact]
+        public void MysteryBoxOpensIntoTwoNonCurseCardsPerCopyOnce()
+        {
+            var players = Versus(points: 9);
+            Host.Give(players[0], "Mystery Box");
+            Host.Give(players[0], "Mystery Box");
+            FirstFight();
+            Assert.Equal(4, _log.Count(l => l.Contains("Mystery Box: player 0 gets")));
+            Assert.True(players[0].data.currentCards.Count == 7 || _log.Any(l => l.Contains("Combos: player 0 merges")));
+            Assert.DoesNotContain(players[0].data.currentCards, c => Curses.Of(c) != null);
+        }
+
+        [Fact]
+        public void CopycatStealsACardFromAnOpponentForGood()
+        {
+            var players = Versus(points: 9);
+            Host.Give(players[0], "Copycat");
+            Host.Give(players[1], "Leech");
+            FirstFight();
+            string card = Named("Copycat: player 0 steals ", " from player 1");
+            Assert.Equal(1, Count(players[0], card));
+            Assert.Equal(card == "Big Mag" ? 1 : 0, Count(players[1], card));
+            Assert.Equal(1, Count(players[1], card == "Big Mag" ? "Leech" : "Big Mag"));
+        }
+
+        [Fact]
+        public void BetterCallSaulTurnsACommonIntoARare()
+        {
+            var players = Versus(points: 9);
+            Host.Give(players[0], "Better Call Saul");
+            Host.Give(players[0], "Featherweight");
+            FirstFight();
+            string deal = _log.Single(l => l.Contains("Better Call Saul: player 0's deal"));
+            string old = Named("'s deal", " becomes ").Split(": ").Last(), reward = Named(" becomes ");
+            Player target = deal.Contains("goes to player 1") ? players[1] : players[0];
+            Assert.Equal(CardInfo.Rarity.Rare, Held(target, reward).rarity);
+            Assert.Equal(target == players[0] ? 1 : 0, target.data.currentCards.Count(c => c.rarity == CardInfo.Rarity.Common));
+            Assert.Contains($": {old} becomes {reward}!", string.Join("\n", Popups));
+        }
+
+        [Fact]
+        public void RichPeopleProblemsTurnsIntoThreeEpics()
+        {
+            var players = Versus(points: 9);
+            Host.Give(players[0], "Rich People Problems");
+            FirstFight();
+            Assert.Equal(0, Count(players[0], "Rich People Problems"));
+            string[] epics = Named("Rich People Problems: player 0 gets ").Split(", ");
+            Assert.Equal(3, epics.Length);
+            Assert.All(epics, e => Assert.Equal(Rarity("Epic"), Held(players[0], e).rarity));
+            Assert.Contains($"Player 1 gets {string.Join(", ", epics)}!", string.Join("\n", Popups));
+        }
+
+        [Fact]
+        public void MainCharacterSyndromeBecomesALegendaryForOnePoint()
+        {
+            var players = Versus(points: 9);
+            Idle(players);
+            Host.Give(players[0], "Main Character Syndrome");
+            FirstFight();
+            string legendary = Named("Main Character Syndrome: player 0 gets ", " for a point");
+            Assert.Equal(Rarity("Legendary"), Held(players[0], legendary).rarity);
+            Assert.Equal(0, Count(players[0], "Main Character Syndrome"));
+            Assert.Contains($"Player 1 is the main character: {legendary}!", string.Join("\n", Popups));
+            UntilEnded(points: 1);
+            Assert.Equal(new[] { "Big Mag" }, Titles(players[0]));
+        }
+
+        [Fact]
+        public void HustlerLendsAnEpicForOnePointAndKeepsItsMalus()
+        {
+            var players = Versus(points: 9);
+            Idle(players);
+            Host.Give(players[0], "Hustler");
+            FirstFight();
+            string epic = Named("Hustler: player 0 gets ", " for a point");
+            Assert.Equal(Rarity("Epic"), Held(players[0], epic).rarity);
+            Assert.Contains($"Player 1 hustled an Epic: {epic}!", string.Join("\n", Popups));
+            UntilEnded(points: 1);
+            Assert.Equal(new[] { "Hustler", "Big Mag" }, Titles(players[0]));
+            Assert.Equal(0.88f, players[0].data.weaponHandler.gun.damage, 3);
+        }
+
+        [Fact]
+        public void KingpinLendsADifferentEpicEachFight()
+        {
+            var players = Versus(points: 9);
+            Idle(players);
+            Host.Give(players[0], "Kingpin");
+            FirstFight();
+            string first = Named("Kingpin: player 0 gets ", " for a point");
+            Assert.Equal(Rarity("Epic"), Held(players[0], first).rarity);
+            Assert.Contains($"Kingpin Player 1's cut this fight: {first}", string.Join("\n", Popups));
+            UntilEnded(points: 1);
+            Assert.True(StepUntil(() => GM_ArmsRace.instance.battleOngoing));
+            string second = Named("Kingpin: player 0 gets ", " for a point");
+            Assert.Equal(new[] { "Kingpin", "Big Mag", second }, Titles(players[0]));
+        }
+
+        [Fact]
+        public void ChaosEngineGivesAnExtraPickOfRareOrBetterNonCurseCards()
+        {
+            var players = Versus(points: 9);
+            Host.Give(players[0], "Chaos Engine");
+            GameSetup.Wanted[0] = new Queue<string>(new[] { "Big Mag" });
+            FirstFight();
+            Assert.Contains("Chaos Engine: Player 1 gets an extra pick!", string.Join("\n", Popups));
+            CardInfo extra = players[0].data.currentCards.Last();
+            Assert.Equal(3, players[0].data.currentCards.Count);
+            Assert.True(extra.rarity != CardInfo.Rarity.Common && extra.rarity != CardInfo.Rarity.Uncommon && Curses.Of(extra) == null, extra.cardName);
+        }
+
+        [Fact]
+        public void ChooseYourFateDealsOneHandOfLegendariesPerCopy()
+        {
+            var players = Versus(points: 9);
+            Host.Give(players[0], "Choose your fate");
+            GameSetup.Wanted.Remove(0);
+            FirstFight();
+            Assert.Contains(_log, l => l.Contains("Choose your fate: player 0 gets a hand of Legendaries (1/1 used)"));
+            Assert.Equal(Rarity("Legendary"), players[0].data.currentCards.Last().rarity);
+        }
+
+        [Fact]
+        public void TwistOfFateTwistsOfferedCardsToAnotherRarity()
+        {
+            var players = Versus();
+            for (int i = 0; i < 7; i++) Host.Give(players[0], "Twist of Fate");
+            GameSetup.Wanted.Remove(0);
+            GameSetup.StartGame();
+            Assert.True(StepUntil(() => _log.Any(l => l.Contains("Twist of Fate: player 0's ") && l.Contains(" twists ")), 60f));
+        }
+
+        [Fact]
+        public void TaxCollectorGainsSixPercentForEachRareAnOpponentPicks()
+        {
+            var players = Versus(points: 9, pointSeconds: 5f);
+            Host.Give(players[0], "Tax Collector");
+            Picks(players[1], "Light Blessed");
+            FirstFight(1f);
+            Assert.Contains(_log, l => l.Contains("Tax Collector: player 1 picked Light Blessed, player 0 now has 1 taxes"));
+            Assert.Equal(1.06f, players[0].data.weaponHandler.gun.damage, 3);
+        }
+    
+        [Theory]
+        [InlineData("Mystery Box", "Mystery Box: player 0 gets")]
+        [InlineData("Copycat", "Copycat: player 0 steals Leech from player 1")]
+        [InlineData("Hustler", "Hustler: player 0 gets")]
+        [InlineData("Kingpin", "Kingpin: player 0 gets")]
+        [InlineData("Main Character Syndrome", "Main Character Syndrome: player 0 gets")]
+        [InlineData("Rich People Problems", "Rich People Problems: player 0 gets")]
+        [InlineData("Coin Flip", "Coin Flip: player 0 got")]
+        [InlineData("Roll the Dice", "Roll the Dice: player 0 rolled a")]
+        [InlineData("Strength in Numbers", "Strength in Numbers: player 0, 1 opponents")]
+        [InlineData("It rains, it pours!", "It rains, it pours: player 0 brings acid rain")]
+        [InlineData("Hot Potato", "Hot Potato: bomb")]
+        public void InTheSandboxHookCardsActWhenAdded(string card, string logged)
+        {
+            var players = Host.Fresh(sandbox: true);
+            Host.Give(players[1], "Leech");
+            Host.Give(players[0], card);
+            EngineLoop.Run(2f);
+            Assert.Contains(_log, l => l.Contains(logged));
         }
     }
 }
