@@ -203,7 +203,7 @@ public class Gun : MonoBehaviour
     }
 }
 
-/// <summary>The gun's magazine: shots, reloads (when empty, or free after a reload time without shooting), regeneration and the ammo display.</summary>
+/// <summary>The gun's magazine: shots, reloads (when empty, or free after a reload time without shooting), regeneration and the ammo display; all paused while its player is dead.</summary>
 public class GunAmmo : MonoBehaviour
 {
     public Gun gun;
@@ -222,7 +222,7 @@ public class GunAmmo : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
-        if (gun == null) return;
+        if (gun == null || (gun.player != null && gun.player.data.dead)) return;
         float dt = TimeHandler.deltaTime;
         if (gun.isReloading)
         {
