@@ -591,6 +591,7 @@ namespace LanroRex.Tests
             Assert.Contains($"Player 1 hustled an Epic: {epic}!", string.Join("\n", Popups));
             UntilEnded(points: 1);
             Assert.Equal(new[] { "Hustler", "Big Mag" }, Titles(players[0]));
+            EngineLoop.Run(0.1f); // the stats of a removal land a few frames later
             Assert.Equal(0.88f, players[0].data.weaponHandler.gun.damage, 3);
         }
 
