@@ -249,6 +249,7 @@ namespace LanroRex.Tests
         public void MagicTrickStopsAtAWall()
         {
             var p = Duel("Magic Trick", 20f);
+            p[0].transform.position = new Vector3(-GameSetup.HalfWidth + 10f, p[0].transform.position.y, 0f);
             p[0].data.input.aimDirection = new Vector3(-1f, 0.3f, 0f);
             Block(p[0], 0.35f);
             Assert.True(Logged("Magic Trick: player 0 teleports"));

@@ -383,7 +383,6 @@ namespace LanroRex.Tests
         {
             var players = Duel("Wraparound");
             Gun gun = players[0].data.weaponHandler.gun;
-            gun.ignoreWalls = true;
             gun.gravity = 0f;
             Assert.Equal(Plain(players[0]), Damage(players[0], players[1], players[0].transform.position + Vector3.left), 1);
         }
@@ -461,8 +460,8 @@ namespace LanroRex.Tests
             Damage(players[0], players[1]);
             EngineLoop.Run(0.6f);
             Assert.False(players[1].data.isStunned);
-            players[0].transform.position = new Vector3(24f, -9f, 0f);
-            players[1].transform.position = new Vector3(28f, -9f, 0f);
+            players[0].transform.position = new Vector3(GameSetup.HalfWidth - 6f, -9f, 0f);
+            players[1].transform.position = new Vector3(GameSetup.HalfWidth - 2f, -9f, 0f);
             Damage(players[0], players[1]);
             for (int i = 0; i < 30 && !players[1].data.isStunned; i++) EngineLoop.Step();
             Assert.True(players[1].data.isStunned);

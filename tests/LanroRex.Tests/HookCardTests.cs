@@ -450,8 +450,6 @@ namespace LanroRex.Tests
             var players = Versus(points: 9, pointSeconds: 5f);
             Idle(players);
             Host.Give(players[0], "It rains, it pours!");
-            // The stand-in arena has a roof, which is cover from the rain; the game's maps are open at the top.
-            UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectsOfType<BoxCollider2D>().Single(c => c.transform.position.y == GameSetup.HalfHeight).gameObject);
             FirstFight();
             players.ForEach(p => p.transform.position = new Vector3(p.playerID == 0 ? -22f : 22f, -GameSetup.HalfHeight + 2f, 0f));
             EngineLoop.Run(4f);

@@ -137,8 +137,11 @@ public class GM_ArmsRace : MonoBehaviour
 /// </summary>
 public static class GameSetup
 {
-    /// <summary>Half the width and height of the arena (walls all round).</summary>
-    public const float HalfWidth = 30f, HalfHeight = 15f;
+    /// <summary>
+    /// The arena: side walls at ±HalfWidth and the floor at -HalfHeight; the roof stands above the top of the map
+    /// (20 units up), so the sky is open and bullets can leave the map's bounds before they meet a wall.
+    /// </summary>
+    public const float HalfWidth = 40f, HalfHeight = 15f, Roof = 28f;
     /// <summary>Raised after each point's PointEnd hooks ran; and after each round's RoundEnd hooks.</summary>
     public static event Action PointEnded, RoundEnded;
     /// <summary>True once the game's GameEnd hooks ran.</summary>
@@ -174,9 +177,9 @@ public static class GameSetup
         new GameObject("CardBarHandler").AddComponent<CardBarHandler>();
         var map = new GameObject("Map").AddComponent<Map>();
         Wall(map, 0f, -HalfHeight, HalfWidth * 2f + 2f, 2f);
-        Wall(map, 0f, HalfHeight, HalfWidth * 2f + 2f, 2f);
-        Wall(map, -HalfWidth, 0f, 2f, HalfHeight * 2f);
-        Wall(map, HalfWidth, 0f, 2f, HalfHeight * 2f);
+        Wall(map, 0f, Roof, HalfWidth * 2f + 2f, 2f);
+        Wall(map, -HalfWidth, (Roof - HalfHeight) / 2f, 2f, Roof + HalfHeight);
+        Wall(map, HalfWidth, (Roof - HalfHeight) / 2f, 2f, Roof + HalfHeight);
         Wall(map, -12f, -6f, 8f, 1f);
         Wall(map, 12f, -6f, 8f, 1f);
         new GameObject("MapManager").AddComponent<MapManager>().currentMap = new MapWrapper { Map = map };
