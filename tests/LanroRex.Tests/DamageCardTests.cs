@@ -9,11 +9,6 @@ namespace LanroRex.Tests
     /// <summary>Issue 13: the damage-taken and death cards, hurt by real bullets fired by the other player.</summary>
     public class DamageCardTests
     {
-        private static void Give(Player p, string title, int copies = 1)
-        {
-            for (int i = 0; i < copies; i++) Host.Give(p, title);
-            p.data.health = p.data.maxHealth;
-        }
 
         private static void Tough(Player p, float hp = 1000f) => p.data.maxHealth = p.data.health = hp;
 

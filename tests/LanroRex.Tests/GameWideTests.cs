@@ -14,7 +14,6 @@ namespace LanroRex.Tests
     /// <summary>Issue 8: round bonuses, the gold shield, health-bar ticks, the fire-time pipeline, full reset and the camera guard.</summary>
     public class GameWideTests
     {
-        private static void NewPoint() => LanroRex.Instance.StartCoroutine(GameModeManager.TriggerHook(GameModeHooks.HookPointStart));
 
         private static double R(float f) => System.Math.Round(f, 4);
 
@@ -71,7 +70,7 @@ namespace LanroRex.Tests
             Player p = players[1];
             Host.Give(p, "Exoskeleton");
             p.data.isPlaying = true; // a fight is on
-            NewPoint();
+            Host.NewPoint();
             EngineLoop.Step();
             ShieldMono shield = p.GetComponent<ShieldMono>();
             Assert.Equal(1.5f * p.data.maxHealth, shield.Amount, 1);
@@ -113,7 +112,7 @@ namespace LanroRex.Tests
             Assert.False(orb.enabled);
 
             shield.AddTimed(40f, 10f);
-            NewPoint();
+            Host.NewPoint();
             Assert.Equal(0f, shield.Amount);
         }
 
@@ -198,7 +197,7 @@ namespace LanroRex.Tests
             Host.Give(victim, "Bulletproof Vest");
             Host.Give(victim, "Thorns");
             Host.Give(shooter, "David");
-            NewPoint();
+            Host.NewPoint();
             shooter.transform.position = victim.transform.position + Vector3.left * 4f;
             EngineLoop.Step();
             float victimHealth = victim.data.health, shooterHealth = shooter.data.health;

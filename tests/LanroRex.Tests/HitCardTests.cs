@@ -42,7 +42,7 @@ namespace LanroRex.Tests
         {
             float before = at.data.health;
             from.data.weaponHandler.gun.sinceAttack = 10f;
-            Ammo(from).ReloadAmmo(false);
+            Host.Ammo(from).ReloadAmmo(false);
             from.data.input.aimDirection = aim ?? (at.transform.position + Vector3.up * 0.4f - from.transform.position).normalized;
             from.data.input.shootIsPressed = true;
             EngineLoop.Step();
@@ -52,11 +52,10 @@ namespace LanroRex.Tests
             return before - at.data.health;
         }
 
-        internal static GunAmmo Ammo(Player p) => p.data.weaponHandler.gun.GetComponentInChildren<GunAmmo>();
 
-        private static void Give(Player p, string title, int copies = 1)
+        internal static void Give(Player p, string title, int copies = 1)
         {
-            for (int i = 0; i < copies; i++) Host.Give(p, title);
+            Host.Give(p, title, copies);
             p.data.health = p.data.maxHealth;
         }
 
@@ -124,12 +123,12 @@ namespace LanroRex.Tests
         {
             var p = Duel();
             Give(p[0], "Recycler");
-            int max = Ammo(p[0]).maxAmmo;
+            int max = Host.Ammo(p[0]).maxAmmo;
             Shoot(p[0], p[1]);
-            Assert.Equal(max, Ammo(p[0]).currentAmmo);
+            Assert.Equal(max, Host.Ammo(p[0]).currentAmmo);
             p[1].data.input.shieldWasPressed = true;
             Shoot(p[0], p[1]);
-            Assert.Equal(max - 1, Ammo(p[0]).currentAmmo);
+            Assert.Equal(max - 1, Host.Ammo(p[0]).currentAmmo);
         }
 
         [Fact]
@@ -211,7 +210,7 @@ namespace LanroRex.Tests
             int through = 0;
             for (int i = 0; i < 8; i++)
             {
-                Ammo(p[0]).currentAmmo = 3;
+                Host.Ammo(p[0]).currentAmmo = 3;
                 if (Shoot(p[0], p[1], 0.2f) == 0f) through++;
             }
             Assert.InRange(through, 4, 8);

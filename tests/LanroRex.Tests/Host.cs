@@ -25,8 +25,17 @@ namespace LanroRex.Tests
             return players;
         }
 
-        /// <summary>Gives a card by title through the game's pick path.</summary>
-        public static void Give(Player player, string title) => GameSetup.Give(player, GameSetup.FindCard(title));
+        /// <summary>Gives a card by title (that many copies) through the game's pick path.</summary>
+        public static void Give(Player player, string title, int copies = 1)
+        {
+            for (int i = 0; i < copies; i++) GameSetup.Give(player, GameSetup.FindCard(title));
+        }
+
+        /// <summary>Runs the point-start hooks as a point start does.</summary>
+        public static void NewPoint() => LanroRex.Instance.StartCoroutine(UnboundLib.GameModes.GameModeManager.TriggerHook(UnboundLib.GameModes.GameModeHooks.HookPointStart));
+
+        /// <summary>The player's magazine.</summary>
+        public static GunAmmo Ammo(Player player) => player.data.weaponHandler.gun.GetComponentInChildren<GunAmmo>();
 
         /// <summary>Runs the example's entry and returns its exit code and output.</summary>
         public static (int code, string output) Example(params string[] args)

@@ -129,7 +129,7 @@ namespace LanroRex.Tests
         public void FourSecondsOfStunAndSilenceWithinSevenGiveThreeSecondsOfImmunity()
         {
             var players = Host.Fresh();
-            NewPoint();
+            Host.NewPoint();
             CharacterData data = players[1].data;
             var log = new List<string>();
             ManualLogSource.LineWritten += log.Add;
@@ -153,19 +153,19 @@ namespace LanroRex.Tests
             data.stunHandler.AddStun(1f);
             Assert.True(data.isStunned, "the immunity outlasted 3 s");
             Assert.False(players[0].data.isStunned);
-            NewPoint();
+            Host.NewPoint();
         }
 
         [Fact]
         public void ChainCCIsOffWhenTheHostSaysSoAndChainsDoNotCarryIntoTheNextPoint()
         {
             var players = Host.Fresh();
-            NewPoint();
+            Host.NewPoint();
             CharacterData data = players[1].data;
             // 3 s of stun, a new point, then 2 s of silence: the 3 s before the point do not count.
             data.stunHandler.AddStun(3f);
             EngineLoop.Run(3.1f);
-            NewPoint();
+            Host.NewPoint();
             data.silenceHandler.RPCA_AddSilence(2f);
             EngineLoop.Run(1.5f);
             Assert.True(data.isSilenced, "the chain carried over the point start");
@@ -179,12 +179,7 @@ namespace LanroRex.Tests
                 Assert.True(data.isStunned, "chain-CC immunity acted while off");
             }
             finally { NetworkingManager.RPC(typeof(ChainCC), "RPCA_SetEnabled", true); }
-            NewPoint();
-        }
-
-        private static void Give(Player player, string title, int copies)
-        {
-            for (int i = 0; i < copies; i++) Host.Give(player, title);
+            Host.NewPoint();
         }
 
         /// <summary>Velocity after one frame of running right from rest (the bot's brain taken off).</summary>
@@ -233,32 +228,32 @@ namespace LanroRex.Tests
             switch (limit)
             {
                 case "MaxDamageReduction": // four shells keep 1/16 of a hit; at least 15% gets through
-                    Give(p, "Tortoise Shell", 4);
+                    Host.Give(p, "Tortoise Shell", 4);
                     EngineLoop.Run(1f);
                     float before = data.health;
                     data.healthHandler.CallTakeDamage(Vector2.down * 100f, p.transform.position);
                     Assert.Equal(15f, before - data.health, 1);
                     break;
                 case "MinSize":
-                    Give(p, "Mighty Small", 6);
+                    Host.Give(p, "Mighty Small", 6);
                     Assert.Equal(1.2f * Mathf.Pow(data.maxHealth / 100f * 1.2f, 0.2f) * 0.4f, p.transform.localScale.x, 3);
                     break;
                 case "MinShotInterval":
-                    Give(p, "Double Tap", 12);
+                    Host.Give(p, "Double Tap", 12);
                     Assert.Equal(0.04f, gun.usedCooldown, 4);
                     break;
                 case "MaxShotInterval":
-                    Give(p, "Actual Shotgun", 4);
+                    Host.Give(p, "Actual Shotgun", 4);
                     Assert.Equal(6f, gun.usedCooldown, 4);
                     break;
                 case "MaxBulletsPerShot":
-                    Give(p, "Actual Shotgun", 7);
+                    Host.Give(p, "Actual Shotgun", 7);
                     int count = gun.numberOfProjectiles;
                     Assert.Equal(30, Shoot(p).Count);
                     Assert.Equal(count, gun.numberOfProjectiles);
                     break;
                 case "MaxRegenPerSecond":
-                    Give(p, "Troll Regeneration", 8);
+                    Host.Give(p, "Troll Regeneration", 8);
                     EngineLoop.Step();
                     data.healthHandler.CallTakeDamage(Vector2.down * data.maxHealth * 0.8f, p.transform.position);
                     float low = data.health;
@@ -266,7 +261,7 @@ namespace LanroRex.Tests
                     Assert.Equal(0.3f * data.maxHealth, data.health - low, 0);
                     break;
                 case "MaxMoveSpeed":
-                    Give(p, "Ninja", 3);
+                    Host.Give(p, "Ninja", 3);
                     Assert.Equal(6f, RunSpeed(p) / RunSpeed(players[1]), 2);
                     break;
                 case "MinMoveSpeed": // no card of this pack slows that much: another pack's stat
@@ -274,22 +269,22 @@ namespace LanroRex.Tests
                     Assert.Equal(0.15f, RunSpeed(p) / RunSpeed(players[1]), 3);
                     break;
                 case "MaxBounces":
-                    Give(p, "Rubber Gun", 8);
+                    Host.Give(p, "Rubber Gun", 8);
                     Assert.All(Shoot(p), b => Assert.Equal(20, b.GetComponent<RayHitReflect>().reflects));
                     break;
                 case "MaxBulletSpeed":
-                    Give(p, "Long Barrel", 4);
+                    Host.Give(p, "Long Barrel", 4);
                     Assert.All(Shoot(p), b => Assert.Equal(10f * Gun.BaseSpeed, b.GetComponent<MoveTransform>().localForce.magnitude, 1));
                     break;
                 case "MaxExtraBlocks":
-                    Give(p, "Orb of Lesser Defense", 5);
+                    Host.Give(p, "Orb of Lesser Defense", 5);
                     data.input.shieldWasPressed = true;
                     EngineLoop.Run(1.5f);
                     Assert.Equal(5, data.block.blocksDone);
                     Assert.Equal(5, data.block.additionalBlocks);
                     break;
                 case "MaxRevives":
-                    Give(p, "It rains, it pours!", 5);
+                    Host.Give(p, "It rains, it pours!", 5);
                     data.healthHandler.Revive(true);
                     EngineLoop.Step();
                     Assert.Equal(3, data.stats.remainingRespawns);
@@ -300,15 +295,15 @@ namespace LanroRex.Tests
                     Assert.Equal(1, data.jumps);
                     break;
                 case "MinMaxHealth":
-                    Give(p, "Glass Cannon", 3);
+                    Host.Give(p, "Glass Cannon", 3);
                     Assert.Equal(25f, data.maxHealth, 3);
                     break;
                 case "MinReloadTime":
-                    Give(p, "Deep Wounds", 3);
+                    Host.Give(p, "Deep Wounds", 3);
                     Assert.Equal(0.8f, ammo.ReloadTime(), 4);
                     break;
                 case "MaxReloadTime":
-                    Give(p, "Big Mag", 6);
+                    Host.Give(p, "Big Mag", 6);
                     Assert.Equal(10f, ammo.ReloadTime(), 4);
                     break;
             }
@@ -321,19 +316,18 @@ namespace LanroRex.Tests
             var players = Host.Fresh();
             NetworkingManager.RPC(typeof(Guardrails), "RPCA_Set", 0f, 0f, 0f, 0, 0f, 0f, 0, 0f);
             NetworkingManager.RPC(typeof(Guardrails), "RPCA_SetMore", 0, 0, 0, 0f, 0f, 0f, 0f, 0f);
-            Give(players[0], "Glass Cannon", 3);
-            Give(players[0], "Big Mag", 6);
+            Host.Give(players[0], "Glass Cannon", 3);
+            Host.Give(players[0], "Big Mag", 6);
             GunAmmo ammo = players[0].data.weaponHandler.gun.GetComponentInChildren<GunAmmo>();
             Assert.Equal(6.4f, players[0].data.maxHealth, 2);
             Assert.Equal(2f * Mathf.Pow(1.35f, 6), ammo.ReloadTime(), 3);
             GameSetup.StartGame();
             EngineLoop.Step();
             Assert.Equal(10f, ammo.ReloadTime(), 4);
-            Give(players[1], "Glass Cannon", 3);
+            Host.Give(players[1], "Glass Cannon", 3);
             Assert.Equal(25f, players[1].data.maxHealth, 3);
         }
 
         /// <summary>The game's point start: runs the PointStart hooks (the clock restarts with each scene, the plug-in's tracks do not).</summary>
-        private static void NewPoint() => LanroRex.Instance.StartCoroutine(GameModeManager.TriggerHook(GameModeHooks.HookPointStart));
     }
 }

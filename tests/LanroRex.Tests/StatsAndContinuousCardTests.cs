@@ -16,7 +16,7 @@ namespace LanroRex.Tests
             ["damage"] = p => p.data.weaponHandler.gun.damage,
             ["attackSpeed"] = p => p.data.weaponHandler.gun.attackSpeed,
             ["bulletSpeed"] = p => p.data.weaponHandler.gun.projectileSpeed,
-            ["reload"] = p => Ammo(p).ReloadTime(),
+            ["reload"] = p => Host.Ammo(p).ReloadTime(),
             ["knockback"] = p => p.data.weaponHandler.gun.knockback,
             ["bulletGravity"] = p => p.data.weaponHandler.gun.gravity,
             ["spread"] = p => p.data.weaponHandler.gun.spread,
@@ -24,7 +24,7 @@ namespace LanroRex.Tests
             ["bursts"] = p => p.data.weaponHandler.gun.bursts,
             ["betweenBullets"] = p => p.data.weaponHandler.gun.timeBetweenBullets,
             ["bounces"] = p => p.data.weaponHandler.gun.reflects,
-            ["ammo"] = p => Ammo(p).maxAmmo,
+            ["ammo"] = p => Host.Ammo(p).maxAmmo,
             ["hp"] = p => p.data.maxHealth,
             ["speed"] = p => p.data.stats.movementSpeed,
             ["jump"] = p => p.data.stats.jump,
@@ -35,7 +35,6 @@ namespace LanroRex.Tests
             ["blocks"] = p => p.data.block.additionalBlocks,
         };
 
-        private static GunAmmo Ammo(Player p) => p.data.weaponHandler.gun.GetComponentInChildren<GunAmmo>();
 
         /// <summary>
         /// Each stats-only card, picked, changes exactly its numbers on the player: "name*x" multiplies,
@@ -311,7 +310,7 @@ namespace LanroRex.Tests
             var gun = players[0].data.weaponHandler.gun;
             players[0].data.input.shootIsPressed = true;
             EngineLoop.Run(0.5f);
-            Assert.True(stats.attackSpeedMultiplier > 1.08f, $"multiplier {stats.attackSpeedMultiplier} ammo {Ammo(players[0]).currentAmmo}");
+            Assert.True(stats.attackSpeedMultiplier > 1.08f, $"multiplier {stats.attackSpeedMultiplier} ammo {Host.Ammo(players[0]).currentAmmo}");
             for (int i = 0; i < 300 && !gun.isReloading; i++) EngineLoop.Step();
             EngineLoop.Step();
             Assert.Equal(0f, players[0].GetComponent<HotBarrelMono>().Heat);
@@ -345,11 +344,11 @@ namespace LanroRex.Tests
             var players = Host.Fresh();
             Host.Give(players[0], "Revolver");
             EngineLoop.Step();
-            Assert.Equal(6, Ammo(players[0]).maxAmmo);
+            Assert.Equal(6, Host.Ammo(players[0]).maxAmmo);
             Host.Give(players[0], "Uzi");
             EngineLoop.Step();
             Assert.NotNull(players[0].GetComponent<UziLook>());
-            Assert.Equal(3 + 3 + 15, Ammo(players[0]).maxAmmo);
+            Assert.Equal(3 + 3 + 15, Host.Ammo(players[0]).maxAmmo);
             Assert.Equal(0.3f * 1.5f * 0.25f, players[0].data.weaponHandler.gun.attackSpeed, 3);
         }
 
@@ -371,7 +370,7 @@ namespace LanroRex.Tests
             Assert.Equal(players[1].data.maxHealth, players[1].data.health);
             EngineLoop.Run(2.5f);
             Assert.True(players[1].data.health < players[1].data.maxHealth, "the boomerang did not hit");
-            Assert.Equal(3, Ammo(players[0]).currentAmmo);
+            Assert.Equal(3, Host.Ammo(players[0]).currentAmmo);
             players[0].data.silenceHandler.RPCA_AddSilence(10f);
             float hp = players[1].data.health = players[1].data.maxHealth;
             EngineLoop.Run(8f);
