@@ -191,12 +191,15 @@ namespace LanroRex.Tests
         public void FrostGrenadeFreezesADirectHitUntilItTakesDamage()
         {
             var p = Duel("Frost Grenade");
+            float speed = p[1].data.stats.movementSpeed;
             Block(p[0], 1f);
             Assert.True(Logged("Frost Grenade: player 1 frozen for 3s"));
             Assert.NotNull(p[1].GetComponent<Frozen>());
+            Assert.Equal(0f, p[1].data.stats.movementSpeed);
             p[1].data.healthHandler.CallTakeDamage(Vector2.right * 10f, p[1].transform.position, null, p[0]);
             EngineLoop.Step();
             Assert.Null(p[1].GetComponent<Frozen>());
+            Assert.Equal(speed, p[1].data.stats.movementSpeed);
         }
 
         [Fact]

@@ -63,7 +63,7 @@ namespace ModdingUtils.Extensions
             ["regen"] = "regeneration",
         };
 
-        /// <summary>Applies the modifier to the target and records each change. Fields the target lacks are skipped.</summary>
+        /// <summary>Applies the modifier to the target and records each change (a ×0 as the value it took away). Fields the target lacks are skipped.</summary>
         internal static void Apply(object modifier, object target, List<(object, FieldInfo, double, double)> applied)
         {
             if (modifier == null || target == null) return;
@@ -85,7 +85,8 @@ namespace ModdingUtils.Extensions
                 double now = stat * change.Value.mult + change.Value.add;
                 if (field.FieldType == typeof(int)) now = Math.Round(now);
                 field.SetValue(target, Convert.ChangeType(now, field.FieldType));
-                applied.Add((target, field, change.Value.mult, change.Value.add));
+                // A ×0 cannot be divided out, so it is recorded as the change it made.
+                applied.Add(change.Value.mult == 0d ? (target, field, 1d, now - stat) : (target, field, change.Value.mult, change.Value.add));
             }
         }
 
@@ -95,8 +96,7 @@ namespace ModdingUtils.Extensions
             foreach (var (target, field, mult, add) in applied)
             {
                 if (target is UnityEngine.Object o && o == null) continue;
-                double now = Convert.ToDouble(field.GetValue(target)) - add;
-                if (mult != 0d) now /= mult;
+                double now = (Convert.ToDouble(field.GetValue(target)) - add) / mult;
                 field.SetValue(target, Convert.ChangeType(field.FieldType == typeof(int) ? Math.Round(now) : now, field.FieldType));
             }
         }
