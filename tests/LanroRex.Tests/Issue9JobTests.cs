@@ -396,13 +396,14 @@ namespace LanroRex.Tests
         }
 
         [Fact]
-        public void F2PlaysAPickOfThisPacksCardsThenThePickEndMergeWithTheSecretIngredient()
+        public void F2PlaysAPickOfThisPacksCardsThenThePickEndHooksMergeWithTheSecretIngredientAndDealChaosEnginesExtraPick()
         {
             var me = Host.Fresh(bots: 1, sandbox: true)[0];
             WithTools(() =>
             {
                 Host.Give(me, "Flashbang");
                 Host.Give(me, "Secret Ingredient");
+                Host.Give(me, "Chaos Engine");
                 // The hand may hold any card of the pool: here one of another pack as well.
                 var other = UnityEngine.Object.Instantiate(BigMag.Card.gameObject);
                 UnityEngine.Object.DestroyImmediate(other.GetComponent<ChaosCard>());
@@ -412,16 +413,21 @@ namespace LanroRex.Tests
                 var dealt = new List<ChaosCard>();
                 var hold = CardChoice.Chooser;
                 CardChoice.Chooser = (choice, hand) => { dealt.AddRange(hand.Select(c => c.GetComponent<ChaosCard>())); return 0; };
+                List<string> log;
                 try
                 {
-                    Press(KeyCode.F2);
-                    EngineLoop.Run(1.5f);
+                    log = Logged(() =>
+                    {
+                        Press(KeyCode.F2);
+                        EngineLoop.Run(1.5f);
+                    });
                 }
                 finally
                 {
                     CardChoice.Chooser = hold;
                     CardChoice.instance.cards = pool;
                 }
+                Assert.Contains($"[Info   :LanroRex] Chaos Engine: player {me.playerID} gets an extra pick", log);
                 Assert.NotEmpty(dealt);
                 Assert.All(dealt, c => Assert.NotNull(c));
                 Assert.Contains(me.data.currentCards, c => c == ClusterBang.Card);

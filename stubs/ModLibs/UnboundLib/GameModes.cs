@@ -31,13 +31,14 @@ namespace UnboundLib.GameModes
         private static readonly ManualLogSource Log = new ManualLogSource("Unbound");
 
         private static GameModeHandler _handler;
+        private static readonly SandboxHandler Sandbox = new SandboxHandler();
 
-        /// <summary>The handler of the versus mode in the scene (GM_ArmsRace), or null when there is none (sandbox).</summary>
+        /// <summary>The handler of the versus mode in the scene (GM_ArmsRace), the sandbox's while its map is active (GM_Test), else null.</summary>
         public static IGameModeHandler CurrentHandler
         {
             get
             {
-                if (GM_ArmsRace.instance == null) return null;
+                if (GM_ArmsRace.instance == null) return GM_Test.instance != null && GM_Test.instance.gameObject.activeInHierarchy ? Sandbox : null;
                 if (_handler == null || _handler.GameMode != GM_ArmsRace.instance) _handler = new GameModeHandler(GM_ArmsRace.instance);
                 return _handler;
             }
@@ -112,6 +113,20 @@ namespace UnboundLib.GameModes
         public void SetTeamScore(int teamID, TeamScore score) => GameMode.SetScore(teamID, score.points, score.rounds);
 
         public int[] GetPointWinners() => GameMode.pointWinners.ToArray();
+    }
+
+    /// <summary>The sandbox's handler: no score settings, every team at 0, no point winners; a score set is dropped.</summary>
+    internal class SandboxHandler : IGameModeHandler
+    {
+        public GameSettings Settings => new GameSettings();
+
+        public TeamScore GetTeamScore(int teamID) => new TeamScore(0, 0);
+
+        public void SetTeamScore(int teamID, TeamScore score)
+        {
+        }
+
+        public int[] GetPointWinners() => new int[0];
     }
 
     /// <summary>A game mode's settings by name ("pointsToWinRound", "roundsToWinGame").</summary>
