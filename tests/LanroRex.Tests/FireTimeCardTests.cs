@@ -432,6 +432,24 @@ namespace LanroRex.Tests
             Assert.Equal(Plain(players[0]) * 0.5f * 3f, 100000f - players[1].data.health, 1);
         }
 
+        [Fact]
+        public void ABotHoldsTheTriggerWhileReloadingSoSidearmsPistolFiresInPlay()
+        {
+            var players = Host.Fresh(sandbox: true);
+            Host.Give(players[0], "Sidearm");
+            Object.DestroyImmediate(players[1].GetComponent<PlayerAIBot>());
+            Gun gun = players[0].data.weaponHandler.gun;
+            int pistol = 0;
+            for (int i = 0; i < 500 && pistol == 0; i++)
+            {
+                bool reloading = gun.isReloading;
+                var before = new HashSet<ProjectileHit>(Object.FindObjectsOfType<ProjectileHit>());
+                EngineLoop.Step();
+                if (reloading) pistol += Object.FindObjectsOfType<ProjectileHit>().Count(b => !before.Contains(b) && b.ownPlayer == players[0]);
+            }
+            Assert.True(pistol > 0);
+        }
+
         /// <summary>Player 0 merges Punchy Bullets, Punching Glove and Heavyweight into Boxer; the pair hovers that far apart.</summary>
         private static List<Player> BoxerDuel(float apart)
         {

@@ -4,7 +4,7 @@ using UnityEngine;
 
 /// <summary>
 /// A plain bot: aims (with a little lift for bullet drop) at the nearest living enemy, taps the trigger
-/// whenever the gun is ready, blocks an enemy bullet about to hit it, keeps a fighting distance, wanders
+/// whenever the gun is ready and holds it while the gun reloads, blocks an enemy bullet about to hit it, keeps a fighting distance, wanders
 /// and jumps now and then.
 /// </summary>
 public class PlayerAIBot : MonoBehaviour
@@ -34,7 +34,7 @@ public class PlayerAIBot : MonoBehaviour
         var gun = data.weaponHandler.gun;
         float flight = to.magnitude / (Gun.BaseSpeed * Mathf.Max(0.1f, gun.projectileSpeed));
         input.aimDirection = (to + Vector3.up * (10f * gun.gravity * flight * flight)).normalized;
-        input.shootIsPressed = !tapped && !gun.isReloading && gun.sinceAttack >= gun.usedCooldown;
+        input.shootIsPressed = gun.isReloading || !tapped && gun.sinceAttack >= gun.usedCooldown;
 
         _wanderFor -= TimeHandler.deltaTime;
         if (_wanderFor <= 0f)
