@@ -450,6 +450,16 @@ namespace LanroRex.Tests
             Assert.True(pistol > 0);
         }
 
+        [Fact]
+        public void TheLittleSistersShotFiresASecondRoundAfterTheFirst()
+        {
+            var players = Duel("The Little Sister");
+            int loaded = Host.Ammo(players[0]).currentAmmo;
+            Fire(players[0], players[1]);
+            EngineLoop.Run(0.3f);
+            Assert.Equal(loaded - 2, Host.Ammo(players[0]).currentAmmo);
+        }
+
         /// <summary>Player 0 merges Punchy Bullets, Punching Glove and Heavyweight into Boxer; the pair hovers that far apart.</summary>
         private static List<Player> BoxerDuel(float apart)
         {

@@ -112,16 +112,15 @@ public class Gun : MonoBehaviour
         sinceAttack += TimeHandler.deltaTime * m;
     }
 
-    /// <summary>Fires a shot (all its bursts) when the cooldown has passed (or when forced) and the gun is not reloading.</summary>
+    /// <summary>Fires a shot (one round, then one more per burst) when the cooldown has passed (or when forced) and the gun is not reloading.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Attack(float charge, bool forceAttack = false, float damageM = 1f, float recoilMultiplier = 1f, bool useAmmo = true)
     {
         if (!forceAttack && sinceAttack < usedCooldown) return false;
         if (isReloading && useAmmo && !forceAttack) return false;
         sinceAttack = 0f;
-        int rounds = Mathf.Max(1, bursts);
         Fire(damageM, useAmmo);
-        if (rounds > 1) StartCoroutine(Bursts(rounds - 1, damageM, useAmmo));
+        if (bursts > 0) StartCoroutine(Bursts(bursts, damageM, useAmmo));
         return true;
     }
 
