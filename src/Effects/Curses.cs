@@ -340,7 +340,7 @@ namespace LanroRex.Effects
             foreach (IGrouping<string, Held> group in fresh.GroupBy(h => h.Card))
             {
                 CardInfo card = CardManagerCard(group.Key);
-                var victims = group.Select(h => Find(h.PlayerId)).Where(p => p != null).ToList();
+                var victims = group.Select(h => Find(h.PlayerId)).Where(p => p != null).Distinct().ToList();
 
                 // "Everyone" is used only when more than one player was hit and every player in
                 // the game was.

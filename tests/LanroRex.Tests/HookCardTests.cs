@@ -267,6 +267,17 @@ namespace LanroRex.Tests
         }
 
         [Fact]
+        public void TwoCopiesOnTheOnlyVictimAreAnnouncedOnceByName()
+        {
+            var players = Versus();
+            Host.Give(players[0], "Light Blessed");
+            Host.Give(players[0], "Curse of Rust", 2);
+            FirstFight(0.5f);
+            Assert.Equal(2, Count(players[1], "Curse of Rust"));
+            Assert.Contains("Player 2: Curse of Rust for 3 rounds", string.Join("\n", Popups));
+        }
+
+        [Fact]
         public void LightBlessedPurgesHeldCursesIsSkippedByNewOnesAndHalvesHarmfulStats()
         {
             var players = Cursed("Curse of Rust", "Light Blessed");
