@@ -108,6 +108,7 @@ namespace LanroRex.Effects
             // copy would give 1 - 1 = 0, and the new copy would never be cast.
             List<string> names = picker.data.currentCards.Where(c => Of(c) != null).Select(c => c.name)
                 .Distinct().ToList();
+            bool cast = false;
             foreach (string name in names)
             {
                 // Copies the picker holds minus the countdowns the picker already has for that
@@ -118,11 +119,12 @@ namespace LanroRex.Effects
                 CardInfo card = picker.data.currentCards.First(c => c != null && c.name == name);
                 for (int copy = 0; copy < pending; copy++)
                 {
+                    cast = true;
                     yield return Cast(picker, card);
                 }
             }
 
-            if (announce)
+            if (announce && cast)
             {
                 Announce();
             }

@@ -263,7 +263,7 @@ namespace LanroRex.Tests
             Host.Give(players[0], "Curse of Rust");
             EngineLoop.Run(1f);
             Assert.All(players, p => Assert.Equal(1, Count(p, "Curse of Rust")));
-            Assert.Contains(Popups, p => p.Contains("Curse of Rust"));
+            Assert.Contains("Everyone: Curse of Rust for 3 rounds", Assert.Single(Popups));
         }
 
         [Fact]
