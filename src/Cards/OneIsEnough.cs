@@ -33,7 +33,7 @@ namespace LanroRex.Cards
             }
             Gun gun = player.data.weaponHandler != null ? player.data.weaponHandler.gun : null;
             GunAmmo gunAmmo = gun != null ? gun.GetComponentInChildren<GunAmmo>() : null;
-            return gunAmmo != null ? Mathf.Max(0, gunAmmo.maxAmmo - 1) : 0;
+            return gunAmmo != null ? Mathf.Max(0, RevolverAmmoPatch.StoredSize(gunAmmo) - 1) : 0;
         }
 
         /// <summary>

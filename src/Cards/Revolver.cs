@@ -169,6 +169,12 @@ namespace LanroRex.Cards
     [HarmonyPatch]
     static class RevolverAmmoPatch
     {
+        /// <summary>The stored maxAmmo of each magazine while the cap stands in for it.</summary>
+        private static readonly Dictionary<GunAmmo, int> Stored = new Dictionary<GunAmmo, int>();
+
+        /// <summary>The magazine's real size, also while its methods run under the cap.</summary>
+        internal static int StoredSize(GunAmmo ammo) => Stored.TryGetValue(ammo, out var size) ? size : ammo.maxAmmo;
+
         private static IEnumerable<MethodBase> TargetMethods()
         {
             // A name that does not resolve is skipped, not a patch failure.
@@ -185,11 +191,14 @@ namespace LanroRex.Cards
         private static void Prefix(GunAmmo __instance, out int __state)
         {
             // maxAmmo holds the cap only while each GunAmmo method runs, so its own logic sees
-            // six. The stored value comes back afterwards.
+            // six. The stored value comes back afterwards; the outermost call keeps it in Stored.
             __state = __instance.maxAmmo;
             var size = Revolver.LockSize(__instance);
             if (size > 0)
+            {
+                Stored.TryAdd(__instance, __state);
                 __instance.maxAmmo = size;
+            }
         }
 
         /// <summary>
@@ -201,6 +210,9 @@ namespace LanroRex.Cards
         private static void Finalizer(GunAmmo __instance, int __state)
         {
             __instance.maxAmmo = __state;
+            // A nested call saved the cap itself, so only the outermost one drops the stored size.
+            if (Stored.TryGetValue(__instance, out var size) && size == __state)
+                Stored.Remove(__instance);
         }
     }
 }

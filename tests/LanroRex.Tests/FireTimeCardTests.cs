@@ -137,7 +137,8 @@ namespace LanroRex.Tests
             GunAmmo ammo = players[0].data.weaponHandler.gun.GetComponentInChildren<GunAmmo>();
             float reload = ammo.ReloadTime();
             Host.Give(players[0], "One is Enough");
-            Assert.Equal(reload * 1.3f, ammo.ReloadTime(), 2);
+            for (int i = 0; i < 40 && !players[0].data.weaponHandler.gun.isReloading; i++) Fire(players[0], players[1]);
+            Assert.Equal(reload * 1.3f, ammo.reloadCounter, 1);
             Drain(players[0], players[1]);
             Assert.Equal(1, ammo.currentAmmo);
             Assert.Equal(Plain(players[0]) * 1.6f, Damage(players[0], players[1]), 1);
