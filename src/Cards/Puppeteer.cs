@@ -325,13 +325,11 @@ namespace LanroRex.Cards
 
         /// <summary>
         /// A minion has just been set up: if its spawner is still owed copies, it is
-        /// recorded as one of them.
+        /// recorded as one of them, and one set up active is parked like the others.
         /// </summary>
         internal static void OnMinionSetUp(int viewID, int spawnerPlayerID, bool activeNow)
         {
-            // Only minions set up inactive can be Puppeteer copies. Spawners owed nothing are left
-            // alone.
-            if (activeNow) return;
+            // Spawners owed nothing are left alone.
             if (!Expected.TryGetValue(spawnerPlayerID, out var left) || left <= 0) return;
 
             var view = PhotonView.Find(viewID);
@@ -350,6 +348,7 @@ namespace LanroRex.Cards
             owner.data.GetAdditionalData().minions.Remove(copy);
             owner.data.GetAdditionalData().oldMinions.Remove(copy);
             PlayerAssigner.instance.players.Remove(copy.data);
+            if (activeNow) Park(copy);
 
             LanroRex.Log.LogInfo($"Puppeteer: player {copy.playerID} is a clone of player {spawnerPlayerID}");
         }

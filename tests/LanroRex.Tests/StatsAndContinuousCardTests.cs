@@ -482,6 +482,17 @@ namespace LanroRex.Tests
         }
 
         [Fact]
+        public void InTheSandboxPuppeteersActiveMinionsAreParkedUntilTheShowWakesThem()
+        {
+            var players = Host.Fresh(sandbox: true);
+            Host.Give(players[0], "Puppeteer");
+            EngineLoop.Run(1.5f);
+            Assert.Empty(Clones(players[0]));
+            EngineLoop.Run(2f);
+            Assert.Equal(3, Clones(players[0]).Count(PuppeteerClones.IsClone));
+        }
+
+        [Fact]
         public void ShootingOrBeingHitLiftsThePuppeteerVeil()
         {
             foreach (bool shoot in new[] { true, false })
