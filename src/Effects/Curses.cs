@@ -108,6 +108,7 @@ namespace LanroRex.Effects
             // copy would give 1 - 1 = 0, and the new copy would never be cast.
             List<string> names = picker.data.currentCards.Where(c => Of(c) != null).Select(c => c.name)
                 .Distinct().ToList();
+            bool cast = false;
             foreach (string name in names)
             {
                 // Copies the picker holds minus the countdowns the picker already has for that
@@ -118,11 +119,12 @@ namespace LanroRex.Effects
                 CardInfo card = picker.data.currentCards.First(c => c != null && c.name == name);
                 for (int copy = 0; copy < pending; copy++)
                 {
+                    cast = true;
                     yield return Cast(picker, card);
                 }
             }
 
-            if (announce)
+            if (announce && cast)
             {
                 Announce();
             }
@@ -340,7 +342,7 @@ namespace LanroRex.Effects
             foreach (IGrouping<string, Held> group in fresh.GroupBy(h => h.Card))
             {
                 CardInfo card = CardManagerCard(group.Key);
-                var victims = group.Select(h => Find(h.PlayerId)).Where(p => p != null).ToList();
+                var victims = group.Select(h => Find(h.PlayerId)).Where(p => p != null).Distinct().ToList();
 
                 // "Everyone" is used only when more than one player was hit and every player in
                 // the game was.

@@ -263,7 +263,18 @@ namespace LanroRex.Tests
             Host.Give(players[0], "Curse of Rust");
             EngineLoop.Run(1f);
             Assert.All(players, p => Assert.Equal(1, Count(p, "Curse of Rust")));
-            Assert.Contains(Popups, p => p.Contains("Curse of Rust"));
+            Assert.Contains("Everyone: Curse of Rust for 3 rounds", Assert.Single(Popups));
+        }
+
+        [Fact]
+        public void TwoCopiesOnTheOnlyVictimAreAnnouncedOnceByName()
+        {
+            var players = Versus();
+            Host.Give(players[0], "Light Blessed");
+            Host.Give(players[0], "Curse of Rust", 2);
+            FirstFight(0.5f);
+            Assert.Equal(2, Count(players[1], "Curse of Rust"));
+            Assert.Contains("Player 2: Curse of Rust for 3 rounds", string.Join("\n", Popups));
         }
 
         [Fact]
