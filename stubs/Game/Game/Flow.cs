@@ -154,7 +154,7 @@ public static class GameSetup
     internal static void RaiseRoundEnded() => RoundEnded?.Invoke();
 
     /// <summary>
-    /// A fresh scene (after <see cref="EngineLoop.Reset"/>; clears <see cref="Wanted"/> and <see cref="GameOver"/>): camera,
+    /// A fresh scene (after <see cref="EngineLoop.Reset"/>; clears <see cref="Wanted"/> and <see cref="GameOver"/>): camera (following the first player),
     /// managers, card choice and bar, the map, and the sandbox (GM_Test) or the versus mode (GM_ArmsRace).
     /// </summary>
     public static void Scene(bool sandbox)
@@ -166,6 +166,7 @@ public static class GameSetup
         cam.transform.position = new Vector3(0f, 0f, -100f);
         cam.AddComponent<Camera>();
         cam.AddComponent<MainCam>();
+        cam.AddComponent<FollowPlayer>();
         new GameObject("GameManager").AddComponent<GameManager>();
         PlayerManager.Instance.players.Clear();
         new GameObject("CharacterCreatorHandler").AddComponent<CharacterCreatorHandler>();
