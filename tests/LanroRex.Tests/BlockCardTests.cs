@@ -320,6 +320,18 @@ namespace LanroRex.Tests
         }
 
         [Fact]
+        public void SurpriseDeliveryCratesShotTowardAWallStayWithinTheWalls()
+        {
+            var p = Duel("Surprise Delivery", 15f);
+            Block(p[0], 1f);
+            p[0].data.input.aimDirection = Vector3.left;
+            for (int i = 0; i < 3; i++) { Shoot(p[0]); EngineLoop.Run(0.5f); }
+            var crates = Object.FindObjectsOfType<Rigidbody2D>();
+            Assert.Contains(crates, c => c.transform.position.x < -30f);
+            Assert.All(crates, c => Assert.InRange(c.transform.position.x, -GameSetup.HalfWidth, GameSetup.HalfWidth));
+        }
+
+        [Fact]
         public void TrampolineBouncesAPlayerLandingOnItAndANewPadReplacesTheOld()
         {
             var p = Duel("Trampoline", 15f);
