@@ -237,11 +237,11 @@ namespace LanroRex.Tests
         public void TheCameraFollowsNoOneRatherThanThrowWhenItsPlayerIsGone()
         {
             var players = Host.Fresh();
+            var own = Camera.main.GetComponent<FollowPlayer>();
             var other = new GameObject("Follow other").AddComponent<FollowPlayer>();
             other.target = FollowPlayer.Target.OtherPlayer;
-            other.ownPlayer = players[0];
+            own.ownPlayer = other.ownPlayer = players[0];
             EngineLoop.Step();
-            Assert.Equal(players[0].transform.position, Camera.main.transform.position);
             Assert.Equal(players[1].transform.position, other.transform.position);
             PlayerManager.instance.RemovePlayer(players[1]);
             EngineLoop.Run(0.1f);

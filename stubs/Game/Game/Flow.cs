@@ -154,7 +154,7 @@ public static class GameSetup
     internal static void RaiseRoundEnded() => RoundEnded?.Invoke();
 
     /// <summary>
-    /// A fresh scene (after <see cref="EngineLoop.Reset"/>; clears <see cref="Wanted"/> and <see cref="GameOver"/>): camera (following the first player),
+    /// A fresh scene (after <see cref="EngineLoop.Reset"/>; clears <see cref="Wanted"/> and <see cref="GameOver"/>): camera (with the game's FollowPlayer),
     /// managers, card choice and bar, the map, and the sandbox (GM_Test) or the versus mode (GM_ArmsRace).
     /// </summary>
     public static void Scene(bool sandbox)

@@ -104,7 +104,7 @@ public class PublicInt : MonoBehaviour
     public int theInt;
 }
 
-/// <summary>Keeps an object (the main camera) on its own player (the first player, unless set), or on the other player.</summary>
+/// <summary>Keeps an object on its own player, or on the other player.</summary>
 public class FollowPlayer : MonoBehaviour
 {
     public enum Target { Player, OtherPlayer }
@@ -113,7 +113,7 @@ public class FollowPlayer : MonoBehaviour
 
     public void Start()
     {
-        if (ownPlayer == null) ownPlayer = PlayerManager.Instance.players.FirstOrDefault();
+        if (ownPlayer == null) ownPlayer = GetComponentInParent<Player>() ?? GetComponentInParent<SpawnedAttack>()?.spawner;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
