@@ -237,7 +237,7 @@ namespace LanroRex.Tests
         public void TheCameraFollowsNoOneRatherThanThrowWhenItsPlayerIsGone()
         {
             var players = Host.Fresh();
-            var own = new GameObject("Follow own").AddComponent<FollowPlayer>();
+            var own = Camera.main.GetComponent<FollowPlayer>();
             var other = new GameObject("Follow other").AddComponent<FollowPlayer>();
             other.target = FollowPlayer.Target.OtherPlayer;
             own.ownPlayer = other.ownPlayer = players[0];
