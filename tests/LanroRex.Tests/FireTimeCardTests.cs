@@ -531,6 +531,7 @@ namespace LanroRex.Tests
         {
             var players = Duel(card, card);
             ModdingUtils.Utils.Cards.instance.RemoveCardsFromPlayer(players[0], new[] { 0 });
+            EngineLoop.Run(0.1f); // the removal's reset lands a few frames later; the kept copy's count starts over
             Hover(players, 8f);
             var marked = Enumerable.Range(1, nth * 2).Where(_ => Fire(players[0], players[1]).Single().GetComponent(marker) != null).ToList();
             Assert.Equal(2, marked.Count);

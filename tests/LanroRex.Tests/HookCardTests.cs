@@ -267,6 +267,23 @@ namespace LanroRex.Tests
         }
 
         [Fact]
+        public void RegenerationCardsKeepTheirRegenAndTrollItsLifestealWhenACurseLeavesThePlayer()
+        {
+            var players = Host.Fresh(sandbox: true);
+            Idle(players);
+            foreach (string title in new[] { "Leech", "Troll Regeneration", "Second Wind", "Bandages" }) Host.Give(players[0], title);
+            EngineLoop.Run(2.5f);
+            var data = players[0].data;
+            Assert.Equal(data.maxHealth * (0.04f + 0.03f + 0.1f), data.healthHandler.regeneration, 2);
+            Host.Give(players[0], "Curse of Rust");
+            EngineLoop.Run(3f);
+            Assert.Contains(_log, l => l.Contains("Card reset: removed ") && l.EndsWith(" LanroRex effects from player 0"));
+            Assert.Equal(new[] { "Leech", "Troll Regeneration", "Second Wind", "Bandages", "Curse of Rust" }, Titles(players[0]));
+            Assert.Equal(data.maxHealth * (0.04f + 0.03f + 0.1f), data.healthHandler.regeneration, 2);
+            Assert.Equal(0.25f, data.stats.lifeSteal, 3);
+        }
+
+        [Fact]
         public void LightBlessedPurgesHeldCursesIsSkippedByNewOnesAndHalvesHarmfulStats()
         {
             var players = Cursed("Curse of Rust", "Light Blessed");

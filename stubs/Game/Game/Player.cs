@@ -13,13 +13,12 @@ public class Player : MonoBehaviour
     public int playerID;
     public int teamID;
 
-    /// <summary>Puts the player back to a fresh state: base stats, full health, no cards.</summary>
+    /// <summary>Puts the player back to base stats and no cards; it revives no one.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void FullReset()
     {
         data.stats.ResetStats();
         data.currentCards.Clear();
-        data.healthHandler.Revive(true);
     }
 }
 

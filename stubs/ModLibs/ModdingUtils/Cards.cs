@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using ModdingUtils.Extensions;
-using ModdingUtils.MonoBehaviours;
 using RarityLib.Utils;
 using UnboundLib;
 using UnboundLib.Cards;
@@ -37,9 +36,7 @@ namespace ModdingUtils.Utils
             if (player == null || card == null) return;
             ApplyCardStats stats = card.GetComponent<ApplyCardStats>();
             stats.playerToUpgrade = player;
-            GameCards.Reassigning = reassign;
-            try { stats.ApplyStats(); }
-            finally { GameCards.Reassigning = false; }
+            stats.ApplyStats();
             if (addToCardBar && CardBarHandler.instance != null) CardBarHandler.instance.AddCard(player.playerID, card);
         }
 
@@ -80,10 +77,9 @@ namespace ModdingUtils.Utils
 
         /// <summary>
         /// Each removed card's OnRemoveCard runs while it is still held (last one first) and the card leaves.
-        /// Two frames later, once what those calls destroyed is gone (undoing its own part), the player's stats
-        /// are reset and the remaining cards' stats applied again (their OnAddCard is not called again: their
-        /// effects are still there). Reversible effects on the player are taken off before the reset and put
-        /// back after, so each still reverts exactly what it added.
+        /// Two frames later, once what those calls destroyed is gone, the player is fully reset (Player.FullReset:
+        /// base stats, no cards) and every remaining card is given again, its OnAddCard included. The health
+        /// share and the dead or alive state are kept.
         /// </summary>
         private void Remove(Player player, List<int> indices, bool editCardBar)
         {
@@ -101,16 +97,11 @@ namespace ModdingUtils.Utils
             yield return null;
             yield return null;
             if (player == null) yield break;
-            List<CardInfo> cards = player.data.currentCards;
-            List<CardInfo> kept = cards.ToList();
-            var effects = player.GetComponentsInChildren<ReversibleEffect>(true).Where(e => e.Applied).ToList();
-            effects.ForEach(e => e.ClearModifiers());
+            List<CardInfo> kept = player.data.currentCards.ToList();
             float health = player.data.maxHealth > 0f ? player.data.health / player.data.maxHealth : 1f;
-            cards.Clear();
-            player.data.stats.ResetStats();
+            player.FullReset();
             if (editCardBar && CardBarHandler.instance != null) CardBarHandler.instance.ClearCardBar(player.playerID);
-            foreach (CardInfo card in kept) AddCardToPlayer(player, card, true, "", 0f, 0f, editCardBar);
-            effects.ForEach(e => { if (e != null) e.ApplyModifiers(); });
+            foreach (CardInfo card in kept) AddCardToPlayer(player, card, false, "", 0f, 0f, editCardBar);
             if (!player.data.dead) player.data.health = health * player.data.maxHealth;
         }
 

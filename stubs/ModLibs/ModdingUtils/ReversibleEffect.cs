@@ -35,9 +35,6 @@ namespace ModdingUtils.MonoBehaviours
         private readonly List<(object, FieldInfo, double, double)> _applied = new List<(object, FieldInfo, double, double)>();
         private bool _isApplied;
 
-        /// <summary>True while the modifiers are on the player.</summary>
-        internal bool Applied => _isApplied;
-
         public void Awake() => OnAwake();
 
         public void Start()

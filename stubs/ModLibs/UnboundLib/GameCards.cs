@@ -7,26 +7,20 @@ using UnboundLib.Utils;
 namespace UnboundLib
 {
     /// <summary>
-    /// Installed once: a card the game applies (ApplyCardStats) gets its OnAddCard called, unless it is only
-    /// being re-applied; the game's card pool (CardChoice.cards) holds the enabled, not hidden cards; the deal
-    /// honours ModdingUtils' checks and RarityLib's rarities; the versus mode runs the game-mode hooks.
+    /// Installed once: a card the game applies (ApplyCardStats) gets its OnAddCard called; the game's card
+    /// pool (CardChoice.cards) holds the enabled, not hidden cards; the deal honours ModdingUtils' checks and
+    /// RarityLib's rarities; the versus mode runs the game-mode hooks.
     /// </summary>
     internal static class GameCards
     {
         private static bool _installed;
-
-        /// <summary>True while remaining cards are re-applied after a removal (no OnAddCard then).</summary>
-        internal static bool Reassigning;
 
         internal static void Install()
         {
             if (_installed) return;
             _installed = true;
             GM_ArmsRace.HookRunner = GameModes.GameModeManager.TriggerHook;
-            ApplyCardStats.OnApplied += (stats, player) =>
-            {
-                if (!Reassigning) CustomCard.CallOnAdd(stats.GetComponent<CardInfo>(), player);
-            };
+            ApplyCardStats.OnApplied += (stats, player) => CustomCard.CallOnAdd(stats.GetComponent<CardInfo>(), player);
             new Harmony("com.willis.rounds.unbound").Patch(AccessTools.Method(typeof(CardChoice), nameof(CardChoice.Awake)),
                 postfix: new HarmonyMethod(typeof(GameCards), nameof(SyncPool)));
             CardChoice.IsAllowed = (player, card) => ModdingUtils.Utils.Cards.instance.PlayerIsAllowedCard(player, card);
