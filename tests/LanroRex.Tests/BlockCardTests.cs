@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Logging;
 using LanroRex.Cards;
 using LanroRex.Effects;
 using UnityEngine;
@@ -14,10 +13,6 @@ namespace LanroRex.Tests
     /// </summary>
     public class BlockCardTests
     {
-        private static readonly List<string> Log = new List<string>();
-
-        static BlockCardTests() => ManualLogSource.LineWritten += Log.Add;
-
         /// <summary>A sandbox with still bots; player 0 picks the cards (ingredients merge), the others stand at the gaps to its right, all aiming at each other.</summary>
         private static List<Player> Duel(string[] cards, params float[] gaps)
         {
@@ -32,7 +27,7 @@ namespace LanroRex.Tests
             }
             players[0].data.input.aimDirection = Vector3.right;
             EngineLoop.Step();
-            Log.Clear();
+            Host.Log.Clear();
             return players;
         }
 
@@ -44,19 +39,12 @@ namespace LanroRex.Tests
             EngineLoop.Run(seconds);
         }
 
-        private static void Shoot(Player player)
-        {
-            player.data.input.shootIsPressed = true;
-            EngineLoop.Step();
-            player.data.input.shootIsPressed = false;
-        }
-
         private static void Until(System.Func<bool> done)
         {
             for (int i = 0; i < 5000 && !done(); i++) EngineLoop.Step();
         }
 
-        private static bool Logged(string text) => Log.Any(l => l.Contains(text));
+        private static bool Logged(string text) => Host.Log.Any(l => l.Contains(text));
 
         private static int Named(string part) => Object.FindObjectsOfType<Transform>().Count(t => t.gameObject.name.Contains(part));
 
@@ -101,7 +89,7 @@ namespace LanroRex.Tests
             var p = Duel("Apex Predator", 20f);
             Block(p[0], 6f);
             Block(p[0], 1f);
-            Assert.Single(Log, l => l.Contains("is a pacman"));
+            Assert.Single(Host.Log, l => l.Contains("is a pacman"));
         }
 
         [Theory]
@@ -126,7 +114,7 @@ namespace LanroRex.Tests
             Assert.Null(p[2].GetComponent<ChickenEffect>());
             Block(p[1], 0.5f);
             Assert.Equal(0, p[1].data.block.blocksDone);
-            Shoot(p[1]);
+            Host.Shoot(p[1]);
             Assert.Empty(Object.FindObjectsOfType<ProjectileHit>());
             p[1].data.healthHandler.CallTakeDamage(Vector2.right * 10f, p[1].transform.position, null, p[0]);
             Assert.Equal(80f, p[1].data.health, 1);
@@ -214,7 +202,7 @@ namespace LanroRex.Tests
         {
             var p = Duel("Gravity Dome", 10f);
             Block(p[0], 5.8f);
-            Shoot(p[1]);
+            Host.Shoot(p[1]);
             EngineLoop.Run(0.1f);
             var bullet = Object.FindObjectsOfType<MoveTransform>().Single();
             Assert.Equal(0.01f, bullet.multiplier, 4);
@@ -242,7 +230,7 @@ namespace LanroRex.Tests
             p[0].data.input.aimDirection = Vector3.up;
             Block(p[0], 3.5f);
             Block(p[0], 0.5f);
-            Assert.Equal(teleports, Log.Count(l => l.Contains("Magic Trick: player 0 teleports")));
+            Assert.Equal(teleports, Host.Log.Count(l => l.Contains("Magic Trick: player 0 teleports")));
         }
 
         [Fact]
@@ -266,7 +254,7 @@ namespace LanroRex.Tests
             GameSetup.Wanted[0] = new Queue<string>(new[] { "Nuke" });
             GameSetup.Wanted[1] = new Queue<string>(new[] { "Big Mag", "Big Mag" });
             GameSetup.StartGame();
-            Log.Clear();
+            Host.Log.Clear();
             for (int kill = 0; kill < 3; kill++)
             {
                 Until(() => GM_ArmsRace.instance.battleOngoing);
@@ -341,7 +329,7 @@ namespace LanroRex.Tests
         {
             var p = Duel("Trick Up Your Sleeve!", 15f);
             GunAmmo ammo = p[0].data.weaponHandler.gun.GetComponentInChildren<GunAmmo>();
-            Shoot(p[0]);
+            Host.Shoot(p[0]);
             Assert.Equal(ammo.maxAmmo - 1, ammo.currentAmmo);
             Block(p[0], 0.1f);
             Assert.Equal(ammo.maxAmmo, ammo.currentAmmo);
@@ -354,7 +342,7 @@ namespace LanroRex.Tests
             float speed = p[0].data.stats.movementSpeed;
             Block(p[0], 0.5f);
             Assert.Equal(speed * 2f, p[0].data.stats.movementSpeed, 3);
-            Shoot(p[0]);
+            Host.Shoot(p[0]);
             EngineLoop.Run(0.3f);
             Assert.Equal(speed, p[0].data.stats.movementSpeed, 3);
             Assert.True(p[1].data.isStunned);
@@ -366,7 +354,7 @@ namespace LanroRex.Tests
             var p = Duel("Vanish", 6f);
             float speed = p[0].data.stats.movementSpeed;
             Block(p[0], 0.5f);
-            Shoot(p[1]);
+            Host.Shoot(p[1]);
             EngineLoop.Run(0.3f);
             Assert.True(p[0].data.health < 100f);
             Assert.Equal(speed, p[0].data.stats.movementSpeed, 3);
@@ -402,7 +390,7 @@ namespace LanroRex.Tests
         {
             var p = Duel(new[] { "Déjà Vu", "Shield-o-matic" }, 6f);
             Assert.Contains(p[0].data.currentCards, c => c.cardName == "Jamais Vu");
-            Shoot(p[1]);
+            Host.Shoot(p[1]);
             EngineLoop.Run(0.3f);
             Assert.Contains(Object.FindObjectsOfType<MoveTransform>(true), m => !m.enabled);
             EngineLoop.Run(1f);
@@ -414,7 +402,7 @@ namespace LanroRex.Tests
         public void ImprovedShieldTurnsABlockedBulletIntoAShield()
         {
             var p = Duel("Improved Shield", 6f);
-            Shoot(p[1]);
+            Host.Shoot(p[1]);
             Block(p[0], 0.5f);
             Assert.Equal(Gun.BaseDamage, ShieldMono.Of(p[0]).Amount, 1);
         }
@@ -425,11 +413,11 @@ namespace LanroRex.Tests
             var p = Duel("Improved Shield", 6f);
             for (int i = 0; i < 3; i++)
             {
-                Shoot(p[1]);
+                Host.Shoot(p[1]);
                 Block(p[0], 3.5f);
             }
             Assert.Equal(p[0].data.maxHealth, ShieldMono.Of(p[0]).Amount, 1);
-            Shoot(p[1]);
+            Host.Shoot(p[1]);
             EngineLoop.Run(0.3f);
             Assert.Equal(p[0].data.maxHealth, p[0].data.health);
             Assert.Equal(p[0].data.maxHealth - Gun.BaseDamage, ShieldMono.Of(p[0]).Amount, 1);
@@ -441,12 +429,12 @@ namespace LanroRex.Tests
             var p = Duel("Déjà Vu", 6f);
             for (int shot = 0; shot < 3; shot++)
             {
-                Shoot(p[1]);
+                Host.Shoot(p[1]);
                 EngineLoop.Run(0.4f);
             }
             Assert.Equal(p[0].data.maxHealth, p[0].data.health);
             EngineLoop.Run(2.5f);
-            Shoot(p[1]);
+            Host.Shoot(p[1]);
             EngineLoop.Run(0.3f);
             Assert.True(p[0].data.health < p[0].data.maxHealth);
         }
@@ -457,12 +445,12 @@ namespace LanroRex.Tests
         public void ShieldOMaticBlocksTheNextBulletByItselfEveryTwelveSecondsHalvedPerCopy(int copies, bool blocksAgain)
         {
             var p = Duel(Enumerable.Repeat("Shield-o-matic", copies).ToArray(), 6f);
-            Shoot(p[1]);
+            Host.Shoot(p[1]);
             EngineLoop.Run(0.3f);
             Assert.Equal(1, p[0].data.block.blocksDone);
             Assert.Equal(100f, p[0].data.health);
             EngineLoop.Run(6.5f);
-            Shoot(p[1]);
+            Host.Shoot(p[1]);
             EngineLoop.Run(0.3f);
             Assert.Equal(blocksAgain ? 2 : 1, p[0].data.block.blocksDone);
             Assert.Equal(blocksAgain, p[0].data.health == 100f);
@@ -474,7 +462,7 @@ namespace LanroRex.Tests
         public void UnholyPactBlockingAnEnemyBulletChargesTheGun(bool blocks)
         {
             var p = Duel("Unholy Pact", 6f);
-            Shoot(p[1]);
+            Host.Shoot(p[1]);
             if (blocks) Block(p[0], 0.5f);
             else EngineLoop.Run(0.5f);
             Assert.Equal(blocks, p[0].GetComponent<UnholyPactMono>().Boosted);
@@ -484,13 +472,13 @@ namespace LanroRex.Tests
         public void UnholyPactChargeLastsUntilTheNextReload()
         {
             var p = Duel("Unholy Pact", 6f);
-            Shoot(p[1]);
+            Host.Shoot(p[1]);
             Block(p[0], 0.5f);
             var pact = p[0].GetComponent<UnholyPactMono>();
             Assert.True(pact.Boosted);
             for (int shot = 0; shot < 20 && !p[0].data.weaponHandler.gun.isReloading; shot++)
             {
-                Shoot(p[0]);
+                Host.Shoot(p[0]);
                 EngineLoop.Run(0.5f);
             }
             EngineLoop.Run(3f);

@@ -22,7 +22,8 @@ namespace LanroRex.Tests
             Near(full / 2f, Shoot(p[0], p[1]));
             Near(full / 2f, Shoot(p[0], p[1]));
             Near(full, Shoot(p[0], p[1]));
-            Hook("PointStart");
+            Host.NewPoint();
+            EngineLoop.Step();
             Near(full / 2f, Shoot(p[0], p[1]));
         }
 

@@ -36,19 +36,9 @@ namespace LanroRex.Tests
             foreach (Player p in players) p.GetComponent<PlayerAIBot>().enabled = false;
             GameSetup.Wanted[0] = new Queue<string>(new[] { card });
             GameSetup.Wanted[1] = new Queue<string>(new[] { "Big Mag" });
-            GameSetup.StartGame();
-            for (int i = 0; i < 1000 && !GM_ArmsRace.instance.battleOngoing; i++) EngineLoop.Step();
+            Host.FirstFight();
             Hover(players, 8f);
             return players;
-        }
-
-        /// <summary>Player 1 dies; the next point's battle starts and the pair hovers again.</summary>
-        private static void NextPoint(List<Player> players)
-        {
-            players[1].data.healthHandler.CallTakeDamage(Vector2.right * 1e6f, players[1].transform.position, null, players[0]);
-            for (int i = 0; i < 1000 && GM_ArmsRace.instance.battleOngoing; i++) EngineLoop.Step();
-            for (int i = 0; i < 1000 && !GM_ArmsRace.instance.battleOngoing; i++) EngineLoop.Step();
-            Hover(players, 8f);
         }
 
         /// <summary>One pull of the trigger toward the target (or a point); the bullets it fired.</summary>
@@ -56,12 +46,8 @@ namespace LanroRex.Tests
         {
             Gun gun = shooter.data.weaponHandler.gun;
             for (int i = 0; i < 500 && (gun.isReloading || gun.sinceAttack < gun.usedCooldown); i++) EngineLoop.Step();
-            var before = new HashSet<ProjectileHit>(Object.FindObjectsOfType<ProjectileHit>());
             shooter.data.input.aimDirection = ((at ?? target.transform.position) - shooter.transform.position).normalized;
-            shooter.data.input.shootIsPressed = true;
-            EngineLoop.Step();
-            shooter.data.input.shootIsPressed = false;
-            return Object.FindObjectsOfType<ProjectileHit>().Where(b => !before.Contains(b) && b.ownPlayer == shooter).ToList();
+            return Host.Shoot(shooter);
         }
 
         /// <summary>Health the target lost from one shot (a big health pool, so it lives).</summary>
@@ -73,19 +59,6 @@ namespace LanroRex.Tests
             for (int i = 0; i < 50 && shot.Any(b => b != null); i++) EngineLoop.Step();
             return 100000f - target.data.health;
         }
-
-        /// <summary>The plug-in's log lines, collected from the first use on.</summary>
-        private static readonly System.Text.StringBuilder Lines = Listen();
-
-        private static System.Text.StringBuilder Listen()
-        {
-            var lines = new System.Text.StringBuilder();
-            BepInEx.Logging.ManualLogSource.LineWritten += line => lines.AppendLine(line);
-            return lines;
-        }
-
-        /// <summary>The plug-in's log from now on.</summary>
-        private static System.Text.StringBuilder Log() => Lines.Clear();
 
         /// <summary>Fires until the magazine loaded before the picks is empty, then waits out the reload.</summary>
         private static void Drain(Player shooter, Player target)
@@ -256,13 +229,12 @@ namespace LanroRex.Tests
         public void StreetSmartThrowsTheEmptyMagazineAtTheTarget()
         {
             var players = Duel("Street Smart");
-            var log = Log();
             for (int i = 0; i < 3; i++) Damage(players[0], players[1]);
             float before = players[1].data.health;
             players[0].data.input.aimDirection = new Vector3(1f, 0.1f, 0f).normalized;
             EngineLoop.Run(1.5f);
             Assert.True(players[1].data.health < before);
-            Assert.Contains("Street Smart: player 0's magazine hit player 1", log.ToString());
+            Assert.Contains("Street Smart: player 0's magazine hit player 1", string.Join("\n", Host.Log));
         }
 
         [Fact]
@@ -306,7 +278,6 @@ namespace LanroRex.Tests
         {
             var players = Duel("Gambler's Mag");
             GunAmmo ammo = players[0].data.weaponHandler.gun.GetComponentInChildren<GunAmmo>();
-            var log = Log();
             var loads = new List<int>();
             for (int i = 0; i < 4; i++)
             {
@@ -315,7 +286,7 @@ namespace LanroRex.Tests
             }
             Assert.All(loads, n => Assert.InRange(n, 1, 9));
             Assert.True(loads.Distinct().Count() > 1 && loads.Any(n => n != 3), string.Join(",", loads));
-            Assert.Contains($"Gambler's Mag: player 0 reloads {loads[0]} (max 3)", log.ToString());
+            Assert.Contains($"Gambler's Mag: player 0 reloads {loads[0]} (max 3)", string.Join("\n", Host.Log));
         }
 
         /// <summary>Seconds the next reload takes, from the shot that empties the magazine.</summary>
@@ -342,9 +313,8 @@ namespace LanroRex.Tests
         {
             var players = Duel("Premeditation");
             float plain = Plain(players[0]);
-            var log = Log();
             Drain(players[0], players[1]);
-            Assert.Contains("Premeditation: player 0 reloaded for 3.00s -> +90 % damage", log.ToString());
+            Assert.Contains("Premeditation: player 0 reloaded for 3.00s -> +90 % damage", string.Join("\n", Host.Log));
             Assert.Equal(plain * 1.9f, Damage(players[0], players[1]), 1);
         }
 
@@ -481,9 +451,7 @@ namespace LanroRex.Tests
             int loaded = ammo.currentAmmo;
             players[1].data.maxHealth = players[1].data.health = 100000f;
             players[0].data.input.aimDirection = Vector3.right;
-            players[0].data.input.shootIsPressed = true;
-            EngineLoop.Step();
-            players[0].data.input.shootIsPressed = false;
+            Host.Shoot(players[0]);
             EngineLoop.Run(0.5f);
             Assert.Equal(cuts, players[1].data.health < 100000f);
             Assert.Equal(loaded, ammo.currentAmmo);
@@ -509,14 +477,13 @@ namespace LanroRex.Tests
         public void PrecisionShooterBanksIdleTimeIntoABiggerShot()
         {
             var players = Versus("Precision Shooter");
-            var log = Log();
             EngineLoop.Run(5f - 0.02f);
             float plain = Plain(players[0]);
             players[1].data.maxHealth = players[1].data.health = 100000f;
             ProjectileHit bullet = Fire(players[0], players[1]).Single();
             Assert.Equal(1.25f, bullet.transform.localScale.x, 2);
             Assert.Equal(plain * 2f, bullet.damage, 0);
-            Assert.Contains("Precision Shooter: player 0 fires after 5.0s", log.ToString());
+            Assert.Contains("Precision Shooter: player 0 fires after 5.0s", string.Join("\n", Host.Log));
             EngineLoop.Run(0.5f);
             Assert.Equal(plain * 2f, Damage(players[0], players[1]), 0);
             EngineLoop.Run(1.5f);
@@ -602,9 +569,7 @@ namespace LanroRex.Tests
             for (int i = 0; i < 20 && !gun.isReloading; i++) Fire(players[0], players[1]);
             EngineLoop.Run(0.3f);
             players[1].data.health = 100000f;
-            players[0].data.input.shootIsPressed = true;
-            EngineLoop.Step();
-            players[0].data.input.shootIsPressed = false;
+            Host.Shoot(players[0]);
             EngineLoop.Run(0.3f);
             Assert.Equal(Plain(players[0]) * 0.5f, 100000f - players[1].data.health, 1);
         }
@@ -615,7 +580,8 @@ namespace LanroRex.Tests
             var players = Versus("Tactical Reload");
             for (int i = 0; i < 3; i++) ReloadSeconds(players[0], players[1]);
             Assert.Equal(2f, ReloadSeconds(players[0], players[1]), 0.05f);
-            NextPoint(players);
+            Host.NextFight(players);
+            Hover(players, 8f);
             Assert.Equal(0.8f, ReloadSeconds(players[0], players[1]), 0.05f);
         }
 
@@ -627,7 +593,8 @@ namespace LanroRex.Tests
             Assert.Equal(0f, Damage(players[0], players[1], new Vector3(-4f, 10f, 0f)));
             EngineLoop.Run(0.5f);
             Assert.Equal(plain * 0.9f, Damage(players[0], players[1]), 1);
-            NextPoint(players);
+            Host.NextFight(players);
+            Hover(players, 8f);
             Assert.Equal(plain * 2f, Damage(players[0], players[1]), 1);
         }
     }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Logging;
 using LanroRex.Cards;
 using LanroRex.Effects;
 using Photon.Pun;
@@ -17,13 +16,6 @@ namespace LanroRex.Tests
 
         private static double R(float f) => System.Math.Round(f, 4);
 
-        private static List<string> Listen()
-        {
-            var lines = new List<string>();
-            ManualLogSource.LineWritten += lines.Add;
-            return lines;
-        }
-
         [Fact]
         public void ARoundBonusIsUndoneExactlyOnceAtRoundEndAlsoAfterTheGamesStatReset()
         {
@@ -38,7 +30,6 @@ namespace LanroRex.Tests
             var flipped = new List<(double, double, double)>();
             System.Action ended = () => atRoundEnd.Add(Stats());
             GameSetup.RoundEnded += ended;
-            var log = Listen();
             try
             {
                 var plain = Stats();
@@ -52,15 +43,11 @@ namespace LanroRex.Tests
                         if (flipped.Count == 2) players[0].data.stats.ResetStats(); // the game wipes the stats mid-round
                     }
                 }
-                Assert.Equal(2, log.Count(l => l.Contains("Coin Flip: player 0 got")));
+                Assert.Equal(2, Host.Log.Count(l => l.Contains("Coin Flip: player 0 got")));
                 Assert.Equal(2, flipped.Count);
                 Assert.Equal(new[] { plain, plain }, atRoundEnd);
             }
-            finally
-            {
-                GameSetup.RoundEnded -= ended;
-                ManualLogSource.LineWritten -= log.Add;
-            }
+            finally { GameSetup.RoundEnded -= ended; }
         }
 
         [Fact]
@@ -204,12 +191,10 @@ namespace LanroRex.Tests
             shooter.data.aimDirection = Vector3.right;
             shooter.data.weaponHandler.gun.Attack(1f, true);
             float dealt = Object.FindObjectsOfType<ProjectileHit>().Single().damage + 0.15f * victim.data.maxHealth;
-            var log = Listen();
-            try { EngineLoop.Run(0.3f); }
-            finally { ManualLogSource.LineWritten -= log.Add; }
+            EngineLoop.Run(0.3f);
             Assert.Equal(dealt * 0.5f, victimHealth - victim.data.health, 1);
             Assert.Equal(dealt * 0.5f * 0.3f, shooterHealth - shooter.data.health, 1);
-            Assert.Contains(log, l => l.Contains("Thorns: player 1 sends"));
+            Assert.Contains(Host.Log, l => l.Contains("Thorns: player 1 sends"));
             // Outside a bullet hit the vest does nothing.
             victimHealth = victim.data.health;
             victim.data.healthHandler.CallTakeDamage(Vector2.down * 20f, victim.transform.position);
@@ -225,11 +210,9 @@ namespace LanroRex.Tests
             EngineLoop.Step();
             bool Ours(MonoBehaviour m) => m.GetType().Assembly == typeof(LanroRex).Assembly;
             Assert.Contains(players[0].GetComponentsInChildren<MonoBehaviour>(true), Ours);
-            var log = Listen();
-            try { players[0].FullReset(); }
-            finally { ManualLogSource.LineWritten -= log.Add; }
+            players[0].FullReset();
             Assert.DoesNotContain(players[0].GetComponentsInChildren<MonoBehaviour>(true), Ours);
-            Assert.Contains(log, l => l.Contains("LanroRex effects from player 0"));
+            Assert.Contains(Host.Log, l => l.Contains("LanroRex effects from player 0"));
             Assert.Equal(0, EngineLoop.ErrorCount);
         }
 

@@ -18,15 +18,9 @@ namespace LanroRex.Tests
                 players[i].GetComponent<PlayerAIBot>().enabled = false;
                 Place(players[i], i == 0 ? -3f : 3f + 2f * (i - 1));
             }
-            Hook("PointStart");
-            return players;
-        }
-
-        /// <summary>Runs the game-mode hooks of a name as the game does (a point start clears what the cards keep per point).</summary>
-        internal static void Hook(string name)
-        {
-            PlayerManager.instance.StartCoroutine(UnboundLib.GameModes.GameModeManager.TriggerHook(name));
+            Host.NewPoint();
             EngineLoop.Step();
+            return players;
         }
 
         internal static void Near(float expected, float actual, float within = 0.05f) => Assert.InRange(actual, expected - within, expected + within);
@@ -44,9 +38,7 @@ namespace LanroRex.Tests
             from.data.weaponHandler.gun.sinceAttack = 10f;
             Host.Ammo(from).ReloadAmmo(false);
             from.data.input.aimDirection = aim ?? (at.transform.position + Vector3.up * 0.4f - from.transform.position).normalized;
-            from.data.input.shootIsPressed = true;
-            EngineLoop.Step();
-            from.data.input.shootIsPressed = false;
+            Host.Shoot(from);
             for (int i = 0; i < 50 && Object.FindObjectsOfType<ProjectileHit>().Any(b => b.ownPlayer == from); i++) EngineLoop.Step();
             EngineLoop.Run(seconds);
             return before - at.data.health;
@@ -241,7 +233,7 @@ namespace LanroRex.Tests
             float after = p[1].data.health;
             EngineLoop.Run(1f);
             Assert.True(p[1].data.health < after);
-            Hook("PointStart");
+            Host.NewPoint();
             EngineLoop.Step();
             Assert.Empty(Object.FindObjectsOfType<DecayCloud>());
         }
@@ -284,9 +276,7 @@ namespace LanroRex.Tests
             Give(p[0], "Landmines");
             Place(p[1], 20f);
             p[0].data.input.aimDirection = new Vector3(1f, -0.2f, 0f).normalized;
-            p[0].data.input.shootIsPressed = true;
-            EngineLoop.Step();
-            p[0].data.input.shootIsPressed = false;
+            Host.Shoot(p[0]);
             EngineLoop.Run(0.5f);
             var mine = Object.FindObjectOfType<Landmine>();
             Assert.NotNull(mine);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Logging;
 using LanroRex.Cards;
 using LanroRex.Effects;
 using UnboundLib;
@@ -13,16 +12,11 @@ namespace LanroRex.Tests
     /// <summary>Issue 14: pick-phase and round/point hook cards, the curses and the secret combos, played in the versus mode.</summary>
     public class HookCardTests : IDisposable
     {
-        private readonly List<string> _log = new List<string>();
+        /// <summary>The log since the test's fresh scene.</summary>
+        private readonly List<string> _log = Host.Log;
         private readonly int _popups = Unbound.ShownPopups.Count, _errors = EngineLoop.ErrorCount;
 
-        public HookCardTests() => ManualLogSource.LineWritten += _log.Add;
-
-        public void Dispose()
-        {
-            ManualLogSource.LineWritten -= _log.Add;
-            Assert.Equal(_errors, EngineLoop.ErrorCount);
-        }
+        public void Dispose() => Assert.Equal(_errors, EngineLoop.ErrorCount);
 
         private List<string> Popups => Unbound.ShownPopups.Skip(_popups).ToList();
 
@@ -50,8 +44,7 @@ namespace LanroRex.Tests
         /// <summary>Starts the game and steps into the first fight (after the first pick phase and its hooks).</summary>
         private static void FirstFight(float into = 0.1f)
         {
-            GameSetup.StartGame();
-            Assert.True(StepUntil(() => GM_ArmsRace.instance.battleOngoing));
+            Host.FirstFight();
             EngineLoop.Run(into);
         }
 

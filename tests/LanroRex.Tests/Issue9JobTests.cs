@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using BepInEx.Logging;
 using LanroRex.Cards;
 using ModdingUtils.AIMinion.Extensions;
 using TMPro;
@@ -34,17 +32,6 @@ namespace LanroRex.Tests
             var d = card.GetComponentInChildren<CardInfoDisplayer>();
             var rows = d.grid.GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text).ToArray();
             return (d.nameText.text, d.effectText.text, rows);
-        }
-
-        /// <summary>Log lines written while the action runs.</summary>
-        private static List<string> Logged(Action action)
-        {
-            var lines = new List<string>();
-            Action<string> add = lines.Add;
-            ManualLogSource.LineWritten += add;
-            try { action(); }
-            finally { ManualLogSource.LineWritten -= add; }
-            return lines;
         }
 
         [Fact]
@@ -177,32 +164,29 @@ namespace LanroRex.Tests
         {
             Host.Fresh();
             var pack = Pack();
-            var log = Logged(() =>
+            var shown = pack.Select((c, i) => Show(c, i * 10f)).ToList();
+            EngineLoop.Step();
+            Time.timeScale = 0f;
+            try
             {
-                var shown = pack.Select((c, i) => Show(c, i * 10f)).ToList();
-                EngineLoop.Step();
-                Time.timeScale = 0f;
-                try
+                var arts = shown.Select(c => c.GetComponentInChildren<CardArtAnimation>()).ToList();
+                Assert.All(arts, a => Assert.NotNull(a));
+                string Pose(CardArtAnimation a) => string.Join(";", a.GetComponentsInChildren<Image>(true)
+                    .Select(im => $"{im.rectTransform.anchorMin}{im.rectTransform.sizeDelta}{im.rectTransform.localEulerAngles}{im.color}{im.enabled}"));
+                var poses = new List<string>[arts.Count];
+                for (int f = 0; f < 100; f++)
                 {
-                    var arts = shown.Select(c => c.GetComponentInChildren<CardArtAnimation>()).ToList();
-                    Assert.All(arts, a => Assert.NotNull(a));
-                    string Pose(CardArtAnimation a) => string.Join(";", a.GetComponentsInChildren<Image>(true)
-                        .Select(im => $"{im.rectTransform.anchorMin}{im.rectTransform.sizeDelta}{im.rectTransform.localEulerAngles}{im.color}{im.enabled}"));
-                    var poses = new List<string>[arts.Count];
-                    for (int f = 0; f < 100; f++)
-                    {
-                        for (int a = 0; a < arts.Count; a++) (poses[a] ??= new List<string>()).Add(Pose(arts[a]));
-                        EngineLoop.Run(0.1f);
-                    }
-                    Assert.All(arts, a => Assert.NotEmpty(a.GetComponentsInChildren<Image>(true)));
-                    Assert.All(arts, a => Assert.All(a.GetComponentsInChildren<Image>(true), im => Assert.NotNull(im.sprite)));
-                    // Better Call Saul's art is a still poster, placed the same every frame (BetterCallSaulArt).
-                    Assert.All(pack.Zip(poses).Where(p => p.First != BetterCallSaul.Card),
-                        p => Assert.True(p.Second.Distinct().Count() > 1, p.First.cardName + " does not move"));
+                    for (int a = 0; a < arts.Count; a++) (poses[a] ??= new List<string>()).Add(Pose(arts[a]));
+                    EngineLoop.Run(0.1f);
                 }
-                finally { Time.timeScale = 1f; }
-            });
-            Assert.DoesNotContain(log, l => l.Contains("not found"));
+                Assert.All(arts, a => Assert.NotEmpty(a.GetComponentsInChildren<Image>(true)));
+                Assert.All(arts, a => Assert.All(a.GetComponentsInChildren<Image>(true), im => Assert.NotNull(im.sprite)));
+                // Better Call Saul's art is a still poster, placed the same every frame (BetterCallSaulArt).
+                Assert.All(pack.Zip(poses).Where(p => p.First != BetterCallSaul.Card),
+                    p => Assert.True(p.Second.Distinct().Count() > 1, p.First.cardName + " does not move"));
+            }
+            finally { Time.timeScale = 1f; }
+            Assert.DoesNotContain(Host.Log, l => l.Contains("not found"));
         }
 
         [Fact]
@@ -249,16 +233,7 @@ namespace LanroRex.Tests
             }
             File.WriteAllText(Path.Combine(folder, "BepInEx", "config", LanroRex.ModId + ".cfg"),
                 $"[Testing]\nSandboxTestKeys = {(testKeys ? "true" : "false")}\n");
-            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
-            start.ArgumentList.Add(Path.Combine(bin, "example.dll"));
-            foreach (string a in args) start.ArgumentList.Add(a);
-            using var child = Process.Start(start);
-            var errors = child.StandardError.ReadToEndAsync();
-            string output = child.StandardOutput.ReadToEnd();
-            child.WaitForExit();
-            Assert.Equal("", errors.Result);
-            Assert.Equal(0, child.ExitCode);
-            return (output, folder);
+            return (Host.ChildExample(folder, bin, args), folder);
         }
 
         [Fact]
@@ -387,9 +362,9 @@ namespace LanroRex.Tests
                 Press(KeyCode.F10);
                 EngineLoop.Step();
                 Assert.Single(PlayerManager.instance.players);
-                var log = Logged(() => ToggleCardsMenuHandler.cardObjs.Single(o => o.Key.name == BigMag.Card.name).Value());
+                ToggleCardsMenuHandler.cardObjs.Single(o => o.Key.name == BigMag.Card.name).Value();
                 Assert.Contains(me.data.currentCards, c => c.cardName == "Big Mag");
-                Assert.Contains($"[Info   :LanroRex] Test: giving Big Mag to player {me.playerID} (card menu)", log);
+                Assert.Contains($"[Info   :LanroRex] Test: giving Big Mag to player {me.playerID} (card menu)", Host.Log);
                 Press(KeyCode.F1);
                 Assert.False(ToggleCardsMenuHandler.menuOpen);
             });
@@ -476,13 +451,10 @@ namespace LanroRex.Tests
             Host.Give(players[0], "Chaos Engine");
             Unbound.ShownPopups.Clear();
             int errors = EngineLoop.ErrorCount;
-            var log = Logged(() =>
-            {
-                GameSetup.StartGame();
-                for (int i = 0; i < 500 && !Unbound.ShownPopups.Any(m => m.Contains("gets an extra pick!")); i++) EngineLoop.Step();
-            });
+            GameSetup.StartGame();
+            for (int i = 0; i < 500 && !Unbound.ShownPopups.Any(m => m.Contains("gets an extra pick!")); i++) EngineLoop.Step();
             Assert.Contains(Unbound.ShownPopups, m => m.Contains("Chaos Engine: ") && m.Contains("gets an extra pick!"));
-            Assert.DoesNotContain(log, l => l.Contains("for the host"));
+            Assert.DoesNotContain(Host.Log, l => l.Contains("for the host"));
             Assert.Equal(errors, EngineLoop.ErrorCount);
         }
 

@@ -1,9 +1,6 @@
-using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using BepInEx.Logging;
 using LanroRex.Effects;
 using UnboundLib.GameModes;
 using UnboundLib.Networking;
@@ -26,19 +23,6 @@ namespace LanroRex.Tests
             ["Guardrails/MinMaxHealth"] = "0.25", ["Guardrails/MinReloadTime"] = "0.8", ["Guardrails/MaxShotInterval"] = "6",
             ["Guardrails/MaxReloadTime"] = "10",
         };
-
-        /// <summary>Runs the built example in its own process in a working folder, as a user would twice.</summary>
-        private static string RunExample(string dir, params string[] args)
-        {
-            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "example.dll"));
-            foreach (string a in args) start.ArgumentList.Add(a);
-            using Process p = Process.Start(start);
-            string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-            p.WaitForExit();
-            Assert.True(p.ExitCode == 0, output);
-            return output;
-        }
 
         /// <summary>"Section/Key" to (value, described with a ## line and its default).</summary>
         private static Dictionary<string, (string value, bool described)> Read(string cfg)
@@ -67,7 +51,7 @@ namespace LanroRex.Tests
             string cfg = Path.Combine(dir, "BepInEx", "config", "com.teltelin.rounds.chaos.cfg");
             try
             {
-                string first = RunExample(dir, "--card", "Ninja", "--card", "Ninja", "--points", "1", "--seed", "1");
+                string first = Host.ChildExample(dir, null, "--card", "Ninja", "--card", "Ninja", "--points", "1", "--seed", "1");
                 var written = Read(cfg);
                 Assert.Equal(Defaults.OrderBy(d => d.Key), written.Select(w => KeyValuePair.Create(w.Key, w.Value.value)).OrderBy(d => d.Key));
                 Assert.All(written.Values, w => Assert.True(w.described));
@@ -81,14 +65,14 @@ namespace LanroRex.Tests
                     .Replace("MaxRevives = 3", "MaxRevives = -2").Replace("MaxReloadTime = 10", "MaxReloadTime = 7.5")
                     .Replace("SandboxTestKeys = false", "SandboxTestKeys = true");
                 File.WriteAllText(cfg, text);
-                string second = RunExample(dir, "--card", "Ninja", "--card", "Ninja", "--points", "1", "--seed", "1");
+                string second = Host.ChildExample(dir, null, "--card", "Ninja", "--card", "Ninja", "--points", "1", "--seed", "1");
                 Assert.Contains("Block cooldown floor: 0.00 s", second);
                 Assert.Contains("block: cooldown 0.64 s", second);
                 Assert.Contains("Chain CC immunity: off", second);
                 Assert.Contains("5 bullets/shot", second);
                 Assert.Contains("0 revives per point", second);
                 Assert.Contains("reload 0.80-7.5s", second);
-                Assert.DoesNotContain("note: the tester keys", RunExample(dir, "--sandbox", "--seconds", "1", "--key", "F9@0.5"));
+                Assert.DoesNotContain("note: the tester keys", Host.ChildExample(dir, null, "--sandbox", "--seconds", "1", "--key", "F9@0.5"));
                 var read = Read(cfg);
                 Assert.Equal("EN", read["General/Language"].value);
                 Assert.Equal("-0.5", read["Gameplay/MinBlockCooldown"].value);
@@ -113,15 +97,10 @@ namespace LanroRex.Tests
             // 0 turns the floor off; the host's setting comes back at the next game start.
             NetworkingManager.RPC(typeof(BlockCooldownFloor), "RPCA_SetFloor", 0f);
             Assert.Equal(0.64f, block.Cooldown(), 3);
-            var log = new List<string>();
-            ManualLogSource.LineWritten += log.Add;
-            try
-            {
-                GameSetup.StartGame();
-                EngineLoop.Step();
-            }
-            finally { ManualLogSource.LineWritten -= log.Add; }
-            Assert.Contains(log, l => l.EndsWith("Block cooldown floor: 1.20 s"));
+            Host.Log.Clear();
+            GameSetup.StartGame();
+            EngineLoop.Step();
+            Assert.Contains(Host.Log, l => l.EndsWith("Block cooldown floor: 1.20 s"));
             Assert.Equal(1.2f, block.Cooldown(), 3);
         }
 
@@ -131,20 +110,14 @@ namespace LanroRex.Tests
             var players = Host.Fresh();
             Host.NewPoint();
             CharacterData data = players[1].data;
-            var log = new List<string>();
-            ManualLogSource.LineWritten += log.Add;
-            try
-            {
-                data.stunHandler.AddStun(2f);
-                EngineLoop.Run(2.2f);
-                data.silenceHandler.RPCA_AddSilence(5f);
-                EngineLoop.Run(1.6f);
-                Assert.True(data.isSilenced);
-                EngineLoop.Run(0.4f);
-            }
-            finally { ManualLogSource.LineWritten -= log.Add; }
+            data.stunHandler.AddStun(2f);
+            EngineLoop.Run(2.2f);
+            data.silenceHandler.RPCA_AddSilence(5f);
+            EngineLoop.Run(1.6f);
+            Assert.True(data.isSilenced);
+            EngineLoop.Run(0.4f);
             Assert.False(data.isSilenced, "the silence was not ended at 4 s of CC");
-            Assert.Contains(log, l => l.Contains("Chain CC: player 1") && l.EndsWith("immune for 3s"));
+            Assert.Contains(Host.Log, l => l.Contains("Chain CC: player 1") && l.EndsWith("immune for 3s"));
             Assert.Contains(UnityEngine.Object.FindObjectsOfType<TextMesh>(), t => t.text == "CC IMMUNE!");
             data.stunHandler.AddStun(1f);
             data.silenceHandler.RPCA_AddSilence(1f);

@@ -90,19 +90,8 @@ namespace LanroRex.Tests
             var players = Host.Fresh();
             GameSetup.Wanted[0] = new Queue<string>(new[] { card });
             GameSetup.Wanted[1] = new Queue<string>(new[] { other });
-            GameSetup.StartGame();
-            for (int i = 0; i < 500 && !GM_ArmsRace.instance.battleOngoing; i++) EngineLoop.Step();
-            Assert.True(GM_ArmsRace.instance.battleOngoing);
+            Host.FirstFight();
             return players;
-        }
-
-        /// <summary>Ends the fight (player 1 dies) and returns once the next one is on.</summary>
-        private static void NextFight(List<Player> players)
-        {
-            players[1].data.healthHandler.CallTakeDamage(Vector2.up * 100000f, players[1].transform.position);
-            for (int i = 0; i < 100 && GM_ArmsRace.instance.battleOngoing; i++) EngineLoop.Step();
-            for (int i = 0; i < 500 && !GM_ArmsRace.instance.battleOngoing; i++) EngineLoop.Step();
-            Assert.True(GM_ArmsRace.instance.battleOngoing);
         }
 
         /// <summary>Takes the bot's hands off the player: it stands, holds no button and aims at the given direction.</summary>
@@ -192,7 +181,7 @@ namespace LanroRex.Tests
             Assert.Equal(1.4f, data.stats.sizeMultiplier, 3);
             Assert.Equal(180f, data.maxHealth, 1);
             Assert.Equal(1.8f, data.stats.movementSpeed, 3);
-            NextFight(players);
+            Host.NextFight(players);
             EngineLoop.Step();
             Assert.Equal(180f, data.maxHealth, 1);
             Assert.Equal(1.8f, data.stats.movementSpeed, 3);
@@ -211,8 +200,8 @@ namespace LanroRex.Tests
             GameSetup.RoundEnded += atRoundEnd;
             try
             {
-                NextFight(players);
-                NextFight(players);
+                Host.NextFight(players);
+                Host.NextFight(players);
             }
             finally { GameSetup.RoundEnded -= atRoundEnd; }
             Assert.True(same);
@@ -224,7 +213,7 @@ namespace LanroRex.Tests
             var players = Fight("Big Boned");
             EngineLoop.Step();
             Host.Give(players[0], "Heavyweight");
-            NextFight(players);
+            Host.NextFight(players);
             EngineLoop.Step();
             float bonus = 1f + (1.4f * 1.15f - 1f) * BigBoned.BonusPerSize;
             Assert.Equal(160f * bonus, players[0].data.maxHealth, 1);
@@ -266,15 +255,6 @@ namespace LanroRex.Tests
             Assert.Equal(hp, players[1].data.health, 2);
         }
     
-        /// <summary>The player fires one shot (one frame on the trigger), then the bullet gets the given time to fly.</summary>
-        private static void Shoot(Player player, float fly = 0.3f)
-        {
-            player.data.input.shootIsPressed = true;
-            EngineLoop.Step();
-            player.data.input.shootIsPressed = false;
-            EngineLoop.Run(fly);
-        }
-
         [Fact]
         public void BubbleShieldBubblesPopOnEnemyBulletsHealAndRefillEachFight()
         {
@@ -292,11 +272,12 @@ namespace LanroRex.Tests
                 data.health = data.maxHealth * 0.5f;
                 players[1].transform.position = players[0].transform.position + Vector3.right * 6f;
                 int before = Bubbles();
-                Shoot(players[1], 0.37f);
+                Host.Shoot(players[1]);
+                EngineLoop.Run(0.37f);
                 if (Bubbles() < before) Assert.Contains(new[] { 0.7f, 0.7f - hit / data.maxHealth }, f => Math.Abs(f * data.maxHealth - data.health) < 0.1f);
             }
             Assert.Equal(1, Bubbles());
-            NextFight(players);
+            Host.NextFight(players);
             EngineLoop.Step();
             Assert.Equal(2, Bubbles());
         }
@@ -435,10 +416,7 @@ namespace LanroRex.Tests
                 wall.transform.position = players[0].transform.position + Vector3.right * 5f;
                 wall.AddComponent<BoxCollider2D>().size = new Vector2(thickness, 6f);
                 EngineLoop.Run(0.2f);
-                players[0].data.input.shootIsPressed = true;
-                EngineLoop.Step();
-                players[0].data.input.shootIsPressed = false;
-                Assert.Equal(6, UnityEngine.Object.FindObjectsOfType<ProjectileHit>().Count(b => b.ownPlayer == players[0]));
+                Assert.Equal(6, Host.Shoot(players[0]).Count);
                 Assert.NotNull(players[0].GetComponent<ShotgunLook>());
                 EngineLoop.Run(0.5f);
                 return players[1].data.maxHealth - players[1].data.health;
@@ -476,7 +454,7 @@ namespace LanroRex.Tests
             Assert.Empty(Clones(players[0]));
             Assert.Equal(players[1].data.maxHealth, players[1].data.health);
             Assert.False(players[0].data.dead);
-            NextFight(players);
+            Host.NextFight(players);
             EngineLoop.Run(2.5f);
             Assert.Equal(3, Clones(players[0]).Count);
         }
@@ -491,7 +469,11 @@ namespace LanroRex.Tests
                 var look = players[0].GetComponentsInChildren<Renderer>(true).ToList();
                 int Ghosted() { int n = 0; for (int i = 0; i < 10; i++) { EngineLoop.Step(); if (look.Any(r => !r.enabled)) n++; } return n; }
                 Assert.True(Ghosted() > 0);
-                if (shoot) Shoot(players[0], 0.02f);
+                if (shoot)
+                {
+                    Host.Shoot(players[0]);
+                    EngineLoop.Run(0.02f);
+                }
                 else players[0].data.healthHandler.CallTakeDamage(Vector2.up * 5f, players[0].transform.position, null, players[1]);
                 Assert.Equal(0, Ghosted());
                 EngineLoop.Run(2.5f);
@@ -503,8 +485,7 @@ namespace LanroRex.Tests
         {
             var players = Host.Fresh(3);
             foreach (var (id, card) in new[] { (0, "Puppeteer"), (1, "Big Mag"), (2, "Big Mag") }) GameSetup.Wanted[id] = new Queue<string>(new[] { card });
-            GameSetup.StartGame();
-            for (int i = 0; i < 500 && !GM_ArmsRace.instance.battleOngoing; i++) EngineLoop.Step();
+            Host.FirstFight();
             players.ForEach(p => Still(p));
             EngineLoop.Run(7.9f);
             var clone = Clones(players[0]).First();
