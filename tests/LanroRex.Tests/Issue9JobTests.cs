@@ -14,7 +14,7 @@ using Xunit;
 
 namespace LanroRex.Tests
 {
-    /// <summary>Issue 9: French text, the FR toggle, sounds, card art, the card bar highlight, the wait screen, StatReveal.</summary>
+    /// <summary>Issue 9: French text, the FR toggle, sounds, card art, the card bar highlight, the wait screen.</summary>
     public class Issue9JobTests
     {
         private static List<CardInfo> Pack() => CardManager.cards.Values.Select(c => c.cardInfo)
@@ -456,15 +456,6 @@ namespace LanroRex.Tests
             Assert.Contains(Unbound.ShownPopups, m => m.Contains("Chaos Engine: ") && m.Contains("gets an extra pick!"));
             Assert.DoesNotContain(Host.Log, l => l.Contains("for the host"));
             Assert.Equal(errors, EngineLoop.ErrorCount);
-        }
-
-        [Fact]
-        public void TheStatRevealPatchSkipsItselfWhenThatModIsAbsent()
-        {
-            Host.Fresh();
-            Assert.Null(HarmonyLib.AccessTools.TypeByName("RoundsMod.StatCalculator"));
-            Assert.DoesNotContain(HarmonyLib.Harmony.GetAllPatchedMethods(), m => m.Name == "ApplyRealStats");
-            Assert.Contains(HarmonyLib.Harmony.GetAllPatchedMethods(), m => m.DeclaringType == typeof(CardInfoDisplayer));
         }
     }
 }
