@@ -129,11 +129,15 @@ namespace LanroRex.Tests
         [Theory]
         [InlineData(1, 1.5f)]
         [InlineData(2, 2.25f)]
-        public void HeavyRoundsGrowsBulletsWithoutAddingDamage(int copies, float size)
+        public void HeavyRoundsGrowsBulletsWithoutAddingDamageOrForce(int copies, float size)
         {
             var players = Duel(Enumerable.Repeat("Heavy Rounds", copies).ToArray());
             Assert.Equal(Plain(players[0]), Damage(players[0], players[1]), 1);
-            Assert.Equal(size, Fire(players[0], players[1]).Single().transform.localScale.x, 2);
+            ProjectileHit bullet = Fire(players[0], players[1]).Single();
+            EngineLoop.Step();
+            Assert.Equal(size, bullet.transform.localScale.x, 2);
+            // The game's push grows with the size squared; the plug-in takes that back.
+            Assert.Equal(500f * players[0].data.weaponHandler.gun.knockback, bullet.force, 1);
         }
 
         [Fact]
@@ -566,12 +570,16 @@ namespace LanroRex.Tests
             Hover(players, 4f);
             Gun gun = players[0].data.weaponHandler.gun;
             Assert.Equal(Plain(players[0]) * 1.6f, Damage(players[0], players[1]), 1);
-            for (int i = 0; i < 20 && !gun.isReloading; i++) Fire(players[0], players[1]);
+            // An on-hit card as well; the magazine is emptied away from player 1, so no wound is open.
+            Host.Give(players[0], "Deep Wounds");
+            for (int i = 0; i < 20 && !gun.isReloading; i++) Fire(players[0], players[1], players[0].transform.position + Vector3.left);
             EngineLoop.Run(0.3f);
             players[1].data.health = 100000f;
+            players[0].data.input.aimDirection = Vector3.right;
             Host.Shoot(players[0]);
             EngineLoop.Run(0.3f);
             Assert.Equal(Plain(players[0]) * 0.5f, 100000f - players[1].data.health, 1);
+            Assert.Null(players[1].GetComponent<BleedEffect>());
         }
 
         [Fact]

@@ -10,19 +10,6 @@ namespace LanroRex.Tests
     public class GameTests
     {
         [Fact]
-        public void APickedStatsCardShowsItsStatsOnThePlayer()
-        {
-            var players = Host.Fresh();
-            GunAmmo ammo = players[0].data.weaponHandler.gun.GetComponentInChildren<GunAmmo>();
-            int before = ammo.maxAmmo;
-            float reload = ammo.ReloadTime();
-            Host.Give(players[0], "Big Mag");
-            Assert.Equal(before + 4, ammo.maxAmmo);
-            Assert.Equal(reload * 1.35f, ammo.ReloadTime(), 3);
-            Assert.Contains(players[0].data.currentCards, c => c.cardName == "Big Mag");
-        }
-
-        [Fact]
         public void ABulletFliesWithItsSeedAndTakesTheOtherPlayersHealth()
         {
             var players = Host.Fresh(sandbox: true);

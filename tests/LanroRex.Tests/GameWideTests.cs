@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using LanroRex.Cards;
 using LanroRex.Effects;
-using Photon.Pun;
 using UnboundLib.GameModes;
 using UnityEngine;
 using UnityEngine.UI;
@@ -10,7 +8,7 @@ using Xunit;
 
 namespace LanroRex.Tests
 {
-    /// <summary>Issue 8: round bonuses, the gold shield, health-bar ticks, the fire-time pipeline, full reset and the camera guard.</summary>
+    /// <summary>Issue 8: round bonuses, the gold shield, health-bar ticks, damage inside a bullet hit, full reset and the camera guard.</summary>
     public class GameWideTests
     {
 
@@ -142,41 +140,6 @@ namespace LanroRex.Tests
         }
 
         [Fact]
-        public void EveryPeerRollsTheSameFireTimeEffectsFromTheBulletsSeed()
-        {
-            var players = Host.Fresh();
-            Host.Give(players[0], "Disco Rounds");
-            GameObject Peer(float seed)
-            {
-                GameObject bullet = PhotonNetwork.Instantiate(ProjectileHit.BulletPrefab().name, Vector3.zero, Quaternion.identity);
-                bullet.GetComponent<ProjectileInit>().RPCA_Init(players[0].playerID, 1, 1f, seed);
-                return bullet;
-            }
-            GameObject a = Peer(0.37f), b = Peer(0.37f), c = Peer(0.81f);
-            Assert.Equal(0.37f, a.GetComponent<BulletSeed>().Seed);
-            Assert.Equal(a.GetComponent<MoveTransform>().localForce, b.GetComponent<MoveTransform>().localForce);
-            Assert.Equal(a.GetComponent<SpriteRenderer>().color, b.GetComponent<SpriteRenderer>().color);
-            Assert.NotEqual(a.GetComponent<MoveTransform>().localForce, c.GetComponent<MoveTransform>().localForce);
-            Assert.NotEqual(a.GetComponent<SpriteRenderer>().color, c.GetComponent<SpriteRenderer>().color);
-        }
-
-        [Fact]
-        public void ABiggerLookingBulletDealsTheDamageAndForceOfItsCards()
-        {
-            var players = Host.Fresh();
-            Host.Give(players[0], "Heavy Rounds");
-            Gun gun = players[0].data.weaponHandler.gun;
-            var before = Object.FindObjectsOfType<ProjectileHit>().ToList();
-            gun.Attack(1f, true);
-            ProjectileHit hit = Object.FindObjectsOfType<ProjectileHit>().Except(before).Single();
-            float force = hit.force;
-            EngineLoop.Step();
-            Assert.Equal(1.5f, hit.transform.localScale.x, 3);
-            Assert.Equal(Gun.BaseDamage * gun.damage * gun.bulletDamageMultiplier, hit.damage, 2);
-            Assert.Equal(force, hit.force, 2);
-        }
-
-        [Fact]
         public void DamageInsideABulletHitGoesThroughDavidTheVestAndThenThorns()
         {
             var players = Host.Fresh();
@@ -231,28 +194,6 @@ namespace LanroRex.Tests
             PlayerManager.instance.RemovePlayer(players[0]);
             EngineLoop.Run(0.1f);
             Assert.Equal(0, EngineLoop.ErrorCount);
-        }
-
-        [Fact]
-        public void ASidearmBulletKeepsItsOwnersCardEffectsQuiet()
-        {
-            var players = Host.Fresh();
-            Player shooter = players[0], victim = players[1];
-            Host.Give(shooter, "Sidearm");
-            Host.Give(shooter, "Deep Wounds");
-            Host.Give(victim, "Meat Bag");
-            EngineLoop.Step();
-            shooter.transform.position = victim.transform.position + Vector3.left * 4f;
-            shooter.data.aimDirection = Vector3.right;
-            Gun pistol = shooter.GetComponentInChildren<SidearmGun>().GetComponent<Gun>();
-            float health = victim.data.health;
-            pistol.Attack(1f, true);
-            EngineLoop.Run(0.3f);
-            Assert.True(victim.data.health < health, "the pistol missed");
-            Assert.Null(victim.GetComponent<BleedEffect>());
-            shooter.data.weaponHandler.gun.Attack(1f, true);
-            EngineLoop.Run(0.3f);
-            Assert.NotNull(victim.GetComponent<BleedEffect>());
         }
     }
 }

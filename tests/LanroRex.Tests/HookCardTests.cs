@@ -324,7 +324,7 @@ namespace LanroRex.Tests
         }
 
         [Fact]
-        public void CoinFlipCopiesStackOnOneFlipEachRoundAndAreRevertedAtRoundEnd()
+        public void CoinFlipCopiesStackOnOneFlipEachRoundAndADeadLoserLosesThemAtRoundEnd()
         {
             var players = Versus(pointSeconds: 5f);
             Idle(players);
@@ -339,6 +339,8 @@ namespace LanroRex.Tests
             bool reverted = false;
             Action check = () => reverted = gun.damage == 1f && Mathf.Approximately(gun.attackSpeed, 0.3f);
             GameSetup.RoundEnded += check;
+            // The holder dies and loses the round: the clean-up reaches a dead player too.
+            players[0].data.healthHandler.CallTakeDamage(Vector2.up * 1e6f, players[0].transform.position);
             try { UntilEnded(rounds: 1); }
             finally { GameSetup.RoundEnded -= check; }
             Assert.True(reverted);

@@ -189,25 +189,6 @@ namespace LanroRex.Tests
         }
 
         [Fact]
-        public void ADeadLoserLosesItsCoinFlipBonusAtRoundEnd()
-        {
-            var players = Fight("Big Mag", "Coin Flip");
-            EngineLoop.Step();
-            Gun flipped = players[1].data.weaponHandler.gun, plain = players[0].data.weaponHandler.gun;
-            Assert.True(flipped.damage != plain.damage || flipped.attackSpeed != plain.attackSpeed);
-            bool same = false;
-            Action atRoundEnd = () => same = Mathf.Approximately(flipped.damage, plain.damage) && Mathf.Approximately(flipped.attackSpeed, plain.attackSpeed);
-            GameSetup.RoundEnded += atRoundEnd;
-            try
-            {
-                Host.NextFight(players);
-                Host.NextFight(players);
-            }
-            finally { GameSetup.RoundEnded -= atRoundEnd; }
-            Assert.True(same);
-        }
-
-        [Fact]
         public void BigBonedRecountsWithoutCompoundingAfterALaterHealthCard()
         {
             var players = Fight("Big Boned");
