@@ -8,7 +8,7 @@ using Xunit;
 namespace LanroRex.Tests
 {
     /// <summary>
-    /// Issue 11: the cards that act when their holder blocks, and the cards that act on bullets that
+    /// The cards that act when their holder blocks, and the cards that act on bullets that
     /// would hit their holder. Bots stand still (their brains off) and the tests drive their inputs.
     /// </summary>
     public class BlockCardTests

@@ -6,7 +6,7 @@ using static LanroRex.Tests.HitCardTests;
 
 namespace LanroRex.Tests
 {
-    /// <summary>Issue 13: the damage-taken and death cards, hurt by real bullets fired by the other player.</summary>
+    /// <summary>The damage-taken and death cards, hurt by real bullets fired by the other player.</summary>
     public class DamageCardTests
     {
 

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace LanroRex.Tests
 {
-    /// <summary>Issue 12: the fire-time cards, fired through the game's gun (input → Gun.Attack → BulletInit → the plug-in).</summary>
+    /// <summary>The fire-time cards, fired through the game's gun (input → Gun.Attack → BulletInit → the plug-in).</summary>
     public class FireTimeCardTests
     {
         /// <summary>A sandbox with two players hovering 8 u apart, their bots off; player 0 holds the cards.</summary>

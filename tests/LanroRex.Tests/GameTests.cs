@@ -6,7 +6,7 @@ using Xunit;
 
 namespace LanroRex.Tests
 {
-    /// <summary>The host-game stand-in reached the way the game reaches the plug-in: picks, shots, hits and blocks.</summary>
+    /// <summary>The host-game stand-in reached the way the game reaches the plug-in: a shot and its hit.</summary>
     public class GameTests
     {
         [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace LanroRex.Tests
 {
-    /// <summary>Issue 8: round bonuses, the gold shield, health-bar ticks, damage inside a bullet hit, full reset and the camera guard.</summary>
+    /// <summary>Round bonuses, the gold shield, health-bar ticks, damage inside a bullet hit, full reset and the camera guard.</summary>
     public class GameWideTests
     {
 

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace LanroRex.Tests
 {
-    /// <summary>Issue 13: the on-hit cards, with real bullets fired by one player at another.</summary>
+    /// <summary>The on-hit cards, with real bullets fired by one player at another.</summary>
     public class HitCardTests
     {
         /// <summary>A sandbox with two bot players whose brains are off, standing 6 apart on the ground.</summary>

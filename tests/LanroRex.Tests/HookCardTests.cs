@@ -9,7 +9,7 @@ using Xunit;
 
 namespace LanroRex.Tests
 {
-    /// <summary>Issue 14: pick-phase and round/point hook cards, the curses and the secret combos, played in the versus mode.</summary>
+    /// <summary>Pick-phase and round/point hook cards, the curses and the secret combos, played in the versus mode.</summary>
     public class HookCardTests : IDisposable
     {
         /// <summary>The log since the test's fresh scene.</summary>

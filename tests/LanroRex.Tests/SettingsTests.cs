@@ -9,7 +9,7 @@ using Xunit;
 
 namespace LanroRex.Tests
 {
-    /// <summary>Issue 8: the config file, the block-cooldown floor and chain-CC immunity.</summary>
+    /// <summary>The config file, the block-cooldown floor and chain-CC immunity.</summary>
     public class SettingsTests
     {
         private static readonly Dictionary<string, string> Defaults = new Dictionary<string, string>
@@ -300,7 +300,5 @@ namespace LanroRex.Tests
             Host.Give(players[1], "Glass Cannon", 3);
             Assert.Equal(25f, players[1].data.maxHealth, 3);
         }
-
-        /// <summary>The game's point start: runs the PointStart hooks (the clock restarts with each scene, the plug-in's tracks do not).</summary>
     }
 }

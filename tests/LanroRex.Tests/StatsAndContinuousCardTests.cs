@@ -8,7 +8,7 @@ using Xunit;
 
 namespace LanroRex.Tests
 {
-    /// <summary>Issue 10: the stats-only cards, the continuous/hold/look cards and Puppeteer, played through the plug-in.</summary>
+    /// <summary>The stats-only cards, the continuous/hold/look cards and Puppeteer, played through the plug-in.</summary>
     public class StatsAndContinuousCardTests
     {
         private static readonly Dictionary<string, Func<Player, float>> Stats = new Dictionary<string, Func<Player, float>>
@@ -244,7 +244,7 @@ namespace LanroRex.Tests
             var data = players[0].data;
             players[1].transform.position = players[0].transform.position + Vector3.right * 6f;
             EngineLoop.Run(0.5f);
-            // A caught bullet heals 20 % of max HP; at 80 u/s it still lands on the stand-ins (see the report).
+            // A caught bullet heals 20 % of max HP; it is destroyed only at the frame's end, so at 80 u/s (1.6 u a frame) its hit may land as well.
             int Bubbles() => UnityEngine.Object.FindObjectsOfType<SpriteRenderer>().Count(r => r.name == "Bubble Shield bubble" && r.enabled);
             Assert.Equal(2, Bubbles());
             float hit = players[1].data.weaponHandler.gun.damage * Gun.BaseDamage;
