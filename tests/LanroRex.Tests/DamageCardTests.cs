@@ -6,7 +6,7 @@ using static LanroRex.Tests.HitCardTests;
 
 namespace LanroRex.Tests
 {
-    /// <summary>Issue 13: the damage-taken and death cards, hurt by real bullets fired by the other player.</summary>
+    /// <summary>The damage-taken and death cards, hurt by real bullets fired by the other player.</summary>
     public class DamageCardTests
     {
 
@@ -22,7 +22,8 @@ namespace LanroRex.Tests
             Near(full / 2f, Shoot(p[0], p[1]));
             Near(full / 2f, Shoot(p[0], p[1]));
             Near(full, Shoot(p[0], p[1]));
-            Hook("PointStart");
+            Host.NewPoint();
+            EngineLoop.Step();
             Near(full / 2f, Shoot(p[0], p[1]));
         }
 

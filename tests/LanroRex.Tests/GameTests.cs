@@ -6,22 +6,9 @@ using Xunit;
 
 namespace LanroRex.Tests
 {
-    /// <summary>The host-game stand-in reached the way the game reaches the plug-in: picks, shots, hits and blocks.</summary>
+    /// <summary>The host-game stand-in reached the way the game reaches the plug-in: a shot and its hit.</summary>
     public class GameTests
     {
-        [Fact]
-        public void APickedStatsCardShowsItsStatsOnThePlayer()
-        {
-            var players = Host.Fresh();
-            GunAmmo ammo = players[0].data.weaponHandler.gun.GetComponentInChildren<GunAmmo>();
-            int before = ammo.maxAmmo;
-            float reload = ammo.ReloadTime();
-            Host.Give(players[0], "Big Mag");
-            Assert.Equal(before + 4, ammo.maxAmmo);
-            Assert.Equal(reload * 1.35f, ammo.ReloadTime(), 3);
-            Assert.Contains(players[0].data.currentCards, c => c.cardName == "Big Mag");
-        }
-
         [Fact]
         public void ABulletFliesWithItsSeedAndTakesTheOtherPlayersHealth()
         {

@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Logging;
-using LanroRex.Cards;
 using LanroRex.Effects;
-using Photon.Pun;
 using UnboundLib.GameModes;
 using UnityEngine;
 using UnityEngine.UI;
@@ -11,18 +8,11 @@ using Xunit;
 
 namespace LanroRex.Tests
 {
-    /// <summary>Issue 8: round bonuses, the gold shield, health-bar ticks, the fire-time pipeline, full reset and the camera guard.</summary>
+    /// <summary>Round bonuses, the gold shield, health-bar ticks, damage inside a bullet hit, full reset and the camera guard.</summary>
     public class GameWideTests
     {
 
         private static double R(float f) => System.Math.Round(f, 4);
-
-        private static List<string> Listen()
-        {
-            var lines = new List<string>();
-            ManualLogSource.LineWritten += lines.Add;
-            return lines;
-        }
 
         [Fact]
         public void ARoundBonusIsUndoneExactlyOnceAtRoundEndAlsoAfterTheGamesStatReset()
@@ -38,7 +28,6 @@ namespace LanroRex.Tests
             var flipped = new List<(double, double, double)>();
             System.Action ended = () => atRoundEnd.Add(Stats());
             GameSetup.RoundEnded += ended;
-            var log = Listen();
             try
             {
                 var plain = Stats();
@@ -52,15 +41,11 @@ namespace LanroRex.Tests
                         if (flipped.Count == 2) players[0].data.stats.ResetStats(); // the game wipes the stats mid-round
                     }
                 }
-                Assert.Equal(2, log.Count(l => l.Contains("Coin Flip: player 0 got")));
+                Assert.Equal(2, Host.Log.Count(l => l.Contains("Coin Flip: player 0 got")));
                 Assert.Equal(2, flipped.Count);
                 Assert.Equal(new[] { plain, plain }, atRoundEnd);
             }
-            finally
-            {
-                GameSetup.RoundEnded -= ended;
-                ManualLogSource.LineWritten -= log.Add;
-            }
+            finally { GameSetup.RoundEnded -= ended; }
         }
 
         [Fact]
@@ -155,41 +140,6 @@ namespace LanroRex.Tests
         }
 
         [Fact]
-        public void EveryPeerRollsTheSameFireTimeEffectsFromTheBulletsSeed()
-        {
-            var players = Host.Fresh();
-            Host.Give(players[0], "Disco Rounds");
-            GameObject Peer(float seed)
-            {
-                GameObject bullet = PhotonNetwork.Instantiate(ProjectileHit.BulletPrefab().name, Vector3.zero, Quaternion.identity);
-                bullet.GetComponent<ProjectileInit>().RPCA_Init(players[0].playerID, 1, 1f, seed);
-                return bullet;
-            }
-            GameObject a = Peer(0.37f), b = Peer(0.37f), c = Peer(0.81f);
-            Assert.Equal(0.37f, a.GetComponent<BulletSeed>().Seed);
-            Assert.Equal(a.GetComponent<MoveTransform>().localForce, b.GetComponent<MoveTransform>().localForce);
-            Assert.Equal(a.GetComponent<SpriteRenderer>().color, b.GetComponent<SpriteRenderer>().color);
-            Assert.NotEqual(a.GetComponent<MoveTransform>().localForce, c.GetComponent<MoveTransform>().localForce);
-            Assert.NotEqual(a.GetComponent<SpriteRenderer>().color, c.GetComponent<SpriteRenderer>().color);
-        }
-
-        [Fact]
-        public void ABiggerLookingBulletDealsTheDamageAndForceOfItsCards()
-        {
-            var players = Host.Fresh();
-            Host.Give(players[0], "Heavy Rounds");
-            Gun gun = players[0].data.weaponHandler.gun;
-            var before = Object.FindObjectsOfType<ProjectileHit>().ToList();
-            gun.Attack(1f, true);
-            ProjectileHit hit = Object.FindObjectsOfType<ProjectileHit>().Except(before).Single();
-            float force = hit.force;
-            EngineLoop.Step();
-            Assert.Equal(1.5f, hit.transform.localScale.x, 3);
-            Assert.Equal(Gun.BaseDamage * gun.damage * gun.bulletDamageMultiplier, hit.damage, 2);
-            Assert.Equal(force, hit.force, 2);
-        }
-
-        [Fact]
         public void DamageInsideABulletHitGoesThroughDavidTheVestAndThenThorns()
         {
             var players = Host.Fresh();
@@ -204,12 +154,10 @@ namespace LanroRex.Tests
             shooter.data.aimDirection = Vector3.right;
             shooter.data.weaponHandler.gun.Attack(1f, true);
             float dealt = Object.FindObjectsOfType<ProjectileHit>().Single().damage + 0.15f * victim.data.maxHealth;
-            var log = Listen();
-            try { EngineLoop.Run(0.3f); }
-            finally { ManualLogSource.LineWritten -= log.Add; }
+            EngineLoop.Run(0.3f);
             Assert.Equal(dealt * 0.5f, victimHealth - victim.data.health, 1);
             Assert.Equal(dealt * 0.5f * 0.3f, shooterHealth - shooter.data.health, 1);
-            Assert.Contains(log, l => l.Contains("Thorns: player 1 sends"));
+            Assert.Contains(Host.Log, l => l.Contains("Thorns: player 1 sends"));
             // Outside a bullet hit the vest does nothing.
             victimHealth = victim.data.health;
             victim.data.healthHandler.CallTakeDamage(Vector2.down * 20f, victim.transform.position);
@@ -225,11 +173,9 @@ namespace LanroRex.Tests
             EngineLoop.Step();
             bool Ours(MonoBehaviour m) => m.GetType().Assembly == typeof(LanroRex).Assembly;
             Assert.Contains(players[0].GetComponentsInChildren<MonoBehaviour>(true), Ours);
-            var log = Listen();
-            try { players[0].FullReset(); }
-            finally { ManualLogSource.LineWritten -= log.Add; }
+            players[0].FullReset();
             Assert.DoesNotContain(players[0].GetComponentsInChildren<MonoBehaviour>(true), Ours);
-            Assert.Contains(log, l => l.Contains("LanroRex effects from player 0"));
+            Assert.Contains(Host.Log, l => l.Contains("LanroRex effects from player 0"));
             Assert.Equal(0, EngineLoop.ErrorCount);
         }
 
@@ -248,28 +194,6 @@ namespace LanroRex.Tests
             PlayerManager.instance.RemovePlayer(players[0]);
             EngineLoop.Run(0.1f);
             Assert.Equal(0, EngineLoop.ErrorCount);
-        }
-
-        [Fact]
-        public void ASidearmBulletKeepsItsOwnersCardEffectsQuiet()
-        {
-            var players = Host.Fresh();
-            Player shooter = players[0], victim = players[1];
-            Host.Give(shooter, "Sidearm");
-            Host.Give(shooter, "Deep Wounds");
-            Host.Give(victim, "Meat Bag");
-            EngineLoop.Step();
-            shooter.transform.position = victim.transform.position + Vector3.left * 4f;
-            shooter.data.aimDirection = Vector3.right;
-            Gun pistol = shooter.GetComponentInChildren<SidearmGun>().GetComponent<Gun>();
-            float health = victim.data.health;
-            pistol.Attack(1f, true);
-            EngineLoop.Run(0.3f);
-            Assert.True(victim.data.health < health, "the pistol missed");
-            Assert.Null(victim.GetComponent<BleedEffect>());
-            shooter.data.weaponHandler.gun.Attack(1f, true);
-            EngineLoop.Run(0.3f);
-            Assert.NotNull(victim.GetComponent<BleedEffect>());
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Logging;
 using LanroRex.Cards;
 using LanroRex.Effects;
 using UnboundLib;
@@ -10,19 +9,14 @@ using Xunit;
 
 namespace LanroRex.Tests
 {
-    /// <summary>Issue 14: pick-phase and round/point hook cards, the curses and the secret combos, played in the versus mode.</summary>
+    /// <summary>Pick-phase and round/point hook cards, the curses and the secret combos, played in the versus mode.</summary>
     public class HookCardTests : IDisposable
     {
-        private readonly List<string> _log = new List<string>();
+        /// <summary>The log since the test's fresh scene.</summary>
+        private readonly List<string> _log = Host.Log;
         private readonly int _popups = Unbound.ShownPopups.Count, _errors = EngineLoop.ErrorCount;
 
-        public HookCardTests() => ManualLogSource.LineWritten += _log.Add;
-
-        public void Dispose()
-        {
-            ManualLogSource.LineWritten -= _log.Add;
-            Assert.Equal(_errors, EngineLoop.ErrorCount);
-        }
+        public void Dispose() => Assert.Equal(_errors, EngineLoop.ErrorCount);
 
         private List<string> Popups => Unbound.ShownPopups.Skip(_popups).ToList();
 
@@ -50,8 +44,7 @@ namespace LanroRex.Tests
         /// <summary>Starts the game and steps into the first fight (after the first pick phase and its hooks).</summary>
         private static void FirstFight(float into = 0.1f)
         {
-            GameSetup.StartGame();
-            Assert.True(StepUntil(() => GM_ArmsRace.instance.battleOngoing));
+            Host.FirstFight();
             EngineLoop.Run(into);
         }
 
@@ -359,7 +352,7 @@ namespace LanroRex.Tests
         }
 
         [Fact]
-        public void CoinFlipCopiesStackOnOneFlipEachRoundAndAreRevertedAtRoundEnd()
+        public void CoinFlipCopiesStackOnOneFlipEachRoundAndADeadLoserLosesThemAtRoundEnd()
         {
             var players = Versus(pointSeconds: 5f);
             Idle(players);
@@ -374,6 +367,8 @@ namespace LanroRex.Tests
             bool reverted = false;
             Action check = () => reverted = gun.damage == 1f && Mathf.Approximately(gun.attackSpeed, 0.3f);
             GameSetup.RoundEnded += check;
+            // The holder dies and loses the round: the clean-up reaches a dead player too.
+            players[0].data.healthHandler.CallTakeDamage(Vector2.up * 1e6f, players[0].transform.position);
             try { UntilEnded(rounds: 1); }
             finally { GameSetup.RoundEnded -= check; }
             Assert.True(reverted);

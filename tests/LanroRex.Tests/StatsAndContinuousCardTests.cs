@@ -8,7 +8,7 @@ using Xunit;
 
 namespace LanroRex.Tests
 {
-    /// <summary>Issue 10: the stats-only cards, the continuous/hold/look cards and Puppeteer, played through the plug-in.</summary>
+    /// <summary>The stats-only cards, the continuous/hold/look cards and Puppeteer, played through the plug-in.</summary>
     public class StatsAndContinuousCardTests
     {
         private static readonly Dictionary<string, Func<Player, float>> Stats = new Dictionary<string, Func<Player, float>>
@@ -90,19 +90,8 @@ namespace LanroRex.Tests
             var players = Host.Fresh();
             GameSetup.Wanted[0] = new Queue<string>(new[] { card });
             GameSetup.Wanted[1] = new Queue<string>(new[] { other });
-            GameSetup.StartGame();
-            for (int i = 0; i < 500 && !GM_ArmsRace.instance.battleOngoing; i++) EngineLoop.Step();
-            Assert.True(GM_ArmsRace.instance.battleOngoing);
+            Host.FirstFight();
             return players;
-        }
-
-        /// <summary>Ends the fight (player 1 dies) and returns once the next one is on.</summary>
-        private static void NextFight(List<Player> players)
-        {
-            players[1].data.healthHandler.CallTakeDamage(Vector2.up * 100000f, players[1].transform.position);
-            for (int i = 0; i < 100 && GM_ArmsRace.instance.battleOngoing; i++) EngineLoop.Step();
-            for (int i = 0; i < 500 && !GM_ArmsRace.instance.battleOngoing; i++) EngineLoop.Step();
-            Assert.True(GM_ArmsRace.instance.battleOngoing);
         }
 
         /// <summary>Takes the bot's hands off the player: it stands, holds no button and aims at the given direction.</summary>
@@ -192,30 +181,11 @@ namespace LanroRex.Tests
             Assert.Equal(1.4f, data.stats.sizeMultiplier, 3);
             Assert.Equal(180f, data.maxHealth, 1);
             Assert.Equal(1.8f, data.stats.movementSpeed, 3);
-            NextFight(players);
+            Host.NextFight(players);
             EngineLoop.Step();
             Assert.Equal(180f, data.maxHealth, 1);
             Assert.Equal(1.8f, data.stats.movementSpeed, 3);
             Assert.Single(players[0].GetComponents<BigBonedBonus>());
-        }
-
-        [Fact]
-        public void ADeadLoserLosesItsCoinFlipBonusAtRoundEnd()
-        {
-            var players = Fight("Big Mag", "Coin Flip");
-            EngineLoop.Step();
-            Gun flipped = players[1].data.weaponHandler.gun, plain = players[0].data.weaponHandler.gun;
-            Assert.True(flipped.damage != plain.damage || flipped.attackSpeed != plain.attackSpeed);
-            bool same = false;
-            Action atRoundEnd = () => same = Mathf.Approximately(flipped.damage, plain.damage) && Mathf.Approximately(flipped.attackSpeed, plain.attackSpeed);
-            GameSetup.RoundEnded += atRoundEnd;
-            try
-            {
-                NextFight(players);
-                NextFight(players);
-            }
-            finally { GameSetup.RoundEnded -= atRoundEnd; }
-            Assert.True(same);
         }
 
         [Fact]
@@ -224,7 +194,7 @@ namespace LanroRex.Tests
             var players = Fight("Big Boned");
             EngineLoop.Step();
             Host.Give(players[0], "Heavyweight");
-            NextFight(players);
+            Host.NextFight(players);
             EngineLoop.Step();
             float bonus = 1f + (1.4f * 1.15f - 1f) * BigBoned.BonusPerSize;
             Assert.Equal(160f * bonus, players[0].data.maxHealth, 1);
@@ -266,15 +236,6 @@ namespace LanroRex.Tests
             Assert.Equal(hp, players[1].data.health, 2);
         }
     
-        /// <summary>The player fires one shot (one frame on the trigger), then the bullet gets the given time to fly.</summary>
-        private static void Shoot(Player player, float fly = 0.3f)
-        {
-            player.data.input.shootIsPressed = true;
-            EngineLoop.Step();
-            player.data.input.shootIsPressed = false;
-            EngineLoop.Run(fly);
-        }
-
         [Fact]
         public void BubbleShieldBubblesPopOnEnemyBulletsHealAndRefillEachFight()
         {
@@ -283,7 +244,7 @@ namespace LanroRex.Tests
             var data = players[0].data;
             players[1].transform.position = players[0].transform.position + Vector3.right * 6f;
             EngineLoop.Run(0.5f);
-            // A caught bullet heals 20 % of max HP; at 80 u/s it still lands on the stand-ins (see the report).
+            // A caught bullet heals 20 % of max HP; it is destroyed only at the frame's end, so at 80 u/s (1.6 u a frame) its hit may land as well.
             int Bubbles() => UnityEngine.Object.FindObjectsOfType<SpriteRenderer>().Count(r => r.name == "Bubble Shield bubble" && r.enabled);
             Assert.Equal(2, Bubbles());
             float hit = players[1].data.weaponHandler.gun.damage * Gun.BaseDamage;
@@ -292,11 +253,12 @@ namespace LanroRex.Tests
                 data.health = data.maxHealth * 0.5f;
                 players[1].transform.position = players[0].transform.position + Vector3.right * 6f;
                 int before = Bubbles();
-                Shoot(players[1], 0.37f);
+                Host.Shoot(players[1]);
+                EngineLoop.Run(0.37f);
                 if (Bubbles() < before) Assert.Contains(new[] { 0.7f, 0.7f - hit / data.maxHealth }, f => Math.Abs(f * data.maxHealth - data.health) < 0.1f);
             }
             Assert.Equal(1, Bubbles());
-            NextFight(players);
+            Host.NextFight(players);
             EngineLoop.Step();
             Assert.Equal(2, Bubbles());
         }
@@ -435,10 +397,7 @@ namespace LanroRex.Tests
                 wall.transform.position = players[0].transform.position + Vector3.right * 5f;
                 wall.AddComponent<BoxCollider2D>().size = new Vector2(thickness, 6f);
                 EngineLoop.Run(0.2f);
-                players[0].data.input.shootIsPressed = true;
-                EngineLoop.Step();
-                players[0].data.input.shootIsPressed = false;
-                Assert.Equal(6, UnityEngine.Object.FindObjectsOfType<ProjectileHit>().Count(b => b.ownPlayer == players[0]));
+                Assert.Equal(6, Host.Shoot(players[0]).Count);
                 Assert.NotNull(players[0].GetComponent<ShotgunLook>());
                 EngineLoop.Run(0.5f);
                 return players[1].data.maxHealth - players[1].data.health;
@@ -476,7 +435,7 @@ namespace LanroRex.Tests
             Assert.Empty(Clones(players[0]));
             Assert.Equal(players[1].data.maxHealth, players[1].data.health);
             Assert.False(players[0].data.dead);
-            NextFight(players);
+            Host.NextFight(players);
             EngineLoop.Run(2.5f);
             Assert.Equal(3, Clones(players[0]).Count);
         }
@@ -502,7 +461,11 @@ namespace LanroRex.Tests
                 var look = players[0].GetComponentsInChildren<Renderer>(true).ToList();
                 int Ghosted() { int n = 0; for (int i = 0; i < 10; i++) { EngineLoop.Step(); if (look.Any(r => !r.enabled)) n++; } return n; }
                 Assert.True(Ghosted() > 0);
-                if (shoot) Shoot(players[0], 0.02f);
+                if (shoot)
+                {
+                    Host.Shoot(players[0]);
+                    EngineLoop.Run(0.02f);
+                }
                 else players[0].data.healthHandler.CallTakeDamage(Vector2.up * 5f, players[0].transform.position, null, players[1]);
                 Assert.Equal(0, Ghosted());
                 EngineLoop.Run(2.5f);
@@ -514,8 +477,7 @@ namespace LanroRex.Tests
         {
             var players = Host.Fresh(3);
             foreach (var (id, card) in new[] { (0, "Puppeteer"), (1, "Big Mag"), (2, "Big Mag") }) GameSetup.Wanted[id] = new Queue<string>(new[] { card });
-            GameSetup.StartGame();
-            for (int i = 0; i < 500 && !GM_ArmsRace.instance.battleOngoing; i++) EngineLoop.Step();
+            Host.FirstFight();
             players.ForEach(p => Still(p));
             EngineLoop.Run(7.9f);
             var clone = Clones(players[0]).First();
