@@ -12,7 +12,6 @@ namespace InControl
     {
         /// <summary>Whether the control is held; set by the host's input (e.g. a bot).</summary>
         public bool IsPressed { get; set; }
-        public bool WasPressed { get; set; }
     }
 
     /// <summary>A named action of a player.</summary>

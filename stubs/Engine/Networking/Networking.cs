@@ -21,7 +21,6 @@ namespace UnityEngine.Networking
         public string error { get; private set; }
         public bool isNetworkError => result == Result.ConnectionError;
         public bool isHttpError => result == Result.ProtocolError;
-        public bool isDone => result != Result.InProgress;
 
         /// <summary>Loads the file; the returned operation finishes on the next frame.</summary>
         public UnityWebRequestAsyncOperation SendWebRequest()

@@ -7,7 +7,6 @@ namespace TMPro
     public abstract class TMP_Text : MaskableGraphic
     {
         public string text { get; set; } = "";
-        public float fontSize { get; set; } = 36f;
     }
 
     /// <summary>TextMesh Pro text on a canvas.</summary>

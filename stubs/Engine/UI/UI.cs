@@ -29,7 +29,6 @@ namespace UnityEngine.UI
     /// <summary>A Graphic that masks can clip.</summary>
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     /// <summary>Shows a sprite, optionally filled.</summary>

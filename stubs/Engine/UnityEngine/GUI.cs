@@ -23,7 +23,6 @@ namespace UnityEngine
     public sealed class GUISkin : ScriptableObject
     {
         public GUIStyle toggle { get; set; } = new GUIStyle();
-        public GUIStyle box { get; set; } = new GUIStyle();
     }
 
     /// <summary>Look of a GUI control.</summary>
@@ -58,8 +57,6 @@ namespace UnityEngine
     /// <summary>Text or image content of a GUI control.</summary>
     public class GUIContent
     {
-        public GUIContent() { }
-
         public GUIContent(string text) { this.text = text; }
 
         public static GUIContent none => new GUIContent("");

@@ -104,10 +104,6 @@ namespace UnityEngine
 
         public override string name { get => _gameObject?.name; set { if (_gameObject != null) _gameObject.name = value; } }
 
-        public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
-
-        public bool CompareTag(string tag) => _gameObject.tag == tag;
-
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
 
         public Component GetComponent(Type type) => _gameObject.GetComponent(type);
@@ -155,10 +151,6 @@ namespace UnityEngine
     {
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartRoutine(this, routine);
 
-        public void StopCoroutine(IEnumerator routine) => EngineLoop.StopRoutines(this, routine, null);
-
-        public void StopCoroutine(Coroutine routine) => EngineLoop.StopRoutines(this, null, routine);
-
         public void StopAllCoroutines() => EngineLoop.StopRoutines(this, null, null);
     }
 
@@ -171,8 +163,6 @@ namespace UnityEngine
         internal bool _activeSelf = true, _asset, _kept;
         private int _layer;
         private string _tag = "Untagged";
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name) : this(name, typeof(Transform), 0) { }
 

@@ -40,9 +40,6 @@ namespace UnityEngine
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
         public TrailModule trails => new TrailModule(this);
 
-        public bool isPlaying => _playing;
-        public int particleCount => _particles.Count;
-
         public void Play()
         {
             _autoPending = false;
@@ -189,10 +186,6 @@ namespace UnityEngine
             public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; curveMultiplier = max; curve = null; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) { constantMin = constantMax = curveMultiplier = multiplier; this.curve = curve; }
 
-            public float constant => constantMax;
-
-            public float Evaluate(float time) => curve != null ? curve.Evaluate(time) * curveMultiplier : Mathf.Lerp(constantMin, constantMax, 0.5f);
-
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
@@ -205,8 +198,6 @@ namespace UnityEngine
             public MinMaxGradient(Color color) { colorMin = colorMax = color; gradient = null; }
             public MinMaxGradient(Color min, Color max) { colorMin = min; colorMax = max; gradient = null; }
             public MinMaxGradient(Gradient gradient) { colorMin = colorMax = Color.white; this.gradient = gradient; }
-
-            public Color color => colorMax;
 
             public Color Evaluate(float time, float lerpFactor) =>
                 gradient != null ? gradient.Evaluate(time) : Color.Lerp(colorMin, colorMax, lerpFactor);
@@ -229,7 +220,6 @@ namespace UnityEngine
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }
             public Color32 startColor { get; set; }
-            public float remainingLifetime { get => _remaining; set => _remaining = value; }
         }
 
         public struct EmitParams

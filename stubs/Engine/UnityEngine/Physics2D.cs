@@ -249,8 +249,6 @@ namespace UnityEngine
 
         public Vector2 position { get => transform.position; set => SetPos(value); }
 
-        public float rotation { get => transform.eulerAngles.z; set => transform.rotation = Quaternion.Euler(0f, 0f, value); }
-
         public float inertia
         {
             get
@@ -264,10 +262,6 @@ namespace UnityEngine
         }
 
         private void SetPos(Vector2 p) => transform.position = new Vector3(p.x, p.y, transform.position.z);
-
-        public void MovePosition(Vector2 position) => SetPos(position);
-
-        public void MoveRotation(float angle) => rotation = angle;
 
         public void AddForce(Vector2 force, ForceMode2D mode = ForceMode2D.Force)
         {
@@ -339,13 +333,8 @@ namespace UnityEngine
 
         public Collider2D collider { get; internal set; }
         public Collider2D otherCollider { get; internal set; }
-        public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public Rigidbody2D otherRigidbody => otherCollider != null ? otherCollider.attachedRigidbody : null;
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
-        public Transform transform => collider != null ? collider.transform : null;
         public Vector2 relativeVelocity { get; internal set; }
         public int contactCount => _contacts.Length;
-        public ContactPoint2D[] contacts => _contacts;
 
         public ContactPoint2D GetContact(int index) => _contacts[index];
     }
@@ -367,15 +356,6 @@ namespace UnityEngine
         public static implicit operator LayerMask(int intVal) => new LayerMask { value = intVal };
 
         public static int NameToLayer(string layerName) => Array.IndexOf(_names, layerName);
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? _names[layer] ?? "" : "";
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int m = 0;
-            foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-            return m;
-        }
     }
 
     /// <summary>The 2D physics world: queries against active colliders, simulation of rigid bodies.</summary>
@@ -437,23 +417,11 @@ namespace UnityEngine
             return hits.ToArray();
         }
 
-        public static RaycastHit2D CircleCast(Vector2 origin, float radius, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
-        {
-            var all = CircleCastAll(origin, radius, direction, distance, layerMask);
-            return all.Length > 0 ? all[0] : default;
-        }
-
         public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) =>
             CircleCastAll(origin, 0f, direction, distance, layerMask);
 
-        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) =>
-            CircleCast(origin, 0f, direction, distance, layerMask);
-
         public static RaycastHit2D[] LinecastAll(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers) =>
             CircleCastAll(start, 0f, end - start, (end - start).magnitude, layerMask);
-
-        public static RaycastHit2D Linecast(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers) =>
-            CircleCast(start, 0f, end - start, (end - start).magnitude, layerMask);
 
         private static Collider2D[] Overlap(Shape2D shape, int layerMask)
         {
@@ -469,12 +437,6 @@ namespace UnityEngine
         public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask = DefaultRaycastLayers) =>
             Overlap(new Shape2D { Circle = true, C = point, R = radius }, layerMask);
 
-        public static Collider2D OverlapCircle(Vector2 point, float radius, int layerMask = DefaultRaycastLayers)
-        {
-            var all = OverlapCircleAll(point, radius, layerMask);
-            return all.Length > 0 ? all[0] : null;
-        }
-
         public static Collider2D[] OverlapBoxAll(Vector2 point, Vector2 size, float angle, int layerMask = DefaultRaycastLayers)
         {
             var q = Quaternion.Euler(0f, 0f, angle);
@@ -482,12 +444,6 @@ namespace UnityEngine
             var p = new Vector2[] { new Vector2(-h.x, -h.y), new Vector2(h.x, -h.y), new Vector2(h.x, h.y), new Vector2(-h.x, h.y) };
             for (int i = 0; i < 4; i++) p[i] = point + (Vector2)(q * p[i]);
             return Overlap(new Shape2D { P = p }, layerMask);
-        }
-
-        public static Collider2D OverlapPoint(Vector2 point, int layerMask = DefaultRaycastLayers)
-        {
-            foreach (var c in Colliders(layerMask, true)) if (c.OverlapPoint(point)) return c;
-            return null;
         }
 
         /// <summary>One fixed step: integrate bodies, separate touching solid colliders, send Enter messages.</summary>

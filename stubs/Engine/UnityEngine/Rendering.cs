@@ -45,8 +45,6 @@ namespace UnityEngine
             }
             set => sharedMaterial = value;
         }
-
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
     /// <summary>Draws a sprite.</summary>
@@ -56,18 +54,6 @@ namespace UnityEngine
         public Sprite sprite { get; set; }
         public bool flipX { get; set; }
         public bool flipY { get; set; }
-        public SpriteMaskInteraction maskInteraction { get; set; }
-
-        public override Bounds bounds
-        {
-            get
-            {
-                if (sprite == null) return base.bounds;
-                var b = sprite.bounds;
-                var s = transform.lossyScale;
-                return new Bounds(transform.TransformPoint(b.center), new Vector3(Math.Abs(b.size.x * s.x), Math.Abs(b.size.y * s.y), 0f));
-            }
-        }
     }
 
     /// <summary>Draws a polyline.</summary>
@@ -80,7 +66,6 @@ namespace UnityEngine
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
-        public bool useWorldSpace { get; set; } = true;
 
         public int positionCount
         {
@@ -89,8 +74,6 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
-
-        public Vector3 GetPosition(int index) => _positions[index];
     }
 
     /// <summary>Draws a trail behind a moving object.</summary>
@@ -131,7 +114,6 @@ namespace UnityEngine
     /// <summary>Masks sprites.</summary>
     public class SpriteMask : Renderer
     {
-        public Sprite sprite { get; set; }
     }
 
     /// <summary>Holds a mesh.</summary>
@@ -140,8 +122,6 @@ namespace UnityEngine
         private Mesh _mesh;
 
         public Mesh mesh { get => _mesh ?? (_mesh = new Mesh()); set => _mesh = value; }
-
-        public Mesh sharedMesh { get => _mesh; set => _mesh = value; }
     }
 
     /// <summary>Vertices, colours and triangles.</summary>
@@ -177,7 +157,6 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly HashSet<string> _keywords = new HashSet<string>();
-        private readonly Dictionary<string, float> _floats = new Dictionary<string, float>();
         internal bool _instance;
 
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
@@ -190,7 +169,6 @@ namespace UnityEngine
             mainTexture = source.mainTexture;
             color = source.color;
             _keywords.UnionWith(source._keywords);
-            foreach (var p in source._floats) _floats[p.Key] = p.Value;
         }
 
         public Shader shader { get; set; }
@@ -198,10 +176,8 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
 
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public void SetFloat(string name, float value) => _floats[name] = value;
-        public float GetFloat(string name) => _floats.TryGetValue(name, out var v) ? v : 0f;
+        public void SetFloat(string name, float value) { }
     }
 
     /// <summary>Base of textures.</summary>
@@ -220,8 +196,6 @@ namespace UnityEngine
     {
         private Color[] _pixels;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             _width = width;
@@ -238,10 +212,7 @@ namespace UnityEngine
         {
             if (x >= 0 && y >= 0 && x < _width && y < _height) Pixels[y * _width + x] = color;
         }
-        public Color GetPixel(int x, int y) => x >= 0 && y >= 0 && x < _width && y < _height ? Pixels[y * _width + x] : Color.clear;
         public void Apply() { }
-
-        public bool LoadImage(byte[] data) => ImageConversion.LoadImage(this, data);
     }
 
     public enum TextureFormat { Alpha8, RGB24, RGBA32, ARGB32 }
@@ -304,8 +275,6 @@ namespace UnityEngine
         public static SortingLayer[] layers => new[] { new SortingLayer { id = 0, name = "Default", value = 0 } };
 
         public static int GetLayerValueFromID(int id) => Array.Find(layers, l => l.id == id).value;
-
-        public static int NameToID(string name) => Array.Find(layers, l => l.name == name).id;
     }
 
     public enum SpriteMaskInteraction { None, VisibleInsideMask, VisibleOutsideMask }
@@ -319,13 +288,10 @@ namespace UnityEngine
         public Font font { get; set; }
         public int fontSize { get; set; }
         public TextAnchor anchor { get; set; }
-        public TextAlignment alignment { get; set; }
         public FontStyle fontStyle { get; set; }
     }
 
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-
-    public enum TextAlignment { Left, Center, Right }
 
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
@@ -352,8 +318,6 @@ namespace UnityEngine
 
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public Camera worldCamera { get; set; }
     }
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
@@ -375,7 +339,6 @@ namespace UnityEngine
 
         public bool orthographic { get; set; } = true;
         public float orthographicSize { get; set; } = 20f;
-        public float fieldOfView { get; set; } = 60f;
         public float aspect => (float)Screen.width / Screen.height;
 
         public Vector3 ViewportToWorldPoint(Vector3 position)
@@ -411,15 +374,10 @@ namespace UnityEngine
         public float spatialBlend { get; set; }
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool playOnAwake { get; set; } = true;
 
         public bool isPlaying => loop ? _end > float.NegativeInfinity : Time.time < _end;
 
         public void Play() => _end = clip == null ? float.NegativeInfinity : Time.time + clip.length / Math.Max(Math.Abs(pitch), 0.01f);
-
-        public void PlayOneShot(AudioClip clip) { }
-
-        public void Stop() => _end = float.NegativeInfinity;
     }
 
     /// <summary>Sound data: a name and a length.</summary>

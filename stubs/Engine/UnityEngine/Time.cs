@@ -28,14 +28,6 @@ namespace UnityEngine
             _dt = dt * timeScale;
             _time += _dt;
         }
-
-        internal static void Reset()
-        {
-            _time = _dt = _unscaledTime = _unscaledDt = _fixedTime = 0f;
-            frameCount = 0;
-            fixedDeltaTime = 0.02f;
-            timeScale = 1f;
-        }
     }
 
     /// <summary>Seedable random numbers (xorshift128).</summary>
@@ -81,17 +73,6 @@ namespace UnityEngine
                 return new Vector2(Mathf.Cos(a) * r, Mathf.Sin(a) * r);
             }
         }
-
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                float z = Range(-1f, 1f), a = value * 2f * Mathf.PI, r = Mathf.Sqrt(1f - z * z);
-                return new Vector3(Mathf.Cos(a) * r, Mathf.Sin(a) * r, z);
-            }
-        }
-
-        public static Vector3 insideUnitSphere => onUnitSphere * Mathf.Pow(value, 1f / 3f);
     }
 
     /// <summary>Keyboard keys.</summary>
@@ -110,7 +91,7 @@ namespace UnityEngine
     public static class Input
     {
         private static readonly HashSet<KeyCode> _held = new HashSet<KeyCode>(), _pendingDown = new HashSet<KeyCode>(),
-            _pendingUp = new HashSet<KeyCode>(), _down = new HashSet<KeyCode>(), _up = new HashSet<KeyCode>();
+            _down = new HashSet<KeyCode>();
 
         public static Vector3 mousePosition { get; set; }
 
@@ -118,37 +99,32 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => _down.Contains(key);
 
-        public static bool GetKeyUp(KeyCode key) => _up.Contains(key);
-
         /// <summary>Holds a key down; GetKeyDown is true during the next frame.</summary>
         public static void Press(KeyCode key)
         {
             if (_held.Add(key)) _pendingDown.Add(key);
         }
 
-        /// <summary>Lets a key go; GetKeyUp is true during the next frame.</summary>
+        /// <summary>Lets a key go.</summary>
         public static void Release(KeyCode key)
         {
-            if (_held.Remove(key)) _pendingUp.Add(key);
+            _held.Remove(key);
         }
 
         internal static void BeginFrame()
         {
             _down.UnionWith(_pendingDown);
-            _up.UnionWith(_pendingUp);
             _pendingDown.Clear();
-            _pendingUp.Clear();
         }
 
         internal static void EndFrame()
         {
             _down.Clear();
-            _up.Clear();
         }
 
         internal static void Reset()
         {
-            _held.Clear(); _pendingDown.Clear(); _pendingUp.Clear(); _down.Clear(); _up.Clear();
+            _held.Clear(); _pendingDown.Clear(); _down.Clear();
             mousePosition = Vector3.zero;
         }
     }

@@ -38,13 +38,7 @@ namespace UnityEngine
             set => _lr = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-
         public Vector3 lossyScale => _parent == null ? _ls : Vector3.Scale(_parent.lossyScale, _ls);
-
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
         public Vector3 forward => rotation * Vector3.forward;
 
@@ -76,27 +70,12 @@ namespace UnityEngine
             return new Vector3(Div(p.x, _ls.x), Div(p.y, _ls.y), Div(p.z, _ls.z));
         }
 
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
         private static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
         public bool IsChildOf(Transform parent)
         {
             for (var t = this; t != null; t = t._parent) if (t == parent) return true;
             return false;
-        }
-
-        public Transform Find(string n)
-        {
-            var t = this;
-            foreach (var part in n.Split('/'))
-            {
-                t = t._children.Find(c => c.name == part);
-                if (t == null) return null;
-            }
-            return t;
         }
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -149,8 +128,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         internal Transform SwapToRect()
         {

@@ -17,7 +17,6 @@ public class CardInfo : MonoBehaviour
     public Rarity rarity;
     public CardThemeColor.CardThemeColorType colorTheme;
     public CardCategory[] categories = new CardCategory[0];
-    public CardCategory[] blacklistedCategories = new CardCategory[0];
     public bool allowMultiple = true;
     public GameObject cardArt;
     public CardInfo sourceCard;
@@ -383,11 +382,6 @@ public class CardBarHandler : MonoBehaviour
     public void AddCard(int playerID, CardInfo card) => Bar(playerID)?.AddCard(card);
 
     public void ClearCardBar(int playerID) => Bar(playerID)?.ClearBar();
-
-    public void ResetCardBards()
-    {
-        foreach (var bar in cardBars) if (bar != null) bar.ClearBar();
-    }
 }
 
 /// <summary>A player's card bar: the cards taken, and the one shown on hover.</summary>

@@ -354,7 +354,7 @@ public class SilenceHandler : MonoBehaviour
 public class DamagableEvent : MonoBehaviour
 {
     public bool dead;
-    public float currentHP = 100f, maxHP = 100f;
+    public float currentHP = 100f;
     public Action<Vector2, Player> damageEvent;
     public Action deathEvent;
 

@@ -22,7 +22,6 @@ public class MapWrapper
 /// <summary>A map's root object.</summary>
 public class Map : MonoBehaviour
 {
-    public bool hasEntered = true;
 }
 
 /// <summary>The main camera.</summary>

@@ -23,9 +23,5 @@ namespace CardThemeLib
             _themes[name] = (type, themeColor);
             return type;
         }
-
-        /// <summary>The colours of a theme added here, or null.</summary>
-        public CardThemeColor GetThemeColor(CardThemeColor.CardThemeColorType type) =>
-            _themes.Values.FirstOrDefault(t => t.type == type).color;
     }
 }

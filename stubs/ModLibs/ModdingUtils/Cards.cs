@@ -23,9 +23,6 @@ namespace ModdingUtils.Utils
         private readonly List<Func<Player, CardInfo, bool>> _validators = new List<Func<Player, CardInfo, bool>>();
         private readonly List<CardInfo> _hidden = new List<CardInfo>();
 
-        /// <summary>Cards registered but never dealt in the normal pool.</summary>
-        public CardInfo[] HiddenCards => _hidden.Where(c => c != null).ToArray();
-
         /// <summary>
         /// Gives the card: the game applies its stats (ApplyCardStats, which puts it among the player's cards
         /// and calls its OnAddCard), then it goes on the card bar.

@@ -50,11 +50,6 @@ namespace UnboundLib.GameModes
             list.Add(action);
         }
 
-        public static void RemoveHook(string key, Func<IGameModeHandler, IEnumerator> action)
-        {
-            if (Hooks.TryGetValue(key, out var list)) list.Remove(action);
-        }
-
         /// <summary>Runs every hook of that name in turn (a coroutine: yield it). A hook that throws is logged and skipped.</summary>
         public static IEnumerator TriggerHook(string key)
         {
