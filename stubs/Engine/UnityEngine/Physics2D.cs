@@ -291,8 +291,8 @@ namespace UnityEngine
             // A dynamic body's centre stops at the first solid collider without a body (a wall, the floor) on its way, so a
             // fast one cannot pass through; the contact then pushes it out.
             Vector2 move = velocity * dt;
-            var own = GetComponentInChildren<Collider2D>();
-            if (bodyType == RigidbodyType2D.Dynamic && own != null && !own.isTrigger)
+            var own = bodyType == RigidbodyType2D.Dynamic ? GetComponentInChildren<Collider2D>() : null;
+            if (own != null && !own.isTrigger)
                 foreach (var hit in Physics2D.RaycastAll(position, move, move.magnitude, Physics2D.AllLayers))
                     if (hit.distance > 0f && !hit.collider.isTrigger && hit.rigidbody == null && !Physics2D.GetIgnoreCollision(own, hit.collider)) { move = move.normalized * hit.distance; break; }
             SetPos(position + move);
