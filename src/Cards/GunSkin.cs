@@ -16,6 +16,7 @@ public abstract class GunSkin : MonoBehaviour
     [HideWhenVanished] private SpriteRenderer _sprite;
     private readonly List<Renderer> _gunSprites = new List<Renderer>();
     private readonly List<Canvas> _gunCanvases = new List<Canvas>();
+    private bool _gunHidden;
 
     protected abstract string SpriteName { get; }
     protected abstract float Length { get; }
@@ -89,6 +90,12 @@ public abstract class GunSkin : MonoBehaviour
         {
             _sprite.gameObject.SetActive(false);
             ShowExtras(false);
+            if (_gunHidden)
+            {
+                ShowGun(true);
+                ShowAmmo(true);
+                _gunHidden = false;
+            }
             return;
         }
         _sprite.gameObject.SetActive(true);
@@ -97,6 +104,7 @@ public abstract class GunSkin : MonoBehaviour
         // (switching modes) doesn't strand the gun invisible
         ShowGun(false);
         if (HideAmmoDisplay) ShowAmmo(false);
+        _gunHidden = true;
 
         // Falls back to aiming right when there is no shoot position or its forward vector is near
         // zero.
