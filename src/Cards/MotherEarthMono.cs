@@ -215,7 +215,7 @@ public class MotherEarthMono : MonoBehaviour
                 }
                 // Releasing while stunned or silenced keeps the boulder. It is thrown once the
                 // player is active again, if fire is still released.
-                if (!held && active)
+                if (!held && active && Time.time >= _readyAt)
                 {
                     Throw();
                 }
