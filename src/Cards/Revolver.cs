@@ -84,10 +84,11 @@ namespace LanroRex.Cards
 
         public static bool Locked(Player player)
         {
-            // Uzi or shotgun looks lift the limit, and then the revolver no longer counts as
-            // locked.
+            // Any look the revolver yields to (Uzi, shotgun, boxer, an active flamethrower) lifts
+            // the limit, and then the revolver no longer counts as locked.
             return player != null && player.GetComponent<RevolverLook>() != null
-                && player.GetComponent<UziLook>() == null && player.GetComponent<ShotgunLook>() == null;
+                && player.GetComponent<UziLook>() == null && player.GetComponent<ShotgunLook>() == null
+                && player.GetComponent<BoxerLook>() == null && !FlamethrowerLook.Active(player.GetComponent<RevolverLook>());
         }
 
         internal static bool Locked(GunAmmo ammo)
@@ -159,7 +160,7 @@ namespace LanroRex.Cards
             var player = gun != null ? gun.player : null;
             if (player == null || Sounds.Revolver == null || player.GetComponent<RevolverLook>() == null
                 || player.GetComponent<ShotgunLook>() != null || player.GetComponent<UziLook>() != null
-                || player.GetComponent<BoxerLook>() != null || Ninja.Of(gun) != null)
+                || player.GetComponent<BoxerLook>() != null || Ninja.Of(gun) != null || FlamethrowerLook.Active(player))
                 return true;
             Sounds.Play(Sounds.Revolver, gun.transform.position, Random.Range(0.9f, 1.1f), 0.9f);
             return false;

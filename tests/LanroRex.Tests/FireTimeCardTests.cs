@@ -255,6 +255,7 @@ namespace LanroRex.Tests
         [Theory]
         [InlineData("Big Mag", 6)]
         [InlineData("Uzi", 21)]
+        [InlineData("Flamethrower", 14)]
         public void RevolverCapsTheMagazineAtSixUnlessAnotherGunLookLiftsIt(string other, int rounds)
         {
             var players = Duel("Revolver", other);
