@@ -167,7 +167,7 @@ namespace LanroRex.Cards
                 var renderer = _bubbles[i];
                 bool show = !dead && !_popped[i];
                 renderer.enabled = show;
-                if (show) ((Component)renderer).transform.position = BubblePosition(i);
+                if (show) renderer.transform.position = BubblePosition(i);
             }
             // Dead players catch nothing.
             if (!dead) CatchBullets();

@@ -181,7 +181,7 @@ namespace LanroRex.Cards
             // After a stop, Fall takes over the movement.
             if (_done) return;
             // Unity's null check, which is also true once the owner object is destroyed.
-            if ((Object)_owner == null) { Destroy(gameObject); return; }
+            if (_owner == null) { Destroy(gameObject); return; }
 
             _angle += _spin * Time.deltaTime;
             _picture.transform.rotation = Quaternion.Euler(0f, 0f, _angle);

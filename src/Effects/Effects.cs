@@ -52,7 +52,7 @@ namespace LanroRex.Effects
                 // Skips hits at distance zero, hits no nearer than the best so far, and anything
                 // under a player's root. Players are bodies, not walls, and the nearest is kept
                 // whatever order the hits come in.
-                if (!hit || hit.distance <= 0f || hit.distance >= nearest || ((Component)hit.transform.root).GetComponent<Player>() != null) continue;
+                if (!hit || hit.distance <= 0f || hit.distance >= nearest || hit.transform.root.GetComponent<Player>() != null) continue;
                 nearest = hit.distance;
                 point = hit.point;
             }
@@ -88,10 +88,10 @@ namespace LanroRex.Effects
 
         internal static float BodyRadius(Player p)
         {
-            CircleCollider2D circle = ((Component)p).GetComponent<CircleCollider2D>();
+            CircleCollider2D circle = p.GetComponent<CircleCollider2D>();
             // Only the x scale is used. Without a circle collider the radius is taken as half that
             // scale.
-            return circle != null ? circle.radius * ((Component)p).transform.localScale.x : 0.5f * ((Component)p).transform.localScale.x;
+            return circle != null ? circle.radius * p.transform.localScale.x : 0.5f * p.transform.localScale.x;
         }
     }
 
@@ -161,7 +161,7 @@ namespace LanroRex.Effects
             if (Kamehameha.Of(owner) != null) BulletLook.Paint(bullet, Kamehameha.Blue);
 
             // Snowball: stacks raise the round's damage and size
-            SnowballMono snowball = ((Component)owner).GetComponent<SnowballMono>();
+            SnowballMono snowball = owner.GetComponent<SnowballMono>();
             if (snowball != null && snowball.Stacks > 0)
             {
                 hit.damage *= snowball.DamageMultiplier;
@@ -181,7 +181,7 @@ namespace LanroRex.Effects
             // Heavy Rounds: every stack multiplies the slug's size
             int heavy = ChaosCard.Count(owner, HeavyRounds.Card);
             // Two stacks give 2.25x size, three give about 3.38x.
-            if (heavy > 0) BulletLook.Grow(bullet, hit, Mathf.Pow(1.5f, heavy));
+            if (heavy > 0) BulletLook.Grow(bullet, hit, Mathf.Pow(HeavyRounds.BulletSize, heavy));
 
             // Tailwind speeds up every projectile you fire
             float haste = Tailwind.SpeedFor(owner);
@@ -193,10 +193,10 @@ namespace LanroRex.Effects
             }
 
             // Dice: face three grows the round
-            foreach (DiceBonus bonus in ((Component)owner).GetComponents<DiceBonus>())
+            foreach (DiceBonus bonus in owner.GetComponents<DiceBonus>())
             {
                 // Each DiceBonus showing three grows the round again, so two of them give 2.25x.
-                if (bonus.Face == 3) BulletLook.Grow(bullet, hit, 1.5f);
+                if (bonus.Face == 3) BulletLook.Grow(bullet, hit, DiceBonus.OneShotSize);
             }
 
             // Precision Shooter: the lock-on bonus adds damage and size
@@ -212,7 +212,7 @@ namespace LanroRex.Effects
             if (ChaosCard.Count(owner, Boxer.Card) > 0) bullet.AddComponent<BoxerGlove>();
             Haymaker.OnShot(owner, bullet, hit);
 
-            KegLauncherMono keg = ((Component)owner).GetComponent<KegLauncherMono>();
+            KegLauncherMono keg = owner.GetComponent<KegLauncherMono>();
             if (keg != null && keg.NextIsKeg()) KegBullet.Make(bullet);
 
             Rock.OnShot(owner, bullet);
@@ -259,15 +259,15 @@ namespace LanroRex.Effects
         /// <summary>
         /// This mod's own assembly. Any component whose type comes from it counts as a mod effect.
         /// </summary>
-        private static readonly Assembly DamageType = typeof(CardResetPatch).Assembly;
+        private static readonly Assembly ModAssembly = typeof(CardResetPatch).Assembly;
 
         // Runs before FullReset: removes every effect component this mod added to the player.
         private static void Prefix(Player __instance)
         {
             // Inactive children are included. The list is built first so nothing is destroyed
             // mid-enumeration.
-            List<MonoBehaviour> ours = ((Component)__instance).GetComponentsInChildren<MonoBehaviour>(true)
-                .Where(c => c != null && ((object)c).GetType().Assembly == DamageType).ToList();
+            List<MonoBehaviour> ours = __instance.GetComponentsInChildren<MonoBehaviour>(true)
+                .Where(c => c != null && c.GetType().Assembly == ModAssembly).ToList();
             // Removed immediately so the components are already gone when FullReset runs.
             foreach (MonoBehaviour effect in ours) if (effect != null) UnityEngine.Object.DestroyImmediate(effect);
             if (ours.Count > 0) LanroRex.Log.LogInfo($"Card reset: removed {ours.Count} LanroRex effects from player {__instance.playerID}");

@@ -168,7 +168,7 @@ namespace LanroRex.Effects
         {
             // While immune, the pending stun time is zeroed and the original StartStun is skipped.
             if (!ChainCC.Immune(__instance)) return true;
-            ((Component)__instance).GetComponent<CharacterData>().stunTime = 0f;
+            __instance.GetComponent<CharacterData>().stunTime = 0f;
             return false;
         }
     }
@@ -181,7 +181,7 @@ namespace LanroRex.Effects
             // While immune, the pending silence time is zeroed and the original StartSilence is
             // skipped.
             if (!ChainCC.Immune(__instance)) return true;
-            ((Component)__instance).GetComponent<CharacterData>().silenceTime = 0f;
+            __instance.GetComponent<CharacterData>().silenceTime = 0f;
             return false;
         }
     }
