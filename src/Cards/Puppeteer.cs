@@ -298,7 +298,7 @@ namespace LanroRex.Cards
                 AIMinionHandler.AISkill.Normal,
                 AIMinionHandler.AIAggression.Normal,
                 AIMinionHandler.AI.Average,
-                owner.data.maxHealth * 0.5f,
+                owner.data.maxHealth * Puppeteer.CloneHealth,
                 null, null, null, null, null, null,
                 null, false, AIMinionHandler.SpawnLocation.Center_Random,
                 look?.eyeID ?? 0, look?.eyeOffset ?? Vector2.zero,

@@ -84,8 +84,8 @@ namespace LanroRex.Cards
         {
             // Wait 2s, then up to 3s more for three clones. The wake therefore comes 2s to 5s
             // after the vanish.
-            yield return new WaitForSeconds(2f);
-            for (var waited = 0f; PuppeteerClones.Of(owner).Count < 3 && waited < MaxWaitForClones;
+            yield return new WaitForSeconds(Puppeteer.VanishTime);
+            for (var waited = 0f; PuppeteerClones.Of(owner).Count < Puppeteer.Clones && waited < MaxWaitForClones;
                  waited += Time.deltaTime)
             {
                 yield return null;
@@ -102,7 +102,7 @@ namespace LanroRex.Cards
             var nextBlock = clones.ToDictionary(c => c, _ => -1f);
             // Clones block at random for 6s. After that they are killed, unless the show was
             // replaced first.
-            var end = Time.time + 6f;
+            var end = Time.time + Puppeteer.CloneLife;
             while (Time.time < end && Current(owner, show))
             {
                 foreach (var clone in clones)
@@ -116,7 +116,7 @@ namespace LanroRex.Cards
                         // A clone on cooldown drops its schedule. Once it is ready, a block is
                         // scheduled 1s to 4s ahead.
                         if (clone.data.block.IsOnCD()) { nextBlock[clone] = -1f; }
-                        else if (nextBlock[clone] < 0f) { nextBlock[clone] = Time.time + Random.Range(1f, 4f); }
+                        else if (nextBlock[clone] < 0f) { nextBlock[clone] = Time.time + Random.Range(Puppeteer.MinBlockGap, Puppeteer.MaxBlockGap); }
                         else if (Time.time >= nextBlock[clone])
                         {
                             nextBlock[clone] = -1f;
@@ -222,7 +222,7 @@ namespace LanroRex.Cards
         /// <summary>
         /// 0.8 means movement is 20% slower.
         /// </summary>
-        public override void OnAwake() => characterStatModifiersModifier.movementSpeed_mult = 0.8f;
+        public override void OnAwake() => characterStatModifiersModifier.movementSpeed_mult = Puppeteer.SlowMultiplier;
         public override void OnUpdate() { _timeLeft -= Time.deltaTime; if (_timeLeft <= 0f) { Destroy(); } }
         public static void Apply(Player target, float seconds)
         {

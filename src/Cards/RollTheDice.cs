@@ -174,7 +174,7 @@ public class DiceBonus : RoundBonus
                 break;
             case 4:
                 characterDataModifier.maxHealth_mult = 2f;
-                characterStatModifiersModifier.lifeSteal_add = OneShotSize;
+                characterStatModifiersModifier.lifeSteal_add = 1.5f;
                 characterStatModifiersModifier.secondsToTakeDamageOver_add = 5f;
                 break;
             case 5:
