@@ -76,7 +76,7 @@ namespace LanroRex.Art
             {
                 // The square root makes the ring grow fast and then slow down. Its opacity reaches
                 // 0 as the sneeze ends.
-                Place(_ring, Me, Mathf.Lerp(Floor, 1.9f, Mathf.Sqrt(sneeze)), 0f, 0.9f * (1f - sneeze), 1f, 1f);
+                Place(_ring, Me, Mathf.Lerp(0.2f, 1.9f, Mathf.Sqrt(sneeze)), 0f, 0.9f * (1f - sneeze), 1f, 1f);
                 for (int i = 0; i < Streaks; i++)
                 {
                     // The 8 streaks sit 45° apart, with a per-streak twist from Hash. Offsets such
@@ -86,7 +86,7 @@ namespace LanroRex.Art
                     // The hashed term delays some, and the Sin(d·π) alpha fades each in and out.
                     float d = Mathf.Clamp01(sneeze * 1.2f - 0.1f * Hash(i + 3));
                     Vector2 pos = Shift(Me, Rotate(new Vector2(Mathf.Lerp(0.12f, 0.75f, d), 0f), ang));
-                    PlaceBox(_streaks[i], pos, new Vector2(Mathf.Lerp(0.04f, 0.16f, d), 0.012f), ang, WindUp * Mathf.Sin(d * Mathf.PI));
+                    PlaceBox(_streaks[i], pos, new Vector2(Mathf.Lerp(0.04f, 0.16f, d), 0.012f), ang, 0.7f * Mathf.Sin(d * Mathf.PI));
                 }
                 Shake(0.025f * (1f - sneeze));
             }
@@ -103,7 +103,7 @@ namespace LanroRex.Art
                 float drop = 0.25f * (Hash(i + 17) - 0.3f);
                 // Horizontal travel grows linearly, while the popped² term bends the path downward
                 // into a falling arc.
-                Vector2 p = Shift(snout, new Vector2(dist * popped, drop * popped - Blast * popped * popped));
+                Vector2 p = Shift(snout, new Vector2(dist * popped, drop * popped - 0.45f * popped * popped));
                 // The 0.011 threshold sits just above the 0.01 clamp, so a clamped glob always
                 // counts as landed and flattens to 1.8 × 0.5.
                 bool landed = p.y <= Floor + 0.011f;
@@ -150,7 +150,7 @@ namespace LanroRex.Art
             // The props fade out over the last 0.25 s, so their jump back to the start when the
             // loop wraps is not seen.
             float gone = 1f - Phase(t, Loop - 0.25f, 0.25f);
-            Place(_crate, Shift(CrateStart, new Vector2(-0.35f * flung, Floor * Mathf.Sin(flung * Mathf.PI))), 0.1f, 400f * flung, gone, 1f, 1f);
+            Place(_crate, Shift(CrateStart, new Vector2(-0.35f * flung, 0.2f * Mathf.Sin(flung * Mathf.PI))), 0.1f, 400f * flung, gone, 1f, 1f);
             Place(_keg, Shift(KegStart, new Vector2(-0.3f * flung, 0.28f * Mathf.Sin(flung * Mathf.PI))), 0.13f, -500f * flung, gone, 1f, 1f);
 
             // an incoming bullet closes in, then gets blown back the way it came

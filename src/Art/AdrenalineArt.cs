@@ -60,8 +60,8 @@ namespace LanroRex.Art
             Place(_pulse, Left, PlayerSize * (1.3f + 0.5f * (1f - nextShot)), 0f, 0.6f * nextShot * hits * 2f, 1f, 1f);
             Place(_left, Left, PlayerSize * (1f + 0.08f * nextShot), 0f, 1f, 1f, 1f);
 
-            float flying = shooting ? Phase(st, PlayerSize, Travel) : 0f;
-            float burst = shooting ? Phase(st, 0.55f, BarWidth) : 0f;
+            float flying = shooting ? Phase(st, 0.2f, Travel) : 0f;
+            float burst = shooting ? Phase(st, 0.55f, 0.3f) : 0f;
             // the target recoils on each hit
             Place(_right, Right + new Vector2(0.04f * Mathf.Sin(burst * Mathf.PI), 0f), PlayerSize, 0f, 1f, 1f, 1f);
             if (flying > 0f && flying < 1f)

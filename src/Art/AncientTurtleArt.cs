@@ -28,7 +28,7 @@ namespace LanroRex.Art
             for (int i = 0; i < Hearts; i++) _hearts[i] = Piece("heart", Green);
             for (int i = 0; i < Bullets; i++)
             {
-                _bullets[i] = Piece("bullet", new Color(0.3f, Every, 1f));
+                _bullets[i] = Piece("bullet", new Color(0.3f, 0.6f, 1f));
                 _sparks[i] = Piece("spark", Color.white);
             }
         }
@@ -70,7 +70,7 @@ namespace LanroRex.Art
                 float u = (t / 1.4f + i / (float)Hearts) % 1f;
                 Vector2 p = new Vector2(Turtle.x + (Hash(i) - 0.5f) * 0.18f + 0.02f * Mathf.Sin(u * 9f + i),
                                         Turtle.y + 0.18f + 0.25f * u * 1.4f);
-                Place(_hearts[i], p, 0.06f * (Every + 0.4f * Mathf.Sin(u * Mathf.PI)), 0f, Mathf.Sin(u * Mathf.PI), 1f, 1f);
+                Place(_hearts[i], p, 0.06f * (0.6f + 0.4f * Mathf.Sin(u * Mathf.PI)), 0f, Mathf.Sin(u * Mathf.PI), 1f, 1f);
             }
         }
     }

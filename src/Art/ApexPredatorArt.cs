@@ -43,7 +43,7 @@ namespace LanroRex.Art
             // The jaws open over the first 30% of the dash, hold, then close over the last 20%. (1
             // − travel)/0.2 runs from 1 to 0 between travel 0.8 and 1.
             float open = travel <= 0f ? 0f
-                       : travel < 1f ? (travel < 0.3f ? Open * EaseOut(travel / 0.3f) : travel < 0.8f ? Open : Open * (1f - travel) / PreySize)
+                       : travel < 1f ? (travel < 0.3f ? Open * EaseOut(travel / 0.3f) : travel < 0.8f ? Open : Open * (1f - travel) / 0.2f)
                        : bite < 1f ? 18f * Mathf.Abs(Mathf.Sin(bite * Mathf.PI * 3f)) : 0f;
 
             Vector2 pos = travel < 1f ? Vector2.Lerp(Start, End, EaseInOut(travel)) : Vector2.Lerp(End, Start, EaseInOut(swallow));
@@ -63,9 +63,9 @@ namespace LanroRex.Art
             if (!eaten) Place(_prey, Prey, PreySize * (swallow >= 1f ? Spring(regrow) : 1f), 0f, 1f, 1f, 1f);
             else Hide(_prey);
 
-            float snap = Phase(t, caught, PreySize);
+            float snap = Phase(t, caught, 0.2f);
             if (snap > 0f && snap < 1f)
-                Place(_spark, Shift(pos, new Vector2(BeastSize * 0.3f, 0f)), PreySize, snap * 300f, 1f - snap, 1f, 1f);
+                Place(_spark, Shift(pos, new Vector2(BeastSize * 0.3f, 0f)), 0.2f, snap * 300f, 1f - snap, 1f, 1f);
             else Hide(_spark);
         }
     }

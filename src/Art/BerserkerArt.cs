@@ -89,7 +89,7 @@ namespace LanroRex.Art
             }
 
             // The player gets back what it is owed, one shot at a time
-            float period = Gap + 0.5f * counter;
+            float period = 0.4f + 0.5f * counter;
             for (int i = 0; i < _shots.Length; i++)
             {
                 float p = Mathf.Repeat(t * period * 0.8f + (float)i / _shots.Length, 1f);

@@ -38,7 +38,7 @@ namespace LanroRex.Art
             // passes 0.30.
             float local = t - (count - 1) * Every;
             // With three rounds this is 0.2 + 3 * 0.075 = 0.425.
-            float height = Every + count * RoundStep;
+            float height = 0.20f + count * RoundStep;
             float newest = count < Rounds || local < 0.30f
                 ? Spring(Mathf.Clamp01(local / 0.30f)) : 1f;
 
@@ -58,7 +58,7 @@ namespace LanroRex.Art
             }
 
             // a small kick as each new round lands
-            if (local < Bottom && count <= Rounds && fade <= 0f) Shake(0.006f);
+            if (local < 0.08f && count <= Rounds && fade <= 0f) Shake(0.006f);
         }
     }
 }

@@ -21,8 +21,7 @@ namespace LanroRex.Art
 
         protected override void Build()
         {
-            // FireAt also sets the wall's red and green, so retiming the punch recolours the wall.
-            _wall = Piece("square", new Color(FireAt, FireAt, 0.35f));
+            _wall = Piece("square", new Color(0.30f, 0.30f, 0.35f));
             _player = Piece("player", PlayerColor);
             _enemy = Piece("player", EnemyColor);
             _glove = Piece("glove");
@@ -55,13 +54,13 @@ namespace LanroRex.Art
             // At contact decay is 0.75 and it eases back toward 1 (about 0.988 after 0.3 s). The
             // last two scale factors always sum to 2, e.g. 0.75 and 1.25.
             float decay = t >= FireAt + Flight + Knock
-                ? 1f - Knock * Mathf.Exp(-10f * (t - FireAt - Flight - Knock)) : 1f;
+                ? 1f - 0.25f * Mathf.Exp(-10f * (t - FireAt - Flight - Knock)) : 1f;
             Place(_enemy, at, 0.20f, 0f, 1f, decay, 2f - decay);
 
             float bam = Phase(t, FireAt + Flight + Knock, 0.4f);
             if (bam > 0f && bam < 1f)
             {
-                Place(_bam, squash + new Vector2(0.04f, 0.04f) * 1f, Knock * Spring(bam), 0f, 1f - bam, 1f, 1f);
+                Place(_bam, squash + new Vector2(0.04f, 0.04f) * 1f, 0.25f * Spring(bam), 0f, 1f - bam, 1f, 1f);
                 Shake(0.020f * (1f - bam));
             }
             else Hide(_bam);

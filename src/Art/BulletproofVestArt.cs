@@ -20,8 +20,7 @@ namespace LanroRex.Art
 
         protected override void Build()
         {
-            // Size (0.30) also gives the flash its green and blue.
-            _flash = Piece("orb", new Color(1f, Size, Size));
+            _flash = Piece("orb", new Color(1f, 0.30f, 0.30f));
             _me = Piece("player", PlayerColor);
             _vest = Piece("vest_on");
             _enemy = Piece("player", EnemyColor);

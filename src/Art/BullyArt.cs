@@ -46,13 +46,13 @@ namespace LanroRex.Art
             else if (fly > 0f)
             {
                 // A loop through the air off to the right, spinning.
-                var arc = new Vector2(SmallX + StepTime * fly, GroundY + Mathf.Sin(fly * Mathf.PI) * 0.18f);
+                var arc = new Vector2(SmallX + 0.4f * fly, GroundY + Mathf.Sin(fly * Mathf.PI) * 0.18f);
                 Place(_small, arc, SmallSize, -720f * fly, 1f - fly * 0.6f, 1f, 1f);
             }
             else Place(_small, new Vector2(SmallX, GroundY), SmallSize, 0f, 1f, 1f, 1f);
 
             // Bullet flies over to the small one.
-            float fire = Phase(t, ShootAt, 0.3f);
+            float fire = Phase(t, ShootAt, Travel);
             // The 0.3 s window equals Travel, so the bullet vanishes just as the hit begins at
             // flyAt.
             if (fire > 0f && fire < 1f)
