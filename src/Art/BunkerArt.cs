@@ -36,7 +36,7 @@ namespace LanroRex.Art
             _shot = Piece("bullet", PlayerColor);
             _flash = Piece("spark", new Color(1f, 0.85f, 0.4f));
             for (int i = 0; i < _bags.Length; i++)
-                _bags[i] = Piece("disc", Color.Lerp(Sand, Color.black, MeX * Hash(i + 5)));
+                _bags[i] = Piece("disc", Color.Lerp(Sand, Color.black, 0.2f * Hash(i + 5)));
             for (int i = 0; i < Shots; i++) _bullets[i] = Piece("bullet", EnemyColor);
             _thud = Piece("smoke", Sand);
         }
@@ -46,12 +46,12 @@ namespace LanroRex.Art
             PlaceBox(_ground, new Vector2(0.5f, Ground / 2f), new Vector2(Aspect * 1.1f, Ground), 0f, 1f);
 
             // The enemy holds back, out of the way.
-            Place(_enemy, new Vector2(EnemyX, Ground + MeX / 2f), MeX, 0f, 1f, 1f, 1f);
+            Place(_enemy, new Vector2(EnemyX, Ground + 0.2f / 2f), 0.2f, 0f, 1f, 1f, 1f);
 
             // Behind the wall: pop up, shoot, duck — once a loop.
-            float popT = Phase(t, PeekAt - 0.2f, MeX) * (1f - Phase(t, PeekAt + 0.35f, MeX));
-            Place(_player, new Vector2(MeX, Ground + MeX * 0.35f + 0.1f * EaseOut(popT)),
-                MeX, 0f, 1f, 1f, 1f);
+            float popT = Phase(t, PeekAt - 0.2f, 0.2f) * (1f - Phase(t, PeekAt + 0.35f, 0.2f));
+            Place(_player, new Vector2(MeX, Ground + 0.2f * 0.35f + 0.1f * EaseOut(popT)),
+                0.2f, 0f, 1f, 1f, 1f);
 
             // The wall.
             int n = 0;
@@ -81,14 +81,14 @@ namespace LanroRex.Art
                 Place(_bullets[i], Vector2.Lerp(new Vector2(0.74f, y), new Vector2(sx, y), f),
                     0.03f, 180f, 1f, 1.6f, 1f);
             }
-            if (thud) Place(_thud, new Vector2(sx, Ground + MeX / 2f), 0.10f, t * 200f, 0.6f, 1f, 1f);
+            if (thud) Place(_thud, new Vector2(sx, Ground + 0.2f / 2f), 0.10f, t * 200f, 0.6f, 1f, 1f);
             else Hide(_thud);
 
             // The shot from behind the wall.
             float fire = Phase(t, PeekAt, ShotTravel);
-            var muzzle = new Vector2(MeX + 0.1f, Ground + MeX * 0.95f);
+            var muzzle = new Vector2(MeX + 0.1f, Ground + 0.2f * 0.95f);
             if (fire > 0f && fire < 1f)
-                Place(_shot, Vector2.Lerp(muzzle, new Vector2(EnemyX - 0.06f, Ground + MeX * 0.6f), fire),
+                Place(_shot, Vector2.Lerp(muzzle, new Vector2(EnemyX - 0.06f, Ground + 0.2f * 0.6f), fire),
                     0.035f, -8f, 1f, 1.6f, 1f);
             else Hide(_shot);
 

@@ -25,11 +25,11 @@ namespace LanroRex.Art
 
         protected override void Build()
         {
-            _glow = Piece("orb", new Color(Shot, 0.05f, 0.5f));
+            _glow = Piece("orb", new Color(0.3f, 0.05f, 0.5f));
             for (int i = 0; i < Motes; i++) _motes[i] = Piece("disc", new Color(0.8f, 0.5f, 1f));
             _enemy = Piece("player", EnemyColor);
             _player = Piece("player", PlayerColor);
-            _bullet = Piece("bullet", new Color(1f, 0.7f, Shot));
+            _bullet = Piece("bullet", new Color(1f, 0.7f, 0.3f));
             _burst = Piece("spark", PlayerColor);
             _rim = Piece("ring", Purple);
             _core = Piece("disc", Color.black);
@@ -50,7 +50,7 @@ namespace LanroRex.Art
             if (hitF > 0f && hitF < 1f)
             {
                 // The burst grows from 0.15 to 0.35 while fading.
-                Place(_burst, Me, CoreSize + ShotAt * hitF, hitF * 90f, 1f - hitF, 1f, 1f);
+                Place(_burst, Me, CoreSize + 0.2f * hitF, hitF * 90f, 1f - hitF, 1f, 1f);
                 Shake(0.012f * (1f - hitF));
             }
             else Hide(_burst);
@@ -115,9 +115,9 @@ namespace LanroRex.Art
             {
                 // At 2.3 s the player springs back over 0.4 s, while the revive ring grows from
                 // 0.2 to 0.5 and fades.
-                float out_ = Phase(v, Hole, 0.4f);
-                Place(_player, Me, 0.18f * Spring(out_), 0f, 1f, 1f, 1f);
-                Place(_revive, Me, ShotAt + Shot * out_, 0f, 1f - out_, 1f, 1f);
+                float revive = Phase(v, Hole, 0.4f);
+                Place(_player, Me, 0.18f * Spring(revive), 0f, 1f, 1f, 1f);
+                Place(_revive, Me, 0.2f + 0.3f * revive, 0f, 1f - revive, 1f, 1f);
             }
         }
     }

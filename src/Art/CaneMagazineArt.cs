@@ -23,7 +23,7 @@ namespace LanroRex.Art
         // Time between bullets.
         private const float Every = 0.09f;
         /// <summary>
-        /// Travel is both the bullets' flight time in seconds and the height he walks at.
+        /// The bullets' flight time in seconds.
         /// </summary>
         private const float Travel = 0.22f;
         private const float Reload = 1.1f;
@@ -82,7 +82,7 @@ namespace LanroRex.Art
             var gunFrom = new Vector2(0.11f, -0.06f);
             var gunTo = new Vector2(0.20f, 0.02f);
             // Moves from x 0.1 to x 0.3 over the first Walk seconds, then holds.
-            var at = new Vector2(Mathf.Lerp(0.1f, 0.3f, walked), Travel + bob);
+            var at = new Vector2(Mathf.Lerp(0.1f, 0.3f, walked), 0.22f + bob);
             Place(_player, at, 0.2f, tilt, 1f, 1f, 1f);
 
             // The magazine turns up once he stops walking, and back down as the

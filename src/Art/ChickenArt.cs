@@ -159,7 +159,7 @@ namespace LanroRex.Art
                         Mathf.Sin(angle) * 0.1f * feather - 0.1f * feather * feather);
                     Place(_feathers[e, f], Shift(Enemies[e], offset + new Vector2(0f, 0.04f)),
                         0.05f, 200f * feather * (f % 2 == 0 ? 1f : -1f),
-                        1f - CardArtAnimation.Phase(feather, 0.7f, BlockAt), 1f, 1f);
+                        1f - CardArtAnimation.Phase(feather, 0.7f, 0.3f), 1f, 1f);
                 }
             }
 
@@ -174,8 +174,7 @@ namespace LanroRex.Art
 
             if (hit > 0f && hit < 1f)
             {
-                // BlockAt (0.3) is also the impact's base size here.
-                Place(_impact, ChickenAt(0, t, out _), BlockAt * CardArtAnimation.Spring(hit),
+                Place(_impact, ChickenAt(0, t, out _), 0.3f * CardArtAnimation.Spring(hit),
                     90f * hit, 1f - hit, 1f, 1f);
                 // The shake falls from 0.02 to zero over the hit.
                 Shake(0.02f * (1f - hit));

@@ -78,7 +78,7 @@ namespace LanroRex.Art
             if (beat >= 0f)
             {
                 float split = EaseOut(Phase(t, Hit, 0.12f));
-                PlaceBox(_crack, spot, new Vector2(IconSize * 0.95f * split, IconSize * SkullSize), IconAngle - 12f, 0.9f * fade);
+                PlaceBox(_crack, spot, new Vector2(IconSize * 0.95f * split, IconSize * 0.3f), IconAngle - 12f, 0.9f * fade);
             }
             else
                 Hide(_crack);
@@ -102,7 +102,7 @@ namespace LanroRex.Art
             {
                 float lift = Phase(t, Form, Dive - Form);
                 pos = SkullHigh + new Vector2(0f, 0.01f * Mathf.Sin(t * 6f));
-                scale *= Mathf.Lerp(Form, 1f, EaseOut(lift));
+                scale *= Mathf.Lerp(0.6f, 1f, EaseOut(lift));
                 alpha *= lift;
             }
             else if (t < Hit)
@@ -122,7 +122,7 @@ namespace LanroRex.Art
             Place(_skull, pos, scale, 0f, alpha);
 
             // Its eyes flicker in soon after it forms, and burn once it strikes.
-            float eyes = Phase(t, 0.8f, SkullSize) * (0.7f + SkullSize * Mathf.Sin(t * 14f));
+            float eyes = Phase(t, 0.8f, 0.3f) * (0.7f + 0.3f * Mathf.Sin(t * 14f));
             if (beat >= 0f)
                 eyes = Mathf.Max(eyes, 0.8f + 0.2f * Mathf.Sin(t * 20f));
             Place(_eyes, pos, scale, 0f, alpha * eyes);
@@ -141,7 +141,7 @@ namespace LanroRex.Art
                     // Wisps head for the skull's current position, and the sideways wiggle is
                     // divided by Aspect.
                     Vector2 spot2 = Vector2.Lerp(spot, pos, EaseInOut(rise)) + new Vector2(0.04f * Mathf.Sin(rise * 9f + i) / Aspect, 0f);
-                    Place(_wisps[i], spot2, 0.06f * (1f - Form * rise), 0f, Mathf.Sin(rise * Mathf.PI) * 0.9f * fade);
+                    Place(_wisps[i], spot2, 0.06f * (1f - 0.6f * rise), 0f, Mathf.Sin(rise * Mathf.PI) * 0.9f * fade);
                 }
             }
         }

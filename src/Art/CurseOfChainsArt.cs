@@ -46,7 +46,7 @@ namespace LanroRex.Art
             float a = 1f - CardArtAnimation.Phase(t, Fade, Loop - Fade);
 
             // The player yanks in - a hard spring - and is held with a small shudder once locked.
-            float zip = t < Zip ? SlamTime * Mathf.Sin(t / Zip * Mathf.PI * 2f) : 0f;
+            float zip = t < Zip ? 0.22f * Mathf.Sin(t / Zip * Mathf.PI * 2f) : 0f;
             // The positive half of a sine gives pulses of about 0.35s every 0.7s.
             float held = t > LockAt ? Mathf.Max(0f, Mathf.Sin((t - LockAt) * 9f)) * 0.035f : 0f;
             Vector2 pos = Shift(Center, new Vector2(zip + held, 0f));
@@ -60,7 +60,7 @@ namespace LanroRex.Art
                 // and all vanish once t reaches Zip.
                 float behind = t - 0.05f * (i + 1);
                 if (t >= Zip || behind < 0f) { CardArtAnimation.Hide(_trail[i]); continue; }
-                float zz = SlamTime * Mathf.Sin(behind / Zip * Mathf.PI * 2f);
+                float zz = 0.22f * Mathf.Sin(behind / Zip * Mathf.PI * 2f);
                 Place(_trail[i], Shift(Center, new Vector2(zz, 0f)), PlayerSize, 0f, 0.3f - 0.08f * i);
             }
 

@@ -94,7 +94,7 @@ namespace LanroRex.Art
                 // Hidden for the first 0.3s and once the glow has drained.
                 if (glow <= 0f || t < 0.3f) { CardArtAnimation.Hide(_sparkles[i]); continue; }
                 // Fixed angles around the card: 0.6, 2.3, 4.0 and 5.7 radians.
-                float around = i * 1.7f + Fall;
+                float around = i * 1.7f + 0.6f;
                 Vector2 sp = Shift(at, new Vector2(Mathf.Cos(around) * CardSize * 0.55f,
                     Mathf.Sin(around) * CardSize * 0.5f));
                 Place(_sparkles[i], sp, 0.08f * Mathf.Sin(twinkle * Mathf.PI), twinkle * 180f, scene * glow);
