@@ -84,7 +84,7 @@ namespace LanroRex.Art
                 // Fades out over the last 15% of its fall.
                 float alpha = appear * (1f - CardArtAnimation.Phase(into, 0.85f, 0.15f));
                 // At the end the card is 1.9 long and 1/1.9 wide.
-                float stretch = 1f + FirstSwallow * into * into;
+                float stretch = 1f + 0.9f * into * into;
                 Place(_cards[i], at, size, around * Mathf.Rad2Deg + 90f + 40f * into, alpha, 1f / stretch, stretch);
             }
         }

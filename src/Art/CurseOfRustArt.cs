@@ -51,7 +51,7 @@ namespace LanroRex.Art
             float plunge = Mathf.Lerp(1.6f, 1f, throwing);
             // Fades from 2.5s to 2.8s, leaving 0.2s empty before the 3s loop.
             Place(_bullet, new Vector2(x, y), BulletSize, -60f * impact,
-                1f - CardArtAnimation.Phase(t, Fly + 0.5f, 0.3f), plunge, 1f);
+                1f - CardArtAnimation.Phase(t, Fly + Drop, 0.3f), plunge, 1f);
 
             // Flakes of rust falling off the bullet along its path.
             for (int i = 0; i < Flakes; i++)
@@ -65,7 +65,7 @@ namespace LanroRex.Art
                 float spread = Mathf.Lerp(-0.1f, 0.7f, CardArtAnimation.EaseOut(CardArtAnimation.EaseOut(CardArtAnimation.Phase(start, 0f, Fly))))
                                + (CardArtAnimation.Hash(i) - 0.5f) * 0.04f;
                 // Falls 0.6 over its one second of life while fading out.
-                Place(_flakes[i], new Vector2(spread, Y - 0.04f - Y * age * age), 0.04f, age * 300f, 1f - age);
+                Place(_flakes[i], new Vector2(spread, Y - 0.04f - 0.6f * age * age), 0.04f, age * 300f, 1f - age);
             }
         }
     }

@@ -71,14 +71,14 @@ namespace LanroRex.Art
       {
         // Over the first 0.55 s the bullet closes on a point just right of the player.
         float f = t / BlockAt;
-        Vector2 from = Vector2.Lerp(new Vector2(FirstStamp, me.y), me + new Vector2(0.03f, 0f), f);
+        Vector2 from = Vector2.Lerp(new Vector2(1.05f, me.y), me + new Vector2(0.03f, 0f), f);
         Place(_bullet, from, BulletSize, 180f, fade, 1.6f, 1f);
       }
       else if (hit < 0.5f)
       {
         float f = hit / 0.5f;
         // Knocked up and away while fading over 0.5 s; from t = 1.05 on it is hidden.
-        Vector2 flung = Vector2.Lerp(me + new Vector2(0.03f, 0f), new Vector2(FirstStamp, me.y + 0.25f), EaseOut(f));
+        Vector2 flung = Vector2.Lerp(me + new Vector2(0.03f, 0f), new Vector2(1.05f, me.y + 0.25f), EaseOut(f));
         Place(_bullet, flung, BulletSize, 15f, fade * (1f - f), 1.6f, 1f);
       }
       else Hide(_bullet);
@@ -98,7 +98,7 @@ namespace LanroRex.Art
         // 1.05, 1.21 and 1.37 s.
         float emerging = Phase(t, Emerge + i * 0.08f, 0.3f);
         float stamp = FirstStamp + i * StampEvery;
-        float frozen = Phase(t, stamp + BulletSize, 0.4f);
+        float frozen = Phase(t, stamp + 0.1f, 0.4f);
         float fizzle = Phase(t, stamp + 0.45f, 0.35f);
 
         if (emerging <= 0f)
@@ -113,7 +113,7 @@ namespace LanroRex.Art
         Tint(_effects[i], Color.Lerp(Color.white, Dead, frozen));
         Place(_effects[i], at + new Vector2(jitter, 0f), EffectSize[i] * Spring(emerging) * (1f - 0.5f * fizzle), 0f, fade * (1f - fizzle), 1f, 1f);
 
-        float marking = Phase(t, stamp, BulletSize);
+        float marking = Phase(t, stamp, 0.1f);
         if (marking > 0f && fizzle < 1f)
         {
           Place(_marks[i], at, EffectSize[i] * Mathf.Lerp(1.8f, 0.95f, marking), 0f, fade * marking * (1f - fizzle), 1f, 1f);

@@ -35,7 +35,7 @@ namespace LanroRex.Art
       _shooter = Piece("player", PlayerColor);
       _rock = Piece("rock", null);
       _impact = Piece("twinkle", Gold);
-      _barBack = Piece("square", new Color(Share, Share, 0.18f));
+      _barBack = Piece("square", new Color(0.15f, 0.15f, 0.18f));
       _chunk = Piece("square", Color.white);
       _bar = Piece("square", Green);
     }
@@ -55,14 +55,14 @@ namespace LanroRex.Art
 
       // Throws start at 0, 0.6, 1.2, 1.8 and 2.4; the one due at 3.0 is cut off by knocked.
       float aim = t % Every;
-      float raise = !knocked && aim < ShooterSize ? Mathf.Sin(aim / ShooterSize * Mathf.PI) : 0f;
+      float raise = !knocked && aim < 0.12f ? Mathf.Sin(aim / 0.12f * Mathf.PI) : 0f;
       Place(_shooter, Shooter + new Vector2(0f, 0.015f * raise), ShooterSize);
 
       float flinch = landed > 0 && time >= 0f && time < 0.2f ? 1f - time / 0.2f : 0f;
       Place(_giant, Giant + new Vector2(0.012f * flinch, 0f), GiantSize, squash: 1f - 0.04f * flinch, stretch: 1f + 0.04f * flinch);
 
       Vector2 from = Shooter + new Vector2(0.05f, 0.04f);
-      Vector2 to = Giant + new Vector2(-0.14f, ShooterSize);
+      Vector2 to = Giant + new Vector2(-0.14f, 0.12f);
       if (!knocked && aim < Flight)
       {
         float f = aim / Flight;

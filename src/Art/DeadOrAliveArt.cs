@@ -35,7 +35,7 @@ namespace LanroRex.Art
       _bullets = new Image[Shots];
       for (int i = 0; i < Shots; i++)
       {
-        _bullets[i] = Piece("bullet", new Color(1f, 0.85f, Every));
+        _bullets[i] = Piece("bullet", new Color(1f, 0.85f, 0.4f));
       }
     }
 
@@ -43,11 +43,11 @@ namespace LanroRex.Art
     {
       float dropped = Phase(t, 0f, Drop);
       // Poster drops from 0.8 above centre and settles at 0.45 s.
-      Vector2 at = Vector2.Lerp(Center + new Vector2(0f, FirstShot), Center, EaseOut(dropped));
+      Vector2 at = Vector2.Lerp(Center + new Vector2(0f, 0.8f), Center, EaseOut(dropped));
       // Swing in degrees starts at zero on landing and dies away with e^(-1.5 s).
       float clang = dropped < 1f ? 0f : 6f * Mathf.Sin((t - Drop) * 7f) * Mathf.Exp(-(t - Drop) * 1.5f);
       // Poster, face and cross all fade over the last 0.3 s.
-      float face = 1f - Phase(t, Loop - FaceSize, FaceSize);
+      float face = 1f - Phase(t, Loop - 0.3f, 0.3f);
       Place(_poster, at, PosterSize, clang, face);
 
       Color blown = PlayerColor;

@@ -50,7 +50,7 @@ namespace LanroRex.Art
       // PingPong at 4× speed completes one red cycle every 0.5 s.
       float redden = open > 0 ? Mathf.PingPong(t * 4f, 1f) : 0f;
       // Peak redness grows with each wound, 0.3, 0.6, 0.9, and is capped at 1.
-      Tint(_target, Color.Lerp(EnemyColor, Blood, redden * Mathf.Min(1f, open * Flight)));
+      Tint(_target, Color.Lerp(EnemyColor, Blood, redden * Mathf.Min(1f, open * 0.3f)));
       Place(_target, Target, PlayerSize, opacity: gone);
 
       for (int i = 0; i < Shots.Length; i++)

@@ -26,12 +26,12 @@ namespace LanroRex.Art
 
     protected override void Build()
     {
-      _floor = Piece("square", new Color(ThrowAt, ThrowAt, 0.35f));
+      _floor = Piece("square", new Color(0.3f, 0.3f, 0.35f));
       for (int i = 0; i < _mines.Length; i++) _mines[i] = Piece("landmine", null);
       _player = Piece("player", PlayerColor);
       _enemy = Piece("player", EnemyColor);
       _potato = Piece("potato", null);
-      _spark = Piece("spark", new Color(1f, 0.8f, ThrowAt));
+      _spark = Piece("spark", new Color(1f, 0.8f, 0.3f));
       _keg = Piece("keg", null);
       _boom = Piece("boom", null);
     }
@@ -44,7 +44,7 @@ namespace LanroRex.Art
       {
         // A mine is fully lit only while its sine is above 0.6; the two are offset by 2 rad.
         float lit = Mathf.Sin(t * 8f + i * 2f) > 0.6f ? 1f : 0.75f;
-        Place(_mines[i], new Vector2(0.38f + i * Floor, Floor + 0.012f), 0.08f, opacity: lit);
+        Place(_mines[i], new Vector2(0.38f + i * 0.17f, Floor + 0.012f), 0.08f, opacity: lit);
       }
 
       Place(_player, Me, 0.18f);
@@ -55,7 +55,7 @@ namespace LanroRex.Art
       bool on = t >= hop;
       // Once hit, he flies 0.15 right and 0.1 up, spins -200° over 0.5 s, and fades between 1.25
       // and 1.55 s.
-      Place(_enemy, Enemy + (on ? new Vector2(0.15f * EaseOut(fuse), 0.1f * Mathf.Sin(fuse * Mathf.PI)) : Vector2.zero), 0.18f, on ? -200f * fuse : 0f, 1f - Phase(t, hop + 0.4f, ThrowAt));
+      Place(_enemy, Enemy + (on ? new Vector2(0.15f * EaseOut(fuse), 0.1f * Mathf.Sin(fuse * Mathf.PI)) : Vector2.zero), 0.18f, on ? -200f * fuse : 0f, 1f - Phase(t, hop + 0.4f, 0.3f));
 
       if (!on)
       {

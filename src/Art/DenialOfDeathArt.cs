@@ -67,7 +67,7 @@ namespace LanroRex.Art
             at += new Vector2(0f, rock);
 
             // The flare stays 1 until the rage is 70% done, then grows to 1.35 at a = 1.
-            float flare = 1f + 0.35f * Mathf.Clamp01((a - 0.7f) / Travel);
+            float flare = 1f + 0.35f * Mathf.Clamp01((a - 0.7f) / 0.3f);
 
             if (t < Died) {
                 Place(_player, at, 0.2f);
@@ -87,7 +87,7 @@ namespace LanroRex.Art
                 // It kicks and shudders against it as the squeezing closes in.
                 spot += new Vector2(Mathf.Sin(t * 73f), Mathf.Cos(t * 61f)) * 0.008f * a * a;
 
-                Place(_glow, spot, Travel * flare, 0f, on ? 0.6f : 0.08f);
+                Place(_glow, spot, 0.3f * flare, 0f, on ? 0.6f : 0.08f);
                 Place(_ghost, spot, 0.24f * flare, 6f * Mathf.Sin(t * 5f));
                 Tint(_ghost, on ? new Color(1f, 0.25f, 0.2f) : new Color(1f, 0.75f, 0.72f));
             }
@@ -120,7 +120,7 @@ namespace LanroRex.Art
             // 3.3 s loop, so the enemy is back at rest before the scene repeats.
             float settle = 1f - EaseInOut(Phase(t, Blast + 0.6f, 0.4f));
             Vector2 back = new Vector2(0.12f * EaseOut(recoil),
-                Shot * Mathf.Sin(recoil * Mathf.PI)) * settle;
+                0.1f * Mathf.Sin(recoil * Mathf.PI)) * settle;
             Place(_enemy, Enemy + back, 0.2f, -30f * Mathf.Sin(recoil * Mathf.PI) * settle);
         }
     }
