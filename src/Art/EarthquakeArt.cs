@@ -63,7 +63,7 @@ namespace LanroRex.Art
             // flattening its height.
             float spring = 1f - Spring(Mathf.Clamp01(c / 0.5f));
             Place(_player, new Vector2(0.5f, rest - 0.05f * spring), PlayerSize, 0f, 1f,
-                1f + 0.35f * spring, 1f - GroundSize * spring);
+                1f + 0.35f * spring, 1f - 0.3f * spring);
 
             // The crack fades out between 2.3 s and 2.7 s, before the 2.8 s loop restarts.
             Place(_crack, Ground, GroundSize, 0f, 1f - Phase(t, Loop - 0.5f, 0.4f));

@@ -90,7 +90,7 @@ namespace LanroRex.Art
                 Color glow = Color.Lerp(Gold, Color.white, whole);
                 Tint(_orb, glow);
                 float reveal = Mathf.Min(1f, back);
-                Place(_orb, Me, drum, 0f, Mathf.Min(1f, 0.9f * apple + FirstShot * whole) * reveal);
+                Place(_orb, Me, drum, 0f, Mathf.Min(1f, 0.9f * apple + 0.3f * whole) * reveal);
 
                 // Four motes orbit it.
                 for (int k = 0; k < _motes.Length; k++)
@@ -101,14 +101,14 @@ namespace LanroRex.Art
                         Mathf.Sin(spin) * drum * 0.43f));
                     float twinkle = 0.5f + 0.5f * Mathf.Sin(t * (7f + k) + k);
                     Place(_motes[k], off, 0.03f + 0.03f * twinkle, t * 90f,
-                        (Interval + 0.6f * twinkle) * apple * reveal);
+                        (0.35f + 0.6f * twinkle) * apple * reveal);
                 }
             }
 
             // Each bullet snapping off prints a ring as it is knocked back.
-            float print = landedAt >= 0f && landed < Shots ? Phase(t, landedAt, FirstShot) : 0f;
+            float print = landedAt >= 0f && landed < Shots ? Phase(t, landedAt, 0.3f) : 0f;
             if (print > 0f && print < 1f)
-                Place(_ripple, Me, 0.5f * (1f + Interval * print), 0f, RegrowTime * (1f - print), 0.78125f);
+                Place(_ripple, Me, 0.5f * (1f + 0.35f * print), 0f, 0.8f * (1f - print), 0.78125f);
             else Hide(_ripple);
 
             // The shield splits into shards that arc and sink.
@@ -126,7 +126,7 @@ namespace LanroRex.Art
             }
 
             // The shake lasts only the first 30% of the shatter, about 0.24 s.
-            if (shatter > 0f && shatter < FirstShot) Shake(0.02f * (1f - shatter / FirstShot));
+            if (shatter > 0f && shatter < 0.3f) Shake(0.02f * (1f - shatter / 0.3f));
         }
     }
 }

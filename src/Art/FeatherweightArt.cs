@@ -37,7 +37,7 @@ namespace LanroRex.Art
             float size = Mathf.Lerp(Big, Small, Spring(a));
 
             // At the end of the loop it grows back.
-            float grow = Phase(t, Loop - Y, Y);
+            float grow = Phase(t, Loop - 0.3f, 0.3f);
             size = Mathf.Lerp(size, Big, grow);
 
             // In between it zips back and forth.
@@ -52,9 +52,9 @@ namespace LanroRex.Art
             float x = t < Shrink ? 0.5f : Mathf.Lerp(spots[leg], spots[leg + 1], EaseInOut(along));
 
             // It hops along each leg so the dashes are felt.
-            float squash = t < Shrink || t > Loop - Y ? 0f : Mathf.Sin(along * Mathf.PI) * 0.08f;
+            float squash = t < Shrink || t > Loop - 0.3f ? 0f : Mathf.Sin(along * Mathf.PI) * 0.08f;
 
-            bool flying = t >= Shrink && t < Loop - Y;
+            bool flying = t >= Shrink && t < Loop - 0.3f;
             // This is the direction of the current leg. It sets the lean and which side the
             // streaks trail on.
             float way = spots[leg + 1] > spots[leg] ? 1f : -1f;
@@ -71,7 +71,7 @@ namespace LanroRex.Art
 
             float flit = Phase(t, 0f, Shrink);
             if (flit > 0f && flit < 1f)
-                Place(_twinkle, new Vector2(0.5f, Y + 0.13f), Y * flit, flit * 90f, 1f - flit);
+                Place(_twinkle, new Vector2(0.5f, Y + 0.13f), 0.3f * flit, flit * 90f, 1f - flit);
             else Hide(_twinkle);
         }
     }
