@@ -37,7 +37,7 @@ public class FlamethrowerArt : CardArtAnimation
     {
         PlaceBox(_ground, new Vector2(0.5f, Floor / 2f), new Vector2(Aspect * 1.1f, Floor), 0f, 1f);
         Place(_player, Me, 0.22f);
-        var mouth = Shift(Me, new Vector2(Floor, -0.01f));
+        var mouth = Shift(Me, new Vector2(0.2f, -0.01f));
         Place(_gun, Shift(Me, new Vector2(0.09f, -0.02f)), 0.07f);
 
         // puffs keep leaving until 0.3 s past SprayTime, and the enemy jitters until that same 1.7

@@ -68,7 +68,7 @@ public class GravityDomeArt : CardArtAnimation
             var inside = age >= timeInDome;
 
             Tint(_bullets[i], inside ? Color.Lerp(Color.white, Purple, 0.6f) : Color.white);
-            Place(_bullets[i], new Vector2(x, Player.y + Heights[i]), SlowSpeed, 180f, fade, inside ? 1f : 2f);
+            Place(_bullets[i], new Vector2(x, Player.y + Heights[i]), 0.06f, 180f, fade, inside ? 1f : 2f);
         }
     }
 }

@@ -68,7 +68,7 @@ namespace LanroRex.Art
 
             // The lean back grows with loaded only while the bar is full. Each fresh hit adds up
             // to 0.01 more.
-            Place(_player, Me + new Vector2((full ? -0.03f * loaded : 0f) - 0.01f * flashGone, 0f), Travel, 0f);
+            Place(_player, Me + new Vector2((full ? -0.03f * loaded : 0f) - 0.01f * flashGone, 0f), 0.22f, 0f);
 
             // the charge bar
             Vector2 barPos = Me + new Vector2(0f, -0.17f);
@@ -93,7 +93,7 @@ namespace LanroRex.Art
             // mid-flight, slides 0.5 right and spins -400° by the end.
             float back = Phase(t, 2f, 0.6f);
             Vector2 p = Enemy + new Vector2(0.5f * EaseOut(back), 0.25f * Mathf.Sin(back * Mathf.PI));
-            Place(_enemy, p, Travel, -400f * back);
+            Place(_enemy, p, 0.22f, -400f * back);
             // The shake fades linearly to nothing as the enemy flies off.
             if (back > 0f && back < 1f) Shake(0.02f * (1f - back));
         }

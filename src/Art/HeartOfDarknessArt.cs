@@ -50,7 +50,7 @@ namespace LanroRex.Art
             else { Hide(_dark); Hide(_light); }
 
             // the enemy beneath the light
-            Place(_enemy, new Vector2(EnemyX, 0.22f), LightRadius, 6f * aura * Mathf.Sin(t * 9f));
+            Place(_enemy, new Vector2(EnemyX, 0.22f), 0.20f, 6f * aura * Mathf.Sin(t * 9f));
 
             // and the player walks towards it, faded while out of the light
             float x = Mathf.Lerp(StartX, StopX, EaseInOut(Phase(t, WalkAt, Walk)));
@@ -63,7 +63,7 @@ namespace LanroRex.Art
             // The floor of 0.08 keeps the player faintly visible in full darkness. With no
             // darkness the player is at full strength.
             float colour = Mathf.Lerp(1f, Mathf.Max(0.08f, reached), aura);
-            Place(_player, new Vector2(x, 0.22f + step), LightRadius, 0f, colour);
+            Place(_player, new Vector2(x, 0.22f + step), 0.20f, 0f, colour);
 
             // the heart beats twice and follows the player
             float beat = Beat(t, 0.15f) + Beat(t, 0.5f);

@@ -55,7 +55,7 @@ namespace LanroRex.Art
                 Place(_boom, Right, 0.5f * Spring(hit), hit * 30f, 1f - hit);
                 // This compares the explosion phase with ShootAt (0.3), so it shakes for the first
                 // 0.15 s, fading to zero.
-                if (hit < ShootAt) Shake(0.02f * (1f - hit / ShootAt));
+                if (hit < 0.3f) Shake(0.02f * (1f - hit / 0.3f));
             }
             else Hide(_boom);
         }
@@ -107,14 +107,14 @@ namespace LanroRex.Art
             float land = hit < Steps && t > Grow && since < 0.15f ? 1f - since / 0.15f : 0f;
 
             // On landing the last two factors squash the player to 1.12 wide and 0.9 tall.
-            Place(_player, new Vector2(x, Ground + size / 2f + flinch), size, 0f, 1f, 1f + Ground * land, 1f - 0.10f * land);
+            Place(_player, new Vector2(x, Ground + size / 2f + flinch), size, 0f, 1f, 1f + 0.12f * land, 1f - 0.10f * land);
 
             // Skipping the first 0.05 s after growing leaves almost no shake or dust for the step
             // that lands as growth ends.
             if (land > 0f && t > Grow + 0.05f)
             {
                 Shake(0.012f * land);
-                Place(_dust, new Vector2(x, Ground + 0.03f), size * (1.2f - 0.3f * land), 0f, Grow * land, 1.8f, 0.5f);
+                Place(_dust, new Vector2(x, Ground + 0.03f), size * (1.2f - 0.3f * land), 0f, 0.6f * land, 1.8f, 0.5f);
             }
             else Hide(_dust);
         }
