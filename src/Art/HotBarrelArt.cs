@@ -60,7 +60,7 @@ namespace LanroRex.Art
 
             // the gun kicks back a little with each shot
             float hit = lastShot < 0.05f ? 0.008f * 1f : 0f;
-            Place(_player, Me - new Vector2(hit, 0f), Travel, 0f);
+            Place(_player, Me - new Vector2(hit, 0f), 0.20f, 0f);
 
             // the heat - the glow and the little heat bar - goes up while the gun holds
             Color glow = Color.Lerp(Warm, Hot, heat * heat);
@@ -71,7 +71,7 @@ namespace LanroRex.Art
             }
             else Hide(_glow);
 
-            Vector2 barAt = Me + new Vector2(0f, Travel);
+            Vector2 barAt = Me + new Vector2(0f, 0.20f);
             PlaceBox(_barBack, barAt, new Vector2(0.30f / Aspect, 0.03f));
             // The bar is left-anchored like its back. It goes transparent below 0.01 so no
             // zero-width sliver is drawn.
