@@ -60,7 +60,7 @@ namespace LanroRex.Art
 
             // the clouds gather for the rain and clear for the lava
             var sky = second ? 1f - Phase(s, 0f, 0.3f) : Phase(s, 0f, 0.3f);
-            Place(_cloud, new Vector2(0.55f, 0.9f), 0.45f, 0f, 0.9f * sky, Half);
+            Place(_cloud, new Vector2(0.55f, 0.9f), 0.45f, 0f, 0.9f * sky, 2.2f);
             Place(_cloud2, new Vector2(0.75f, 0.85f), 0.35f, 0f, 0.9f * sky, 2f);
 
             for (var i = 0; i < Drops; i++)

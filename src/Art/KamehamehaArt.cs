@@ -68,7 +68,7 @@ namespace LanroRex.Art
             {
                 // punches out fast, then thins away
                 var punch = Mathf.Min(Mathf.Clamp01(fire / 0.1f), Mathf.Clamp01((1f - fire) / 0.25f));
-                var thick = PlayerSize * punch * (1f + 0.08f * Mathf.Sin(t * 50f));
+                var thick = 0.2f * punch * (1f + 0.08f * Mathf.Sin(t * 50f));
                 var len = 1.2f * Aspect;
                 // Shifted by half its length so the beam starts at the hand.
                 var beamAt = Shift(hand, new Vector2(len / 2f, 0f));
@@ -90,7 +90,7 @@ namespace LanroRex.Art
             var flown = Vector2.Lerp(Vector2.Lerp(Right, Shift(Right, new Vector2(0.5f, 0.15f)), EaseOut(hit)), Right, crash);
             // The opponent fades from 1.85 over 0.2 (the PlayerSize value) and stays invisible.
             // From 2.8 crash fades them back in as they slide home.
-            var kept = crash > 0f ? crash : 1f - Phase(t, Charge + Beam * 0.5f, PlayerSize);
+            var kept = crash > 0f ? crash : 1f - Phase(t, Charge + Beam * 0.5f, 0.2f);
             Place(_right, flown, PlayerSize, -hit * 300f, kept);
         }
     }

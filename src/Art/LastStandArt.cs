@@ -65,7 +65,7 @@ namespace LanroRex.Art
             if (fire > 0f && gone < 1f)
             {
                 var start = Shift(Body, new Vector2(0.3f, 0.05f));
-                var beyond = Shift(Body, new Vector2(0.75f, Hit));
+                var beyond = Shift(Body, new Vector2(0.75f, 0.45f));
                 var pos = gone > 0f ? Vector2.Lerp(start, beyond, EaseOut(gone))
                     : Vector2.Lerp(from, start, fire);
                 // Once deflected, the bullet spins faster, 150 + 400 * gone degrees, while it
