@@ -105,8 +105,8 @@ namespace LanroRex.Art
 
             // The barrier swells with a spring and brightens when the hit lands.
             var inherit = closed >= 0f ? Spring(Phase(t, Hit, 0.3f)) : 1f;
-            Place(_barrier, PlayerAt, BarrierSize * (Hit + 0.1f * inherit * lingering), 0f,
-                Form + 0.1f * breathe + Dive * lingering);
+            Place(_barrier, PlayerAt, BarrierSize * (0.95f + 0.1f * inherit * lingering), 0f,
+                0.25f + 0.1f * breathe + 0.65f * lingering);
 
             // The skull fades in at the top right, dives at the player, meets the
             // barrier and is bleached gold and cracked as it bounces off. Its
@@ -156,7 +156,7 @@ namespace LanroRex.Art
                 Place(_eyes, at, size, -12f * Phase(t, Dive, 0.3f),
                     alpha * (1f - healed) * Phase(t, 0.4f, 0.2f));
                 if (closed >= 0f)
-                    PlaceBox(_crack, at, new Vector2(size * HaloSize * EaseOut(Phase(t, 1.05f, 0.15f)), size * 0.3f), 60f, 0.9f);
+                    PlaceBox(_crack, at, new Vector2(size * 0.9f * EaseOut(Phase(t, 1.05f, 0.15f)), size * 0.3f), 60f, 0.9f);
                 else Hide(_crack);
             }
 
@@ -183,7 +183,7 @@ namespace LanroRex.Art
             var shattered = t - Burst;
             // The second flash overlaps only through Max, so the two never add.
             if (shattered >= 0f && shattered < 0.3f)
-                flashAmount = Mathf.Max(flashAmount, Form * Mathf.Exp(-10f * shattered));
+                flashAmount = Mathf.Max(flashAmount, 0.25f * Mathf.Exp(-10f * shattered));
             // Below 0.01 the flash is hidden rather than drawn near-invisible.
             if (flashAmount > 0.01f)
                 PlaceBox(_flash, new Vector2(0.5f, 0.5f), new Vector2(Aspect * 1.3f, 1.3f), 0f, flashAmount);

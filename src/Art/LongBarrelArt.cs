@@ -57,7 +57,7 @@ public class LongBarrelArt : CardArtAnimation
             var pos = Vector2.Lerp(start, target, f);
             Place(_bullet, pos, 0.05f, 0, 1, 2);
             Place(_streak, Vector2.Lerp(start, pos, 0.5f), 0.03f, 0, 0.45f,
-                Mathf.Max(1, Vector2.Distance(start, pos) * Aspect / 0.03f * Every));
+                Mathf.Max(1, Vector2.Distance(start, pos) * Aspect / 0.03f * 0.8f));
         }
         else
         {

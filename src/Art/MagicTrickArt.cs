@@ -43,7 +43,7 @@ public class MagicTrickArt : CardArtAnimation
         // to 0.24.
         if (you) Place(_me, Start, 0.24f);
         else if (me)
-            Place(_me, End, 0.24f * Mathf.Min(1f, Swirl + 0.4f * Spring(Phase(t, 0.8f + Gone, 0.3f))));
+            Place(_me, End, 0.24f * Mathf.Min(1f, 0.6f + 0.4f * Spring(Phase(t, 0.8f + Gone, 0.3f))));
         else Hide(_me);
 
         for (int i = 0; i < _cards.Length; i++)
@@ -60,14 +60,14 @@ public class MagicTrickArt : CardArtAnimation
 
         // The ring at End shrinks from 0.6 to 0.28 and hides once the player has reappeared.
         if (toMe > 0 && !me)
-            Place(_ring, End, Mathf.Lerp(Swirl, 0.28f, toMe), 0, 0.3f + Swirl * toMe);
+            Place(_ring, End, Mathf.Lerp(0.6f, 0.28f, toMe), 0, 0.3f + 0.6f * toMe);
         else Hide(_ring);
 
         float out_ = Phase(t, 0.8f, 0.4f);
         if (out_ > 0 && out_ < 1)
         {
-            Place(_puffA, Start, 0.25f + Gone * out_, 0, 1 - out_);
-            Place(_puffB, End, 0.25f + Gone * out_, 0, 1 - out_);
+            Place(_puffA, Start, 0.25f + 0.15f * out_, 0, 1 - out_);
+            Place(_puffB, End, 0.25f + 0.15f * out_, 0, 1 - out_);
         }
         else
         {

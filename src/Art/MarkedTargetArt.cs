@@ -48,7 +48,7 @@ public class MarkedTargetArt : CardArtAnimation
         // at 1.25, just as hit begins.
         float h1 = Phase(t, Shot1, Flight);
         float h2 = Phase(t, Shot2, Flight);
-        float hit = Phase(t, 1.25f, 0.3f);
+        float hit = Phase(t, Shot2 + Flight, 0.3f);
 
         var target = Shift(Enemy, new Vector2(0.05f * Mathf.Sin(hit * Mathf.PI), 0));
         Place(_enemy, target, Size);
@@ -72,7 +72,7 @@ public class MarkedTargetArt : CardArtAnimation
         }
         else Hide(_bullet2);
 
-        float bang = Phase(t, Shot1 + 0.25f, 0.2f);
+        float bang = Phase(t, Shot1 + Flight, 0.2f);
         if (bang > 0 && bang < 1) Place(_spark, impact, 0.08f * (1 - bang), t * 500);
         else Hide(_spark);
 
@@ -83,7 +83,7 @@ public class MarkedTargetArt : CardArtAnimation
         }
         else Hide(_boom);
 
-        float aimT = t - Shot1 - 0.25f;
+        float aimT = t - Shot1 - Flight;
         // The sight shows from t = 0.45 to 2.35, starting at 1.8 times its size and settling over
         // 0.2 s.
         if (aimT > 0 && aimT < 1.9f)

@@ -35,9 +35,9 @@ public class MightySmallArt : CardArtAnimation
 
     protected override void Animate(float t)
     {
-        // Shrinking starts at t = 0.1 (Small), and grow runs over the last 0.3 s of the loop.
-        float shrink = Spring(Phase(t, Small, ShrinkTime));
-        float grow = Phase(t, Loop - EnemySize, EnemySize);
+        // Shrinking starts at t = 0.1, and grow runs over the last 0.3 s of the loop.
+        float shrink = Spring(Phase(t, 0.1f, ShrinkTime));
+        float grow = Phase(t, Loop - 0.3f, 0.3f);
         float size = Mathf.Lerp(Mathf.Lerp(Big, Small, shrink), Big, grow);
         float wind = Mathf.Sin(Phase(t, ShootAt, 0.25f) * Mathf.PI) * 0.05f;
         // Lowered by half the lost size, e.g. by 0.06 at size 0.1.
@@ -51,11 +51,11 @@ public class MightySmallArt : CardArtAnimation
 
         float fired = Phase(t, ShootAt, Travel);
         // Impact starts at 1.25, the moment the bullet ends its 0.45 s flight from 0.8.
-        float impact = Phase(t, 1.25f, 0.5f);
+        float impact = Phase(t, 1.25f, BoomTime);
         // Flinch rises to 1 over the first 0.25 s of impact and eases back between t = 1.75 and
         // 2.25.
         float flinch = impact > 0 ? Mathf.Sin(Mathf.Min(1f, impact * 2) * Mathf.PI * 0.5f) * (1 - Phase(t, Loop - 0.6f, 0.5f)) : 0;
-        Place(_right, Right + new Vector2(Small * flinch, 0), EnemySize, -25 * flinch);
+        Place(_right, Right + new Vector2(0.1f * flinch, 0), EnemySize, -25 * flinch);
 
         if (fired > 0 && fired < 1)
         {
@@ -68,7 +68,7 @@ public class MightySmallArt : CardArtAnimation
         {
             Place(_boom, Right, 0.55f * Spring(impact), impact * 30, 1 - impact);
             // Shake happens only during the first 30% of the boom.
-            if (impact < 0.3f) Shake(0.025f * (1 - impact / EnemySize));
+            if (impact < 0.3f) Shake(0.025f * (1 - impact / 0.3f));
         }
         else Hide(_boom);
     }

@@ -52,7 +52,7 @@ public class NinjaArt : CardArtAnimation
         Place(_katana, tip, KatanaSize, angle);
 
         float g = Phase(t, Swing, 0.3f);
-        if (g > 0f && g < 1f) Place(_arc, Shift(pos, new Vector2(0.02f, 0f)), BulletIn, Mathf.Lerp(30f, -30f, g), 1f - g * g);
+        if (g > 0f && g < 1f) Place(_arc, Shift(pos, new Vector2(0.02f, 0f)), 0.55f, Mathf.Lerp(30f, -30f, g), 1f - g * g);
         else Hide(_arc);
 
         Vector2 bulletFrom = Shift(pos, new Vector2(0.3f, 0.02f));

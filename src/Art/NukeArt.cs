@@ -22,7 +22,7 @@ public class NukeArt : CardArtAnimation
 
     protected override void Build()
     {
-        _stem = Piece("smoke", new Color(FallTime, 0.4f, 0.38f));
+        _stem = Piece("smoke", new Color(0.45f, 0.4f, 0.38f));
         _cap = Piece("smoke", new Color(0.6f, 0.48f, 0.4f));
         _fire = Piece("boom");
         _ground = Piece("ground");
@@ -51,7 +51,7 @@ public class NukeArt : CardArtAnimation
 
         float fall = Phase(t, FallAt, FallTime);
         // Squaring fall makes the drop speed up, as under gravity.
-        if (fall > 0f && fall < 1f) Place(_bomb, new Vector2(0.5f, Mathf.Lerp(FallAt, 0.24f, fall * fall)), 0.30f, 180f);
+        if (fall > 0f && fall < 1f) Place(_bomb, new Vector2(0.5f, Mathf.Lerp(1.3f, 0.24f, fall * fall)), 0.30f, 180f);
         else Hide(_bomb);
 
         // The blast runs 4.0 − 1.75 − 0.2 = 2.05 s, leaving 0.2 s of empty scene before the loop
@@ -73,7 +73,7 @@ public class NukeArt : CardArtAnimation
             // Max keeps the stem at least 0.01 tall at the first frame, when top still equals
             // Ground.
             PlaceBox(_stem, new Vector2(0.5f, (Ground + top) / 2f), new Vector2(0.18f, Mathf.Max(0.01f, top - Ground)), 0f, 0.9f * fade);
-            PlaceBox(_cap, new Vector2(0.5f, top), new Vector2(Mathf.Lerp(0.2f, 0.7f, rise), Mathf.Lerp(0.15f, KillEvery, rise)), 0f, 0.95f * fade);
+            PlaceBox(_cap, new Vector2(0.5f, top), new Vector2(Mathf.Lerp(0.2f, 0.7f, rise), Mathf.Lerp(0.15f, 0.35f, rise)), 0f, 0.95f * fade);
         }
         else
         {

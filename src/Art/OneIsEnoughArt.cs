@@ -74,7 +74,7 @@ public class OneIsEnoughArt : CardArtAnimation
         else Hide(_flash);
 
         // Starts at 1.2 s, the moment the bullet ends its 0.3 s flight from 0.9 s.
-        float hit = Phase(t, Reload, Travel);
+        float hit = Phase(t, 1.2f, Travel);
         if (hit > 0f && hit < 1f)
         {
             Place(_hit, Enemy, 0.2f, t * 600f, 1f - hit);

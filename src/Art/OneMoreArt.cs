@@ -50,7 +50,7 @@ public class OneMoreArt : CardArtAnimation
         if (fly > 0f && fly < 1f || (taken && t0 < 0.48f))
         {
             Vector2 from = Shift(Me, new Vector2(0.1f, 0.02f));
-            Vector2 to = taken ? Shift(Enemy, new Vector2(0.15f, Flight)) : Shift(Enemy, new Vector2(-0.08f, 0.02f));
+            Vector2 to = taken ? Shift(Enemy, new Vector2(0.15f, 0.3f)) : Shift(Enemy, new Vector2(-0.08f, 0.02f));
             // Unclamped, because the last shot keeps flying past its target until t0 reaches 0.48,
             // 1.6 times the flight.
             Place(_bullet, Vector2.LerpUnclamped(from, to, t0 / Flight), 0.06f + 0.012f * n);

@@ -54,7 +54,7 @@ public class OverclockArt : CardArtAnimation
         Place(_glow, Me, 0.3f, alpha: 0.55f * heat * (0.85f + 0.15f * Mathf.Sin(t * 40f)));
         Tint(_player, Color.Lerp(PlayerColor, Hot, heat));
         Place(_player, Me, 0.2f);
-        if (heat > Cool) Shake(0.004f * (heat - Cool) / 0.4f);
+        if (heat > 0.6f) Shake(0.004f * (heat - 0.6f) / 0.4f);
 
         for (int i = 0; i < Puffs; i++)
         {
