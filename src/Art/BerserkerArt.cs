@@ -89,10 +89,10 @@ namespace LanroRex.Art
             }
 
             // The player gets back what it is owed, one shot at a time
-            float period = 0.4f + 0.5f * counter;
+            float rate = 0.4f + 0.5f * counter;
             for (int i = 0; i < _shots.Length; i++)
             {
-                float p = Mathf.Repeat(t * period * 0.8f + (float)i / _shots.Length, 1f);
+                float p = Mathf.Repeat(t * rate * 0.8f + (float)i / _shots.Length, 1f);
                 // Each shot is hidden for the last 10% of its trip, so it vanishes before wrapping
                 // back to the muzzle.
                 if (counter > 0 && p < 0.9f)

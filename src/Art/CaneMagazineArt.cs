@@ -105,16 +105,16 @@ namespace LanroRex.Art
                 // Seconds since bullet b left. Bullets leave every 0.09 s from 1.2 s, so the last
                 // one (b = 9) leaves at 2.01 s and lands at 2.23 s, after the reload phase has
                 // begun at 3.2 - 1.1 = 2.1 s.
-                var shotAt = t - Spray - b * Every;
-                var done = shotAt / Travel;
+                var sinceShot = t - Spray - b * Every;
+                var done = sinceShot / Travel;
                 // The flash lasts 0.03 s after each shot, so it blinks once for each of the ten
                 // bullets.
-                fired = fired || (shotAt >= 0f && shotAt < 0.03f);
+                fired = fired || (sinceShot >= 0f && sinceShot < 0.03f);
                 // Counts as a hit for 30% of the flight time after landing, which is 0.066 s.
                 struck = struck || (done >= 1f && done < 1.3f);
 
                 // A bullet is only drawn between leaving the muzzle and landing.
-                if (shotAt < 0f || done >= 1f)
+                if (sinceShot < 0f || done >= 1f)
                 {
                     CardArtAnimation.Hide(_bullets[b]);
                     continue;

@@ -81,8 +81,8 @@ namespace LanroRex.Art
                 new Vector2(Aspect * 1.1f, Floor), 0f, 1f);
 
             // I step forward while they are chickens.
-            var lower = CardArtAnimation.Phase(t, TurnAt, 0.8f) * (1f - CardArtAnimation.Phase(t, TurnAt + ChickenTime, 0.4f));
-            var p = Shift(Me, new Vector2(0.12f * lower, 0f));
+            var forward = CardArtAnimation.Phase(t, TurnAt, 0.8f) * (1f - CardArtAnimation.Phase(t, TurnAt + ChickenTime, 0.4f));
+            var p = Shift(Me, new Vector2(0.12f * forward, 0f));
             Place(_player, p, 0.22f, 0f, 1f, 1f, 1f);
 
             // BlockAt is both start and length here, so the shield runs from 0.3 s to 0.6 s.
@@ -166,8 +166,8 @@ namespace LanroRex.Art
             if (shot > 0f && shot < 1f)
             {
                 // Aimed at where the first chicken will be when the bullet lands, so the two meet.
-                var me = ChickenAt(0, ShotAt + Flight, out _);
-                Place(_bullet, Vector2.Lerp(Shift(p, new Vector2(0.12f, 0.02f)), me, shot),
+                var target = ChickenAt(0, ShotAt + Flight, out _);
+                Place(_bullet, Vector2.Lerp(Shift(p, new Vector2(0.12f, 0.02f)), target, shot),
                     0.05f, 0f, 1f, 1f, 1f);
             }
             else CardArtAnimation.Hide(_bullet);

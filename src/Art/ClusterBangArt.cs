@@ -71,13 +71,13 @@ namespace LanroRex.Art
 
             // While the grenade is falling the enemies hold still; after the bang both flash pale,
             // wobble and get stars circling above them.
-            bool gone = t > 0.65f;
+            bool dazed = t > 0.65f;
 
             for (int e = 0; e < _enemies.Length; e++)
             {
-                float shake = gone ? Mathf.Sin(t * 9f + e) * 14f : 0f;
+                float shake = dazed ? Mathf.Sin(t * 9f + e) * 14f : 0f;
                 // The pale tint starts at 35% white and eases back to the enemy colour by 1.6 s.
-                Tint(_enemies[e], gone ? Color.Lerp(EnemyColor, Color.white, 0.35f * (1f - Phase(t, Drop, 1f))) : EnemyColor);
+                Tint(_enemies[e], dazed ? Color.Lerp(EnemyColor, Color.white, 0.35f * (1f - Phase(t, Drop, 1f))) : EnemyColor);
                 Place(_enemies[e], Enemies[e], 0.24f, shake);
 
                 // Two stars apiece, circling above the enemy.
@@ -85,7 +85,7 @@ namespace LanroRex.Art
                 {
                     // Two stars per enemy, so _stars must hold twice as many entries as _enemies.
                     Image star = _stars[e * 2 + s];
-                    if (!gone) { Hide(star); continue; }
+                    if (!dazed) { Hide(star); continue; }
 
                     // Adding s times PI puts each pair on opposite sides, and adding e keeps the
                     // two enemies out of step.

@@ -35,10 +35,10 @@ namespace LanroRex.Art
         protected override void Animate(float t)
         {
             // The coin that is showing this flip, and the one it swaps to.
-            bool started = t < Flip;
+            bool firstFlip = t < Flip;
             float round = t % Flip;
-            Image showing = started ? _heads : _tails;
-            Image other = started ? _tails : _heads;
+            Image showing = firstFlip ? _heads : _tails;
+            Image other = firstFlip ? _tails : _heads;
 
             if (round < Air)
             {

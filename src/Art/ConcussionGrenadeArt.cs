@@ -83,9 +83,9 @@ namespace LanroRex.Art
 
             if (recover > 0f && recover < 1f)
             {
-                Vector2 in_hand = Shift(Enemy, new Vector2(-0.1f, 0.02f));
+                Vector2 inHand = Shift(Enemy, new Vector2(-0.1f, 0.02f));
                 // The bullet flies from 1.6 to 2.4 s, aimed 0.45 above the thrower.
-                Place(_bullet, Vector2.Lerp(in_hand, new Vector2(Me.x - 0.05f, Me.y + 0.45f), recover), 0.07f, 150f, fade);
+                Place(_bullet, Vector2.Lerp(inHand, new Vector2(Me.x - 0.05f, Me.y + 0.45f), recover), 0.07f, 150f, fade);
             }
             else
                 Hide(_bullet);

@@ -65,15 +65,15 @@ namespace LanroRex.Art
             float beat = t - Hit;
 
             // How far the glyph has withered since the strike.
-            float gone = Phase(t, Hit, Form);
+            float withered = Phase(t, Hit, Form);
             float holding = t < Hit ? Mathf.Sin(t * 3f) * 0.015f : 0f;
 
             // It squashes and wobbles when struck.
             float stamp = beat >= 0f ? 1f - 0.18f * Mathf.Exp(-8f * beat) * Mathf.Cos(18f * beat) : 1f;
 
-            Vector2 spot = IconAt + new Vector2(0f, holding - 0.04f * gone);
-            Tint(_icon, Color.Lerp(IconColor, Withered, gone));
-            Place(_icon, spot, IconSize * (1f - 0.12f * gone), IconAngle, fade, 2f - stamp, stamp);
+            Vector2 spot = IconAt + new Vector2(0f, holding - 0.04f * withered);
+            Tint(_icon, Color.Lerp(IconColor, Withered, withered));
+            Place(_icon, spot, IconSize * (1f - 0.12f * withered), IconAngle, fade, 2f - stamp, stamp);
 
             if (beat >= 0f)
             {
@@ -140,8 +140,8 @@ namespace LanroRex.Art
                 {
                     // Wisps head for the skull's current position, and the sideways wiggle is
                     // divided by Aspect.
-                    Vector2 spot2 = Vector2.Lerp(spot, pos, EaseInOut(rise)) + new Vector2(0.04f * Mathf.Sin(rise * 9f + i) / Aspect, 0f);
-                    Place(_wisps[i], spot2, 0.06f * (1f - 0.6f * rise), 0f, Mathf.Sin(rise * Mathf.PI) * 0.9f * fade);
+                    Vector2 wispAt = Vector2.Lerp(spot, pos, EaseInOut(rise)) + new Vector2(0.04f * Mathf.Sin(rise * 9f + i) / Aspect, 0f);
+                    Place(_wisps[i], wispAt, 0.06f * (1f - 0.6f * rise), 0f, Mathf.Sin(rise * Mathf.PI) * 0.9f * fade);
                 }
             }
         }

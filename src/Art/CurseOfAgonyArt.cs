@@ -72,22 +72,22 @@ namespace LanroRex.Art
 
             // How drained the bar is now: each bite that has landed takes its share off the end.
             float lost = 0f;
-            int victim = -1;   // the most recent bite
+            int latest = -1;   // the most recent bite
             for (int i = 0; i < Bites; i++)
             {
                 // Each bite ramps its share in over 0.06s, so the bar slides down rather than
                 // stepping.
                 float into = CardArtAnimation.Phase(t, FirstBite + i * BiteEvery, 0.06f);
                 lost += Share * into;
-                if (into > 0f) victim = i;
+                if (into > 0f) latest = i;
             }
 
-            float took = 1f - lost;                          // bar fraction that is still green
+            float remaining = 1f - lost;                     // bar fraction that is still green
             // 99 keeps every age test false before the first bite.
-            float age = victim >= 0 ? t - (FirstBite + victim * BiteEvery) : 99f;
+            float age = latest >= 0 ? t - (FirstBite + latest * BiteEvery) : 99f;
 
             // Each bite shakes the art.
-            if (victim > 0 && age < 0.08f) Shake(0.007f);
+            if (latest > 0 && age < 0.08f) Shake(0.007f);
 
             // Once the last bite lands the skull flares and laughs.
             float drained = FirstBite + (Bites - 1) * BiteEvery + 0.25f;
@@ -99,9 +99,9 @@ namespace LanroRex.Art
 
             PlaceBox(_frame, BarAt, new Vector2(BarWidth + Border * 2f, BarHeight + Border * 2f), 0f, a);
             Span(_back, 0f, 1f, BarHeight, a);
-            Span(_green, 0f, Mathf.Min(1f, took + laugh), BarHeight, a);
+            Span(_green, 0f, Mathf.Min(1f, remaining + laugh), BarHeight, a);
             // Skips a zero-width purple span before the first bite.
-            if (lost > 0.001f) Span(_lost, took, 1f, BarHeight, a);
+            if (lost > 0.001f) Span(_lost, remaining, 1f, BarHeight, a);
             else CardArtAnimation.Hide(_lost);
 
             // The cap - a fresh bright edge where the last bite fell.
@@ -110,7 +110,7 @@ namespace LanroRex.Art
             if (capping > 0f)
             {
                 // With 60% left, the edge sits (0.6 - 0.5) × 1.05 = 0.105 right of the bar centre.
-                Vector2 edge = Shift(BarAt, new Vector2((took - 0.5f) * BarWidth, 0f));
+                Vector2 edge = Shift(BarAt, new Vector2((remaining - 0.5f) * BarWidth, 0f));
                 PlaceBox(_cap, edge, new Vector2(0.018f, BarHeight + 0.065f), 0f, capping * a);
                 Place(_capGlow, edge, BarHeight * (2.2f + 1.2f * flare), 0f, capping * a * (0.35f + 0.5f * flare));
             }

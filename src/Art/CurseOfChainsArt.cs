@@ -60,16 +60,16 @@ namespace LanroRex.Art
                 // and all vanish once t reaches Zip.
                 float behind = t - 0.05f * (i + 1);
                 if (t >= Zip || behind < 0f) { CardArtAnimation.Hide(_trail[i]); continue; }
-                float zz = 0.22f * Mathf.Sin(behind / Zip * Mathf.PI * 2f);
-                Place(_trail[i], Shift(Center, new Vector2(zz, 0f)), PlayerSize, 0f, 0.3f - 0.08f * i);
+                float ghostZip = 0.22f * Mathf.Sin(behind / Zip * Mathf.PI * 2f);
+                Place(_trail[i], Shift(Center, new Vector2(ghostZip, 0f)), PlayerSize, 0f, 0.3f - 0.08f * i);
             }
 
             // The chains whip in from either side and clamp across the player.
             for (int i = 0; i < _chains.Length; i++)
             {
                 // The chains land at 1.12s and 1.24s, before the padlock starts dropping at 1.25s.
-                float landed = Zip + 0.12f * i;
-                float fly = CardArtAnimation.Phase(t, landed, SlamTime);
+                float flyAt = Zip + 0.12f * i;
+                float fly = CardArtAnimation.Phase(t, flyAt, SlamTime);
                 if (fly <= 0f) { CardArtAnimation.Hide(_chains[i]); continue; }
 
                 // Each chain starts out on its own side and pulls in across the player.
@@ -85,7 +85,7 @@ namespace LanroRex.Art
                 Place(_chains[i], cp, ChainSize, angle, a);
 
                 // The clamp - a small shake the moment it bites down.
-                if (t > landed + SlamTime && t < landed + SlamTime + 0.08f) Shake(0.012f);
+                if (t > flyAt + SlamTime && t < flyAt + SlamTime + 0.08f) Shake(0.012f);
             }
 
             // The padlock - it drops in and snaps shut.

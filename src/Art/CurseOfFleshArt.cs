@@ -33,7 +33,7 @@ namespace LanroRex.Art
         {
             // Two sine cycles within Slam, clipped positive, give two heartbeats of 0.3s each
             // before the cross lands at 1.2s.
-            float slam = t < Slam ? Mathf.Max(0f, Mathf.Sin(t / Slam * Mathf.PI * 2f * 2f)) : 0f;
+            float beat = t < Slam ? Mathf.Max(0f, Mathf.Sin(t / Slam * Mathf.PI * 2f * 2f)) : 0f;
             // Timeline: cross 1.2 to 1.35, wither 1.4 to 2.0, sink and fade 2.0 to 2.8, then 0.2s
             // empty before the 3s loop.
             float wither = CardArtAnimation.Phase(t, Slam + 0.2f, Wither);
@@ -42,7 +42,7 @@ namespace LanroRex.Art
 
             // The heart sinks away as it fades.
             Vector2 hp = Center + new Vector2(0f, -0.15f * CardArtAnimation.EaseInOut(fade));
-            Place(_heart, hp, HeartSize * (1f + 0.12f * slam) * (1f - 0.25f * wither), 0f, 1f - fade);
+            Place(_heart, hp, HeartSize * (1f + 0.12f * beat) * (1f - 0.25f * wither), 0f, 1f - fade);
 
             // A death cross stamps down and is left behind it.
             float stamp = CardArtAnimation.Phase(t, Slam, 0.15f);

@@ -85,10 +85,10 @@ namespace LanroRex.Art
 
       // Shield pops in from 0.5 s, just before the 0.55 s block, and fades from 1.7 to 2.1 s.
       float shielding = Phase(t, 0.5f, 0.15f);
-      float start = Phase(t, 1.7f, 0.4f);
-      if (shielding > 0f && start < 1f)
+      float unshielding = Phase(t, 1.7f, 0.4f);
+      if (shielding > 0f && unshielding < 1f)
       {
-        Place(_shield, me, ShieldSize * Spring(shielding), 0f, fade * (1f - start), 1f, 1f);
+        Place(_shield, me, ShieldSize * Spring(shielding), 0f, fade * (1f - unshielding), 1f, 1f);
       }
       else Hide(_shield);
 

@@ -47,8 +47,8 @@ namespace LanroRex.Art
       // Swing in degrees starts at zero on landing and dies away with e^(-1.5 s).
       float clang = dropped < 1f ? 0f : 6f * Mathf.Sin((t - Drop) * 7f) * Mathf.Exp(-(t - Drop) * 1.5f);
       // Poster, face and cross all fade over the last 0.3 s.
-      float face = 1f - Phase(t, Loop - 0.3f, 0.3f);
-      Place(_poster, at, PosterSize, clang, face);
+      float alpha = 1f - Phase(t, Loop - 0.3f, 0.3f);
+      Place(_poster, at, PosterSize, clang, alpha);
 
       Color blown = PlayerColor;
       // One shared spark: hidden first, then placed by whichever shot is flashing.
@@ -77,13 +77,13 @@ namespace LanroRex.Art
         }
       }
       Tint(_face, blown);
-      Place(_face, at, FaceSize, clang, face);
+      Place(_face, at, FaceSize, clang, alpha);
 
       // The cross comes at 2.1 s, after the last flash ends at 1.98 s.
       float crossing = Phase(t, Crossed, 0.25f);
       if (crossing > 0f)
       {
-        Place(_cross, at, 0.33f * Spring(crossing), clang, face);
+        Place(_cross, at, 0.33f * Spring(crossing), clang, alpha);
       }
       else Hide(_cross);
     }

@@ -57,11 +57,11 @@ namespace LanroRex.Art
       // The cloud fades from 2.3 to 2.75 s.
       float gone = 1f - Phase(t, Loop - 0.5f, 0.45f);
       // True from the hit until the cloud has fully faded.
-      bool hidden = t >= shot && gone > 0f;
+      bool clouded = t >= shot && gone > 0f;
 
       for (int i = 0; i < Puffs; i++)
       {
-        if (!hidden) { Hide(_puffs[i]); continue; }
+        if (!clouded) { Hide(_puffs[i]); continue; }
         // Seven puffs start 2π/7 apart; even ones turn at 0.6 rad/s, odd ones back at 0.5.
         float direction = i / (float) Puffs * Mathf.PI * 2f + t * (i % 2 == 0 ? 0.6f : -0.5f);
         float reach = 0.06f + 0.16f * grown;
@@ -74,7 +74,7 @@ namespace LanroRex.Art
       }
 
       // Death ramps in as growth goes from 0.3 to 0.7, and falls with the cloud fade.
-      float died = hidden ? Mathf.Clamp01((grown - 0.3f) / 0.4f) * gone : 0f;
+      float died = clouded ? Mathf.Clamp01((grown - 0.3f) / 0.4f) * gone : 0f;
       float redden = died * (0.5f + 0.5f * Mathf.Sin(t * 18f));
       if (died > 0.05f)
       {

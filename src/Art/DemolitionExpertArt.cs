@@ -50,12 +50,12 @@ namespace LanroRex.Art
       Place(_player, Me, 0.18f);
 
       // 0.85 = ThrowAt + Flight, when the keg lands.
-      float hop = 0.85f;
-      float fuse = Phase(t, hop, 0.5f);
-      bool on = t >= hop;
+      float landAt = 0.85f;
+      float fuse = Phase(t, landAt, 0.5f);
+      bool on = t >= landAt;
       // Once hit, he flies 0.15 right and 0.1 up, spins -200° over 0.5 s, and fades between 1.25
       // and 1.55 s.
-      Place(_enemy, Enemy + (on ? new Vector2(0.15f * EaseOut(fuse), 0.1f * Mathf.Sin(fuse * Mathf.PI)) : Vector2.zero), 0.18f, on ? -200f * fuse : 0f, 1f - Phase(t, hop + 0.4f, 0.3f));
+      Place(_enemy, Enemy + (on ? new Vector2(0.15f * EaseOut(fuse), 0.1f * Mathf.Sin(fuse * Mathf.PI)) : Vector2.zero), 0.18f, on ? -200f * fuse : 0f, 1f - Phase(t, landAt + 0.4f, 0.3f));
 
       if (!on)
       {

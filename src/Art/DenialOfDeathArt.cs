@@ -107,10 +107,10 @@ namespace LanroRex.Art
             float pop = Phase(t, Blast, 0.45f);
             // This is the same point the ghost's path ends on, so the blast goes off where the
             // ghost stopped.
-            Vector2 on4 = Enemy + new Vector2(-0.2f, 0f);
+            Vector2 blastAt = Enemy + new Vector2(-0.2f, 0f);
             if (pop > 0f && pop < 1f) {
-                Place(_boom, on4, 0.55f * EaseOut(pop), pop * 40f, 1f - pop);
-                Place(_ring, on4, 0.75f * Mathf.Sqrt(pop), 0f, 1f - pop);
+                Place(_boom, blastAt, 0.55f * EaseOut(pop), pop * 40f, 1f - pop);
+                Place(_ring, blastAt, 0.75f * Mathf.Sqrt(pop), 0f, 1f - pop);
                 Shake(0.035f * (1f - pop));
             }
             else { Hide(_boom); Hide(_ring); }

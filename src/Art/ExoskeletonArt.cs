@@ -81,34 +81,34 @@ namespace LanroRex.Art
             float back = t >= RegrowAt ? Spring(Phase(t, RegrowAt, RegrowTime)) : 1f;
             // Each landed shot dims the shield by 0.17, giving 1, 0.83, 0.66 and 0.49. It resets
             // to full once the regrow begins.
-            float apple = t >= RegrowAt ? 1f : 1f - 0.17f * landed;
+            float intact = t >= RegrowAt ? 1f : 1f - 0.17f * landed;
 
             if (broken) { Hide(_orb); foreach (var m in _motes) Hide(m); }
             else
             {
-                float drum = 0.5f * back * (1f + 0.08f * whole);
+                float orbSize = 0.5f * back * (1f + 0.08f * whole);
                 Color glow = Color.Lerp(Gold, Color.white, whole);
                 Tint(_orb, glow);
                 float reveal = Mathf.Min(1f, back);
-                Place(_orb, Me, drum, 0f, Mathf.Min(1f, 0.9f * apple + 0.3f * whole) * reveal);
+                Place(_orb, Me, orbSize, 0f, Mathf.Min(1f, 0.9f * intact + 0.3f * whole) * reveal);
 
                 // Four motes orbit it.
                 for (int k = 0; k < _motes.Length; k++)
                 {
                     float spin = t * (1.6f + 0.6f * k) * (k % 2 == 0 ? 1f : -1f) + k * 1.7f;
                     Vector2 off = Shift(Me, new Vector2(
-                        Mathf.Cos(spin) * drum * 0.43f * 150f / 192f,
-                        Mathf.Sin(spin) * drum * 0.43f));
+                        Mathf.Cos(spin) * orbSize * 0.43f * 150f / 192f,
+                        Mathf.Sin(spin) * orbSize * 0.43f));
                     float twinkle = 0.5f + 0.5f * Mathf.Sin(t * (7f + k) + k);
                     Place(_motes[k], off, 0.03f + 0.03f * twinkle, t * 90f,
-                        (0.35f + 0.6f * twinkle) * apple * reveal);
+                        (0.35f + 0.6f * twinkle) * intact * reveal);
                 }
             }
 
             // Each bullet snapping off prints a ring as it is knocked back.
-            float print = landedAt >= 0f && landed < Shots ? Phase(t, landedAt, 0.3f) : 0f;
-            if (print > 0f && print < 1f)
-                Place(_ripple, Me, 0.5f * (1f + 0.35f * print), 0f, 0.8f * (1f - print), 0.78125f);
+            float ripple = landedAt >= 0f && landed < Shots ? Phase(t, landedAt, 0.3f) : 0f;
+            if (ripple > 0f && ripple < 1f)
+                Place(_ripple, Me, 0.5f * (1f + 0.35f * ripple), 0f, 0.8f * (1f - ripple), 0.78125f);
             else Hide(_ripple);
 
             // The shield splits into shards that arc and sink.

@@ -87,9 +87,9 @@ public class FrostGrenadeArt : CardArtAnimation
             for (var i = 0; i < _glints.Length; i++)
             {
                 // the three glints sit 2.1 rad apart on a circle of radius 0.13 around him
-                var age = t * 2.5f + i * 2.1f;
+                var angle = t * 2.5f + i * 2.1f;
                 var phase = Mathf.Abs(Mathf.Sin(t * 5f + i * 1.7f));
-                Place(_glints[i], Shift(enemyAt, new Vector2(Mathf.Cos(age) * 0.13f, Mathf.Sin(age) * 0.13f)), 0.06f * (0.5f + 0.5f * phase), age * 40f, phase * sparkle);
+                Place(_glints[i], Shift(enemyAt, new Vector2(Mathf.Cos(angle) * 0.13f, Mathf.Sin(angle) * 0.13f)), 0.06f * (0.5f + 0.5f * phase), angle * 40f, phase * sparkle);
             }
         }
         else foreach (var g in _glints) Hide(g);

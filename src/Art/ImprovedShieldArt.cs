@@ -84,8 +84,8 @@ namespace LanroRex.Art
             {
                 // With all three hits held and no flash the size is 0.42 + 0.21 = 0.63, with a
                 // 0.01 wobble.
-                var frames = 0.42f + 0.07f * held + 0.05f * shieldOn + 0.01f * Mathf.Sin(t * 4f);
-                Place(_bubble, Me, frames, 0f, (0.35f + 0.1f * held + 0.3f * shieldOn) * fade);
+                var size = 0.42f + 0.07f * held + 0.05f * shieldOn + 0.01f * Mathf.Sin(t * 4f);
+                Place(_bubble, Me, size, 0f, (0.35f + 0.1f * held + 0.3f * shieldOn) * fade);
             }
             else Hide(_bubble);
         }

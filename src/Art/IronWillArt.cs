@@ -41,7 +41,7 @@ namespace LanroRex.Art
             // leftward.
             var toLeft = t < Every;
             // Time within the beat, 0 to 1.1: 0.9 of flight (In + Out), then 0.2 with no star.
-            var mine = t % Every;
+            var trip = t % Every;
 
             // in from the side, to the head, and back out on the same side
             var side = toLeft ? 1f : -1f;
@@ -49,27 +49,27 @@ namespace LanroRex.Art
             var head = Shift(Body, new Vector2(side * 0.16f, 0.12f));
             var pass = Shift(Body, new Vector2(side * 0.7f, 0.7f));
 
-            if (mine < In)
+            if (trip < In)
             {
-                var p = mine / In;
+                var p = trip / In;
                 // Squaring p makes the star speed up into the head.
-                Place(_star, Vector2.Lerp(wing, head, p * p), 0.13f, mine * 720f);
+                Place(_star, Vector2.Lerp(wing, head, p * p), 0.13f, trip * 720f);
             }
-            else if (mine < In + Out)
+            else if (trip < In + Out)
             {
-                var p = (mine - In) / Out;
-                Place(_star, Vector2.Lerp(head, pass, EaseOut(p)), 0.13f * (1f - p * 0.5f), mine * 900f, 1f - p);
+                var p = (trip - In) / Out;
+                Place(_star, Vector2.Lerp(head, pass, EaseOut(p)), 0.13f * (1f - p * 0.5f), trip * 900f, 1f - p);
             }
             else Hide(_star);
 
             // the clang: a spark that swells and fades at the head
-            var clang = Phase(mine, In, 0.25f);
+            var clang = Phase(trip, In, 0.25f);
             if (clang > 0f && clang < 1f)
                 Place(_clang, head, 0.2f * Mathf.Sin(clang * Mathf.PI), clang * 90f);
             else Hide(_clang);
 
             // A short shake in the first 0.08 after impact.
-            if (mine > In && mine < In + 0.08f) Shake(0.01f);
+            if (trip > In && trip < In + 0.08f) Shake(0.01f);
         }
     }
 }

@@ -36,7 +36,7 @@ namespace LanroRex.Art
 
         protected override void Animate(float t)
         {
-            var shotAt = Phase(t, ShootAt, ShotTime);
+            var shot = Phase(t, ShootAt, ShotTime);
             // 0.65 s, the moment the shot reaches the right player. Draining and the hit flash
             // both start here.
             const float healAt = ShootAt + ShotTime;
@@ -54,8 +54,8 @@ namespace LanroRex.Art
             Tint(_right, Color.Lerp(EnemyColor, Color.white, hit * 0.6f));
             Place(_right, Right + new Vector2(0.02f * hit, 0f), PlayerSize);
 
-            if (shotAt > 0f && shotAt < 1f)
-                Place(_bullet, Vector2.Lerp(Left + new Vector2(0.08f, 0f), Right - new Vector2(0.08f, 0f), shotAt), 0.07f);
+            if (shot > 0f && shot < 1f)
+                Place(_bullet, Vector2.Lerp(Left + new Vector2(0.08f, 0f), Right - new Vector2(0.08f, 0f), shot), 0.07f);
             else Hide(_bullet);
 
             for (var i = 0; i < Drops; i++)

@@ -63,10 +63,10 @@ namespace LanroRex.Art
             // This uses unscaled time, not t. Breath, halo spin and motes never restart with the
             // loop, and Time.timeScale does not freeze them.
             var now = UnityEngine.Time.unscaledTime;
-            var closed = t - Hit;
+            var sinceHit = t - Hit;
             // Lingering is 0 before the hit, 1 at it, then decays by e^-3 per second, to about
             // 0.05 after 1 s.
-            var lingering = closed >= 0f ? Mathf.Exp(-3f * closed) : 0f;
+            var lingering = sinceHit >= 0f ? Mathf.Exp(-3f * sinceHit) : 0f;
 
             // A slow breath shared by the glow, the halo and the barrier.
             var breathe = 0.5f + 0.5f * Mathf.Sin(now * 2.2f);
@@ -98,14 +98,14 @@ namespace LanroRex.Art
             }
 
             // The hit lands: the player squashes once and springs back.
-            var jolt = closed >= 0f
-                ? 1f - 0.08f * Mathf.Exp(-8f * closed) * Mathf.Cos(16f * closed) : 1f;
+            var jolt = sinceHit >= 0f
+                ? 1f - 0.08f * Mathf.Exp(-8f * sinceHit) * Mathf.Cos(16f * sinceHit) : 1f;
             // x scales by 2 - jolt while y scales by jolt, so the player widens as it squashes.
             Place(_player, PlayerAt, PlayerSize, 0f, 1f, 2f - jolt, jolt);
 
             // The barrier swells with a spring and brightens when the hit lands.
-            var inherit = closed >= 0f ? Spring(Phase(t, Hit, 0.3f)) : 1f;
-            Place(_barrier, PlayerAt, BarrierSize * (0.95f + 0.1f * inherit * lingering), 0f,
+            var swell = sinceHit >= 0f ? Spring(Phase(t, Hit, 0.3f)) : 1f;
+            Place(_barrier, PlayerAt, BarrierSize * (0.95f + 0.1f * swell * lingering), 0f,
                 0.25f + 0.1f * breathe + 0.65f * lingering);
 
             // The skull fades in at the top right, dives at the player, meets the
@@ -155,7 +155,7 @@ namespace LanroRex.Art
                 Place(_skull, at, size, -12f * Phase(t, Dive, 0.3f), alpha);
                 Place(_eyes, at, size, -12f * Phase(t, Dive, 0.3f),
                     alpha * (1f - healed) * Phase(t, 0.4f, 0.2f));
-                if (closed >= 0f)
+                if (sinceHit >= 0f)
                     PlaceBox(_crack, at, new Vector2(size * 0.9f * EaseOut(Phase(t, 1.05f, 0.15f)), size * 0.3f), 60f, 0.9f);
                 else Hide(_crack);
             }
@@ -179,7 +179,7 @@ namespace LanroRex.Art
 
             // The hit flashes the card, and the shattering flashes it again,
             // more faintly.
-            var flashAmount = closed >= 0f && closed < 0.4f ? 0.45f * Mathf.Exp(-9f * closed) : 0f;
+            var flashAmount = sinceHit >= 0f && sinceHit < 0.4f ? 0.45f * Mathf.Exp(-9f * sinceHit) : 0f;
             var shattered = t - Burst;
             // The second flash overlaps only through Max, so the two never add.
             if (shattered >= 0f && shattered < 0.3f)
@@ -190,7 +190,7 @@ namespace LanroRex.Art
             else Hide(_flash);
 
             // The shake lasts the first 0.12 s after the hit.
-            if (closed >= 0f && closed < 0.12f) Shake(0.014f);
+            if (sinceHit >= 0f && sinceHit < 0.12f) Shake(0.014f);
         }
     }
 }

@@ -84,11 +84,11 @@ namespace LanroRex.Art
                         }
                     }
 
-                    var shot_ = t - (time + Flight);
+                    var sinceLanding = t - (time + Flight);
                     // Each arrival flashes the enemy for 0.12 s. Max keeps the back-to-back
                     // arrivals from adding up. The last flash ends at 1.8 s, before the 2.2 s
                     // loop.
-                    if (shot_ >= 0f && shot_ < 0.12f) hit = Mathf.Max(hit, 1f - shot_ / 0.12f);
+                    if (sinceLanding >= 0f && sinceLanding < 0.12f) hit = Mathf.Max(hit, 1f - sinceLanding / 0.12f);
                 }
             }
             // No bullet was in the spark window this frame.

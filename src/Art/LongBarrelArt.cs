@@ -44,9 +44,9 @@ public class LongBarrelArt : CardArtAnimation
         Place(_me, Shift(Me, new Vector2(-0.02f * kick, 0)), Size);
 
         // The enemy reaction starts when the bullet arrives at t1 = Flight and lasts 0.2 s.
-        float ph = Phase(t1, Flight, 0.2f);
+        float struck = Phase(t1, Flight, 0.2f);
         var target = Shift(Enemy, new Vector2(-0.12f, 0));
-        float flinch = ph > 0 && ph < 1 ? 1 - ph : 0;
+        float flinch = struck > 0 && struck < 1 ? 1 - struck : 0;
         Tint(_enemy, Color.Lerp(EnemyColor, Color.white, flinch * 0.7f));
         Place(_enemy, Shift(Enemy, new Vector2(0.03f * flinch, 0)), Size);
 

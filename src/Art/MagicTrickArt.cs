@@ -63,11 +63,11 @@ public class MagicTrickArt : CardArtAnimation
             Place(_ring, End, Mathf.Lerp(0.6f, 0.28f, toMe), 0, 0.3f + 0.6f * toMe);
         else Hide(_ring);
 
-        float out_ = Phase(t, 0.8f, 0.4f);
-        if (out_ > 0 && out_ < 1)
+        float puff = Phase(t, 0.8f, 0.4f);
+        if (puff > 0 && puff < 1)
         {
-            Place(_puffA, Start, 0.25f + 0.15f * out_, 0, 1 - out_);
-            Place(_puffB, End, 0.25f + 0.15f * out_, 0, 1 - out_);
+            Place(_puffA, Start, 0.25f + 0.15f * puff, 0, 1 - puff);
+            Place(_puffB, End, 0.25f + 0.15f * puff, 0, 1 - puff);
         }
         else
         {

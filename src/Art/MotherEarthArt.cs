@@ -82,10 +82,10 @@ public class MotherEarthArt : CardArtAnimation
         }
         else
         {
-            float thr = Phase(t, throwAt, Flight);
-            var pos = Vector2.Lerp(aboveMe, ontoEnemy, thr) +
-                      Vector2.up * Mathf.Sin(thr * Mathf.PI) * 0.22f;
-            Place(_boulder, pos, BoulderSize, -360 * thr);
+            float thrown = Phase(t, throwAt, Flight);
+            var pos = Vector2.Lerp(aboveMe, ontoEnemy, thrown) +
+                      Vector2.up * Mathf.Sin(thrown * Mathf.PI) * 0.22f;
+            Place(_boulder, pos, BoulderSize, -360 * thrown);
         }
 
         float hit = Phase(t, landAt, 0.45f);
