@@ -81,12 +81,12 @@ namespace LanroRex.Art
             float slam = Phase(t, RecoilAt, 0.20f);
             float bump = slam > 0f && slam < 1f ? Mathf.Sin(slam * Mathf.PI) : 0f;
 
-            Place(_me, Me, 0.20f, 0f, 1f, 1f + 0.10f * bump, 1f - 0.10f * bump);
+            Place(_me, Me, Size, 0f, 1f, 1f + 0.10f * bump, 1f - 0.10f * bump);
 
             Vector2 eat = EnemyAt + (stunned > 0f
                 ? new Vector2(0.015f * stunned * (back ? -1f : 1f), 0f) : Vector2.zero);
             Tint(_enemy, Color.Lerp(EnemyColor, Color.white, stunned * 0.8f));
-            Place(_enemy, eat, 0.20f);
+            Place(_enemy, eat, Size);
 
             if (s < 0f)
             {
@@ -102,7 +102,7 @@ namespace LanroRex.Art
                     float ts = Along(t - (i + 1) * 0.035f, out bool tb);
                     if (ts < 0f) { Hide(_trail[i]); continue; }
                     Place(_trail[i], Vector2.Lerp(Me, Far, ts), 0.13f, -(t - (i + 1) * 0.035f) * 1100f,
-                        Brake * (1f - i / 3f));
+                        0.3f * (1f - i / 3f));
                 }
             }
 

@@ -43,7 +43,7 @@ namespace LanroRex.Art
             float flex = kills > 0 && beat < 0.3f ? 0.04f * Mathf.Sin(beat / 0.3f * Mathf.PI) : 0f;
 
             // ...and with it the trophies stacked above its head.
-            float size = 0.3f * (1f + 0.12f * kills) + flex;
+            float size = BodySize * (1f + 0.12f * kills) + flex;
 
             Vector2 body = new Vector2(0.5f, 0.12f) + new Vector2(0f, size / 2f);
             Place(_player, body, size);
