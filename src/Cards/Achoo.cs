@@ -21,8 +21,7 @@ namespace LanroRex.Cards
         protected override string GetDescription() => "Every block is a sneeze that blows away everything around you.";
         protected override GameObject GetCardArt()
         {
-            var card = CardArt.Template<global::LanroRex.Art.AchooArt>("Achoo art");
-            return card;
+            return CardArt.Template<global::LanroRex.Art.AchooArt>("Achoo art");
         }
         protected override CardInfo.Rarity GetRarity() => ModdedRarity("Legendary", CardInfo.Rarity.Rare);
         protected override CardThemeColor.CardThemeColorType GetTheme() => GoldTheme;
