@@ -43,7 +43,7 @@ namespace LanroRex.Cards
             var dps = PlayerDps.Estimate(_player);
             // Half the estimated DPS. For example, DPS 80 gives 40 damage, and a later wall slam
             // deals the same 40 again.
-            var damage = dps * 0.5f;
+            var damage = dps * Achoo.DpsMultiplier;
             var center = (Vector2)_player.transform.position;
             LanroRex.Log.LogInfo($"Achoo: player {_player.playerID} sneezes, {damage:F0} damage (DPS {dps:F0})");
             // Rolled once here and sent along, so every client hears the same pitch.
@@ -79,18 +79,18 @@ namespace LanroRex.Cards
                 var nearest = collider != null
                     ? (Vector2)collider.bounds.ClosestPoint(center)
                     : (Vector2)target.transform.position;
-                if (Vector2.Distance(center, nearest) > 20f) continue;
+                if (Vector2.Distance(center, nearest) > Achoo.Radius) continue;
                 if (BehindWall(center, target.transform.position, collider)) continue;
 
                 var direction = Away(center, target.transform.position);
                 target.data.healthHandler.CallTakeDamage(direction * damage, center, null, owner);
                 // The impulse is multiplied by the mass field read by reflection, so the push
                 // grows with the target's mass.
-                target.data.healthHandler.CallTakeForce(direction * 320f *
+                target.data.healthHandler.CallTakeForce(direction * Achoo.BoundaryPush *
                     (float)Traverse.Create(target.data.playerVel).Field("mass").GetValue(),
                     ForceMode2D.Impulse, false, true, 0f);
                 // The landing is watched on the victim's side.
-                target.gameObject.GetOrAddComponent<AchooSlamWatch>().Arm(owner.playerID, dps * 0.5f);
+                target.gameObject.GetOrAddComponent<AchooSlamWatch>().Arm(owner.playerID, dps * Achoo.SlamDpsMultiplier);
             }
 
             BlowObjects(owner, center, damage, dps);
@@ -103,9 +103,9 @@ namespace LanroRex.Cards
             var victim = PlayerManager.instance.players.Find(p => p.playerID == playerId);
             if (victim == null || victim.data.dead) return;
 
-            victim.data.stunHandler.AddStun(1f);
+            victim.data.stunHandler.AddStun(Achoo.SlamStun);
             Sounds.Play(Sounds.Punch, at, 0.7f);
-            LanroRex.Instance.StartCoroutine(Boxer.Bam(victim, at, 1f, "SPLAT!", Snot));
+            LanroRex.Instance.StartCoroutine(Boxer.Bam(victim, at, Achoo.SlamStun, "SPLAT!", Snot));
         }
 
         /// <summary>
@@ -116,7 +116,7 @@ namespace LanroRex.Cards
         {
             var pushed = new HashSet<Rigidbody2D>();
             var damaged = new HashSet<DamagableEvent>();
-            foreach (var hit in Physics2D.OverlapCircleAll(center, 20f))
+            foreach (var hit in Physics2D.OverlapCircleAll(center, Achoo.Radius))
             {
                 var body = hit != null ? hit.attachedRigidbody : null;
                 if (body == null || body.bodyType != RigidbodyType2D.Dynamic) continue;
@@ -142,8 +142,8 @@ namespace LanroRex.Cards
                 if (view != null && !view.IsMine) continue;
                 // An impulse scaled by mass gives every body the same velocity change of 45 units
                 // per second.
-                body.AddForce(direction * 45f * body.mass, ForceMode2D.Impulse);
-                body.AddTorque(Random.Range(-1f, 1f) * 6f * body.mass, ForceMode2D.Impulse);
+                body.AddForce(direction * Achoo.ObjectSpeed * body.mass, ForceMode2D.Impulse);
+                body.AddTorque(Random.Range(-1f, 1f) * Achoo.ObjectSpin * body.mass, ForceMode2D.Impulse);
             }
         }
 
@@ -161,7 +161,7 @@ namespace LanroRex.Cards
 
                 var move = bullet.GetComponent<MoveTransform>();
                 var position = (Vector2)bullet.transform.position;
-                if (move == null || Vector2.Distance(center, position) > 20f) continue;
+                if (move == null || Vector2.Distance(center, position) > Achoo.Radius) continue;
                 if (BehindWall(center, position, null)) continue;
 
                 var speed = ((Vector2)move.velocity).magnitude;
@@ -207,7 +207,7 @@ namespace LanroRex.Cards
             var reach = new float[Rays];
             // With 120 rays, one is cast every 3 degrees.
             for (var i = 0; i < Rays; i++)
-                reach[i] = WallDistance(center, RayDirection(i), 20f);
+                reach[i] = WallDistance(center, RayDirection(i), Achoo.Radius);
 
             var facing = owner != null ? (Vector2)owner.data.aimDirection : Vector2.right;
             // Falls back to facing right when the owner is gone or the aim is near zero.
@@ -258,7 +258,7 @@ namespace LanroRex.Cards
 
                 // The ring grows to 20 units at 0.3 wide. Its alpha fades from 0.9 to 0 over the
                 // first 0.45 s.
-                ShapeBand(outline.mesh, reach, 20f * eased, 0.3f,
+                ShapeBand(outline.mesh, reach, Achoo.Radius * eased, 0.3f,
                     new Color(color.r, color.g, color.b, t < 0.45f ? 0.9f * (1f - progress) : 0f));
 
                 foreach (var (line, ray, start, sway) in squiggles)
@@ -267,7 +267,7 @@ namespace LanroRex.Cards
                     var life = Mathf.Clamp01((t - start) / 0.405f);
                     var outward = RayDirection(ray);
                     // Capped at the wall distance of its ray, so a squiggle stops at a wall.
-                    var radius = Mathf.Min(reach[ray], 20f * (1f - Mathf.Pow(1f - life, 2f)));
+                    var radius = Mathf.Min(reach[ray], Achoo.Radius * (1f - Mathf.Pow(1f - life, 2f)));
                     var wave = new Vector2(-outward.y, outward.x) * Mathf.Sin(life * 9f) * 0.3f * sway;
                     line.transform.position = center + outward * radius + wave;
                     line.transform.rotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(outward.y, outward.x) * Mathf.Rad2Deg);
