@@ -20,7 +20,7 @@ namespace LanroRex.Cards
         internal void Arm()
         {
             _player = GetComponent<Player>();
-            _until = Time.time + 0.6f;
+            _until = Time.time + Boxer.SlamWindow;
             _last = transform.position;
         }
 
@@ -33,7 +33,7 @@ namespace LanroRex.Cards
             var v = (Vector2)(transform.position - _last) / dt;
             _last = transform.position;
             float speed = v.magnitude;
-            if (speed < 15f) return;  // below a dash
+            if (speed < Boxer.SlamSpeed) return;  // below a dash
 
             var col = GetComponent<CircleCollider2D>();
             float radius = col != null ? col.radius * transform.lossyScale.x : 0.5f * transform.localScale.x;
