@@ -70,7 +70,7 @@ namespace LanroRex.Cards
             Sprite sprite = CardArt.Sprite("boomerang");
             flight._sprite = Sprites.Create("Boomerang picture", sprite, from, 1f, Color.white, 45);
             // Scales the picture to 2 units wide: a sprite 0.5 units wide gets scale 4.
-            flight._sprite.transform.localScale = Vector3.one * (sprite != null ? 2f / sprite.bounds.size.x : 2f);
+            flight._sprite.transform.localScale = Vector3.one * (sprite != null ? Boomerang.Size / sprite.bounds.size.x : Boomerang.Size);
             // Parenting without keeping world position, then zeroing, puts the picture exactly on
             // the flight object.
             flight._sprite.transform.SetParent(go.transform, false);
@@ -160,7 +160,7 @@ namespace LanroRex.Cards
             }
 
             transform.position = _pos;
-            _spin -= 1080f * dt; // three turns a second, weapon-like
+            _spin -= Boomerang.SpinSpeed * dt; // three turns a second, weapon-like
             _sprite.transform.rotation = Quaternion.Euler(0f, 0f, _spin);
 
             // Each client hurts only its own players; objects are hit by the thrower.
@@ -188,24 +188,24 @@ namespace LanroRex.Cards
                 }
 
                 // Full speed out, then a steady brake over the last few units, never slower than 1.
-                float remaining = 30f - _travelled;
+                float remaining = Boomerang.Range - _travelled;
                 const float brakeZone = 4.5499997f;
                 // 148.57143 is 26² / 4.55, so the speed is exactly 26 at the start of the brake
                 // zone. With 1 unit left it is about 12.2.
-                float speed = remaining >= brakeZone ? 26f : Mathf.Sqrt(148.57143f * remaining);
+                float speed = remaining >= brakeZone ? Boomerang.OutSpeed : Mathf.Sqrt(148.57143f * remaining);
                 // Clamped to the distance left so the out path never goes past 30 units. The floor
                 // of 1 only applies under about 0.007 units left.
                 float step = Mathf.Min(Mathf.Max(speed, 1f) * dt, remaining);
                 _pos += _heading * step;
                 _travelled += step;
-                if (30f - _travelled < SyncEvery) _back = true;
+                if (Boomerang.Range - _travelled < SyncEvery) _back = true;
             }
             else
             {
                 // Accelerate like a bullet, but home on where the thrower was.
                 _backAge += dt;
                 // Ramps from 0 to 30 over 0.45 s: at 0.15 s the speed is 10.
-                float speed = 30f * Mathf.Clamp01(_backAge / 0.45f);
+                float speed = Boomerang.BackSpeed * Mathf.Clamp01(_backAge / Boomerang.AccelTime);
                 Vector2 toOwner = _lastOwnerPos - _pos;
                 float step = speed * dt;
 
@@ -264,8 +264,8 @@ namespace LanroRex.Cards
             // Separate sets for each leg, so an object can be hit once out and once back.
             HashSet<Object> done = _back ? _objectsBack : _objectsOut;
             // Out hits deal 40% and back hits 80%: with damage 50, that is 20 and 40.
-            float multiplier = _back ? 0.8f : 0.4f;
-            foreach (Collider2D col in Physics2D.OverlapCircleAll(_pos, 1.1f))
+            float multiplier = _back ? Boomerang.BackShare : Boomerang.OutShare;
+            foreach (Collider2D col in Physics2D.OverlapCircleAll(_pos, Boomerang.HitRadius))
             {
                 // Players are left to HurtOwnPlayers.
                 if (col == null || col.GetComponentInParent<Player>() != null) continue;
@@ -292,7 +292,7 @@ namespace LanroRex.Cards
         private void HurtOwnPlayers()
         {
             HashSet<Player> done = _back ? _hitBack : _hitOut;
-            float multiplier = _back ? 0.8f : 0.4f;
+            float multiplier = _back ? Boomerang.BackShare : Boomerang.OutShare;
             foreach (Player player in PlayerManager.instance.players)
             {
                 // The team test also covers the thrower.
@@ -301,7 +301,7 @@ namespace LanroRex.Cards
                 if (done.Contains(player)) continue;
 
                 // Half the player's size plus 1.1, the same radius used for objects.
-                float radius = PlayerOverlay.Diameter(player) / 2f + 1.1f;
+                float radius = PlayerOverlay.Diameter(player) / 2f + Boomerang.HitRadius;
                 if (Vector2.Distance(player.transform.position, _pos) > radius) continue;
                 // Recorded before the block test, so blocking uses up this leg's hit on that
                 // player.
@@ -331,7 +331,7 @@ namespace LanroRex.Cards
         {
             Sprite sprite = CardArt.Sprite("boomerang");
             // The pieces are 60% of the flying size.
-            float scale = (sprite != null ? 2f / sprite.bounds.size.x : 2f) * 0.6f;
+            float scale = (sprite != null ? Boomerang.Size / sprite.bounds.size.x : Boomerang.Size) * 0.6f;
             SpriteRenderer a = Sprites.Create("Boomerang piece", sprite, at, 1f, Color.white, 45);
             SpriteRenderer b = Sprites.Create("Boomerang piece", sprite, at, 1f, Color.white, 45);
             a.transform.localScale = b.transform.localScale = Vector3.one * scale;
