@@ -181,18 +181,18 @@ namespace LanroRex.Cards
                 if (!_owner.data.dead)
                 {
                     Vector2 want = BoomerangMono.Steer(_owner, _pos, _heading);
-                    // 4.712389 rad is 1.5π, a turn rate of 270 degrees a second. A max magnitude
+                    // A turn rate of 270 degrees a second is 1.5π rad a second. A max magnitude
                     // change of 0 keeps the length.
-                    _heading = Vector3.RotateTowards(_heading, want, 4.712389f * dt, 0f);
+                    _heading = Vector3.RotateTowards(_heading, want, Boomerang.TurnRate * Mathf.Deg2Rad * dt, 0f);
                     _heading = _heading.sqrMagnitude > 0.0001f ? _heading.normalized : Vector2.right;
                 }
 
                 // Full speed out, then a steady brake over the last few units, never slower than 1.
                 float remaining = Boomerang.Range - _travelled;
-                const float brakeZone = 4.5499997f;
-                // 148.57143 is 26² / 4.55, so the speed is exactly 26 at the start of the brake
+                const float brakeZone = Boomerang.OutSpeed * Boomerang.BrakeTime / 2f;
+                // 2 × 26 / 0.35 is 26² / 4.55, so the speed is exactly 26 at the start of the brake
                 // zone. With 1 unit left it is about 12.2.
-                float speed = remaining >= brakeZone ? Boomerang.OutSpeed : Mathf.Sqrt(148.57143f * remaining);
+                float speed = remaining >= brakeZone ? Boomerang.OutSpeed : Mathf.Sqrt(2f * Boomerang.OutSpeed / Boomerang.BrakeTime * remaining);
                 // Clamped to the distance left so the out path never goes past 30 units. The floor
                 // of 1 only applies under about 0.007 units left.
                 float step = Mathf.Min(Mathf.Max(speed, 1f) * dt, remaining);
