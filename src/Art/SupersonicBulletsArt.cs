@@ -36,7 +36,7 @@ namespace LanroRex.Art
             // Each leg takes a third of k. At k = 0.5 the bullet is halfway along the middle leg,
             // at (0.475, 0.50). The path starts 0.06 ahead of the player.
             Vector2 a = Me + new Vector2(0.06f, 0f);
-            Vector2 b = new Vector2(Flight, 0.20f);
+            Vector2 b = new Vector2(0.35f, 0.20f);
             Vector2 c = new Vector2(0.60f, 0.80f);
             Vector2 d = Enemy;
             if (k < 1f / 3f)
