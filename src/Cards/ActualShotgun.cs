@@ -60,7 +60,7 @@ namespace LanroRex.Cards
             // Without the vanilla Drill Ammo the card still works, but it logs a warning and the
             // bullets do not drill.
             if (spawns != null && spawns.Length > 0)
-                gun.objectsToSpawn = spawns.Select(ShallowDrill).ToArray();
+                gun.objectsToSpawn = spawns.Select(DeepDrill).ToArray();
             else
                 LanroRex.Log.LogWarning("Actual Shotgun: vanilla Drill Ammo not found, " +
                                              "bullets won't drill");
@@ -68,7 +68,7 @@ namespace LanroRex.Cards
 
         // The same drill recipe at full depth: a clone of the vanilla
         // prefab with its RayHitDrills deepened.
-        private static ObjectsToSpawn ShallowDrill(ObjectsToSpawn original)
+        private static ObjectsToSpawn DeepDrill(ObjectsToSpawn original)
         {
             // MemberwiseClone is protected, so it is reached by reflection. Replacing
             // AddToProjectile on the copy leaves the vanilla entry untouched.
