@@ -22,7 +22,7 @@ namespace LanroRex.Cards
         private float _regenAdded;
 
         // Two seconds of calm, standing still and unhurt.
-        private bool Healing => Time.time - _calmSince >= 2f;
+        private bool Healing => Time.time - _calmSince >= Bandages.Wait;
 
         [HideWhenVanished] private SpriteRenderer _plate;
         [HideWhenVanished] private SpriteRenderer _barH;
@@ -71,7 +71,7 @@ namespace LanroRex.Cards
             // Counts as at least one copy even if the count reads zero. With 100 max HP and two
             // copies, healing adds 20 regeneration.
             int count = Mathf.Max(1, ChaosCard.Count(_player, Bandages.Card));
-            float extra = Healing && !_player.data.dead ? _player.data.maxHealth * 0.1f * count : 0f;
+            float extra = Healing && !_player.data.dead ? _player.data.maxHealth * Bandages.Regen * count : 0f;
             // Only the change is applied, so regeneration from other sources is left alone; going
             // from 10 to 20 adds 10.
             if (!Mathf.Approximately(extra, _regenAdded))
@@ -91,7 +91,7 @@ namespace LanroRex.Cards
             _barH.enabled = _barV.enabled = _plate.enabled = show;
             if (!show) return;
             // Fill is 0 at exactly 2s of calm and reaches 1 at 2.2s.
-            float fill = Mathf.Clamp01((Time.time - _calmSince - 2f) / 0.2f);
+            float fill = Mathf.Clamp01((Time.time - _calmSince - Bandages.Wait) / 0.2f);
             float beat = Mathf.Sin(Time.time * 8f);
             // The beat swings size by ±12%. The square root makes a large player's cross grow less
             // than the player does.
