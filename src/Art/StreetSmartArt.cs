@@ -46,8 +46,8 @@ namespace LanroRex.Art
                 {
                     // Dots are placed at 1/7 … 6/7 of the path, which keeps both endpoints clear.
                     float f = (i + 1f) / (Dots + 1f);
-                    Place(_dots[i], Vector2.Lerp(from, to, f), 0.035f, 0f, Aim + 0.6f * see);
-                    Tint(_dots[i], new Color(1f, 0.9f - 0.5f * see, Aim));
+                    Place(_dots[i], Vector2.Lerp(from, to, f), 0.035f, 0f, 0.3f + 0.6f * see);
+                    Tint(_dots[i], new Color(1f, 0.9f - 0.5f * see, 0.3f));
                 }
                 else
                     Hide(_dots[i]);
@@ -66,7 +66,7 @@ namespace LanroRex.Art
                 float k = Phase(t, 1.2f, 0.6f);
                 // After the hit, the magazine bounces back along 0.1k − 0.4k². It peaks at k =
                 // 0.125 and fades over 0.6 s.
-                Place(_mag, Shift(to, new Vector2(-0.08f * k, 0.1f * k - Fly * k * k)), 0.16f, -k * 300f, 1f - k);
+                Place(_mag, Shift(to, new Vector2(-0.08f * k, 0.1f * k - 0.4f * k * k)), 0.16f, -k * 300f, 1f - k);
             }
 
             Place(_enemy, Shift(Enemy, new Vector2(hit ? 0.03f : 0f, 0f)), 0.26f, hit ? -12f : 0f);
