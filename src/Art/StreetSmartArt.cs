@@ -39,7 +39,7 @@ namespace LanroRex.Art
 
             // The aim dots show from 0.3 to 0.8 s. Over that time their alpha rises from 0.3 to
             // 0.9 and green drops from 0.9 to 0.4.
-            float see = Phase(t, Aim, 0.5f);
+            float see = Phase(t, Aim, Wind);
             for (int i = 0; i < Dots; i++)
             {
                 if (see > 0f && see < 1f)
