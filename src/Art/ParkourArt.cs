@@ -22,7 +22,7 @@ namespace LanroRex.Art
         /// Loop = run 0.45 + three hops of 0.38 + 0.6 = 2.19. The last 0.6 holds the landing squash
         /// and the pause on the top ledge.
         /// </summary>
-        protected override float Loop => Run + Hop * Ledges + 0.6f;
+        protected override float Loop => Run + Hop * Ledges + Land;
 
         protected override void Build()
         {
@@ -96,7 +96,7 @@ namespace LanroRex.Art
             }
 
             if (squash > 0f)
-                Place(_dust, me - new Vector2(0f, Size / 2f), 0.1f, 0f, Land * squash,
+                Place(_dust, me - new Vector2(0f, Size / 2f), 0.1f, 0f, 0.6f * squash,
                     1.8f, 0.5f);
             else
                 Hide(_dust);
