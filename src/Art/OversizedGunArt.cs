@@ -25,7 +25,7 @@ namespace LanroRex.Art
             _gun = Piece("revolver");
             _smoke = Piece("smoke", new Color(0.8f, 0.8f, 0.8f));
             _flash = Piece("spark", new Color(1f, 0.8f, 0.3f));
-            _bullet = Piece("bullet", new Color(1f, Fire, Travel));
+            _bullet = Piece("bullet", new Color(1f, 0.6f, 0.2f));
         }
 
         protected override void Animate(float t)
@@ -43,7 +43,7 @@ namespace LanroRex.Art
             // The gun is big and the character is small — the joke
             Vector2 me = Me + new Vector2(-0.1f * shock, 0f);
             Place(_player, me, 0.18f);
-            Place(_gun, Shift(me, new Vector2(0.14f, 0.03f)), Travel, kick);
+            Place(_gun, Shift(me, new Vector2(0.14f, 0.03f)), 0.2f, kick);
 
             Vector2 muzzle = Shift(me, new Vector2(0.3f, 0.06f));
             // The flash shows only from 0.6 to 0.68.
@@ -54,7 +54,7 @@ namespace LanroRex.Art
             float smoke = Phase(t, Fire, 0.7f);
             if (smoke > 0f && smoke < 1f)
                 Place(_smoke, muzzle + new Vector2(0f, 0.08f * smoke), 0.08f + 0.1f * smoke,
-                    smoke * 60f, Fire * (1f - smoke));
+                    smoke * 60f, 0.6f * (1f - smoke));
             else
                 Hide(_smoke);
 
@@ -76,7 +76,7 @@ namespace LanroRex.Art
                 ? new Vector2(Enemy.x, Mathf.Lerp(1.15f, Enemy.y, Spring(recover)))
                 : Enemy + new Vector2(0.4f * EaseOut(hit), 0.15f * Mathf.Sin(hit * Mathf.PI));
             float reel = recover > 0f ? 0f : -720f * hit;
-            Place(_enemy, enemy, Travel, reel);
+            Place(_enemy, enemy, 0.2f, reel);
         }
     }
 }

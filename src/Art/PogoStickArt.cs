@@ -57,7 +57,7 @@ namespace LanroRex.Art
                 1f + 0.15f * squash, 1f - 0.15f * squash);
 
             // A bullet dips down and arcs back up
-            float vault = Phase(t, SpringH, 0.9f);
+            float vault = Phase(t, 0.1f, 0.9f);
             Vector2 start = new Vector2(0.52f, 0.85f), apex = new Vector2(0.72f, 0.14f),
                 end = new Vector2(0.95f, 0.8f);
             if (vault > 0f && vault < 1f)
@@ -75,7 +75,7 @@ namespace LanroRex.Art
                 Hide(_bullet);
 
             // Sparks where the bullet bottoms out
-            float wreck = Phase(t, Hop, Ground);
+            float wreck = Phase(t, Hop, 0.12f);
             if (wreck > 0f && wreck < 1f)
                 Place(_spark, apex + new Vector2(0f, 0.02f), 0.08f, t * 600f, 1f - wreck);
             else

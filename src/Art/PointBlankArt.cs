@@ -78,9 +78,9 @@ namespace LanroRex.Art
             // The first shot only nudges the enemy, by at most 0.012.
             float nudge = f3 > 0f && f3 < 1f ? 0.012f * (1f - f3) : 0f;
             // The knockback from the second shot is undone from 2.15 over 0.4.
-            float recoil = Phase(t, Shot2 + Travel2, Travel1) *
+            float recoil = Phase(t, Shot2 + Travel2, 0.3f) *
                            (1f - EaseInOut(Phase(t, 2.15f, 0.4f)));
-            Place(_enemy, Enemy + new Vector2(nudge + Travel2 * EaseOut(recoil), 0.05f *
+            Place(_enemy, Enemy + new Vector2(nudge + 0.1f * EaseOut(recoil), 0.05f *
                 Mathf.Sin(recoil * Mathf.PI)), 0.2f, -25f * Mathf.Sin(recoil * Mathf.PI));
         }
     }

@@ -126,7 +126,7 @@ namespace LanroRex.Art
             float crash = Phase(t, landedAt, 0.35f);
             if (crash > 0f && crash < 1f)
             {
-                Place(_impact, to, Flight * Spring(crash), 90f * crash, 1f - crash);
+                Place(_impact, to, 0.3f * Spring(crash), 90f * crash, 1f - crash);
                 Shake(0.03f * (1f - crash));
             }
             else
