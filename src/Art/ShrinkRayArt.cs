@@ -21,7 +21,7 @@ public class ShrinkRayArt : CardArtAnimation
         _beam = Piece("beam");
         _enemy = Piece("player", EnemyColor);
         _gun = Piece("raygun");
-        _twinkles = new[] { Piece("twinkle", new UnityEngine.Color(Shrunk, 1f, 1f)), Piece("twinkle", new UnityEngine.Color(Shrunk, 1f, 1f)) };
+        _twinkles = new[] { Piece("twinkle", new UnityEngine.Color(0.7f, 1f, 1f)), Piece("twinkle", new UnityEngine.Color(0.7f, 1f, 1f)) };
     }
 
     protected override void Animate(float t)

@@ -35,7 +35,7 @@ namespace LanroRex.Art
             for (int i = 0; i < _enemies.Length; i++)
                 _enemies[i] = Piece("player", EnemyColor);
             _player = Piece("player", PlayerColor);
-            _arrow = Piece("arrow", new Color(First, 0.85f, 0.4f));
+            _arrow = Piece("arrow", new Color(0.3f, 0.85f, 0.4f));
         }
 
         protected override void Animate(float t)
@@ -70,7 +70,7 @@ namespace LanroRex.Art
             if (pop < 1f)
             {
                 Vector2 at = new(Center.x, Center.y + size / 2f + 0.08f + 0.12f * pop);
-                Place(_arrow, at, Growth, 0f, 1f - pop * pop);
+                Place(_arrow, at, 0.14f, 0f, 1f - pop * pop);
             }
             else
                 Hide(_arrow);

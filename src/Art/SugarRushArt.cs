@@ -38,7 +38,7 @@ namespace LanroRex.Art
             // Cosine is the slope of the sway, so lean and stretch peak at mid-screen, where the
             // player moves fastest.
             float lean = Mathf.Cos(t / Loop * 2f * Mathf.PI);
-            Place(_player, p, PlayerSize, -lean * 15f, 1f, 1f + Mathf.Abs(lean) * Floor, 1f - Mathf.Abs(lean) * 0.1f);
+            Place(_player, p, PlayerSize, -lean * 15f, 1f, 1f + Mathf.Abs(lean) * 0.25f, 1f - Mathf.Abs(lean) * 0.1f);
 
             for (int i = 0; i < Candies; i++)
             {

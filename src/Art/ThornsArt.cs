@@ -27,7 +27,7 @@ namespace LanroRex.Art
         protected override void Build()
         {
             _ring = Piece("ring", new Color(Green.r, Green.g, Green.b, 0.35f));
-            _flash = Piece("orb", new Color(1f, Shot, Shot));
+            _flash = Piece("orb", new Color(1f, 0.3f, 0.3f));
             _me = Piece("player", PlayerColor);
             _enemy = Piece("player", EnemyColor);
             _bullet = Piece("bullet", EnemyColor);
@@ -85,7 +85,7 @@ namespace LanroRex.Art
                 float angle = Mathf.PI + ((i - 2) * 0.38f);
                 var dir = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle));
                 float reach = 0.13f + 0.04f + (1f - land) * 0.10f;
-                Vector2 at = Shift(Enemy, dir * reach + (Vector2.down * Shot * fall * fall));
+                Vector2 at = Shift(Enemy, dir * reach + (Vector2.down * 0.3f * fall * fall));
                 // The quiver stops once the drop begins.
                 float shake = fall > 0f ? 0f : Mathf.Sin(t * 60f + i) * 4f;
                 Place(_thorns[i], at, 0.04f, (angle * Mathf.Rad2Deg) + 180f + shake, 1f - fall, 1f, 1f);
