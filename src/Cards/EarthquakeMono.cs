@@ -15,8 +15,8 @@ namespace LanroRex.Cards
         /// The cooldown starts at the block, so any block within 6s of an accepted one, including
         /// blocks during the 4s armed window, is ignored.
         /// </summary>
-        private const float Cooldown = 6f;
-        private const float ArmTime = 4f;   // time after a block in which the next landing counts
+        private const float Cooldown = Earthquake.Cooldown;
+        private const float ArmTime = Earthquake.Window;   // time after a block in which the next landing counts
 
         private Player _player;
         private float _armedUntil = -1f;
@@ -113,10 +113,10 @@ namespace LanroRex.Cards
                 float fall = Mathf.Max(0f, _highestY - y);
                 // Example: a 10-unit fall gives 2 + 4.8 = 6.8. The 14 cap is reached at a 25-unit
                 // fall, and no fall still gives 2.
-                float radius = Mathf.Clamp(2f + fall * 0.48f, 2f, 14f);
+                float radius = Mathf.Clamp(Earthquake.MinRadius + fall * Earthquake.RadiusPerFallUnit, Earthquake.MinRadius, Earthquake.MaxRadius);
                 float dps = PlayerDps.Estimate(_player);
                 // Example: 100 DPS with 2 copies gives 400 damage at the centre.
-                float damage = dps * 2f * ChaosCard.Count(_player, Earthquake.Card);
+                float damage = dps * Earthquake.DpsMultiplier * ChaosCard.Count(_player, Earthquake.Card);
                 Vector2 center = _player.transform.position;
                 LanroRex.Log.LogInfo($"Earthquake by player {_player.playerID}: fall {fall:F1}, radius {radius:F1}, damage {damage:F0}, DPS {dps:F0}");
                 NetworkingManager.RPC(typeof(EarthquakeMono), nameof(RPCA_Quake), _player.playerID, center, damage, radius, dps);
@@ -142,7 +142,7 @@ namespace LanroRex.Cards
             // Every client draws the ring and plays the sound itself. The pitch drops from 1.1 for
             // the smallest quake to 0.9 at radius 14.
             LanroRex.Instance.StartCoroutine(Shockwave(center, radius));
-            float t = Mathf.InverseLerp(2f, 14f, radius);
+            float t = Mathf.InverseLerp(Earthquake.MinRadius, Earthquake.MaxRadius, radius);
             Sounds.Play(Sounds.Earthquake, center, Mathf.Lerp(1.1f, 0.9f, t), 1f);
             foreach (Player p in PlayerManager.instance.players)
             {
@@ -161,14 +161,14 @@ namespace LanroRex.Cards
                 // half the radius takes 75%.
                 float f = Mathf.Lerp(1f, 0.5f, dist / radius);
                 p.data.healthHandler.CallTakeDamage(Vector2.up * damage * f, center, null, owner, true);
-                p.data.healthHandler.CallTakeForce(Vector2.up * 40f * f * 100f, ForceMode2D.Impulse, false, true, 0f);
+                p.data.healthHandler.CallTakeForce(Vector2.up * Earthquake.KnockUpSpeed * f * 100f, ForceMode2D.Impulse, false, true, 0f);
             }
         }
 
         private static void ShakeObjects(Player owner, Vector2 center, float damage, float radius, float dps)
         {
             // Example: 70 DPS gives a force of 2500. The 12000 cap is reached at 336 DPS.
-            float force = Mathf.Min(2500f * dps / 70f, 12000f);   // scales with power, capped
+            float force = Mathf.Min(Earthquake.ObjectForce * dps / 70f, Earthquake.MaxObjectForce);   // scales with power, capped
             // An object with several colliders is damaged and pushed only once.
             HashSet<NetworkPhysicsObject> pushed = new HashSet<NetworkPhysicsObject>();
             HashSet<DamagableEvent> struck = new HashSet<DamagableEvent>();
@@ -216,7 +216,7 @@ namespace LanroRex.Cards
             Destroy(ring.gameObject);
             try
             {
-                GamefeelManager.GameFeel(Vector2.up * Mathf.Lerp(4f, 12f, radius / 14f));
+                GamefeelManager.GameFeel(Vector2.up * Mathf.Lerp(4f, 12f, radius / Earthquake.MaxRadius));
             }
             catch { }
         }
