@@ -40,7 +40,7 @@ namespace LanroRex.Cards
             if (owner == null) return;
             // The fuse travels as an argument, but Update's heat curve also divides by 7. Changing
             // one without the other skews the glow and shake.
-            NetworkingManager.RPC(typeof(Bombs), nameof(RPCA_Spawn), _nextId++, owner.playerID, 7f);
+            NetworkingManager.RPC(typeof(Bombs), nameof(RPCA_Spawn), _nextId++, owner.playerID, HotPotato.Fuse);
         }
 
         /// <summary>Removes every bomb on this client.</summary>
@@ -153,7 +153,7 @@ namespace LanroRex.Cards
         public void PassTo(Player holder)
         {
             Holder = holder;
-            PassableAt = Time.time + 0.5f;
+            PassableAt = Time.time + HotPotato.PassCooldown;
             Sounds.Play(Sounds.Slash, holder.transform.position, 1.5f, 0.4f);
             LanroRex.Log.LogInfo($"Hot Potato: bomb {Id} passed to player {holder.playerID}");
         }
@@ -178,7 +178,7 @@ namespace LanroRex.Cards
             var height = 1.6f * Holder.transform.localScale.y + 0.9f;
 
             // The heat goes from 0 to 1 over the fuse, and the shake grows with its square.
-            var flames = 1f - Mathf.Clamp01(remaining / 7f);
+            var flames = 1f - Mathf.Clamp01(remaining / HotPotato.Fuse);
             var jitter = UnityEngine.Random.insideUnitCircle * 0.12f * flames * flames;
             transform.position = Holder.transform.position + Vector3.up * (height + carried * 1.1f) + (Vector3)jitter;
 
@@ -212,7 +212,7 @@ namespace LanroRex.Cards
                 if (Holder.data.view.IsMine)
                 {
                     // With 100 max HP, the holder takes 40.
-                    var damage = Holder.data.maxHealth * 0.4f;
+                    var damage = Holder.data.maxHealth * HotPotato.DamageFraction;
                     // Exploding is true only for this call. The finally resets it even if the
                     // damage call throws.
                     Exploding = true;

@@ -47,14 +47,14 @@ namespace LanroRex.Cards
 		{
 			// One second of fuel per copy, never less than one: three copies give 3 s of climb per
 			// airtime.
-			float maxFuel = 1f * Mathf.Max(1, ChaosCard.Count(_player, Jetpack.Card));
+			float maxFuel = Jetpack.Fuel * Mathf.Max(1, ChaosCard.Count(_player, Jetpack.Card));
 			// Fuel refills in full at once while grounded or dead.
 			if (data.isGrounded || data.dead) _fuel = maxFuel;
 
 			// The 0.2 s after a jump keeps an ordinary jump press from turning straight into
 			// flight.
 			bool fly = !data.dead && !data.isGrounded && data.input.jumpIsPressed
-			           && data.sinceJump >= 0.2f && _fuel > 0f;
+			           && data.sinceJump >= Jetpack.JumpHold && _fuel > 0f;
 			if (fly)
 			{
 				_fuel -= Time.deltaTime;
@@ -64,7 +64,7 @@ namespace LanroRex.Cards
 				float climb = FlySpeed(_player);
 				// Vertical speed moves toward the climb speed at climb × 5 per second, so from
 				// rest it gets there in 0.2 s.
-				Velocity(data.playerVel) = new Vector2(vel.x, Mathf.MoveTowards(vel.y, climb, climb * 5f * Time.deltaTime));
+				Velocity(data.playerVel) = new Vector2(vel.x, Mathf.MoveTowards(vel.y, climb, climb * Jetpack.ThrustPerSecond * Time.deltaTime));
 			}
 			// The log and the RPC go out only when the state changes, not every frame.
 			if (fly == _flying) return;
@@ -82,7 +82,7 @@ namespace LanroRex.Cards
 			float jumpSpeed = 0.018f * (jump != null ? jump.upForce : 0f) * p.data.stats.jump;
 			// The floor keeps weak jumpers climbing: a jump speed of 40 gives 20, anything under
 			// 32 gives 16. With no PlayerJump the jump speed is 0, so 16.
-			return Mathf.Max(16f, 0.5f * jumpSpeed);
+			return Mathf.Max(Jetpack.MinFlySpeed, Jetpack.FlyVsJump * jumpSpeed);
 		}
 
 		[UnboundRPC]
