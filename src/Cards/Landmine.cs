@@ -62,7 +62,7 @@ namespace LanroRex.Cards
             Placed.TryGetValue(owner.playerID, out mineId);
             Placed[owner.playerID] = mineId + 1;
             // Flat stats, value fixed when the mine is placed.
-            float damage = PlayerDps.Estimate(owner) * 0.3f;
+            float damage = PlayerDps.Estimate(owner) * Landmines.DpsMultiplier;
             NetworkingManager.RPC(typeof(Landmine), nameof(RPCA_Place), owner.playerID, mineId, at, normal, damage);
         }
 
@@ -71,7 +71,7 @@ namespace LanroRex.Cards
             foreach (Landmine mine in new List<Landmine>(All.Values))
             {
                 // Shots already in the air when it goes in don't count - it's protected the whole time they cross.
-                if (mine == null || mine._exploded || mine._age < 0.3f || Vector2.Distance((Vector2)mine.transform.position, at) > 0.8f)
+                if (mine == null || mine._exploded || mine._age < Landmines.ArmTime || Vector2.Distance((Vector2)mine.transform.position, at) > Landmines.ShotRadius)
                 {
                     continue;
                 }
@@ -101,7 +101,7 @@ namespace LanroRex.Cards
             }
             // At most 12 live mines per owner: at 12 the oldest one (largest age) goes before the
             // new one is added.
-            if (held.Count >= 12)
+            if (held.Count >= Landmines.MaxPerPlayer)
             {
                 held.Sort((a, b) => b._age.CompareTo(a._age));
                 held[0].Remove();
@@ -118,7 +118,7 @@ namespace LanroRex.Cards
             float angle = Mathf.Atan2(normal.y, normal.x) * Mathf.Rad2Deg - 90f;
             Sprite sprite = CardArt.Sprite("landmine");
             mine._sprite = Sprites.Create("Landmine picture", sprite, at, 1f, Color.white, 40);
-            mine._sprite.transform.localScale = Vector3.one * (sprite != null ? 1.2f / sprite.bounds.size.x : 1.2f);
+            mine._sprite.transform.localScale = Vector3.one * (sprite != null ? Landmines.Width / sprite.bounds.size.x : Landmines.Width);
             mine._sprite.transform.rotation = Quaternion.Euler(0f, 0f, angle);
 
             // Resting on the surface instead of buried inside it.
@@ -153,17 +153,17 @@ namespace LanroRex.Cards
         private void Update()
         {
             _age += Time.deltaTime;
-            if (_age >= 6f || _owner == null)
+            if (_age >= Landmines.Lifetime || _owner == null)
             {
                 Remove();
                 return;
             }
 
             // Steeper once it's armed, getting faster as time runs out.
-            float pulse = _age < 0.3f ? 2f : (6f - _age < 2f ? 10f : 4f);
+            float pulse = _age < Landmines.ArmTime ? 2f : (Landmines.Lifetime - _age < 2f ? 10f : 4f);
             _sprite.color = Color.Lerp(Color.white, new Color(1f, 0.7f, 0.7f), Mathf.PingPong(Time.time * pulse, 1f));
 
-            if (_exploded || _age < 0.3f)
+            if (_exploded || _age < Landmines.ArmTime)
             {
                 return;
             }
@@ -173,7 +173,7 @@ namespace LanroRex.Cards
                 bool allied = player != _owner && player.teamID == _owner.teamID;
                 // Trigger radius is 1.5 and blast radius 3.5. Teammates never trigger it, but the
                 // owner can.
-                if (player.data.view.IsMine && !allied && !player.data.dead && Vector2.Distance(player.transform.position, transform.position) <= 1.5f)
+                if (player.data.view.IsMine && !allied && !player.data.dead && Vector2.Distance(player.transform.position, transform.position) <= Landmines.TriggerRadius)
                 {
                     _exploded = true;
                     NetworkingManager.RPC(typeof(Landmine), nameof(RPCA_Explode), _key);
@@ -204,7 +204,7 @@ namespace LanroRex.Cards
                 // Each peer damages only the players whose view it owns, so a blast lands once per
                 // victim across the network. The owner is never counted as allied, so the owner
                 // can be hit by their own mine.
-                if (allied || player.data.dead || !player.data.view.IsMine || Vector2.Distance(player.transform.position, at) > 3.5f)
+                if (allied || player.data.dead || !player.data.view.IsMine || Vector2.Distance(player.transform.position, at) > Landmines.BlastRadius)
                 {
                     continue;
                 }

@@ -83,7 +83,7 @@ namespace LanroRex.Cards
             CharacterStatModifiers statModifiers)
         {
             // Faster shots land sooner; set only — never compound on re-stack.
-            gun.projectileSpeed = TriggerRadius;
+            gun.projectileSpeed = 1.5f;
         }
 
         // All mines go when a point starts, or a dead player's mine would sit until its own Lifetime.
