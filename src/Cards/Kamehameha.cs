@@ -225,7 +225,7 @@ namespace LanroRex.Cards
 			// The deadline is 2 s after firing: 1.5 s of beam plus 0.5 s of slack.
 			mono._rootedUntil = Time.time + timeScale + 0.5f; // failsafe in case the beam's callback never runs
 			// The total is ten times the owner's estimated dps, spread over the beam's ticks.
-			float damage = dps * 10f;
+			float damage = dps * Kamehameha.BeamDamage;
 			LanroRex.Log.LogInfo($"Kamehameha: player {playerId} fires, {damage:F0} damage over {timeScale}s");
 			new GameObject("Kamehameha beam").AddComponent<KamehamehaBeam>().Init(mono._player, start, dir, length, damage, timeScale,
 				() => { if (mono != null) mono.Rooted = false; });
@@ -437,7 +437,7 @@ namespace LanroRex.Cards
 					continue;
 				}
 				DamagableEvent dmg = c.GetComponentInParent<DamagableEvent>();
-				if (dmg != null && !dmg.dead && done.Add(dmg)) dmg.TakeDamage(_dir * _damage / _time * 0.1f, c.bounds.center);
+				if (dmg != null && !dmg.dead && done.Add(dmg)) dmg.TakeDamage(_dir * _damage / _time * Tick, c.bounds.center);
 
 				Rigidbody2D rb = c.attachedRigidbody;
 				if (rb != null && rb.bodyType == RigidbodyType2D.Dynamic && done.Add(rb))
@@ -471,11 +471,11 @@ namespace LanroRex.Cards
 					inside -= Tick;
 					// Example: 300 damage over 1.5 s gives 20 per tick, and 15 ticks make up the
 					// 300.
-					float value = _damage / _time * 0.1f;
+					float value = _damage / _time * Tick;
 					player.data.view.RPC("RPCA_SendTakeDamage", RpcTarget.All,
 						_dir * value, (Vector2)player.transform.position, true, _owner.playerID);
 					// Each tick pushes with an impulse of 250 (2500 × 0.1).
-					player.data.healthHandler.CallTakeForce(_dir * Kamehameha.PushPerSecond * 0.1f, ForceMode2D.Impulse, false, true);
+					player.data.healthHandler.CallTakeForce(_dir * Kamehameha.PushPerSecond * Tick, ForceMode2D.Impulse, false, true);
 				}
 				_inside[player] = inside;
 			}

@@ -111,7 +111,7 @@ namespace LanroRex.Cards
         internal void OnBullet(GameObject bullet)
         {
             // One tick every tenth of a second; the bullets in between are dropped.
-            if (Time.time - _lastTick < 0.1f)
+            if (Time.time - _lastTick < Flamethrower.SameTick)
             {
                 Destroy(bullet);
                 return;

@@ -49,7 +49,7 @@ public class Momentum : ChaosCard
         int copies = ChaosCard.Count(player, Card) + ChaosCard.Count(player, Zoomies.Card);
         // Copies of this card and Zoomies.Card add together. Horizontal speed under 1 unit counts
         // as standing still.
-        if (copies == 0 || Mathf.Abs(Velocity(player.data.playerVel).x) < 1f)
+        if (copies == 0 || Mathf.Abs(Velocity(player.data.playerVel).x) < MovingSpeed)
         {
             return 1f;
         }
