@@ -73,15 +73,15 @@ namespace LanroRex.Cards
                     if (p == null || p.data.dead || p.teamID == owner.teamID || chain.Contains(p)) continue;
                     // Distance and line of sight are measured from the last link, not from the
                     // owner, so the chain can wander away from the shooter.
-                    float d = Vector2.Distance(at, (Vector2)p.transform.position);
+                    float d = Vector2.Distance(at, p.transform.position);
                     if (d > best) continue;
-                    if (AchooMono.BehindWall(at, (Vector2)p.transform.position, null)) continue;
+                    if (AchooMono.BehindWall(at, p.transform.position, null)) continue;
                     best = d;
                     next = p;
                 }
                 if (next == null) break;
                 chain.Add(next);
-                at = (Vector2)next.transform.position;
+                at = next.transform.position;
             }
             // With no second link there is nothing to arc to, so nothing is sent.
             if (chain.Count < 2) return;

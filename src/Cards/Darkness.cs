@@ -118,9 +118,9 @@ namespace LanroRex.Cards
                 // sight point and is dark, giving a hard edge at the wall. Otherwise there is a
                 // 2-unit gradient from clear to dark.
                 bool open = d < fadeStart;
-                verts[i * 3] = (Vector3)dir * Mathf.Min(d, fadeStart);
-                verts[i * 3 + 1] = (Vector3)dir * d;
-                verts[i * 3 + 2] = (Vector3)dir * Far;
+                verts[i * 3] = dir * Mathf.Min(d, fadeStart);
+                verts[i * 3 + 1] = dir * d;
+                verts[i * 3 + 2] = dir * Far;
                 colors[i * 3] = open ? dark : clear;
                 colors[i * 3 + 1] = dark;
                 colors[i * 3 + 2] = dark;

@@ -210,7 +210,7 @@ namespace LanroRex.Cards
             if (!_player.data.view.IsMine || _player.data.dead || Time.time < _readyAt) return;
             _readyAt = Time.time + DemolitionExpert.CooldownFor(_player);
 
-            Vector2 from = (Vector2)_player.transform.position;
+            Vector2 from = _player.transform.position;
             Vector2 direction = BatSwarmMono.CursorOnPlane() - from;
             // A cursor within 0.1 units of the player gives no usable direction, so the throw goes
             // right.

@@ -229,7 +229,7 @@ namespace LanroRex.Cards
                     if (player.data.view.IsMine)
                     {
                         float dps = PlayerDps.Estimate(player);
-                        NetworkingManager.RPC(typeof(DenialOfDeath), nameof(RPCA_Blast), (int)player.playerID, (Vector2)player.transform.position, dps * BlastDps);
+                        NetworkingManager.RPC(typeof(DenialOfDeath), nameof(RPCA_Blast), player.playerID, (Vector2)player.transform.position, dps * BlastDps);
                     }
                 }
 

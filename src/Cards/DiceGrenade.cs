@@ -27,14 +27,14 @@ namespace LanroRex.Cards
             var aim = (Vector2)owner.data.aimDirection;
             // Falls back to throwing right when there is no usable aim.
             var dir = aim.sqrMagnitude > 0.01f ? aim.normalized : Vector2.right;
-            dir = (Vector2)(Quaternion.Euler(0f, 0f, Random.Range(-Spread, Spread)) * dir);
+            dir = Quaternion.Euler(0f, 0f, Random.Range(-Spread, Spread)) * dir;
 
             FlashbangMono.BaseBullet(owner.data.weaponHandler.gun, out var baseSpeed, out var baseGravity);
 
             // The throw counter is per client. Combined with the player ID it forms a key that is
             // unique across clients. Launch speed is 1.5 times the gun's base bullet speed.
             NetworkingManager.RPC(typeof(DiceGrenade), nameof(RPCA_Throw),
-                (int)owner.playerID, _throws++, (Vector2)owner.transform.position, dir * baseSpeed * 1.5f, baseGravity);
+                owner.playerID, _throws++, (Vector2)owner.transform.position, dir * baseSpeed * 1.5f, baseGravity);
         }
 
         [UnboundRPC]
@@ -66,7 +66,7 @@ namespace LanroRex.Cards
         private static void Bang(FlashbangProjectile projectile, Vector2 at)
         {
             float damage = PlayerDps.Estimate(projectile.Owner) * DpsMultiplier;
-            NetworkingManager.RPC(typeof(DiceGrenade), nameof(RPCA_Bang), (int)projectile.Owner.playerID, projectile.Key, at, damage);
+            NetworkingManager.RPC(typeof(DiceGrenade), nameof(RPCA_Bang), projectile.Owner.playerID, projectile.Key, at, damage);
         }
 
         [UnboundRPC]

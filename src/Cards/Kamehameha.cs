@@ -361,7 +361,7 @@ namespace LanroRex.Cards
 
 			// Centred halfway along the beam and turned to its direction; the layers then only
 			// need scaling.
-			transform.position = (Vector3)(start + dir * _length / 2f);
+			transform.position = start + dir * _length / 2f;
 			transform.rotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(dir.y, dir.x) * Mathf.Rad2Deg);
 			_glow = Layer("Glow", Kamehameha.Gold, 60);
 			_body = Layer("Body", Color.Lerp(Kamehameha.Blue, Color.white, 0.4f), 61);

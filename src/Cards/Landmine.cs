@@ -71,7 +71,7 @@ namespace LanroRex.Cards
             foreach (Landmine mine in new List<Landmine>(All.Values))
             {
                 // Shots already in the air when it goes in don't count - it's protected the whole time they cross.
-                if (mine == null || mine._exploded || mine._age < Landmines.ArmTime || Vector2.Distance((Vector2)mine.transform.position, at) > Landmines.ShotRadius)
+                if (mine == null || mine._exploded || mine._age < Landmines.ArmTime || Vector2.Distance(mine.transform.position, at) > Landmines.ShotRadius)
                 {
                     continue;
                 }

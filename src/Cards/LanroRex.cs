@@ -65,7 +65,7 @@ namespace LanroRex.Cards
                 // The loop is started once per flaming spell at a slightly varied pitch, then
                 // moved with the player every frame.
                 if (_loop == null)
-                    _loop = Sounds.PlayLoop(Sounds.Flamethrower, (Vector2)_player.transform.position, UnityEngine.Random.Range(0.95f, 1.05f), 0.8f);
+                    _loop = Sounds.PlayLoop(Sounds.Flamethrower, _player.transform.position, UnityEngine.Random.Range(0.95f, 1.05f), 0.8f);
                 if (_loop != null)
                     _loop.transform.position = _player.transform.position;
             }

@@ -163,8 +163,8 @@ namespace LanroRex.Cards
             {
                 return;
             }
-            Sounds.Play(Sounds.Bubble, (Vector2)player.transform.position, 1.6f, 0.6f);
-            ((MonoBehaviour)LanroRex.Instance).StartCoroutine(Swirl(player, target));
+            Sounds.Play(Sounds.Bubble, player.transform.position, 1.6f, 0.6f);
+            LanroRex.Instance.StartCoroutine(Swirl(player, target));
         }
 
         private static System.Collections.IEnumerator Swirl(Player player, Vector2 target)
@@ -214,7 +214,7 @@ namespace LanroRex.Cards
             Smoke.Puff(from, 0.9f);
             Smoke.Puff(to, 0.9f);
             Sounds.Play(Sounds.Flashbang, to, 2f, 0.3f);
-            ((MonoBehaviour)LanroRex.Instance).StartCoroutine(Sparkles(to));
+            LanroRex.Instance.StartCoroutine(Sparkles(to));
         }
 
         // The burst on arrival: six twinkles flying out and fading at the destination.

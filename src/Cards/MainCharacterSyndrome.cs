@@ -52,7 +52,7 @@ namespace LanroRex.Cards
             // In the sandbox, cards arrive outside the pick phase, so the swap starts at once.
             if (TestTools.InSandbox && IsHost)
             {
-                ((MonoBehaviour) LanroRex.Instance).StartCoroutine(SwapPending(player));
+                LanroRex.Instance.StartCoroutine(SwapPending(player));
             }
         }
 

@@ -391,7 +391,7 @@ namespace LanroRex.Cards
             var dir = (Vector2)bullet.transform.forward;
             dir = dir.sqrMagnitude > 0.0001f ? dir.normalized : AimOf(_gun);
 
-            Sounds.Play(Sounds.Slash, (Vector2)_player.transform.position, Random.Range(0.75f, 1.3f), 0.8f);
+            Sounds.Play(Sounds.Slash, _player.transform.position, Random.Range(0.75f, 1.3f), 0.8f);
 
             LanroRex.Instance.StartCoroutine(Swing(_player.transform, _player.transform.position, dir, range));
             Deflect(dir, range, width);
@@ -468,7 +468,7 @@ namespace LanroRex.Cards
                 var velocity = (Vector2)_move.velocity;
                 if (velocity.sqrMagnitude > 0.0001f)
                 {
-                    Sounds.Play(Sounds.Slash, (Vector2)transform.position, Random.Range(1.1f, 1.4f), 0.5f);
+                    Sounds.Play(Sounds.Slash, transform.position, Random.Range(1.1f, 1.4f), 0.5f);
                     LanroRex.Instance.StartCoroutine(NinjaMono.Swing(
                         null, transform.position, velocity.normalized, Range));
                 }
