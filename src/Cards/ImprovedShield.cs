@@ -46,9 +46,9 @@ namespace LanroRex.Cards
         {
             // A bullet that can't deal damage counts as 1. For example, damage 55 plus 0.1 × 200
             // max HP gives 75, times the multiplier.
-            float num = hit.bulletCanDealDeamage ? hit.damage : 1f;
-            if (hit.percentageDamage != 0f) num += victim.maxHealth * hit.percentageDamage;
-            return num * hit.dealDamageMultiplierr;
+            float damage = hit.bulletCanDealDeamage ? hit.damage : 1f;
+            if (hit.percentageDamage != 0f) damage += victim.maxHealth * hit.percentageDamage;
+            return damage * hit.dealDamageMultiplierr;
         }
     }
 

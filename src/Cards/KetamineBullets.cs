@@ -279,7 +279,7 @@ namespace LanroRex.Cards
                 _instance._wash = MakeImage(host.transform, Sprites.Square);
                 _instance._edge = MakeImage(
                     host.transform,
-                    Sprites.Generate(128, (x, y) => Mathf.SmoothStep(0f, 1f, (x - 0.5f) / 0.9f)));
+                    Sprites.Generate(128, (r, angle) => Mathf.SmoothStep(0f, 1f, (r - 0.5f) / 0.9f)));
             }
 
             float now = Time.unscaledTime;
