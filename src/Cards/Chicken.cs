@@ -154,10 +154,6 @@ public class Chicken : ChaosCard
         yield return BeChicken(target, point);
     }
 
-    /// <summary>
-    /// WaveDistance reads this value as its exponent. 0.4 equals 1/2.5, which is what makes
-    /// WaveDistance invert WaveFront's power of 2.5.
-    /// </summary>
     private const float WaveTime = 0.4f;
 
     /// <summary>
@@ -167,7 +163,7 @@ public class Chicken : ChaosCard
     private static float WaveFront(float k) => 1f - Mathf.Pow(1f - Mathf.Clamp01(k), 2.5f);
 
     /// <summary>Inverse of <see cref="WaveFront"/>: the distance at which the front arrives, given 0-1.</summary>
-    private static float WaveDistance(float d) => 1f - Mathf.Pow(1f - Mathf.Clamp01(d), WaveTime);
+    private static float WaveDistance(float d) => 1f - Mathf.Pow(1f - Mathf.Clamp01(d), 0.4f);
 
     private static Material _material = null!;
 
@@ -372,7 +368,7 @@ public class Chicken : ChaosCard
             var angle = (i + Random.Range(-0.3f, 0.3f)) * Mathf.PI * 2f / count;
             sparks.Add((Sprites.Create("Chicken sparkle", CardArt.Sprite("twinkle"), at, 0.1f, Magic, 64),
                 new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * reach * Random.Range(0.6f, 1f),
-                Random.Range(WaveTime, SizeMultiplier)));
+                Random.Range(0.4f, 0.8f)));
         }
 
         for (var t = 0f; t < 0.6f; t += Time.deltaTime)
@@ -491,7 +487,7 @@ public class Chicken : ChaosCard
                 if (feather == null) continue;
 
                 // Slow down and settle, then fade.
-                vel = new Vector2(vel.x * (1f - 3f * Time.deltaTime), Mathf.Max(-1.5f, vel.y - Radius * Time.deltaTime));
+                vel = new Vector2(vel.x * (1f - 3f * Time.deltaTime), Mathf.Max(-1.5f, vel.y - 12f * Time.deltaTime));
                 feathers[i] = (feather, vel, spin);
                 feather.transform.position += (Vector3) vel * Time.deltaTime;
                 feather.transform.rotation = Quaternion.Euler(0, 0, spin * t + 20f * Mathf.Sin(t * 8f + i));
