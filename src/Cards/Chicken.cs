@@ -184,7 +184,7 @@ public class Chicken : ChaosCard
         Sparkles(center, 10, 3.5f);
         Feathers(center);
 
-        var sparks = new List<(SpriteRenderer T, float At)>();
+        var sparks = new List<(SpriteRenderer Sprite, float At)>();
         for (var i = 0; i < n; i += 4)
         {
             // Rays that reached the full radius hit no wall, so they get no spark. Taking every
@@ -197,7 +197,7 @@ public class Chicken : ChaosCard
         }
 
         // Feathers ride along random rays with the front, stopping at walls.
-        var feathers = new List<(SpriteRenderer T, int Ray, float Speed, float Spin)>();
+        var feathers = new List<(SpriteRenderer Sprite, int Ray, float Speed, float Spin)>();
         var feather = CardArt.Sprite("feather");
         const int plumes = 14;
         for (var i = 0; i < plumes; i++)
@@ -221,12 +221,12 @@ public class Chicken : ChaosCard
                 var phase = (k - s.At) / 0.5f;
                 if (phase is <= 0f or >= 1f)
                 {
-                    s.T.color = Color.clear;
+                    s.Sprite.color = Color.clear;
                     continue;
                 }
-                s.T.transform.localScale = Vector3.one * (0.9f * Mathf.Sin(phase * Mathf.PI));
-                s.T.transform.rotation = Quaternion.Euler(0, 0, 180f * phase);
-                s.T.color = Color.Lerp(Color.white, Magic, phase);
+                s.Sprite.transform.localScale = Vector3.one * (0.9f * Mathf.Sin(phase * Mathf.PI));
+                s.Sprite.transform.rotation = Quaternion.Euler(0, 0, 180f * phase);
+                s.Sprite.color = Color.Lerp(Color.white, Magic, phase);
             }
 
             // Feathers that reach a wall sink down as the effect fades; their alpha follows it out.
@@ -242,17 +242,17 @@ public class Chicken : ChaosCard
                 var hit = at >= reach[f.Ray] - 0.21f;
                 // A wall closer than 0.2 would give a negative distance and send the feather
                 // backwards.
-                f.T.transform.position = center + dir * Mathf.Max(0f, at) + Vector2.down * (hit ? rise * fade : 0f);
-                f.T.transform.rotation = Quaternion.Euler(0, 0, f.Spin * t);
-                f.T.color = new Color(Feather.r, Feather.g, Feather.b, alpha);
+                f.Sprite.transform.position = center + dir * Mathf.Max(0f, at) + Vector2.down * (hit ? rise * fade : 0f);
+                f.Sprite.transform.rotation = Quaternion.Euler(0, 0, f.Spin * t);
+                f.Sprite.color = new Color(Feather.r, Feather.g, Feather.b, alpha);
             }
             yield return null;
         }
 
         Destroy(fill.gameObject);
         Destroy(band.gameObject);
-        foreach (var s in sparks) Destroy(s.T.gameObject);
-        foreach (var f in feathers) Destroy(f.T.gameObject);
+        foreach (var s in sparks) Destroy(s.Sprite.gameObject);
+        foreach (var f in feathers) Destroy(f.Sprite.gameObject);
     }
 
     /// <summary>Lays the field and the front ring out along the terrain's rays, faded by age.</summary>
@@ -307,9 +307,9 @@ public class Chicken : ChaosCard
         // Must match n in PolymorphWave, since these arrays are sized for the reach array filled
         // there.
         const int rays = 120;
-        var object_ = new GameObject(name);
+        var go = new GameObject(name);
         // Vertices are offsets from here, so ShapeWave works around zero.
-        object_.transform.position = center;
+        go.transform.position = center;
         var mesh = new Mesh();
         int[] tris;
         if (ring)
@@ -345,9 +345,9 @@ public class Chicken : ChaosCard
             }
         }
         mesh.triangles = tris;
-        var fill = object_.AddComponent<MeshFilter>();
+        var fill = go.AddComponent<MeshFilter>();
         fill.mesh = mesh;
-        var renderer = object_.AddComponent<MeshRenderer>();
+        var renderer = go.AddComponent<MeshRenderer>();
         // One material is shared by every wave, and this shader shows the vertex colours.
         renderer.material = _material ??= new Material(Shader.Find("Sprites/Default"));
         renderer.sortingOrder = sortingOrder;
@@ -362,7 +362,7 @@ public class Chicken : ChaosCard
 
     private static IEnumerator SparklesFly(Vector2 at, int count, float reach)
     {
-        var sparks = new List<(SpriteRenderer T, Vector2 Dir, float Size)>();
+        var sparks = new List<(SpriteRenderer Sprite, Vector2 Dir, float Size)>();
         for (var i = 0; i < count; i++)
         {
             var angle = (i + Random.Range(-0.3f, 0.3f)) * Mathf.PI * 2f / count;
@@ -467,7 +467,7 @@ public class Chicken : ChaosCard
 
     private static IEnumerator FeathersFly(Vector3 at)
     {
-        var feathers = new List<(SpriteRenderer T, Vector2 Vel, float Spin)>();
+        var feathers = new List<(SpriteRenderer Sprite, Vector2 Vel, float Spin)>();
         var icon = CardArt.Sprite("feather");
         for (var i = 0; i < 6; i++)
         {
