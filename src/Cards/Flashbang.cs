@@ -173,7 +173,7 @@ namespace LanroRex.Cards
 
         internal static void Bang(FlashbangProjectile projectile, Vector2 at)
         {
-            const float blindTime = 2f
+            const float blindTime = Flashbang.BlindTime
                 ;
             // The owner's bang is sent to every client, each of which removes the projectile and
             // runs the burst.

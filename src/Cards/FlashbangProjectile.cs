@@ -30,7 +30,7 @@ namespace LanroRex.Cards
         /// <summary>
         /// How long it flies before it stops on its own.
         /// </summary>
-        float _maxFlight = 2f;
+        float _maxFlight = Flashbang.MaxFlight;
 
         public Player Owner { get; private set; }
         public string Key { get; private set; }

@@ -55,9 +55,9 @@ namespace LanroRex.Cards
             // units, and an aim shorter than 0.1 (sqrMagnitude 0.01) falls back to the right.
             Vector2 aim = _player.data.playerActions == null || _player.data.playerActions.Device == null
                 ? BatSwarmMono.CursorOnPlane()
-                : from + (_player.data.aimDirection.sqrMagnitude > 0.01f ? (Vector2)_player.data.aimDirection.normalized : Vector2.right) * 14f;
+                : from + (_player.data.aimDirection.sqrMagnitude > 0.01f ? (Vector2)_player.data.aimDirection.normalized : Vector2.right) * MagicTrick.Range;
             // For example, from (0,0) with the cursor at (20,0), the target is (14,0).
-            Vector2 target = from + Vector2.ClampMagnitude(aim - from, 14f);
+            Vector2 target = from + Vector2.ClampMagnitude(aim - from, MagicTrick.Range);
 
             // Launch FX on every client; the teleport itself runs on the caster only.
             NetworkingManager.RPC(typeof(MagicTrickMono), nameof(RPCA_Begin), _player.playerID, target);
@@ -66,7 +66,7 @@ namespace LanroRex.Cards
 
         private System.Collections.IEnumerator Teleport(Vector2 target)
         {
-            yield return new WaitForSeconds(0.25f);   // the swirl winding up
+            yield return new WaitForSeconds(MagicTrick.Windup);   // the swirl winding up
             // Dying during the wind-up cancels the jump; the swirl FX stops on its own.
             if (_player.data.dead)
             {
@@ -179,9 +179,9 @@ namespace LanroRex.Cards
             float cardSize = cardSprite != null ? cardSprite.bounds.size.y : 1f;
             // Lasts as long as the 0.25s wait in Teleport, and ends early if the caster is gone or
             // dead.
-            for (float t = 0f; t < 0.25f && player != null && !player.data.dead; t += Time.deltaTime)
+            for (float t = 0f; t < MagicTrick.Windup && player != null && !player.data.dead; t += Time.deltaTime)
             {
-                float progress = t / 0.25f;
+                float progress = t / MagicTrick.Windup;
                 float auraSize = PlayerOverlay.Diameter(player);
                 for (int i = 0; i < cards.Count; i++)
                 {
