@@ -103,9 +103,7 @@ namespace LanroRex.Cards
         {
             gun.damage = 1.2f;
             statModifiers.movementSpeed = 1.15f;
-            // Reuses DodgeCap as the health multiplier: 0.85 is the -15% HP, so changing the cap
-            // also changes HP.
-            statModifiers.health = LuckyClover.DodgeCap;
+            statModifiers.health = 0.85f;
         }
 
         // The shot's seed decides, so every player checks the same bullet the same way.

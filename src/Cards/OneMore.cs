@@ -101,9 +101,9 @@ namespace LanroRex.Cards
             string label = streak < 0 ? Loc.T("Missed!") : string.Format("x{0}", streak + 1);
             Color color = streak < 0 ? new Color(0.7f, 0.7f, 0.75f) : Gold;
             TextMesh text = WorldText.Create("One More text", label, player.transform.position, color, 0.11f);
-            for (float t = 0; t < MissPenalty && text != null && player != null; t += Time.deltaTime)
+            for (float t = 0; t < 0.9f && text != null && player != null; t += Time.deltaTime)
             {
-                float f = t / MissPenalty;
+                float f = t / 0.9f;
                 text.transform.position = player.transform.position + Vector3.up * (1.6f * player.transform.localScale.y + 0.8f + 0.6f * f);
                 // Grows from 0 to full size in 0.12s, with a wobble that dies out.
                 text.transform.localScale = Vector3.one * (Mathf.Clamp01(t / 0.12f) + 0.3f * Mathf.Exp(-8f * t) * Mathf.Sin(25f * t));
@@ -172,7 +172,7 @@ namespace LanroRex.Cards
             if (_broken)
             {
                 // After a miss, every bullet deals 10% less until Restart.
-                hit.damage *= 0.9f;
+                hit.damage *= OneMore.MissPenalty;
                 return;
             }
             bool extra = _pending > 0 && _shotFrame == Time.frameCount;
