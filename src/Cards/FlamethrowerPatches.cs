@@ -27,7 +27,7 @@ namespace LanroRex.Cards
         /// Stacks are floored at 1. Burning lasts 0.45 s past the last call, so the caller has to
         /// keep refreshing it.
         /// </summary>
-        internal void Keep(int stacks) { _stacks = Mathf.Max(1, stacks); _until = Time.time + 0.25f + 0.2f; }
+        internal void Keep(int stacks) { _stacks = Mathf.Max(1, stacks); _until = Time.time + Flamethrower.BurnTick + 0.2f; }
         private void Update()
         {
             var burning = _player != null && !_player.data.dead && Time.time < _until;
@@ -123,7 +123,7 @@ namespace LanroRex.Cards
             // Lower attack speed multipliers shorten the cadence: 0.5 lets a shot through once
             // sinceAttack reaches 0.075 s. The 0.01 floor keeps the division finite. Nothing fires
             // while reloading.
-            if (SinceAttack(__instance) / Mathf.Max(0.01f, __instance.attackSpeedMultiplier) < 0.15f || __instance.isReloading)
+            if (SinceAttack(__instance) / Mathf.Max(0.01f, __instance.attackSpeedMultiplier) < Flamethrower.Tick || __instance.isReloading)
             {
                 __result = false;
                 return false;

@@ -211,7 +211,7 @@ namespace LanroRex.Cards
         public override void OnAwake()
         {
             // Halves movement speed for as long as the component lives.
-            characterStatModifiersModifier.movementSpeed_mult = 0.5f;
+            characterStatModifiersModifier.movementSpeed_mult = Flashbang.SlowMultiplier;
         }
 
         public override void OnUpdate()

@@ -140,7 +140,7 @@ namespace LanroRex.Cards
             // Kept so HalfWidth can follow later changes to this tick's damage and size.
             _tickHit = hit;
             _tickTrail = trail;
-            _flamingUntil = Time.time + 0.15f + 0.08f;
+            _flamingUntil = Time.time + Flamethrower.Tick + 0.08f;
         }
     }
 
@@ -148,7 +148,7 @@ namespace LanroRex.Cards
     public class FlameTick : UnityEngine.MonoBehaviour
     {
         /// <summary>How far along its own line the tick is allowed to travel.</summary>
-        public float Range = 10f;
+        public float Range = Flamethrower.BaseRange;
         private MoveTransform _move;
         private RayHitReflect _reflect;
         private float _bounce;
