@@ -221,16 +221,16 @@ namespace LanroRex.Cards
 			mono.Rooted = true;
 			mono.EmptyMagazine();
 
-			float timeScale = Kamehameha.BeamTime;
+			float beamTime = Kamehameha.BeamTime;
 			// The deadline is 2 s after firing: 1.5 s of beam plus 0.5 s of slack.
-			mono._rootedUntil = Time.time + timeScale + 0.5f; // failsafe in case the beam's callback never runs
+			mono._rootedUntil = Time.time + beamTime + 0.5f; // failsafe in case the beam's callback never runs
 			// The total is ten times the owner's estimated dps, spread over the beam's ticks.
 			float damage = dps * Kamehameha.BeamDamage;
-			LanroRex.Log.LogInfo($"Kamehameha: player {playerId} fires, {damage:F0} damage over {timeScale}s");
-			new GameObject("Kamehameha beam").AddComponent<KamehamehaBeam>().Init(mono._player, start, dir, length, damage, timeScale,
+			LanroRex.Log.LogInfo($"Kamehameha: player {playerId} fires, {damage:F0} damage over {beamTime}s");
+			new GameObject("Kamehameha beam").AddComponent<KamehamehaBeam>().Init(mono._player, start, dir, length, damage, beamTime,
 				() => { if (mono != null) mono.Rooted = false; });
 			Sounds.Play(Sounds.KameBeam, start, 0.85f, 1f);
-			LanroRex.Instance.StartCoroutine(mono.Shout("HAAAAAAAAAA!!!", Kamehameha.Gold, timeScale));
+			LanroRex.Instance.StartCoroutine(mono.Shout("HAAAAAAAAAA!!!", Kamehameha.Gold, beamTime));
 			// A failure here is only logged, so the RPC handler itself doesn't throw.
 			try
 			{
