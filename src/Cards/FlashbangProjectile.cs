@@ -30,7 +30,7 @@ namespace LanroRex.Cards
         /// <summary>
         /// How long it flies before it stops on its own.
         /// </summary>
-        float _maxFlight = 2f;
+        float _maxFlight = Flashbang.MaxFlight;
 
         public Player Owner { get; private set; }
         public string Key { get; private set; }
@@ -211,7 +211,7 @@ namespace LanroRex.Cards
         public override void OnAwake()
         {
             // Halves movement speed for as long as the component lives.
-            characterStatModifiersModifier.movementSpeed_mult = 0.5f;
+            characterStatModifiersModifier.movementSpeed_mult = Flashbang.SlowMultiplier;
         }
 
         public override void OnUpdate()

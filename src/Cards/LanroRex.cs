@@ -65,7 +65,7 @@ namespace LanroRex.Cards
                 // The loop is started once per flaming spell at a slightly varied pitch, then
                 // moved with the player every frame.
                 if (_loop == null)
-                    _loop = Sounds.PlayLoop(Sounds.Flamethrower, (Vector2)_player.transform.position, UnityEngine.Random.Range(0.95f, 1.05f), 0.8f);
+                    _loop = Sounds.PlayLoop(Sounds.Flamethrower, _player.transform.position, UnityEngine.Random.Range(0.95f, 1.05f), 0.8f);
                 if (_loop != null)
                     _loop.transform.position = _player.transform.position;
             }
@@ -111,7 +111,7 @@ namespace LanroRex.Cards
         internal void OnBullet(GameObject bullet)
         {
             // One tick every tenth of a second; the bullets in between are dropped.
-            if (Time.time - _lastTick < 0.1f)
+            if (Time.time - _lastTick < Flamethrower.SameTick)
             {
                 Destroy(bullet);
                 return;
@@ -140,7 +140,7 @@ namespace LanroRex.Cards
             // Kept so HalfWidth can follow later changes to this tick's damage and size.
             _tickHit = hit;
             _tickTrail = trail;
-            _flamingUntil = Time.time + 0.15f + 0.08f;
+            _flamingUntil = Time.time + Flamethrower.Tick + 0.08f;
         }
     }
 
@@ -148,7 +148,7 @@ namespace LanroRex.Cards
     public class FlameTick : UnityEngine.MonoBehaviour
     {
         /// <summary>How far along its own line the tick is allowed to travel.</summary>
-        public float Range = 10f;
+        public float Range = Flamethrower.BaseRange;
         private MoveTransform _move;
         private RayHitReflect _reflect;
         private float _bounce;
