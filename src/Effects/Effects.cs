@@ -131,7 +131,7 @@ namespace LanroRex.Effects
                 if (move != null)
                 {
                     // A roll of 0 gives 0.6x speed, 0.5 about 1.34x and 1 gives 3x.
-                    float multiplier = 0.6f * Mathf.Pow(5f, SharedRandom.Roll(randomSeed, DiscoSpeedSalt));
+                    float multiplier = DiscoRounds.MinSpeed * Mathf.Pow(5f, SharedRandom.Roll(randomSeed, DiscoSpeedSalt));
                     move.localForce *= multiplier;
                 }
                 Color pick = Color.HSVToRGB(SharedRandom.Roll(randomSeed, DiscoColorSalt), 0.85f, 1f);
@@ -142,17 +142,17 @@ namespace LanroRex.Effects
             bool flatFourX = false;
             // Stack i uses salt 1 + 100*i, so it never lands on the disco salts 2 and 3.
             for (int i = 0; i < stacks; i++)
-                if (SharedRandom.Roll(randomSeed, RouletteSalt + 100 * i) < 0.15f)
+                if (SharedRandom.Roll(randomSeed, RouletteSalt + 100 * i) < RussianRoulette.LuckyChance)
                 {
                     // Stacks compound: two hits in one round give 16x damage.
-                    hit.damage *= 4f;
+                    hit.damage *= RussianRoulette.LuckyMultiplier;
                     flatFourX = true;
                 }
             // The look is applied once however many stacks hit.
             if (flatFourX)
             {
                 BulletLook.Paint(bullet, new Color(1f, 0.08f, 0.08f));
-                BulletLook.Scale(bullet, 2f);                             // 4x damage reads as an obvious hitter
+                BulletLook.Scale(bullet, RussianRoulette.LuckyScale);                             // 4x damage reads as an obvious hitter
             }
             // Jackpot spins off the same randomSeed
             if (ChaosCard.Count(owner, Jackpot.Card) > 0) Jackpot.Spin(owner, bullet, hit, randomSeed);
