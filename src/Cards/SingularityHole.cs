@@ -45,7 +45,7 @@ namespace LanroRex.Cards
         /// example, a close at 2 s means it is destroyed at life 2.5 s. A timed hole always lasts 4
         /// s after opening.
         /// </summary>
-        float Duration => _keepOpen != null ? (_closeAt >= 0 ? _closeAt + CloseTime : float.MaxValue) : 4f;
+        float Duration => _keepOpen != null ? (_closeAt >= 0 ? _closeAt + CloseTime : float.MaxValue) : Singularity.Duration;
 
         internal void InitUntil(Player owner, Vector2 at, Func<bool> keepOpen)
         {
@@ -56,7 +56,7 @@ namespace LanroRex.Cards
             // Starting the age at the end of the warning makes life begin at 0 and skips the
             // warning phase. The warning sprites are never created, which Open's null checks allow
             // for.
-            _age = 1.5f;
+            _age = Singularity.Warning;
             Open();
         }
 
@@ -104,18 +104,18 @@ namespace LanroRex.Cards
             {
                 // The warning lasts 1.5 s. Over that time the inner ring shrinks from 12 to 3
                 // units across.
-                float t = _age / 1.5f;
+                float t = _age / Singularity.Warning;
                 float phase = 0.5f + 0.5f * Mathf.Sin(_age * 20f);
                 _warnRing.color = new Color(Singularity.Purple.r, Singularity.Purple.g, Singularity.Purple.b, 0.25f + 0.35f * phase);
                 Resize(_warnInner, 3f * Mathf.Lerp(4f, 1f, t));
                 _warnInner.color = new Color(1f, 0.3f, 0.9f, 0.5f + 0.5f * phase);
 
-                if (_age >= 1.5f) Open();
+                if (_age >= Singularity.Warning) Open();
                 // Nothing is pulled or swallowed until the hole has opened.
                 return;
             }
 
-            float life = _age - 1.5f;
+            float life = _age - Singularity.Warning;
 
             // Set once only. The close is scheduled when the condition drops or after 6 s, but
             // never before the hole has fully opened at 0.35 s.
@@ -137,7 +137,7 @@ namespace LanroRex.Cards
         }
 
         /// <summary>How deep into the well something is. 0 at the edge of the field, 1 at the ring.</summary>
-        float Closeness(float distance) => Mathf.Clamp01(1f - (distance - 1.5f) / 8.5f);
+        float Closeness(float distance) => Mathf.Clamp01(1f - (distance - Singularity.CoreRadius) / 8.5f);
 
         void PullPlayers()
         {
@@ -153,11 +153,11 @@ namespace LanroRex.Cards
 
                 Vector2 toCenter = _center - (Vector2)player.transform.position;
                 float distance = toCenter.magnitude;
-                if (distance > 10f)
+                if (distance > Singularity.PullRadius)
                     continue;
 
                 // At the singularity there is nothing to push against. Takes effect instantly regardless of mass.
-                if (distance <= 1.5f)
+                if (distance <= Singularity.CoreRadius)
                 {
                     Log.LogInfo($"Singularity: player {player.playerID} fell into the black hole");
                     // Sent to all clients, with the owner as the source. At 100 times max health
@@ -169,7 +169,7 @@ namespace LanroRex.Cards
 
                 // At 5.75 units Closeness is 0.5, which gives 37500 before mass scaling. At the
                 // edge the force is 15000.
-                float force = Mathf.Lerp(15000f, 60000f, Closeness(distance));
+                float force = Mathf.Lerp(Singularity.PlayerPullEdge, Singularity.PlayerPullCore, Closeness(distance));
                 // A mass of zero or less leaves the force unscaled.
                 float mass = Mass(player.data.playerVel);
                 if (mass > 0)
@@ -189,7 +189,7 @@ namespace LanroRex.Cards
             // repeats, so each body is pulled once per frame.
             var done = new HashSet<Rigidbody2D>();
 
-            foreach (var hit in Physics2D.OverlapCircleAll(_center, 10f))
+            foreach (var hit in Physics2D.OverlapCircleAll(_center, Singularity.PullRadius))
             {
                 Rigidbody2D body = hit.attachedRigidbody;
                 // Kinematic and non-simulated bodies would ignore velocity changes.
@@ -210,7 +210,7 @@ namespace LanroRex.Cards
                 Vector2 toCenter = _center - body.position;
                 float distance = toCenter.magnitude;
 
-                if (distance <= 1.5f)
+                if (distance <= Singularity.CoreRadius)
                 {
                     Log.LogInfo("Singularity: swallowed " + body.name);
                     if (view != null)
@@ -234,7 +234,7 @@ namespace LanroRex.Cards
                 // would reverse it. Deep in the well up to 4 times the frame time is removed.
                 body.velocity -= sideways * Mathf.Clamp01((1f + 3f * t) * Time.deltaTime);
                 // Inward acceleration rises from 60 at the edge to 300 at the ring.
-                body.velocity += dir * Mathf.Lerp(60f, 300f, t) * Time.deltaTime;
+                body.velocity += dir * Mathf.Lerp(Singularity.ObjectPullEdge, Singularity.ObjectPullCore, t) * Time.deltaTime;
                 // Spin rises from 360 degrees per second at the edge to 1800 at the ring.
                 body.angularVelocity += 360f * Time.deltaTime * (1f + 4f * t);
             }
@@ -251,10 +251,10 @@ namespace LanroRex.Cards
 
                 Vector2 toCenter = _center - (Vector2)move.transform.position;
                 float distance = toCenter.magnitude;
-                if (distance > 10f)
+                if (distance > Singularity.PullRadius)
                     continue;
 
-                if (distance <= 1.5f)
+                if (distance <= Singularity.CoreRadius)
                 {
                     var view = move.GetComponent<PhotonView>();
                     // Only the owning client destroys a bullet, over the network.
@@ -264,7 +264,7 @@ namespace LanroRex.Cards
                 }
 
                 // Acceleration goes from 800 at the edge to 5000 at the ring.
-                float acceleration = Mathf.Lerp(800f, 5000f, Closeness(distance));
+                float acceleration = Mathf.Lerp(Singularity.BulletPullEdge, Singularity.BulletPullCore, Closeness(distance));
                 float t = Closeness(distance);
                 Vector3 dir = toCenter / distance;
                 Vector3 sideways = move.velocity - dir * Vector3.Dot(move.velocity, dir);
