@@ -158,12 +158,12 @@ namespace LanroRex.Cards
                 _sinceTick.TryGetValue(enemy, out float elapsed);
                 elapsed += Time.deltaTime;
                 // The whole ticks we owe, paid out at a quarter of a second a tick.
-                while (elapsed >= 0.25f)
+                while (elapsed >= Sun.Tick)
                 {
-                    elapsed -= 0.25f;
+                    elapsed -= Sun.Tick;
                     // Scales with the sun owner's max health and copy count. With 100 max health
                     // and one copy, that is 2.5 a tick and 10 a second.
-                    float damage = _player.data.maxHealth * 0.1f * cards * 0.25f;
+                    float damage = _player.data.maxHealth * Sun.HealthPerSecond * cards * Sun.Tick;
                     Vector2 direction = (Vector2)(enemy.transform.position - transform.position);
                     // Normalizing a zero vector gives zero, which would zero the damage, so
                     // straight up is used instead.

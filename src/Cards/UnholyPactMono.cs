@@ -90,7 +90,7 @@ namespace LanroRex.Cards
 
         private System.Collections.IEnumerator EndBoostSoon()
         {
-            yield return new WaitForSeconds(0.3f);
+            yield return new WaitForSeconds(UnholyPact.LastBulletGrace);
 
             // The boost ends only if no new charge came in during the 0.3 s wait. A charge from a
             // reload in that gap keeps the boost on.
@@ -217,9 +217,9 @@ namespace LanroRex.Cards
         {
             // All three modifiers go on together and come off together when the component is
             // destroyed.
-            gunStatModifier.damage_mult = 2f;
+            gunStatModifier.damage_mult = UnholyPact.DamageMultiplier;
             gunStatModifier.attackSpeed_mult = 0.5f;
-            gunStatModifier.projectileSpeed_mult = 2f;
+            gunStatModifier.projectileSpeed_mult = UnholyPact.BulletSpeed;
             ApplyModifiers();
         }
     }
@@ -306,7 +306,7 @@ namespace LanroRex.Cards
             UnholyPactMono pact = UnholyPactShootPatch.Of(__instance);
             if (pact != null && pact.Penalty)
             {
-                __result *= 1f;
+                __result *= UnholyPact.ReloadPenalty;
             }
         }
     }

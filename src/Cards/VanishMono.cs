@@ -53,7 +53,7 @@ public class VanishMono : MonoBehaviour
         }
         // The disguise lasts at most 2.5 seconds. A shot or damage taken ends it sooner through
         // Reveal.
-        _until = Time.time + 2.5f;
+        _until = Time.time + Vanish.Duration;
         _active = true;
         _speed = gameObject.AddComponent<VanishSpeed>();
         _look = Invisibility.Begin(_player);
@@ -126,7 +126,7 @@ public class VanishMono : MonoBehaviour
         _active = false;
         // The stun is armed however the disguise ended: timeout, death, shot or damage.
         _stunArmed = true;
-        _readyAt = Time.time + 5f;
+        _readyAt = Time.time + Vanish.Cooldown;
         if (_speed != null)
         {
             _speed.Destroy();
@@ -407,7 +407,7 @@ internal static class VanishStunPatch
             && victim.teamID != __instance.ownPlayer.teamID && !victim.data.dead)
         {
             vanish.Used = true;
-            victim.data.stunHandler.AddStun(1f);
+            victim.data.stunHandler.AddStun(Vanish.StunTime);
         }
     }
 }
@@ -417,6 +417,6 @@ public class VanishSpeed : ReversibleEffect
     public override void OnAwake()
     {
         // Doubles movement speed for the disguise. Destroying the effect reverts it.
-        characterStatModifiersModifier.movementSpeed_mult = 2f;
+        characterStatModifiersModifier.movementSpeed_mult = Vanish.MoveSpeedMultiplier;
     }
 }
