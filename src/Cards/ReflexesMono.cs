@@ -17,8 +17,8 @@ namespace LanroRex.Cards
         private float _readyAt;
         private float _windowUntil;
 
-        protected virtual float Window => 0.5f;
-        protected virtual float Cooldown => 8f;
+        protected virtual float Window => Reflexes.Window;
+        protected virtual float Cooldown => Reflexes.Cooldown;
         protected virtual bool Ripples => true;
 
         private const string Glyphs = "0123456789ABCDEFXZ<>=+*";

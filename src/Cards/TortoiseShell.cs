@@ -182,7 +182,7 @@ namespace LanroRex.Cards
                 // The factors multiply per copy: one shell and one turtle keep 0.5 × 0.3 = 0.15,
                 // two shells keep 0.25. A card with zero copies contributes a factor of 1.
                 float take = Mathf.Pow(TortoiseShell.DamageTaken, ChaosCard.Count(player, TortoiseShell.Card))
-                    * Mathf.Pow(0.3f, ChaosCard.Count(player, AncientTurtle.Card));
+                    * Mathf.Pow(AncientTurtle.DamageTaken, ChaosCard.Count(player, AncientTurtle.Card));
                 damage *= take;
             }
         }

@@ -220,7 +220,7 @@ public class ZoomiesMono : MonoBehaviour
     {
         Vector2 c = victim.transform.position;
         // The reach is 0.8 beyond the victim's own radius.
-        float r = 0.8f + NinjaMono.RadiusOf(victim);
+        float r = Zoomies.TrailRadius + NinjaMono.RadiusOf(victim);
         float r2 = r * r;
         foreach (var p in _points)
         {
