@@ -154,12 +154,12 @@ public class WeatherMono : MonoBehaviour
             // The lava starts 1 unit below the floor, waits 2 s, then rises 2.2 units/s up to 70%
             // of the map height. On a 40-unit map it climbs 29 units and stops at 2 + 29 / 2.2 ≈
             // 15.2 s.
-            float rising = Mathf.Max(0f, _age - 2f) * 2.2f;
-            return Mathf.Min(Bottom - 1f + rising, Bottom + _halfHeight * 2f * 0.7f);
+            float rising = Mathf.Max(0f, _age - ItRainsItPours.StartDelay) * ItRainsItPours.LavaRiseSpeed;
+            return Mathf.Min(Bottom - 1f + rising, Bottom + _halfHeight * 2f * ItRainsItPours.LavaTop);
         }
     }
 
-    private bool Started => _age >= 2f;
+    private bool Started => _age >= ItRainsItPours.StartDelay;
 
     private void Update()
     {
@@ -179,7 +179,7 @@ public class WeatherMono : MonoBehaviour
             }
             // In the sandbox the weather starts over; lava first gets time to reach its full height.
             float cycle = _lava
-                ? Mathf.Max(SandboxCycle, 2f + _halfHeight * 2f * 0.7f / 2.2f + 5f)
+                ? Mathf.Max(SandboxCycle, ItRainsItPours.StartDelay + _halfHeight * 2f * ItRainsItPours.LavaTop / ItRainsItPours.LavaRiseSpeed + 5f)
                 : SandboxCycle;
             // On a 40-unit map the lava term is 2 + 28 / 2.2 + 5 ≈ 19.7 s, so the 22 s cycle
             // applies.
@@ -196,7 +196,7 @@ public class WeatherMono : MonoBehaviour
         {
             // The banner is fully opaque for 2 s, fades out over the next 0.5 s and is destroyed
             // at 2.5 s.
-            float fade = 1f - Mathf.Clamp01((_age - 2f) / 0.5f);
+            float fade = 1f - Mathf.Clamp01((_age - ItRainsItPours.StartDelay) / 0.5f);
             _banner.transform.position = BannerSpot();
             Color c = _banner.color;
             _banner.color = new Color(c.r, c.g, c.b, fade);
@@ -207,7 +207,7 @@ public class WeatherMono : MonoBehaviour
         }
         Color t = _tint.color;
         // The tint fades in to 0.07 over the first 2 s.
-        _tint.color = new Color(t.r, t.g, t.b, Started ? 0.07f : 0.07f * _age / 2f);
+        _tint.color = new Color(t.r, t.g, t.b, Started ? 0.07f : 0.07f * _age / ItRainsItPours.StartDelay);
 
         if (_lava)
         {
@@ -309,7 +309,7 @@ public class WeatherMono : MonoBehaviour
             if (inCloud)
             {
                 // Burning goes on for 3 s after the last contact.
-                _burnUntil[other] = Time.time + 3f;
+                _burnUntil[other] = Time.time + ItRainsItPours.BurnLinger;
             }
         }
     }
@@ -320,7 +320,7 @@ public class WeatherMono : MonoBehaviour
     /// </summary>
     private void Burn()
     {
-        float fraction = _lava ? 0.25f : 0.12f;
+        float fraction = _lava ? ItRainsItPours.LavaPerSecond : ItRainsItPours.AcidPerSecond;
         // Iterates over a copy because entries are removed inside the loop.
         foreach (Player player in new List<Player>(_burnUntil.Keys))
         {
@@ -336,10 +336,10 @@ public class WeatherMono : MonoBehaviour
             // Ticks come every 0.25 s and each takes fraction × 0.25, so fraction is the share
             // lost per second. At 100 max health, lava takes 6.25 per tick, which is 25 per
             // second.
-            while (since >= 0.25f)
+            while (since >= ItRainsItPours.Tick)
             {
-                since -= 0.25f;
-                float amount = player.data.maxHealth * fraction * 0.25f;
+                since -= ItRainsItPours.Tick;
+                float amount = player.data.maxHealth * fraction * ItRainsItPours.Tick;
                 // Lava erupts upward and burns from below; the acid falls on top.
                 Vector2 direction = _lava ? Vector2.up : Vector2.down;
                 // Sent to all clients from the client that owns the player, with the weather's
