@@ -505,7 +505,7 @@ namespace LanroRex.Cards
             LanroRex.Log.LogInfo($"Puppeteer: clone {clone.playerID} explodes");
 
             Sounds.Play(Sounds.Flashbang, c, 0.8f, 1f);
-            ((MonoBehaviour)LanroRex.Instance).StartCoroutine(Shockwave(c));
+            LanroRex.Instance.StartCoroutine(Shockwave(c));
 
             // A snapshot is used, so the player list can change during the loop.
             foreach (var p in PlayerManager.instance.players.ToList())

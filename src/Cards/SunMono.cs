@@ -164,7 +164,7 @@ namespace LanroRex.Cards
                     // Scales with the sun owner's max health and copy count. With 100 max health
                     // and one copy, that is 2.5 a tick and 10 a second.
                     float damage = _player.data.maxHealth * Sun.HealthPerSecond * cards * Sun.Tick;
-                    Vector2 direction = (Vector2)(enemy.transform.position - transform.position);
+                    Vector2 direction = enemy.transform.position - transform.position;
                     // Normalizing a zero vector gives zero, which would zero the damage, so
                     // straight up is used instead.
                     direction = direction.sqrMagnitude > 0.0001f ? direction.normalized : Vector2.up;
