@@ -124,7 +124,7 @@ public class RollTheDice : ChaosCard
             sr.sprite = CardArt.Sprite("die_" + shown);
 
             // Three bounce arcs, highest 0.8 units, flattening to zero when k reaches 1.
-            float boun = Mathf.Abs(Mathf.Sin(k * Mathf.PI * 3f)) * (1f - k) * 0.8f;
+            float bounce = Mathf.Abs(Mathf.Sin(k * Mathf.PI * 3f)) * (1f - k) * 0.8f;
             // Spins 720 degrees at the start and eases out to 0.
             float spin = (1f - k) * (1f - k) * 720f;
             // After landing, the scale wobbles up to 25% and decays quickly back to 1.
@@ -132,7 +132,7 @@ public class RollTheDice : ChaosCard
                 ? 1f + 0.25f * Mathf.Exp(-8f * (t - 1.1f)) * Mathf.Sin(18f * (t - 1.1f))
                 : 1f;
 
-            sr.transform.position = player.transform.position + new Vector3(offset, 3.2f + boun, 0f);
+            sr.transform.position = player.transform.position + new Vector3(offset, 3.2f + bounce, 0f);
             sr.transform.rotation = Quaternion.Euler(0f, 0f, spin);
             sr.transform.localScale = Vector3.one * (baseScale * stomp);
             // Fully opaque until 0.4 s before the end, then fades: alpha 0.5 at t = 3.1.
