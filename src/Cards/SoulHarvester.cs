@@ -18,10 +18,6 @@ namespace LanroRex.Cards
         public static readonly Color Purple = new Color(0.55f, 0.20f, 0.85f);
         public const float Threshold = 0.25f;
         public const float ShieldShare = 0.5f;
-        /// <summary>
-        /// Also the multiplier for the execution damage in RPCA_Execute, so changing it changes
-        /// that hit too.
-        /// </summary>
         public const float ShieldTime = 10f;
 
         /// <summary>
@@ -120,7 +116,7 @@ namespace LanroRex.Cards
                 {
                     // Remaining health plus one, times ten. For example, 20 health takes 210
                     // damage.
-                    float heal = (victim.data.health + 1f) * ShieldTime;
+                    float heal = (victim.data.health + 1f) * 10f;
                     Gun gun = attacker.data.weaponHandler.gun;
                     victim.data.healthHandler.DoDamage(
                         Vector2.up * heal, from, Purple,

@@ -199,7 +199,7 @@ namespace LanroRex.Cards
             if (Thrown.HitsWall(from, target != null ? hit : to, _mask, out Vector2 wall))
             {
                 transform.position = wall;
-                Sounds.Play(Sounds.Punch, wall, 1.5f, Reach);
+                Sounds.Play(Sounds.Punch, wall, 1.5f, 0.3f);
                 Stop();
                 return;
             }
@@ -214,7 +214,7 @@ namespace LanroRex.Cards
                         $"{target.playerID} for {_damage:F0}");
                     target.data.healthHandler.CallTakeDamage(_dir * _damage, hit, null, _owner, true);
                 }
-                Sounds.Play(Sounds.Punch, hit, 1.1f, Size);
+                Sounds.Play(Sounds.Punch, hit, 1.1f, 0.8f);
                 Stop();
             }
             else if (_travelled >= StreetSmart.Range) Stop();

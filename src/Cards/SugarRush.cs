@@ -13,10 +13,6 @@ namespace LanroRex.Cards
         public static CardInfo Card;
 
         public const float Duration = 10;
-        /// <summary>
-        /// Also used as the attack speed multiplier: 0.8 = 1/1.25, which is the +25% shown on the
-        /// card.
-        /// </summary>
         public const float HealthMultiplier = 0.8f;
 
         protected override string GetTitle()
@@ -113,7 +109,7 @@ namespace LanroRex.Cards
             bonus.endsAt = Time.time + Duration;
             // Copies compound: two copies give attack speed x0.64, movement and jump x1.5625,
             // reload and block cooldown x0.5625.
-            bonus.gunStatModifier.attackSpeed_mult = Mathf.Pow(HealthMultiplier, copies);
+            bonus.gunStatModifier.attackSpeed_mult = Mathf.Pow(0.8f, copies);
             bonus.characterStatModifiersModifier.movementSpeed_mult = Mathf.Pow(1.25f, copies);
             bonus.characterStatModifiersModifier.jump_mult = Mathf.Pow(1.25f, copies);
             bonus.gunAmmoStatModifier.reloadTimeMultiplier_mult = Mathf.Pow(0.75f, copies);

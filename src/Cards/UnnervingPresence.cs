@@ -585,10 +585,10 @@ namespace LanroRex.Cards
         // the angle, stopping short of the very outermost radius
         private static Sprite Flame => _flame ?? (_flame = Sprites.Generate(512, (d, angle) =>
         {
-            // Strand wavers between 0.955 and 0.995. WaveEvery here only shifts the phase of the
+            // Strand wavers between 0.955 and 0.995. The 1.3 here only shifts the phase of the
             // second ripple.
             float strand = .975f + .02f *
-                (.6f * Mathf.Sin(angle * 9f) + .4f * Mathf.Sin(angle * 23f + WaveEvery));
+                (.6f * Mathf.Sin(angle * 9f) + .4f * Mathf.Sin(angle * 23f + 1.3f));
 
             // The band ramps from 0 to 1 between d = 0.94 and d = 0.965, so the flame shows from
             // there out to the strand.

@@ -52,13 +52,13 @@ public class Zoomies : ChaosCard
         // speed bonus and the point where the trail starts.
         statModifiers.movementSpeed = TrailSpeedStat;
         // 0.8 is +25% attack speed; 0.75 is -25% reload.
-        gun.attackSpeed = TrailRadius;
+        gun.attackSpeed = 0.8f;
         gun.reloadTime = 0.75f;
         block.cdMultiplier = 0.75f;
         statModifiers.numberOfJumps = 2;
         statModifiers.jump = 1.25f;
         // Combo tax: -20% HP.
-        statModifiers.health = TrailRadius;
+        statModifiers.health = 0.8f;
     }
 
     public override void OnAddCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData data,
