@@ -116,10 +116,10 @@ namespace LanroRex.Cards
                 {
                     // Remaining health plus one, times ten. For example, 20 health takes 210
                     // damage.
-                    float heal = (victim.data.health + 1f) * 10f;
+                    float damage = (victim.data.health + 1f) * 10f;
                     Gun gun = attacker.data.weaponHandler.gun;
                     victim.data.healthHandler.DoDamage(
-                        Vector2.up * heal, from, Purple,
+                        Vector2.up * damage, from, Purple,
                         gun != null ? gun.gameObject : null, attacker, false, true, true);
                 }
                 finally { Executing.Remove(victimId); }
