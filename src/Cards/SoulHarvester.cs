@@ -18,10 +18,6 @@ namespace LanroRex.Cards
         public static readonly Color Purple = new Color(0.55f, 0.20f, 0.85f);
         public const float Threshold = 0.25f;
         public const float ShieldShare = 0.5f;
-        /// <summary>
-        /// Also the multiplier for the execution damage in RPCA_Execute, so changing it changes
-        /// that hit too.
-        /// </summary>
         public const float ShieldTime = 10f;
 
         /// <summary>
@@ -120,10 +116,10 @@ namespace LanroRex.Cards
                 {
                     // Remaining health plus one, times ten. For example, 20 health takes 210
                     // damage.
-                    float heal = (victim.data.health + 1f) * ShieldTime;
+                    float damage = (victim.data.health + 1f) * 10f;
                     Gun gun = attacker.data.weaponHandler.gun;
                     victim.data.healthHandler.DoDamage(
-                        Vector2.up * heal, from, Purple,
+                        Vector2.up * damage, from, Purple,
                         gun != null ? gun.gameObject : null, attacker, false, true, true);
                 }
                 finally { Executing.Remove(victimId); }

@@ -52,13 +52,13 @@ public class Zoomies : ChaosCard
         // speed bonus and the point where the trail starts.
         statModifiers.movementSpeed = TrailSpeedStat;
         // 0.8 is +25% attack speed; 0.75 is -25% reload.
-        gun.attackSpeed = TrailRadius;
+        gun.attackSpeed = 0.8f;
         gun.reloadTime = 0.75f;
         block.cdMultiplier = 0.75f;
         statModifiers.numberOfJumps = 2;
         statModifiers.jump = 1.25f;
         // Combo tax: -20% HP.
-        statModifiers.health = TrailRadius;
+        statModifiers.health = 0.8f;
     }
 
     public override void OnAddCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData data,
@@ -220,7 +220,7 @@ public class ZoomiesMono : MonoBehaviour
     {
         Vector2 c = victim.transform.position;
         // The reach is 0.8 beyond the victim's own radius.
-        float r = 0.8f + NinjaMono.RadiusOf(victim);
+        float r = Zoomies.TrailRadius + NinjaMono.RadiusOf(victim);
         float r2 = r * r;
         foreach (var p in _points)
         {
