@@ -119,7 +119,7 @@ namespace LanroRex.Cards
 
             // Set once only. The close is scheduled when the condition drops or after 6 s, but
             // never before the hole has fully opened at 0.35 s.
-            if (_keepOpen != null && _closeAt < 0 && (!_keepOpen() || life >= 6f))
+            if (_keepOpen != null && _closeAt < 0 && (!_keepOpen() || life >= CallOfTheVoid.MaxDuration))
                 _closeAt = Mathf.Max(life, OpenTime);
 
             if (life >= Duration)
