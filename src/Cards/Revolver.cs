@@ -86,9 +86,8 @@ namespace LanroRex.Cards
         {
             // Any look the revolver yields to (Uzi, shotgun, boxer, an active flamethrower) lifts
             // the limit, and then the revolver no longer counts as locked.
-            return player != null && player.GetComponent<RevolverLook>() != null
-                && player.GetComponent<UziLook>() == null && player.GetComponent<ShotgunLook>() == null
-                && player.GetComponent<BoxerLook>() == null && !FlamethrowerLook.Active(player.GetComponent<RevolverLook>());
+            var look = player != null ? player.GetComponent<RevolverLook>() : null;
+            return look != null && !look.Yielding;
         }
 
         internal static bool Locked(GunAmmo ammo)
@@ -142,6 +141,9 @@ namespace LanroRex.Cards
         {
             get { return GetComponent<ShotgunLook>() != null || GetComponent<UziLook>() != null || GetComponent<BoxerLook>() != null || FlamethrowerLook.Active(this); }
         }
+
+        /// <summary>The same test as Yields, for the magazine cap and the shot sound.</summary>
+        internal bool Yielding => Yields;
     }
 
     [HarmonyPatch(typeof(SoundImplementation.SoundGun), "PlayShot")]
@@ -151,16 +153,15 @@ namespace LanroRex.Cards
             AccessTools.FieldRefAccess<SoundImplementation.SoundGun, Gun>("parentGun");
 
         /// <summary>
-        /// Returning false skips the game's shot sound. Without a player or clip, or with another
-        /// gun look or Ninja, the original sound plays instead.
+        /// Returning false skips the game's shot sound. Without a clip, without a revolver that holds
+        /// the cap (no player, no revolver look, or another gun look), or with Ninja, the original
+        /// sound plays instead.
         /// </summary>
         private static bool Prefix(SoundImplementation.SoundGun __instance)
         {
             var gun = ParentGun(__instance);
             var player = gun != null ? gun.player : null;
-            if (player == null || Sounds.Revolver == null || player.GetComponent<RevolverLook>() == null
-                || player.GetComponent<ShotgunLook>() != null || player.GetComponent<UziLook>() != null
-                || player.GetComponent<BoxerLook>() != null || Ninja.Of(gun) != null || FlamethrowerLook.Active(player))
+            if (Sounds.Revolver == null || !Revolver.Locked(player) || Ninja.Of(gun) != null)
                 return true;
             Sounds.Play(Sounds.Revolver, gun.transform.position, Random.Range(0.9f, 1.1f), 0.9f);
             return false;
