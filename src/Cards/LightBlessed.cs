@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 using ModdingUtils.RoundsEffects;
@@ -63,10 +65,34 @@ namespace LanroRex.Cards
     internal static class LightBlessedStatsPatch
     {
         /// <summary>
+        /// Keeps the player's values and Light Blessed copies from before the card, so the postfix
+        /// weakens only what this card changes.
+        /// </summary>
+        private static void Prefix(Player ___playerToUpgrade, out (int copies, Dictionary<FieldInfo, float> before) __state)
+        {
+            __state = (ChaosCard.Count(___playerToUpgrade, LightBlessed.Card), new Dictionary<FieldInfo, float>());
+            if (__state.copies == 0)
+            {
+                return;
+            }
+            Gun gun = ___playerToUpgrade.data.weaponHandler != null ? ___playerToUpgrade.data.weaponHandler.gun : null;
+            foreach (object target in new object[] { ___playerToUpgrade.data.stats, gun })
+            {
+                foreach (FieldInfo field in target == null ? new FieldInfo[0] : target.GetType().GetFields())
+                {
+                    if (field.FieldType == typeof(float))
+                    {
+                        __state.before[field] = (float)field.GetValue(target);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
         /// Runs after the game has applied a card's stats, so it adjusts the values those stats
         /// produced.
         /// </summary>
-        private static void Postfix(Player ___playerToUpgrade)
+        private static void Postfix(Player ___playerToUpgrade, (int copies, Dictionary<FieldInfo, float> before) __state)
         {
             Player player = ___playerToUpgrade;
             int count = ChaosCard.Count(player, LightBlessed.Card);
@@ -77,16 +103,24 @@ namespace LanroRex.Cards
             // Copies stack multiplicatively and never reach full immunity: 1 copy gives 0.5, 2
             // give 0.75, 3 give 0.875.
             float resistance = 1f - Mathf.Pow(1f - LightBlessed.DebuffReduction, count);
+            // A new copy weakens the penalties already held by one more step, measured from the
+            // baseline; any other card has only its own change weakened, measured from the values
+            // before it.
+            if (count > __state.copies)
+            {
+                resistance = LightBlessed.DebuffReduction;
+                __state.before.Clear();
+            }
 
-            ReduceHarmful(player.data.stats, resistance, "health", "movementSpeed", "jump", "size");
+            ReduceHarmful(player.data.stats, __state.before, resistance, "health", "movementSpeed", "jump", "size");
             Gun gun = player.data.weaponHandler != null ? player.data.weaponHandler.gun : null;
-            ReduceHarmful(gun, resistance, "damage", "attackSpeed", "reloadTime", "projectileSpeed", "knockback");
-            ReducePositivePenalty(gun, resistance, "spread"); // negative-good stat
+            ReduceHarmful(gun, __state.before, resistance, "damage", "attackSpeed", "reloadTime", "projectileSpeed", "knockback");
+            ReducePositivePenalty(gun, __state.before, resistance, "spread"); // negative-good stat
         }
 
-        // Harmful fields: above baseline for attackSpeed/reloadTime, below it for the rest;
-        // reduce only the harmful part but never push a value past its baseline.
-        private static void ReduceHarmful(object target, float resistance, params string[] fields)
+        // Harmful fields: above the value before for attackSpeed/reloadTime, below it for the rest
+        // (1 without one); reduce only the harmful part but never push a value past it.
+        private static void ReduceHarmful(object target, Dictionary<FieldInfo, float> before, float resistance, params string[] fields)
         {
             if (target == null)
             {
@@ -102,22 +136,24 @@ namespace LanroRex.Cards
                     continue;
                 }
                 float value = (float)field.GetValue(target);
+                float from = before.TryGetValue(field, out float old) ? old : 1f;
                 // For these two fields a higher value is the penalty; for the others a lower one
                 // is.
                 bool overBad = fieldName == "attackSpeed" || fieldName == "reloadTime";
-                if (overBad ? value > 1f : value < 1f)
+                if (overBad ? value > from : value < from)
                 {
-                    // Only the distance from 1 shrinks: with resistance 0.5, reloadTime 1.4
-                    // becomes 1.2 and health 0.8 becomes 0.9.
+                    // Only the distance from the value before shrinks: with resistance 0.5,
+                    // reloadTime 1 -> 1.4 becomes 1.2 and health 1 -> 0.8 becomes 0.9.
                     field.SetValue(target, overBad
-                        ? 1f + (value - 1f) * (1f - resistance)
-                        : 1f - (1f - value) * (1f - resistance));
+                        ? from + (value - from) * (1f - resistance)
+                        : from - (from - value) * (1f - resistance));
                 }
             }
         }
 
-        // Gun spread: 0 is neutral, positive means more spread, negative is a bonus - reduce only the positive part.
-        private static void ReducePositivePenalty(object target, float resistance, params string[] fields)
+        // Gun spread: 0 is neutral, positive means more spread, negative is a bonus - reduce only the
+        // part added over the value before (0 without one).
+        private static void ReducePositivePenalty(object target, Dictionary<FieldInfo, float> before, float resistance, params string[] fields)
         {
             if (target == null)
             {
@@ -129,11 +165,12 @@ namespace LanroRex.Cards
                 if (field != null && field.FieldType == typeof(float))
                 {
                     float value = (float)field.GetValue(target);
-                    if (value > 0f)
+                    float from = before.TryGetValue(field, out float old) ? old : 0f;
+                    if (value > from)
                     {
-                        // Only positive spread shrinks: 0.2 becomes 0.1 at resistance 0.5; zero or
-                        // negative spread is kept.
-                        field.SetValue(target, value * (1f - resistance));
+                        // Only added spread shrinks: 0 -> 0.2 becomes 0.1 at resistance 0.5; less
+                        // spread is kept.
+                        field.SetValue(target, from + (value - from) * (1f - resistance));
                     }
                 }
             }

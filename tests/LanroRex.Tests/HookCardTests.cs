@@ -297,6 +297,10 @@ namespace LanroRex.Tests
             Assert.Equal(0, Count(players[0], "Curse of Rust"));
             Host.Give(players[1], "Hustler");
             Assert.Equal(0.94f, players[1].data.weaponHandler.gun.damage, 3);
+            Host.Give(players[1], "Big Mag"); // a later card leaves the halved penalty as it is
+            Assert.Equal(0.94f, players[1].data.weaponHandler.gun.damage, 3);
+            Host.Give(players[1], "Light Blessed"); // a second copy: 75 % weaker in all
+            Assert.Equal(0.97f, players[1].data.weaponHandler.gun.damage, 3);
         }
 
         [Fact]
